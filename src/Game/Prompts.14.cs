@@ -1,0 +1,5 @@
+namespace Brinobex.Game;
+
+public static partial class Prompts
+{
+}

@@ -1,5 +1,3 @@
-using Brinobex.Core;
-using Brinobex.Models;
 
 namespace Brinobex.Game;
 

@@ -417,7 +417,7 @@ public partial class GameService
                     _firstReadyAt = null;
                     s.JoinCode = Server!.JoinCode;
                     s.Lobby = true;
-                    s.Chat.Add(new ChatMessage { Text = (string.IsNullOrWhiteSpace(s.HostSetupNote) ? $"{s.World.Name} is ready. " : s.HostSetupNote!.Trim() + " ") + "Choose who you play." });
+                    s.LobbyChat.Add(new LobbyMessage { Text = (string.IsNullOrWhiteSpace(s.HostSetupNote) ? $"{s.World.Name} is ready. " : s.HostSetupNote!.Trim() + " ") + "Choose who you play." });
                     ApplyServerWaits(s);
                     Server.CurrentWorldId = s.Id;
                     _serverStore?.Save(Server);

@@ -1,4 +1,3 @@
-using Brinobex.Mods;
 
 namespace Brinobex.Game;
 

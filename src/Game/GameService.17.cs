@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Brinobex.Data;
 
 namespace Brinobex.Game;
 

@@ -287,7 +287,7 @@ namespace Brinobex.Game
             if (pack is not { StartingStats.Count: > 0 }) return;
             foreach (var (handle, stats) in pack.StartingStats)
             {
-                void Apply(IStatted p, string key)
+                void Apply(IProgress p, string key)
                 {
                     foreach (var (stat, value) in stats) LevelRules.SetStat(g, p, key, stat, value);
                 }

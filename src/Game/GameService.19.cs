@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Brinobex.AI;
 using Brinobex.Game.Packs;
-using Brinobex.Sim;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,9 +2,6 @@ namespace Brinobex.Game
 {
     public partial class GameService
     {
-        // Who the visitor can play as — the named people of the fiction.
-        public record PlayableCharacter(string Handle, string Name, string Bio, string Picture, bool InWorld);
-
         // One place as the mover sees it — yours (Strada), a district (The Eugene), or a named spot (Tivoli Square).
         public record PlaceView(Place Place, bool Here, bool Home, List<(string Name, string Picture, string Bio)> People);
         // One map and its districts — its own spot, then the districts within it. Cost is the charge to get here (given the mover's location).
@@ -19,6 +16,6 @@ namespace Brinobex.Game
         // What the master says when a newcomer presses to join the caravan — whether he has their full account, or sends them back for more.
         public record JoinAnswer(string Name, bool Accepted, string Reply, NpcUser? Joined);
         // How a thing the master carried is taken down a peg — just what is lost in the saying.
-        internal record Sizing(double Odds, string Words);
+        internal partial record Sizing(double Odds, string Words);
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Brinobex.Auth;
 using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
 

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Brinobex.Data;
-using Brinobex.Util;
 using Microsoft.Extensions.Logging;
 
 namespace Brinobex.Game;

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Brinobex.Ai;
 using Brinobex.Game.Packs;
 
 namespace Brinobex.Game;

@@ -1,13 +1,12 @@
 using System.Security.Cryptography;
 using Brinobex.Game.Compute;
-using Brinobex.Game.Transfer;
 
 namespace Brinobex.Game;
 
 public partial class GameService
 {
     /// <summary>A question gets answered: who answered, did they take it, what did they reply, and what it gained.</summary>
-    public partial record HelpAnswer;
+    public partial record HelpAnswer(string Name, bool Accepted, string Reply, int Gain);
 
     private readonly record struct Asker(string Id, long Followers, int Reputation, double Charisma, bool Met, int Cooldown);
 

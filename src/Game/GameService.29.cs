@@ -2,12 +2,6 @@ namespace Brinobex.Game;
 
 public partial class GameService
 {
-    /// <summary>
-    /// PlayerMatches is a separate flag from the Players list, so a search can report a match on
-    /// the current player without listing them among the other players.
-    /// </summary>
-    public record SearchResults(List<NpcUser> People, List<string> Tags, List<Post> Posts, bool PlayerMatches, List<Player> Players);
-
     public record GoalChatReply(string Reply, string Verdict, List<string> Changes, MilestoneStatus Status);
 
     /// <summary>
@@ -29,6 +23,4 @@ public partial class GameService
         public List<string> Free(GameState g, ISet<string> sittingOut) =>
             People.Where(id => InTonight(g, id, sittingOut) && !ClaimedTonight(g, id, null)).ToList();
     }
-
-    private sealed partial record Settlement(string Text, int Appeal, bool Achieved, bool Passed);
 }

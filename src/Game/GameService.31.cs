@@ -23,6 +23,10 @@ public partial class GameService
     /// why it is blocked if it is.</summary>
     public record SchemeOffer(double Chance, int Dc, List<string> Why, string? Blocked);
 
+    /// <summary>What asking someone for help on an objective is offered at: the odds, the progress
+    /// it would bring, the reasons behind them, and why it is blocked if it is.</summary>
+    public record HelpOffer(double Odds, int Gain, List<string> Why, string? Blocked);
+
     /// <summary>One person's side of a contest: who they are, what they are worth, and the handle a
     /// live one is keyed under.</summary>
     private sealed partial record Side(

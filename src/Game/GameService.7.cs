@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Components;
-using Brinobex.Devices;
 
 namespace Brinobex.Game;
 

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Brinobex.Game.Scenarios;
 using Microsoft.Extensions.Logging;
 
 namespace Brinobex.Game;

@@ -135,14 +135,6 @@ public partial class GameService
         FinishScene(g, s);
     }
 
-    class Settlement(string text, int appeal, bool achieved, bool passed)
-    {
-        public string Text = text;
-        public int Appeal = appeal;
-        public bool Achieved = achieved;
-        public bool Passed = passed;
-    }
-
     // The scene's effects on each participant - followers, reputation,
     // XP, and for characters their recollection of it.
     void SettleParticipants(GameState g, DayEvent s, Dictionary<string, Settlement> each)

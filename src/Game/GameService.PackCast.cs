@@ -184,7 +184,7 @@ public sealed partial class GameService
 
     /// <summary>A character a player may pick: handle, name, bio and picture, and whether
     /// they are already in the world.</summary>
-    public sealed record PlayableCharacter(string Handle, string Name, string Bio, string Picture, bool Remains);
+    public sealed record PlayableCharacter(string Handle, string Name, string Bio, string Picture, bool InWorld);
 
     /// <summary>The characters a player of this town can pick from, in their order.</summary>
     public List<PlayableCharacter> PlayableCharacters()
@@ -192,7 +192,7 @@ public sealed partial class GameService
         lock (Sync)
         {
             if (State is not { Pack: { } pack } g) return [];
-            // Keeps pack order; Remains is always false in the lobby, even when the character
+            // Keeps pack order; InWorld is always false in the lobby, even when the character
             // already exists.
             return pack.Playable.Where(c => Claimable(g, c)).Select(c => new PlayableCharacter(
                 c.Handle, c.Name, c.Bio, c.Picture,

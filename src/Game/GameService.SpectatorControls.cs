@@ -1,5 +1,4 @@
 using Brinobex.Game.Packs;
-using Brinobex.Game.Scripting;
 
 namespace Brinobex.Game;
 

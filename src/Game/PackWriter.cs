@@ -52,10 +52,10 @@ public sealed class PackWriter(LlmClient llm)
     public async Task<List<GenPackBeat>> BeatsAsync(SettingPack p, int count, CancellationToken ct)
         => (await llm.ChatJsonAsync<PackBeatsResult>(System, Prompts.PackBeats(p, count), ct)).Beats;
 
-    public async Task<List<GenPackPost>> PostsAsync(SettingPack p, int count, CancellationToken ct)
+    public async Task<List<PackPost>> PostsAsync(SettingPack p, int count, CancellationToken ct)
         => (await llm.ChatJsonAsync<PackPostsResult>(System, Prompts.PackPosts(p, count), ct)).Posts;
 
-    public async Task<List<GenPackRelationship>> RelationshipsAsync(SettingPack p, int count, CancellationToken ct)
+    public async Task<List<PackRelationship>> RelationshipsAsync(SettingPack p, int count, CancellationToken ct)
         => (await llm.ChatJsonAsync<PackRelationshipsResult>(System, Prompts.PackRelationships(p, count), ct)).Relationships;
 
     // A colour scheme for the pack, light or dark.

@@ -1,5 +1,4 @@
 using System.Text;
-using Brinobex.Game.Scenarios;
 
 namespace Brinobex.Game;
 

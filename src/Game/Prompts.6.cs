@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using Brinobex.Services;
 
 namespace Brinobex.Game;
 

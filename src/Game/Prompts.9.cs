@@ -1,6 +1,5 @@
 using System.Text;
 using Brinobex.Game.Packs;
-using Brinobex.Game.WorldMaps;
 
 namespace Brinobex.Game;
 

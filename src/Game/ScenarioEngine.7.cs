@@ -17,14 +17,14 @@ public static partial class ScenarioEngine
                 // With no actor the use counts against the whole run; with one it counts against
                 // that person only, under a "rule:" prefix that keeps it apart from their other
                 // uses.
-                if (actor is null) S.RuleRuns[key] = S.RuleRuns.GetValueOrDefault(key) + 1;
+                if (actor is null) run.RuleRuns[key] = run.RuleRuns.GetValueOrDefault(key) + 1;
                 else actor.Uses["rule:" + key] = actor.Uses.GetValueOrDefault("rule:" + key) + 1;
             }
             ApplyRule(t.Effects, actor, target);
         }
 
         /// <summary>A trigger's index in the spec, the identity its uses are counted under.</summary>
-        private string RuleKey(ScenarioTrigger t) => S.Spec.Triggers.IndexOf(t)
+        private string RuleKey(ScenarioTrigger t) => run.Spec.Triggers.IndexOf(t)
             .ToString(System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
@@ -36,8 +36,8 @@ public static partial class ScenarioEngine
             "actor" => actor is not null ? new[] { actor } : [],
             "target" => target is not null ? new[] { target } : [],
             "both" => new[] { actor, target }.OfType<ScenarioPerson>().Distinct().ToArray(),
-            "others" => S.Living.Where(p => p != actor).ToList(),
-            _ => S.Living.ToList()
+            "others" => run.Living.Where(p => p != actor).ToList(),
+            _ => run.Living.ToList()
         };
 
         private static string DefaultTo(string kind) => kind switch
@@ -71,7 +71,7 @@ public static partial class ScenarioEngine
             {
                 var basis = e.ScaleWho switch { "actor" => actor, "target" => target, _ => self };
                 if (basis is not null)
-                    amount += (long)ScenarioEngine.Value(S, World, basis, e.ScaleStat, OtherFor(basis, actor, target)?.Id)
+                    amount += (long)ScenarioEngine.Value(run, world, basis, e.ScaleStat, OtherFor(basis, actor, target)?.Id)
                         * e.ScalePercent / 100;
             }
             // The result is kept within plus or minus one billion, so the cast back to int is
@@ -91,13 +91,13 @@ public static partial class ScenarioEngine
 
         private void ApplyRule(List<ScenarioEffect> effects, ScenarioPerson? actor, ScenarioPerson? target)
         {
-            var wasOver = S.Over;
+            var wasOver = run.Over;
             foreach (var e in effects)
             {
                 // Once an effect in this rule ends the game, and the run says a win ends the rule,
                 // the rest of the effects are skipped. A game already over when the rule began
                 // does not stop it.
-                if (!wasOver && S.Over && S.WinEndsRule) break;
+                if (!wasOver && run.Over && run.WinEndsRule) break;
                 Apply(e, actor, target);
             }
         }
@@ -116,10 +116,10 @@ public static partial class ScenarioEngine
                 // above it after. For example, a rise from 4 to 7 crosses lines at 5, 6 and 7, but
                 // not one at 4. The list is copied first, so effects that run here do not change
                 // what is being looped over.
-                foreach (var t in S.Spec.Triggers.Where(t => t.When == "reached" && t.Stat == stat.Id
+                foreach (var t in run.Spec.Triggers.Where(t => t.When == "reached" && t.Stat == stat.Id
                              && before < t.Value && after >= t.Value).OrderBy(t => t.Priority).ToList())
                 {
-                    if (S.Over) break;
+                    if (run.Over) break;
                     // Each rule is checked again just before it runs, because an earlier rule in
                     // the same pass may have put the person out or used up their share.
                     if (!who.Out && !Spent(t, who) && Holds(t.Requires, who, toward, who))
@@ -177,16 +177,16 @@ public static partial class ScenarioEngine
                 // A chance of zero or less, or of 100 or more, always fires. Only a value between
                 // 1 and 99 rolls.
                 if (Holds(e.Requires, actor, target, null)
-                    && (e.Chance <= 0 || e.Chance >= 100 || Rng.Next(100) < e.Chance))
-                    World.Do(CircleCommand(e, actor, target, null));
+                    && (e.Chance <= 0 || e.Chance >= 100 || rng.Next(100) < e.Chance))
+                    world.Do(CircleCommand(e, actor, target, null));
                 return;
             }
             // A home with a handle is likewise one command for the whole effect.
             if (e.Kind == "set_home" && e.Handle.Length > 0)
             {
                 if (Holds(e.Requires, actor, target, null)
-                    && (e.Chance <= 0 || e.Chance >= 100 || Rng.Next(100) < e.Chance))
-                    World.Do(Command("set_home", e, actor, target, [], Render(e.Text, actor, target, null)) with
+                    && (e.Chance <= 0 || e.Chance >= 100 || rng.Next(100) < e.Chance))
+                    world.Do(Command("set_home", e, actor, target, [], Render(e.Text, actor, target, null)) with
                     {
                         At = PlaceFor(e.At, actor, target, null),
                         Title = e.Handle
@@ -203,8 +203,8 @@ public static partial class ScenarioEngine
                 // An effect aimed at a circle or handle still fires when no person matched.
                 if (everyone ? !Holds(e.Requires, actor, target, null)
                     : subj.Count == 0 && e.Circle.Length == 0 && e.Handle.Length == 0) return;
-                if (e.Chance > 0 && e.Chance < 100 && Rng.Next(100) >= e.Chance) return;
-                World.Do(Command(e.Kind, e, actor, target, [.. subj.Select(p => p.Id)], everyone ? "everyone" : "",
+                if (e.Chance > 0 && e.Chance < 100 && rng.Next(100) >= e.Chance) return;
+                world.Do(Command(e.Kind, e, actor, target, [.. subj.Select(p => p.Id)], everyone ? "everyone" : "",
                     0, PlaceFor(e.At, actor, target, subj.FirstOrDefault())) with
                 {
                     Gather = GatherOwner(e.Circle, actor, target),
@@ -219,8 +219,8 @@ public static partial class ScenarioEngine
                 // When no one was picked, the conditions are tested with no self. When people were
                 // picked, at least one of them has to pass.
                 if (chosen.Count > 0 ? subj.Count == 0 : !Holds(e.Requires, actor, target, null)) return;
-                if (e.Chance > 0 && e.Chance < 100 && Rng.Next(100) >= e.Chance) return;
-                World.Do(Command("pack_event", e, actor, target, [.. subj.Select(p => p.Id)], "", 0, e.Event) with
+                if (e.Chance > 0 && e.Chance < 100 && rng.Next(100) >= e.Chance) return;
+                world.Do(Command("pack_event", e, actor, target, [.. subj.Select(p => p.Id)], "", 0, e.Event) with
                 {
                     Delay = e.In,
                     On = e.On,
@@ -231,14 +231,14 @@ public static partial class ScenarioEngine
                 return;
             }
             // Every branch below this point works person by person.
-            var stat = S.Spec.Stats.FirstOrDefault(s => s.Id == e.Stat);
+            var stat = run.Spec.Stats.FirstOrDefault(s => s.Id == e.Stat);
             var events = new List<ScenarioPerson>();
             var picked = Subjects(e.Who, actor, target).ToList();
             // The matching people are worked out before any of them has the stat changed, so one
             // person's change does not alter who else matches.
             var matched = picked.Where(w => Holds(e.Requires, actor, target, w)).ToHashSet();
             // Each person rolls for the chance, unless the effect rolls once for all of them.
-            bool? pack = e.OneRoll && e.Chance is > 0 and < 100 ? Rng.Next(100) < e.Chance : null;
+            bool? pack = e.OneRoll && e.Chance is > 0 and < 100 ? rng.Next(100) < e.Chance : null;
             var shared = new HashSet<string>();
             foreach (var who in picked)
             {
@@ -246,7 +246,7 @@ public static partial class ScenarioEngine
                 // still name them.
                 if (who.Out && e.Kind is not ("reveal_role" or "tell" or "story" or "win")) continue;
                 if (!matched.Contains(who)) continue;
-                if (!(pack ?? (e.Chance is <= 0 or >= 100 || Rng.Next(100) < e.Chance))) continue;
+                if (!(pack ?? (e.Chance is <= 0 or >= 100 || rng.Next(100) < e.Chance))) continue;
 
                 string? out_ = null;
                 var val = Render(e.Text, actor, target, who, stat);
@@ -270,42 +270,42 @@ public static partial class ScenarioEngine
                         }
                         if (e.Stat.StartsWith("game."))
                         {
-                            World.Do(Command(e.Kind == "add" ? "game_add" : "game_set", e, actor, target,
+                            world.Do(Command(e.Kind == "add" ? "game_add" : "game_set", e, actor, target,
                                 [who.Id], "", Amount(e, actor, target, who), e.Stat[5..]));
                             break;
                         }
                         if (stat is null) continue;
-                        var shareGroup = ShareGroup(S, stat, who);
+                        var shareGroup = ShareGroup(run, stat, who);
                         // People who share a stat take the change once per group. The first of
                         // them in the group applies it and copies it to the rest.
                         if (shareGroup is not null && !shared.Add(shareGroup)) continue;
                         var current = who.Stat(stat.Id);
                         who.Stats[stat.Id] = Math.Clamp((e.Kind == "add" ? current : 0) + Amount(e, actor, target, who),
                             stat.Min, stat.Max);
-                        foreach (var twin in Sharers(S, stat, who)) twin.Stats[stat.Id] = who.Stat(stat.Id);
+                        foreach (var twin in Sharers(run, stat, who)) twin.Stats[stat.Id] = who.Stat(stat.Id);
                         Reached(stat, who, null, current, who.Stat(stat.Id));
                         break;
                     case "set_role":
-                        if (!S.Spec.Roles.Any(r => r.Id == e.Role)) continue;
+                        if (!run.Spec.Roles.Any(r => r.Id == e.Role)) continue;
                         who.Role = e.Role;
-                        TakeShared(S, who);
+                        TakeShared(run, who);
                         break;
                     case "eliminate" or "leave":
                         who.Out = true;
-                        who.OutDay = Day;
+                        who.OutDay = day;
                         out_ = e.Kind == "leave" ? "{who} has left." : "{who} is out.";
                         who.OutReason = Render(e.Text.Length > 0 ? e.Text : out_, actor, target, who, stat);
-                        Out.Eliminated.Add(who.Id);
+                        o.Eliminated.Add(who.Id);
                         if (e.Kind == "leave")
-                            World.Do(Command("leave", e, actor, target, [who.Id], who.OutReason));
+                            world.Do(Command("leave", e, actor, target, [who.Id], who.OutReason));
                         break;
                     case "win":
                         // A win that comes after the game has ended is ignored. A win ends this
                         // effect, so only one winner is declared.
-                        if (S.Over) return;
-                        var team = e.Role.Length > 0 ? ScenarioRun.TeamOf(S.Spec.Roles.First(r => r.Id == e.Role)) : null;
+                        if (run.Over) return;
+                        var team = e.Role.Length > 0 ? ScenarioRun.TeamOf(run.Spec.Roles.First(r => r.Id == e.Role)) : null;
                         var winner = team is null ? who.Id : "team:" + team;
-                        var name = team is null ? who.Name : TeamName(S.Spec, team);
+                        var name = team is null ? who.Name : TeamName(run.Spec, team);
                         Declare(winner, name, e.Text.Length > 0 ? val.Replace("{winner}", name) : null, e.Icon);
                         return;
                     case "reveal_role":
@@ -315,18 +315,18 @@ public static partial class ScenarioEngine
                     {
                         var places = PlacesIn(e.At);
                         if (places.Length == 0) return;
-                        var def = S.Spec.Spots.FirstOrDefault(x => x.Id == e.Spot);
+                        var def = run.Spec.Spots.FirstOrDefault(x => x.Id == e.Spot);
                         if (def is { PerPerson: true })
                         {
                             // A per-person spot steps through the places by itself for each
                             // person. The modulo wraps from the last place back to the first, and
                             // a current place not in the list gives -1, so the step starts at the
                             // first place.
-                            S.Spots[ScenarioRun.SpotKey(e.Spot, who.Id)] =
-                                places[(Array.IndexOf(places, S.PlaceNow(e.Spot, who.Id)) + 1) % places.Length];
+                            run.Spots[ScenarioRun.SpotKey(e.Spot, who.Id)] =
+                                places[(Array.IndexOf(places, run.PlaceNow(e.Spot, who.Id)) + 1) % places.Length];
                             continue;
                         }
-                        S.Spots[e.Spot] = places[(Array.IndexOf(places, S.PlaceNow(e.Spot, null)) + 1) % places.Length];
+                        run.Spots[e.Spot] = places[(Array.IndexOf(places, run.PlaceNow(e.Spot, null)) + 1) % places.Length];
                         // A shared spot steps once for the whole effect, not once per person.
                         return;
                     }
@@ -336,41 +336,41 @@ public static partial class ScenarioEngine
                     case "new_goal" or "lock_bio" or "trend" or "story" or "story_dates" or "post" or "dm" or "goal_objective"
                         or "complete_goal" or "set_bio" or "unlock_bio":
                         if (e.Kind == "dm" && (actor is null || actor == who)) continue;
-                        World.Do(Command(e.Kind, e, actor, target, [who.Id], val, Amount(e, actor, target, who)));
+                        world.Do(Command(e.Kind, e, actor, target, [who.Id], val, Amount(e, actor, target, who)));
                         if (e.Kind == "story") Say((e.Icon.Length > 0 ? e.Icon : "📰") + " " + val);
                         // Trends and stories go out only once, for the first person who passes.
                         if (e.Kind is "trend" or "story" or "story_dates") return;
                         continue;
                     case "move":
-                        World.Do(Command("move", e, actor, target, [who.Id], val) with
+                        world.Do(Command("move", e, actor, target, [who.Id], val) with
                         {
                             At = PlaceFor(e.At, actor, target, who),
                             RespectLock = e.RespectLock
                         });
                         continue;
                     case "set_home":
-                        World.Do(Command("set_home", e, actor, target, [who.Id], val) with
+                        world.Do(Command("set_home", e, actor, target, [who.Id], val) with
                         {
                             At = PlaceFor(e.At, actor, target, who)
                         });
                         continue;
                     case "goal_progress":
-                        World.Do(Command(e.Kind, e, actor, target, [who.Id], val, Amount(e, actor, target, who)));
+                        world.Do(Command(e.Kind, e, actor, target, [who.Id], val, Amount(e, actor, target, who)));
                         continue;
                     case "make_full" or "make_ally" or "join_circle" or "release_circle" or "leave_circle" or "arrive":
-                        World.Do(CircleCommand(e, actor, target, who));
+                        world.Do(CircleCommand(e, actor, target, who));
                         continue;
                     case "give_status" or "remove_status":
-                        var status = S.Spec.Statuses.FirstOrDefault(s => s.Id == e.Status);
+                        var status = run.Spec.Statuses.FirstOrDefault(s => s.Id == e.Status);
                         // A status limited to some handles is only given to those people.
                         if (e.Kind == "give_status" && status is { Only.Count: > 0 }
                             && !status.Only.Any(h => string.Equals(
-                                ScenarioEngine.CleanHandle(World.Handle(h)), who.Handle, StringComparison.OrdinalIgnoreCase)))
+                                ScenarioEngine.CleanHandle(world.Handle(h)), who.Handle, StringComparison.OrdinalIgnoreCase)))
                             continue;
                         var text = status?.Text ?? val;
                         // A status with no wording is not sent.
                         if (text.Length == 0) continue;
-                        World.Do(Command(e.Kind, e, actor, target, [who.Id], text, status?.Fades == true ? 1 : 0, status?.Id ?? "") with
+                        world.Do(Command(e.Kind, e, actor, target, [who.Id], text, status?.Fades == true ? 1 : 0, status?.Id ?? "") with
                         {
                             Icon = e.Icon.Length > 0 ? e.Icon : status?.Icon ?? ""
                         });
@@ -391,8 +391,8 @@ public static partial class ScenarioEngine
                 {
                     // A public reveal is recorded once for the run. Otherwise each listener who
                     // exists learns the role.
-                    if (audience is null) S.PublicRoles.Add(who.Id);
-                    else foreach (var id in audience) if (S.People.TryGetValue(id, out var p)) p.KnowsRoleOf.Add(who.Id);
+                    if (audience is null) run.PublicRoles.Add(who.Id);
+                    else foreach (var id in audience) if (run.People.TryGetValue(id, out var p)) p.KnowsRoleOf.Add(who.Id);
                 }
                 var sheet = e.Text.Length > 0
                     ? e.Kind is "add" or "set" ? Render(e.Text, actor, target, who, stat) : val
@@ -406,7 +406,7 @@ public static partial class ScenarioEngine
             {
                 // One event for everyone picked, rendered for the first of them.
                 var who = events[0];
-                World.Do(Command("event", e, actor, target, [.. events.Select(p => p.Id)], Render(e.Text, actor, target, who, stat), 0, e.Handle) with
+                world.Do(Command("event", e, actor, target, [.. events.Select(p => p.Id)], Render(e.Text, actor, target, who, stat), 0, e.Handle) with
                 {
                     Goal = Render(e.Goal, actor, target, who, stat),
                     EventName = e.Title,
@@ -438,11 +438,11 @@ public static partial class ScenarioEngine
                 if (c.Text.Length > 0 && !(PostText?.Contains(c.Text, StringComparison.OrdinalIgnoreCase) ?? false))
                     return false;
                 // A periodic condition holds only on its day.
-                if (Period(c) > 0 && !OnItsDay(c, World.Read("", "day"), World.Read("", "date"))) return false;
+                if (Period(c) > 0 && !OnItsDay(c, world.Read("", "day"), world.Read("", "date"))) return false;
                 if (AboutEveryone(c))
                 {
                     // "anyone" needs one living person to pass; otherwise none may.
-                    if (S.Living.Any(p => Passes(c, p, actor, target)) == (c.Who == "anyone")) continue;
+                    if (run.Living.Any(p => Passes(c, p, actor, target)) == (c.Who == "anyone")) continue;
                     return false;
                 }
                 // A condition that tests no one, and is not about everyone, is skipped.
@@ -456,7 +456,7 @@ public static partial class ScenarioEngine
                 if (subject is null)
                 {
                     // With no one to test, only a condition on the day itself can hold.
-                    if (JustTheDay(c) && (c.Stat.Length == 0 || Compare(World.Read("", c.Stat[5..]), c.Op, c.Value))) continue;
+                    if (JustTheDay(c) && (c.Stat.Length == 0 || Compare(world.Read("", c.Stat[5..]), c.Op, c.Value))) continue;
                     return false;
                 }
                 if (!Passes(c, subject, actor, target)) return false;
@@ -483,7 +483,7 @@ public static partial class ScenarioEngine
                 "self" => self,
                 _ => target ?? actor ?? self
             };
-            return S.PlaceNow(at, basis?.Id);
+            return run.PlaceNow(at, basis?.Id);
         }
     }
 }

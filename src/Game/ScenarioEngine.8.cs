@@ -1,4 +1,3 @@
-using Brinobex.Data;
 
 namespace Brinobex.Game;
 
@@ -21,46 +20,46 @@ public static partial class ScenarioEngine
             if (c.NotRole.Length > 0 && p.Role == c.NotRole) return false;
             if (c.Status.Length > 0)
             {
-                var (status, value) = StatusCheck(hpz.Spec, c.Status);
-                if (!hqa.HasStatus(p.Id, status, value)) return false;
+                var (status, value) = StatusCheck(run.Spec, c.Status);
+                if (!world.HasStatus(p.Id, status, value)) return false;
             }
             if (c.NotStatus.Length > 0)
             {
-                var (status, value) = StatusCheck(hpz.Spec, c.NotStatus);
-                if (hqa.HasStatus(p.Id, status, value)) return false;
+                var (status, value) = StatusCheck(run.Spec, c.NotStatus);
+                if (world.HasStatus(p.Id, status, value)) return false;
             }
             // IsAt may answer null when the world cannot tell; only a definite false fails here,
             // and only a definite true fails NotAt below.
-            if (c.At.Length > 0 && hqa.IsAt(p.Id, WhereIn(c.At, p, actor, target)) is false) return false;
-            if (c.NotAt.Length > 0 && hqa.IsAt(p.Id, WhereIn(c.NotAt, p, actor, target)) is true) return false;
+            if (c.At.Length > 0 && world.IsAt(p.Id, WhereIn(c.At, p, actor, target)) is false) return false;
+            if (c.NotAt.Length > 0 && world.IsAt(p.Id, WhereIn(c.NotAt, p, actor, target)) is true) return false;
 
             // A door his status lets him into. A world that cannot tell answers nothing, and the
             // condition then simply passes.
-            if (c.CanEnter.Length > 0 && hqa.CanEnter(p.Id, c.CanEnter) is false) return false;
-            if (c.CannotEnter.Length > 0 && hqa.CanEnter(p.Id, c.CannotEnter) is true) return false;
+            if (c.CanEnter.Length > 0 && world.CanEnter(p.Id, c.CanEnter) is false) return false;
+            if (c.CannotEnter.Length > 0 && world.CanEnter(p.Id, c.CannotEnter) is true) return false;
 
             // With no stat named, the person has met every condition checked above.
             if (c.Stat.Length == 0) return true;
             // The other party is the actor or target that is not this person, so a pair stat is
             // read between the two of them.
             var value2 = c.Previous
-                ? PreviousValue(hpz, hqa, p, c.Stat, OtherFor(p, actor, target)?.Id)
-                : Value(hpz, hqa, p, c.Stat, OtherFor(p, actor, target)?.Id);
-            var stat = hpz.Spec.Stats.FirstOrDefault(s => s.Id == c.Stat);
+                ? PreviousValue(run, world, p, c.Stat, OtherFor(p, actor, target)?.Id)
+                : Value(run, world, p, c.Stat, OtherFor(p, actor, target)?.Id);
+            var stat = run.Spec.Stats.FirstOrDefault(s => s.Id == c.Stat);
             return c.Op switch
             {
                 // The highest stat left in the community; only those sharing its group may equal it.
                 "top" => value2 >= c.Value
-                         && hpz.Living.All(x => ReferenceEquals(x, p)
-                             || stat is not null && ShareGroup(hpz, stat, x) is { } g && g == ShareGroup(hpz, stat, p)
-                             || Value(hpz, hqa, x, c.Stat) < value2),
+                         && run.Living.All(x => ReferenceEquals(x, p)
+                             || stat is not null && ShareGroup(run, stat, x) is { } g && g == ShareGroup(run, stat, p)
+                             || Value(run, world, x, c.Stat) < value2),
                 _ => Compare(value2, c.Op, c.Value)
             };
         }
 
         // A handle goes through the world first, and is then compared without regard to case.
         private bool IsHandle(ScenarioPerson p, string handle) =>
-            string.Equals(p.Handle, CleanHandle(hqa.Handle(handle)), StringComparison.OrdinalIgnoreCase);
+            string.Equals(p.Handle, CleanHandle(world.Handle(handle)), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Any operator not listed falls back to &gt;=, so an empty or unknown op reads as "at
@@ -85,14 +84,14 @@ public static partial class ScenarioEngine
             var statName = stat?.Name ?? "";
             var valueText = "";
             if (subject is not null && stat is not null)
-                valueText = Value(hpz, hqa, subject, stat.Id, OtherFor(subject, actor, target)?.Id).ToString();
+                valueText = Value(run, world, subject, stat.Id, OtherFor(subject, actor, target)?.Id).ToString();
             var other = subject is not null ? OtherFor(subject, actor, target) : null;
             return text
                 .Replace("{actor}", Handle(actor))
                 .Replace("{target}", Handle(target))
                 .Replace("{who}", Handle(who ?? target))
                 .Replace("{other}", Handle(other))
-                .Replace("{role}", subject is null ? "" : hpz.RoleOf(subject.Id)?.Name ?? "nobody in particular")
+                .Replace("{role}", subject is null ? "" : run.RoleOf(subject.Id)?.Name ?? "nobody in particular")
                 .Replace("{stat}", statName)
                 .Replace("{value}", valueText)
                 .Replace("{text}", PostText is null ? "" : Prompts.Clip(PostText, 200));
@@ -107,19 +106,19 @@ public static partial class ScenarioEngine
         public bool CheckVictory(int? endedDay)
         {
             // A run already declared stays over, so a winner is never posted twice.
-            if (hpz.Over) return true;
-            var v = hpz.Spec.Victory;
-            var living = hpz.Living.ToList();
+            if (run.Over) return true;
+            var v = run.Spec.Victory;
+            var living = run.Living.ToList();
             string? winnerId = null, winnerName = null;
             // A victory stat shared by a team (and not a pair stat) is won by the team rather than by
             // one person.
-            var teamStat = hpz.Spec.Stats.FirstOrDefault(s => s.Id == v.Stat) is { Shared: "team", Pair: false } shared
+            var teamStat = run.Spec.Stats.FirstOrDefault(s => s.Id == v.Stat) is { Shared: "team", Pair: false } shared
                 ? shared
                 : null;
 
             (string Id, string Name) WinnerFor(ScenarioPerson p) =>
-                teamStat is not null && !p.Side && ScenarioRun.TeamOf(hpz.RoleOf(p.Id)) is { Length: > 0 } team
-                    ? ("team:" + team, TeamName(hpz.Spec, team))
+                teamStat is not null && !p.Side && ScenarioRun.TeamOf(run.RoleOf(p.Id)) is { Length: > 0 } team
+                    ? ("team:" + team, TeamName(run.Spec, team))
                     : (p.Id, p.Name);
 
             switch (v.Kind)
@@ -127,26 +126,26 @@ public static partial class ScenarioEngine
                 case "reaches":
                     // The highest value at or above the threshold wins; among equals, the first in
                     // living order is taken.
-                    var winner = living.Where(p => Value(hpz, hqa, p, v.Stat) >= v.Value)
-                        .OrderByDescending(p => Value(hpz, hqa, p, v.Stat))
+                    var winner = living.Where(p => Value(run, world, p, v.Stat) >= v.Value)
+                        .OrderByDescending(p => Value(run, world, p, v.Stat))
                         .FirstOrDefault();
                     if (winner is not null) (winnerId, winnerName) = WinnerFor(winner);
                     break;
                 // Only counts once the decision day has come; a tie pushes DecideDay forward, so a
                 // postponed run is judged against the later day rather than the spec's own.
-                case "highest" when endedDay is { } day && day >= (hpz.DecideDay ?? v.Day):
+                case "highest" when endedDay is { } day && day >= (run.DecideDay ?? v.Day):
                     if (living.Count == 0) break;
-                    var ranked = living.OrderByDescending(p => Value(hpz, hqa, p, v.Stat)).ToList();
+                    var ranked = living.OrderByDescending(p => Value(run, world, p, v.Stat)).ToList();
                     if (teamStat is not null)
-                        ranked = ranked.DistinctBy(p => ShareGroup(hpz, teamStat, p)!).ToList();
+                        ranked = ranked.DistinctBy(p => ShareGroup(run, teamStat, p)!).ToList();
                     // A tie needs two distinct entries at the top; a single person or group left
                     // wins outright.
-                    if (ranked.Count > 1 && Value(hpz, hqa, ranked[0], v.Stat) == Value(hpz, hqa, ranked[1], v.Stat))
+                    if (ranked.Count > 1 && Value(run, world, ranked[0], v.Stat) == Value(run, world, ranked[1], v.Stat))
                     {
                         // A tie: put the decision off a day.
-                        hpz.DecideDay = day + 1;
-                        var pairName = hpz.Spec.Stats.FirstOrDefault(s => s.Id == v.Stat)?.Name ?? v.Stat.Replace("game.", "");
-                        Say($"It's a tie for the most {pairName.ToLowerInvariant()}: {hpz.Spec.Name} goes on for another day.");
+                        run.DecideDay = day + 1;
+                        var pairName = run.Spec.Stats.FirstOrDefault(s => s.Id == v.Stat)?.Name ?? v.Stat.Replace("game.", "");
+                        Say($"It's a tie for the most {pairName.ToLowerInvariant()}: {run.Spec.Name} goes on for another day.");
                         break;
                     }
                     (winnerId, winnerName) = WinnerFor(ranked[0]);
@@ -159,12 +158,12 @@ public static partial class ScenarioEngine
                 case "last_team":
                     // People without a team group under one key, so one teamless survivor still
                     // counts as a single sole team.
-                    var teams = living.GroupBy(p => ScenarioRun.TeamOf(hpz.RoleOf(p.Id))).ToList();
+                    var teams = living.GroupBy(p => ScenarioRun.TeamOf(run.RoleOf(p.Id))).ToList();
                     var soleTeam = teams.Count == 1 ? teams[0].Key : null;
                     if (soleTeam is null && v.ParityTeam.Length > 0)
                     {
                         // Parity: the parity team wins once it is at least as many as everyone else left.
-                        var side = living.Count(p => ScenarioRun.TeamOf(hpz.RoleOf(p.Id)) == v.ParityTeam);
+                        var side = living.Count(p => ScenarioRun.TeamOf(run.RoleOf(p.Id)) == v.ParityTeam);
                         // With 3 of the parity team against 3 others, 3 >= 6 - 3 and the parity
                         // team wins; a parity team with nobody left never wins.
                         if (side > 0 && side >= living.Count - side)
@@ -173,7 +172,7 @@ public static partial class ScenarioEngine
                     if (soleTeam is not null)
                     {
                         winnerId = "team:" + soleTeam;
-                        winnerName = TeamName(hpz.Spec, soleTeam);
+                        winnerName = TeamName(run.Spec, soleTeam);
                     }
                     break;
             }
@@ -182,10 +181,10 @@ public static partial class ScenarioEngine
                 // Nobody left at all: the run is over with no winner.
                 if (living.Count == 0 && v.Kind != "none")
                 {
-                    hpz.Over = true;
-                    hpz.WonDay = hqb;
-                    Say($"Nobody is left in {hpz.Spec.Name}: nobody won it.");
-                    hqd.Won = true;
+                    run.Over = true;
+                    run.WonDay = day;
+                    Say($"Nobody is left in {run.Spec.Name}: nobody won it.");
+                    o.Won = true;
                     return true;
                 }
                 return false;
@@ -209,16 +208,16 @@ public static partial class ScenarioEngine
         /// </summary>
         public void Declare(string id, string name, string? text, string icon = "")
         {
-            hpz.Over = true;
-            hpz.WinnerId = id;
-            hpz.WinnerName = name;
-            hpz.WonDay = hqb;
-            hqd.Won = true;
+            run.Over = true;
+            run.WinnerId = id;
+            run.WinnerName = name;
+            run.WonDay = day;
+            o.Won = true;
             var ico = icon.Length > 0 ? icon : "🏆";
-            Say($"{ico} {text ?? $"{name} won {hpz.Spec.Name}!"}");
-            if (hpz.Spec.Roles.Any(r => r.Secret))
+            Say($"{ico} {text ?? $"{name} won {run.Spec.Name}!"}");
+            if (run.Spec.Roles.Any(r => r.Secret))
                 Say("The roles were: " + string.Join(", ",
-                    hpz.People.Values.Where(p => !p.Side).Select(p => $"@{p.Handle} {hpz.RoleOf(p.Id)?.Name ?? "-"}")) + ".");
+                    run.People.Values.Where(p => !p.Side).Select(p => $"@{p.Handle} {run.RoleOf(p.Id)?.Name ?? "-"}")) + ".");
         }
     }
 }

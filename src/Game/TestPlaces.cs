@@ -1,4 +1,3 @@
-using Brinobex.Feed;
 
 namespace Brinobex.Game;
 

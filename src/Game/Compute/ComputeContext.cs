@@ -1,4 +1,3 @@
-using Brinobex.Game.Ai;
 
 namespace Brinobex.Game.Compute;
 

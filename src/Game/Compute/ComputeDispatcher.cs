@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Brinobex.Game.Ai;
 
 namespace Brinobex.Game.Compute;
 

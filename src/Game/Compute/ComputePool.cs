@@ -1,7 +1,7 @@
 namespace Brinobex.Game.Compute;
 
 /// <summary>The computers lending AI to the group. Each call names a
-/// WorkLoad — Quick for the things someone's waiting on, Normal for a pass at
+/// WorkLoad — Light for work nobody is waiting on, Normal for a pass at
 /// a time, Hard for work that wants the strongest model. The pool reads the
 /// load and the machines and puts the work somewhere sensible; callers that
 /// pass nothing get Normal.</summary>
@@ -106,13 +106,13 @@ public class ComputePool
         }
 
 
-        // For Normal and Quick loads, a step down costs only 0.25 of the wait, so speed mostly
+        // For Normal and Light loads, a step down costs only 0.25 of the wait, so speed mostly
         // decides.
         var best = live.MinBy(e => e.Estimate(bestRank))!;
 
-        if (load == WorkLoad.Quick)
+        if (load == WorkLoad.Light)
         {
-            // What someone's waiting on goes to a lower-ranked computer with
+            // Light work goes to a lower-ranked computer with
             // room whose wait is at most three times the best one's, the
             // lowest rank first and then the shortest wait; otherwise to the
             // best.

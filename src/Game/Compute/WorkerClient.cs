@@ -9,6 +9,9 @@ using Microsoft.Extensions.Logging;
 
 namespace Brinobex.Game.Compute;
 
+/// <summary>
+/// Lending connection states, Off being the default value.
+/// </summary>
 public enum LendState
 {
     Off,

@@ -262,7 +262,7 @@ public sealed class RemoteServers : IDisposable
         foreach (var id in ids) CloseTunnel(id);
     }
 
-    private ConnectionInfo Connection(RemoteServer s)
+    private Renci.SshNet.ConnectionInfo Connection(RemoteServer s)
     {
         AuthenticationMethod auth;
         if (s.KeyPath.Length > 0)
@@ -278,7 +278,7 @@ public sealed class RemoteServers : IDisposable
             auth = new PasswordAuthenticationMethod(s.User,
                 pw ?? throw new InvalidOperationException("This server's password is needed."));
         }
-        return new ConnectionInfo(s.Host, s.SshPort, s.User, auth)
+        return new Renci.SshNet.ConnectionInfo(s.Host, s.SshPort, s.User, auth)
         {
             Timeout = TimeSpan.FromSeconds(20),
         };

@@ -1,6 +1,3 @@
-using Brinobex.Game.Scenarios;
-using Brinobex.Game.State;
-using Brinobex.Web.Services;
 
 namespace Brinobex.Game.Packs;
 

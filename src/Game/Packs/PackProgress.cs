@@ -1,6 +1,3 @@
-using Brinobex.Game.Music;
-using Brinobex.Game.Scenarios;
-using Brinobex.Web.Services;
 
 namespace Brinobex.Game.Packs;
 

@@ -3,7 +3,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using Brinobex.Game.Story;
 
 namespace Brinobex.Game.Packs;
 

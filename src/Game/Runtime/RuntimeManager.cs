@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Brinobex.Core.Ai;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

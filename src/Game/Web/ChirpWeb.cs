@@ -9,7 +9,6 @@ using System.Threading;
 using Brinobex.Components;
 using Brinobex.Game;
 using Brinobex.Game.Compute;
-using Brinobex.Game.Engine;
 using Brinobex.Game.Packs;
 using Brinobex.Game.Web;
 using Microsoft.AspNetCore.Builder;

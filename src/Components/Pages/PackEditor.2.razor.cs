@@ -11,9 +11,12 @@ namespace Brinobex.Components.Pages;
 /// want and the AI drafts the world, people, milestones and beats.
 public partial class PackEditor : GameComponent
 {
-    SettingPack? _pack;
     string? _aiBusy;                 // what the AI is working on, if anything
     string? _aiError;
+    /// <summary>
+    /// Null until a CancellationTokenSource is assigned; background AI work uses it for
+    /// cancellation.
+    /// </summary>
     CancellationTokenSource? _aiCts;
     bool _uploadingMusic;
     string? _musicError;

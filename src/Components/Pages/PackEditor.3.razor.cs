@@ -12,7 +12,6 @@ namespace Brinobex.Components.Pages;
 /// <summary>
 /// A designer's pack editor: work in the form, Save when you are done, Export to give the pack away.
 /// </summary>
-[Route("/packs/{Id}")]
 public partial class PackEditor : GameComponent
 {
     [Inject] private IServiceProvider Services { get; set; } = null!;
@@ -22,7 +21,7 @@ public partial class PackEditor : GameComponent
     [Parameter]
     public string Id { get; set; } = "";
 
-    private SettingPack? _pack;
+    private object? _openItem;
     private string _savedJson = "";
     private string _savedCss = "";
     private string _css = "";
@@ -31,6 +30,9 @@ public partial class PackEditor : GameComponent
     private string _scenarioJson = "";
     private List<string> _problems = new();
     private List<PackTrack> _tracks = new();
+    /// <summary>
+    /// Picture reload counter; starts at zero for each new component instance.
+    /// </summary>
     private int _pictureVersion;
 
     /// <summary>Take the picture the designer chose and keep it with the pack.</summary>

@@ -9,7 +9,7 @@ namespace Brinobex.Components.Pages;
 
 public partial class PackEditor : GameComponent
 {
-    SettingPack _pack = new() { Map = WorldMap.Chirpington() };
+    SettingPack? _pack = new() { Map = WorldMap.Chirpington() };
     string? _scenarioError;
 
     RenderFragment EventFields(PackEvent ev, List<PackMapEdit.Issue>? issues = null) => __b =>
@@ -307,7 +307,7 @@ public partial class PackEditor : GameComponent
         }
     };
 
-    RenderFragment PlaceList() => new RenderFragment(PlaceListRows);
+    RenderFragment PlaceList() => new RenderFragment(PlaceOptions);
 
     /// <summary>The pack's scenarios, each with the role and the statistics this preset gives them.</summary>
     RenderFragment ScenarioPreset(PackScenarioPreset preset) => __b =>

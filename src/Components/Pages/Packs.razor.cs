@@ -12,7 +12,6 @@ namespace Brinobex.Components.Pages;
 [Route("/packs")]
 public class Packs : GameComponent
 {
-    [Inject] private NavigationManager Nav { get; set; } = null!;
 
     /// <summary>
     /// The list is loaded once when the component is created. Every action that changes the store

@@ -28,7 +28,7 @@ public class Progress : GameComponent
         // instead of the progress card; section 0 is passed as given.
         if (Me == null && Game.RideUser is { } npcRide)
         {
-            __builder.OpenComponent<global::Brinobex.Components.Eyes>(4);
+            __builder.OpenComponent<global::Brinobex.Components.Pages.Eyes>(4);
             __builder.AddComponentParameter(5, "Handle", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(npcRide.Handle));
             __builder.AddComponentParameter(6, "Section", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int?>(0));
             __builder.CloseComponent();

@@ -119,7 +119,7 @@ public class Tutorial : GameComponent
                 _progress = p;
                 _ = InvokeAsync(StateHasChanged);
             });
-            await Game.StartTutorialAsync(_name, _handle, _bio, progress);
+            await Game.StartTutorialAsync(_name, _handle, _bio, progress, CancellationToken.None);
             // This runs only if setup completed without throwing, so an error leaves the user on
             // this page.
             Nav.NavigateTo("/feed");

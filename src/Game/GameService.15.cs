@@ -36,14 +36,14 @@ public partial class GameService
             g.Candidates.Remove(scripted);
             if (intro.FirstPost.Length > 0)
                 AddNpcPost(g, new GenPost { Handle = scripted.Handle, Name = scripted.Name,
-                                            Bio = scripted.Bio, Text = intro.FirstPost });
+                                            Bio = scripted.Bio, Text = intro.FirstPost }, null);
             AddOffer(g, leaderId, how, finder, extra, "", scripted);
             return;
         }
         // 3) nobody ready — someone new.
         if (!_findingFor.Add(leaderId)) return;
         var system = Prompts.SystemNarrator(g.World);
-        var prompt = Prompts.Newcomers(g, g.PlayerById(leaderId)!);
+        var prompt = Prompts.Newcomers(g, g.PlayerById(leaderId)!, 1);
         // Only the finder's id is captured; the user is looked up again under the lock, so a
         // finder gone by then gives a plain offer, though the extra stats are kept.
         var finderId = finder?.Id;
@@ -62,7 +62,7 @@ public partial class GameService
                         // Snapshot of candidates before adding, so the one newly added can be told
                         // apart by reference; if AddNewcomers adds nobody, no offer is made.
                         var before = g.Candidates.ToHashSet();
-                        AddNewcomers(g, gen.Characters, n: 1);   // one at a time
+                        AddNewcomers(g, gen.Characters, 1);   // one at a time
                         var fresh = g.Candidates.FirstOrDefault(c => !before.Contains(c));
                         if (fresh == null) return;
                         g.Candidates.Remove(fresh);
@@ -164,14 +164,14 @@ public partial class GameService
                 {
                     var nu = NewMainCharacter(g, c);
                     AddStats(nu, o.ExtraStats);
-                    JoinFreeCircle(g, leader, nu);
+                    JoinFreeCircle(g, leader, nu, g.Day);
                 }
                 else if (g.Users.TryGetValue(o.UserId, out var npc) &&
                          !npc.Left && !npc.CircleOf.Any())
                 {
                     if (!string.IsNullOrWhiteSpace(npc.Personality) && !string.IsNullOrWhiteSpace(npc.Storyline))
                     {
-                        JoinFreeCircle(g, leader, npc);   // already fleshed out
+                        JoinFreeCircle(g, leader, npc, g.Day);   // already fleshed out
                         AddStats(npc, o.ExtraStats);
                     }
                     else

@@ -289,6 +289,9 @@ public partial class GameService
                 + string.Concat(open.Legs.Skip(1).Select(l => ", and later " + Leg(l)))
                 + ".", 300);
         }
+
+        // One leg as the line reads it: where, and why when there's a reason.
+        static string Leg(MoveLeg l) => l.Where + (l.Why.Length > 0 ? ": " + l.Why : "");
     }
 
     /// <summary>The player goes to a place, spending the actions the trip takes. Null when they
@@ -361,8 +364,15 @@ public partial class GameService
         var here = map.Place(w?.PlaceId);
         var hereMap = map.MapOf(here?.Id);
         var everyone = w == null;
+        // Each map as the player sees it from here: what it costs to get there, and who is at
+        // each of its places (apart from the player).
+        MapView LeadsTo(MapArea area) => new(area, map.TravelCost(hereMap?.Id, area.Id),
+            area.Places.Select(p => new PlaceView(p, p.Id == here?.Id, p.Id == w?.HomeId,
+                PeopleAt(g, p.Id).Concat(SideCharactersAt(g, p.Id)).Where(x => x != id).Distinct()
+                    .Select(x => (x, g.PlayerById(x)?.Handle ?? g.Users.GetValueOrDefault(x)?.Handle ?? x,
+                        g.PlayerById(x)?.Name ?? g.Users.GetValueOrDefault(x)?.Name ?? x)).ToList())).ToList());
         // Maps with a single place are hidden unless that place is secret.
-        var maps = map.Maps.Select(LeadsTo).Where(v => v.Places.Count > 1 || v.Places.Any(p => p.Secret)).ToList();
+        var maps = map.Maps.Select(LeadsTo).Where(v => v.Places.Count > 1 || v.Places.Any(p => Secret(g, p.Place))).ToList();
         var me = id is { } ? g.PlayerById(id) : null;
         var actions = me is { } ? Math.Max(0, g.ActionsPerDay - me.ActionsToday) : 0;
         return new WhereView(here, hereMap, map.Place(w?.HomeId), maps, actions, me is { Left: false, ReadyForNight: false } && !AnyEventPending(g));
@@ -400,11 +410,11 @@ public partial class GameService
         if (s.Unseen || g.Map is not { } map || map.Place(s.PlaceId) is not { } place) return;
         var what = s.Outcome ?? s.Outcomes.Values.Select(o => o.Text).FirstOrDefault(t => t.Length > 0) ?? "";
         var people = (s.ParticipantIds.Count > 0 ? s.ParticipantIds : s.InvolvedUserIds)
-            .Select(id => PlayerById(g, id)?.Handle ?? SimUser(g, id)?.Handle ?? id).ToList();
+            .Select(id => g.PlayerById(id)?.Handle ?? g.Users.GetValueOrDefault(id)?.Handle ?? id).ToList();
         var how = string.Join(", ", people);
         var title = Prompts.Clip(s.Title, 60);
         // those at the place see who was involved
-        foreach (var id in PeopleAt(g, place.Id).Where(x => x != s.AuthorId))
+        foreach (var id in PeopleAt(g, place.Id).Where(x => x != s.OrganizerId))
         {
             // Players are only notified the first time they witness a scene; characters remember
             // it each time this runs.
@@ -419,7 +429,7 @@ public partial class GameService
         // at the place itself is already counted above, and ends up marked distant (false) here
         // because this loop runs after it.
         if (place.Private || map.MapOf(place.Id) is not { } area) return;
-        foreach (var id in PeopleOnMap(g, area.Id).Where(x => x != s.AuthorId))
+        foreach (var id in PeopleOnMap(g, area.Id).Where(x => x != s.OrganizerId))
         {
             var first = !s.Witnesses.ContainsKey(id);
             s.Witnesses[id] = false;   // on the same map, but not up close

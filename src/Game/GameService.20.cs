@@ -114,7 +114,7 @@ public partial class GameService
     /// <summary>
     /// A plain one-district town, used when no map could be taken from a pack or drawn by the model.
     /// </summary>
-    internal static WorldMap FallbackMap(GameState g) => new()
+    internal static WorldMap FallbackMap(GameState g) => new WorldMap()
     {
         Maps = [new()
         {

@@ -470,4 +470,103 @@ public partial class GameService
         foreach (var run in g.Scenarios)
             DeliverScenario(g, run, ScenarioEngine.Dawn(run, endedDay, g.Day, _rng, World(g, run), lookBacks));
     }
+
+    /// <summary>Passes on what a scenario step said (the log already holds it): each line reaches
+    /// the players it's for as a notice, a line for everyone the players taking part; a win goes
+    /// into the chronicle and, if the victory says so, gives the story its dates back. Then the
+    /// level-ups the step caused are delivered.</summary>
+    private void DeliverScenario(GameState g, ScenarioRun run, ScenarioOutcome outcome)
+    {
+        foreach (var m in outcome.Messages)
+            foreach (var p in g.Players.Values.Where(p => !p.Left && (m.To == null ? run.People.ContainsKey(p.Id) : m.To.Contains(p.Id))))
+                p.Notices.Add(new Notice { Day = g.Day, Kind = NoticeKind.System, Link = "/scenario", Text = $"{run.Spec.Name}: {m.Text}" });
+        if (outcome.Won && run.Over)
+        {
+            Chronicle(g, run.WinnerName is { Length: > 0 } winner
+                ? $"The scenario \"{run.Spec.Name}\" is over: {winner} won it."
+                : $"The scenario \"{run.Spec.Name}\" is over: nobody won it.");
+            if (run.Spec.Victory.StoryDates) SetStoryDates(g, true);
+        }
+        RunLevelUps(g);
+    }
+
+    /// <summary>Someone posted: the post rules of every scenario they're in. A post a scenario's
+    /// own step made doesn't set them off again.</summary>
+    private void ScenarioPosted(GameState g, string personId, string text)
+    {
+        if (_scenarioSteps > 0) return;
+        foreach (var run in g.Scenarios.Where(r => r.Started && !r.Over && r.People.ContainsKey(personId)).ToList())
+            DeliverScenario(g, run, ScenarioEngine.Posted(run, personId, text, g.Day, _rng, World(g, run)));
+    }
+
+    /// <summary>Someone brought someone into their circle: the circle rules of every scenario
+    /// the one who did it is in.</summary>
+    private void ScenarioCircled(GameState g, string ownerId, string memberId)
+    {
+        if (_scenarioSteps > 0) return;
+        foreach (var run in g.Scenarios.Where(r => r.Started && !r.Over && r.People.ContainsKey(ownerId)).ToList())
+            DeliverScenario(g, run, ScenarioEngine.Circled(run, ownerId, memberId, g.Day, _rng, World(g, run)));
+    }
+
+    /// <summary>A scene with a goal is over: every running scenario's success and failure rules
+    /// following it (by the event's name or its title) run for the people in it, each achieving
+    /// it or not as the scene went.</summary>
+    private void ScenarioSceneSettled(GameState g, DayEvent s)
+    {
+        if (s.Goal.Length == 0) return;
+        var names = string.Join("\n", new[] { s.EventName, s.Title }.Where(x => x.Length > 0).Distinct());
+        foreach (var run in g.Scenarios.Where(r => r.Started && !r.Over).ToList())
+        {
+            var people = s.ParticipantIds.Where(run.People.ContainsKey)
+                .Select(id => (id, s.Outcomes.GetValueOrDefault(id)?.Achieved == true, SceneTarget(s, run, id))).ToList();
+            if (people.Count > 0)
+                DeliverScenario(g, run, ScenarioEngine.Settled(run, names, s.Settle, people, g.Day, _rng, World(g, run)));
+        }
+    }
+
+    /// <summary>
+    /// Night falls on the scenarios: each one's night rules, then the scenes its rules set up for
+    /// tonight or earlier, each with whoever it's for that is in tonight and free (and not left
+    /// out), the circles it gathers and the people also there, at its place. A scene nobody it's
+    /// for can make waits for a later night, unless it's missable; one whose people are all gone
+    /// is dropped.
+    /// </summary>
+    private void ScenarioNightfall(GameState g, ISet<string> sittingOut)
+    {
+        foreach (var run in g.Scenarios.Where(r => r.Started && !r.Over).ToList())
+        {
+            DeliverScenario(g, run, ScenarioEngine.Night(run, g.Day, _rng, World(g, run)));
+            foreach (var ev in run.PendingEvents.Where(e => e.Day <= g.Day).OrderBy(e => e.Day).ToList())
+            {
+                var cast = CastScripted(g, ev.PeopleIds, sittingOut);
+                if (cast.People.Count == 0) { run.PendingEvents.Remove(ev); continue; }
+                var who = cast.Free(g, sittingOut).Where(id => !Excluded(g, id, ev.Except)).ToList();
+                if (who.Count == 0) { if (ev.Missable) run.PendingEvents.Remove(ev); continue; }
+                run.PendingEvents.Remove(ev);
+                var place = ev.At.Length > 0 ? NamedPlace(g, ev.At) : null;
+                if (ev.Gather.Length > 0)
+                    who.AddRange(GatherFree(g, GatherTeam(g, ev.Gather, who, who.Where(g.IsPlayer).ToList(), ev.Except),
+                        id => InTonight(g, id, sittingOut) && !ClaimedTonight(g, id), place?.Id ?? "").Where(id => !who.Contains(id)));
+                // The people also there, and those it's for who play no part tonight (side
+                // characters), are in it without acting.
+                var involved = ev.Also.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    .Select(h => Named(g, h, "meet")).OfType<NpcUser>().Select(u => u.Id)
+                    .Concat(ev.PeopleIds.Where(id => g.Users.TryGetValue(id, out var u) && !u.IsMain && !u.Left))
+                    .Where(id => !who.Contains(id)).Distinct().ToList();
+                var text = ev.Text.TrimEnd();
+                g.Scenes.Add(new DayEvent
+                {
+                    Shared = true, Custom = true, Day = g.Day, ParticipantIds = who, InvolvedUserIds = involved,
+                    Title = Prompts.Clip(ev.Title.Length > 0 ? ev.Title : text, 80),
+                    Description = text.EndsWith('?') || ev.Choices.Count > 0 ? text : text + " What do you do?",
+                    Goal = Prompts.Clip(ev.Goal, 300), ScenarioId = run.Spec.Id, EventName = ev.Goal.Length > 0 ? ev.EventName : "",
+                    Music = ev.Music, Notes = ev.Notes, Choices = ev.Choices,
+                    Rounds = ev.Choices.Count > 0 ? 1 : Math.Clamp(ev.Rounds, 1, 3), Difficulty = ev.Difficulty,
+                    PlaceId = place?.Id ?? "", Settle = ev.Goal.Length > 0 ? ev.Settle : "", Unseen = ev.Unseen && place != null,
+                });
+                if (involved.Count > 0) SyncScenarioPeople(g);
+                GatherTo(g, g.Scenes[^1]);
+            }
+        }
+    }
 }

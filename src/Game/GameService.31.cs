@@ -42,8 +42,59 @@ public partial class GameService
         // the people attracted to one person and the enemies of another are never the same list.
         IOpinions Mind);
 
+    /// <summary>The world as a scenario run sees it and acts on it.</summary>
+    private ScenarioWorld World(GameState g, ScenarioRun run) => new(this, g, run);
+
+    /// <summary>
+    /// Has a post or a private message a scenario asked for written in its sender's voice, then
+    /// sends it: a message when there's someone to send it to, else a post.
+    /// </summary>
+    private void QueueScenarioWriting(GameState g, string fromId, string? toId, string instruction)
+    {
+        var system = Prompts.SystemNarrator(g.World);
+        var prompt = Prompts.ScenarioWrite(g, fromId, toId, instruction);
+        Enqueue(toId == null ? "Someone is writing a post…" : "Someone is writing a message…", async () =>
+        {
+            var r = await _llm.ChatJsonAsync<SinglePostResult>(system, prompt);
+            // A world replaced while the words were being written keeps none of them.
+            if (!ReferenceEquals(State, g)) return;
+            lock (Sync)
+            {
+                var text = Prompts.CleanGenerated(r.Text);
+                if (text.Length == 0) return;
+                if (toId != null) ScenarioDm(g, fromId, toId, text);
+                else if (g.Users.TryGetValue(fromId, out var u)) { if (!u.Left) AddCharacterPost(g, u, text, null); }
+                else if (g.PlayerById(fromId) is { Left: false } p)
+                    g.Posts.Add(TagPost(g, new Post { AuthorId = p.Id, Text = text, Day = g.Day }));
+            }
+            SaveQuietly(); Notify();
+        }, ex => _log.LogWarning(ex, "A scenario's post or message couldn't be written"));
+    }
+
+    /// <summary>A private message a scenario sends from one person to another: into the player's
+    /// thread (with a notice) when either is a player, else between the two characters.</summary>
+    private void ScenarioDm(GameState g, string fromId, string toId, string text)
+    {
+        if (fromId == toId || text.Trim().Length == 0) return;
+        var from = g.PlayerById(fromId);
+        var to = g.PlayerById(toId);
+        if (from == null && to == null)
+        {
+            if (g.Users.ContainsKey(fromId) && g.Users.ContainsKey(toId)) g.AddCharacterDm(fromId, toId, text);
+            return;
+        }
+        var at = DateTime.UtcNow;
+        if (from != null) Thread(from, toId).Messages.Add(new DirectMessage { Day = g.Day, FromPlayer = true, Text = text, At = at });
+        if (to == null) return;
+        var thread = Thread(to, fromId);
+        thread.Messages.Add(new DirectMessage { Day = g.Day, Text = text, At = at });
+        thread.Unread = true;
+        to.Notices.Add(new Notice { Day = g.Day, Kind = NoticeKind.Dm, UserId = fromId,
+            Text = $"New message from @{Prompts.HandleOf(g, fromId)}: {Prompts.Clip(text, 90)}" });
+    }
+
     /// <summary>What a scenario run has that nothing else does.</summary>
-    private sealed class ScenarioWorld(GameService svc, GameState run, ScenarioRun scenario) : GameScenarioReader
+    private sealed class ScenarioWorld(GameService svc, GameState run, ScenarioRun scenario) : GameScenarioReader(run)
     {
         /// <summary>A level to report for one person in place of their own when a step reads
         /// "level".</summary>
@@ -172,7 +223,7 @@ public partial class GameService
                     if (c.Write) { svc.QueueScenarioWriting(run, id, null, c.Text); break; }
                     // A character who has left never posts; the step then posts only when the
                     // subject is a player.
-                    if (npc is { Left: false }) { svc.AddCharacterPost(run, npc, c.Text); break; }
+                    if (npc is { Left: false }) { svc.AddCharacterPost(run, npc, c.Text, null); break; }
                     if (player == null) break;
                     run.Posts.Add(GameService.TagPost(run, new Post { AuthorId = player.Id, Text = c.Text, Day = run.Day }));
                     break;

@@ -123,7 +123,7 @@ public partial class GameService
             made.Add(candidate.Name);
             if (character.FirstPost.Length > 0)
                 AddNpcPost(g, new GenPost { Handle = candidate.Handle, Name = candidate.Name,
-                    Bio = candidate.Bio, Text = character.FirstPost });
+                    Bio = candidate.Bio, Text = character.FirstPost }, null);
         }
         return made;
     }
@@ -177,15 +177,15 @@ public partial class GameService
     {
         if (g.Pack is not { } pack) return;
 
-        var playersAtNightfall = g.Players.Values.Where(pl => !sittingOut.Contains(pl.Id) && !pl.CurrentScene.Active)
+        var playersAtNightfall = g.Players.Values.Where(pl => !sittingOut.Contains(pl.Id) && !ClaimedTonight(g, pl.Id))
             .Select(pl => pl.Id).ToList();
         var broughtIn = false;
 
-        // Fired events first.
-        foreach (var queued in pack.Fired.Where(f => !f.Event.Free).ToList())
+        // Fired events first, once their day has come.
+        foreach (var queued in pack.Fired.Where(f => f.Day <= g.Day).ToList())
         {
             List<string>? cast;
-            if (queued.Event.People.Count > 0) cast = Cast(queued.Event);
+            if (queued.Event.People.Count > 0) cast = PackEventCast(g, queued.Event);
             else
             {
                 var plan = CastScripted(g, queued.PeopleIds, sittingOut);
@@ -194,7 +194,7 @@ public partial class GameService
                 // of kept for later.
                 if (picked.Count == 0 && queued.PeopleIds.Count > 0) { pack.Fired.Remove(queued); continue; }
 
-                cast = picked.Count == 0 ? Cast(queued.Event)
+                cast = picked.Count == 0 ? PackEventCast(g, queued.Event)
                     : plan.Ready ? picked.ToList() : null;
                 if (cast != null && picked.Count > 0 && queued.Event.Gather.Length > 0)
                 {
@@ -207,7 +207,7 @@ public partial class GameService
             }
             if (cast == null) continue;
 
-            Happen(queued.Event, cast);
+            MonthlyPackEvent(g, queued.Event, cast);
             pack.Fired.Remove(queued);
         }
 
@@ -215,8 +215,8 @@ public partial class GameService
         foreach (var beat in pack.Beats.Where(b => b.Event != null && b.Day <= g.Day && b.Requires.Count == 0)
                                        .OrderBy(b => b.Event.Missable ? 0 : 1).ToList())
         {
-            var cast = Cast(beat.Event);
-            if (cast != null) { Happen(beat.Event, cast); beat.Event = null; continue; }
+            var cast = PackEventCast(g, beat.Event);
+            if (cast != null) { MonthlyPackEvent(g, beat.Event, cast); beat.Event = null; continue; }
             // Only missable beats with a place are narrated as having passed; the others wait for
             // a cast.
             if (!beat.Event.Missable || beat.Event.At.Length == 0) continue;
@@ -238,10 +238,10 @@ public partial class GameService
         {
             if (during == 0) break;
 
-            var cast = Cast(line);
+            var cast = PackEventCast(g, line);
             if (cast == null) continue;
 
-            Happen(line, cast);
+            MonthlyPackEvent(g, line, cast);
             pack.Events.Remove(line);
             during--;
         }
@@ -307,7 +307,7 @@ public partial class GameService
             if (beat.Post is { } wrote && PackAuthor(g, wrote.Handle) is { } author)
             {
                 AddNpcPost(g, new GenPost { Handle = author.Handle, Name = author.Name,
-                    Bio = author.Bio, Text = wrote.Text });
+                    Bio = author.Bio, Text = wrote.Text }, null);
                 beat.Post = null;
             }
         }
@@ -329,7 +329,7 @@ public partial class GameService
                 // No such scenario outside the lobby and the first day: the effects apply without one.
                 if (PackRun(g, beat.Scenario) == null && !g.Lobby && (g.Day > 1 || g.Scenarios.Count == 0))
                 {
-                    PackAccessEffects(g, beat.Effects);
+                    PackAccessEffects(g, beat.Effects, null, null);
                     beat.Effects = new List<ScenarioEffect>();
                 }
                 continue;
@@ -388,5 +388,5 @@ public partial class GameService
 
     /// <summary>Of the effects landing after their scenario is over, only the story_dates ones still apply.</summary>
     private void StoryDatesAfterTheStory(GameState g, List<ScenarioEffect> effects) =>
-        PackAccessEffects(g, effects.Where(e => e.Kind == "story_dates").ToList());
+        PackAccessEffects(g, effects.Where(e => e.Kind == "story_dates").ToList(), null, null);
 }

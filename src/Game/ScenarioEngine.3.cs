@@ -35,9 +35,9 @@ public static partial class ScenarioEngine
             bad.Add("progression: with rulesStats nobody spends stat points, so pointsPerLevel does nothing; leave it 0.");
     }
 
-    /// <summary>Every effect of the scenario's actions and triggers, as Walk unfolds them.</summary>
+    /// <summary>Every effect of the scenario's actions and triggers, as Flatten unfolds them.</summary>
     internal static IEnumerable<ScenarioEffect> AllEffects(ScenarioSpec s) =>
-        Walk(s.Actions.SelectMany(a => a.Effects).Concat(s.Triggers.SelectMany(t => t.Effects)));
+        Flatten(s.Actions.SelectMany(a => a.Effects).Concat(s.Triggers.SelectMany(t => t.Effects)));
 
     /// <summary>The note for a check whose stat isn't one of the game's.</summary>
     public static string UnknownCheck(string at, string stat) =>

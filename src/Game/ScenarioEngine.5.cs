@@ -24,9 +24,39 @@ namespace Brinobex.Game
                 roles: s.Roles.Select(r => r.Id).ToHashSet(),
                 stats: s.Stats.Select(x => x.Id).ToHashSet(),
                 pairs: s.Stats.Where(x => x.Pair).Select(x => x.Id).ToHashSet(),
-                hasTarget: hasTarget, hasActor: hasActor, hasMe: hasActor);
+                hasTarget: hasTarget, hasActor: hasActor, hasSelf: hasActor);
             }
             finally { _places = null; _spots = null; }
+            return problems;
+        }
+
+        // Checks a list of effects written outside the spec (a setting pack's) against the spec's
+        // roles, stats, statuses and spots, and returns the problems found. The effects are
+        // normalized in place first, so pass your own copies.
+        public static List<string> ValidateEffects(ScenarioSpec s, List<ScenarioEffect> effects, string where, bool hasActor, bool hasTarget)
+        {
+            // As in ValidateConditions, the renames and per-person spots hold only while the
+            // effects are normalized.
+            _renames = RenamesOf(s.Progression, s.Stats.Select(x => x.Id).ToHashSet());
+            _personSpots = PersonSpotsOf(s);
+            try { NormalizeEffects(effects); } finally { _renames = null; _personSpots = null; }
+
+            var problems = new List<string>();
+            // Places are the world's here, not only the spec's, so they aren't checked.
+            _places = null;
+            _spots = s.Spots.Select(x => x.Id).ToHashSet();
+            _teams = s.Roles.Select(r => ScenarioRun.TeamOf(r)).ToHashSet();
+            _personSpots = PersonSpotsOf(s);
+            try
+            {
+            Effects(problems, where, effects,
+                roles: s.Roles.Select(r => r.Id).ToHashSet(),
+                stats: s.Stats.Select(x => x.Id).ToHashSet(),
+                pairs: s.Stats.Where(x => x.Pair).Select(x => x.Id).ToHashSet(),
+                hasTarget: hasTarget, hasActor: hasActor,
+                statuses: s.Statuses.Select(x => x.Id).ToHashSet());
+            }
+            finally { _places = null; _spots = null; _teams = null; _personSpots = null; }
             return problems;
         }
 
@@ -198,7 +228,7 @@ namespace Brinobex.Game
                 // stats, text or everyone are skipped, and so are triggers whose remaining
                 // conditions fail now.
                 if (t.Requires.Any(c => c.Stat.Length > 0 || c.Text.Length > 0 || AboutEveryone(c))
-                    || !Holds(t.Requires, me, null, null, null, world))
+                    || !Holds(run, t.Requires, me.Id, null, world.Read("", "day", null), world))
                     continue;
                 // Only sure adds are summed: no own conditions, a chance of 0 or 100, and no
                 // scaling. A per-person trigger counts adds to the actor or everyone. Other
@@ -328,18 +358,14 @@ namespace Brinobex.Game
 
         private static void Use(ScenarioPerson me, string action, int day, string target)
         {
-            void Count(string key)
-            {
-                me.TotalUses[key] = me.TotalUses.GetValueOrDefault(key) + 1;
-                me.MonthUses[key] = me.MonthUses.GetValueOrDefault(key) + 1;
-                me.TurnUses[key] = me.TurnUses.GetValueOrDefault(key) + 1;
-            }
+            void Count(string key) => me.Uses[key] = me.Uses.GetValueOrDefault(key) + 1;
             Count(action);
             Count($"{action}#{day}");
             if (target != null) Count($"{action}#{day}>{target}");
             me.Uses[action + "@"] = day;
             if (target != null) me.Uses[action + "@" + target] = day;
-            foreach (var k in me.Uses.Keys.Where(k => k.Contains('#')).ToList()) me.Uses.Remove(k);
+            // The per-day counts of earlier days are no longer read, so they are dropped.
+            foreach (var k in me.Uses.Keys.Where(k => k.Contains('#') && !k.EndsWith($"#{day}") && !k.Contains($"#{day}>")).ToList()) me.Uses.Remove(k);
         }
 
         public static bool Holds(ScenarioRun run, List<ScenarioCondition> conditions, string actorId, string targetId, int day, IScenarioWorld world = null)

@@ -56,6 +56,40 @@ public static partial class ScenarioEngine
                     JoinSide(run, $"s{i}", h, h);
                 var where = places ? TestPlaces.Of(spec, map) : null;
                 if (where != null) { where.Run = run; where.World = world; world.Places = where; }
+                // Between moves the test world catches up the way the game does: newcomers get a
+                // bed, level-ups run the level rules, and the scenes the rules set up play out,
+                // each person picking at random and achieving a goal or not at random.
+                void Settle()
+                {
+                    foreach (var p in run.People.Values) where?.Place(p.Id, run.RoleOf(p.Id)?.Home, rng);
+                    for (int i = 0; i < world.LevelUps.Count && i < 60 && !run.Over; i++)
+                    {
+                        world.LevelOf = world.LevelUps[i];
+                        LevelledUp(run, world.LevelUps[i].personId, world.Day, rng, world);
+                    }
+                    world.LevelUps.Clear();
+                    world.LevelOf = null;
+                    var scenes = world.Commands.Where(c => c.Kind == "event").ToList();
+                    world.Commands.Clear();
+                    foreach (var c in scenes.TakeWhile(_ => !run.Over))
+                    {
+                        var settled = new List<(string Id, bool Achieved, string? TargetId)>();
+                        foreach (var id in c.Subjects)
+                        {
+                            var other = c.Subjects.FirstOrDefault(x => x != id);
+                            bool? achieved = null;
+                            for (var choices = c.Choices; choices.Count > 0 && !run.Over;)
+                            {
+                                var pick = choices[rng.Next(choices.Count)];
+                                Happen(run, pick.Effects, id, other, world.Day, rng, world);
+                                achieved = pick.Achieved ?? achieved;
+                                choices = pick.Choices;
+                            }
+                            settled.Add((id, achieved ?? rng.Next(2) == 0, other));
+                        }
+                        if (c.Goal.Length > 0) Settled(run, c.EventName, c.Settle, settled, world.Day, rng, world);
+                    }
+                }
                 Start(run, rng);
                 Settle();
 
@@ -150,6 +184,20 @@ public static partial class ScenarioEngine
         return new ScenarioTestReport(problems, suggestions, summary);
     }
 
+    /// <summary>The order people take their turns in test play: by id.</summary>
+    private static string PersonKey(ScenarioPerson p) => p.Id;
+
+    /// <summary>Where someone is drawn to in test play: the places their role's actions and the
+    /// pages ask them to be at (a spot where it is now).</summary>
+    private static List<string> Wanted(ScenarioSpec spec, ScenarioRun run, string id)
+    {
+        var role = run.RoleOf(id)?.Id;
+        return spec.Actions.Where(a => a.Roles.Count == 0 || role != null && a.Roles.Contains(role)).SelectMany(a => a.Requires)
+            .Concat(spec.Panels.SelectMany(p => p.Requires))
+            .SelectMany(c => PlacesIn(c.At)).Where(p => !IsPersonPlace(p))
+            .Select(p => run.PlaceNow(p, id)).Distinct().ToList();
+    }
+
     /// <summary>What each effect kind does, for the editor's pickers and help.</summary>
     public static readonly string[] ScenarioKinds = ["add", "set", "eliminate", "reveal_role", "set_role", "tell", "win", "set_spot"];
     public static readonly string[] WorldKinds = ["post", "dm", "event", "leave", "goal_objective", "goal_progress", "complete_goal", "new_goal", "trend", "story", "give_status", "remove_status", "set_bio", "lock_bio", "unlock_bio", "join_circle", "leave_circle", "release_circle", "make_full", "make_ally", "arrive", "pack_event", "story_dates", "move", "unlock", "lock", "set_home"];
@@ -205,7 +253,7 @@ public static partial class ScenarioEngine
         public string? PostText { get; init; }
         string _panel = "";
         int _reaching;
-        public void Say(string text, List<string>? to, bool move = false)
+        public void Say(string text, List<string>? to = null, bool move = false)
         {
             text = text.Trim(); if (text.Length == 0) return;
             o.Messages.Add(new ScenarioMessage(text, to));

@@ -438,7 +438,7 @@ public static partial class ScenarioEngine
                 if (c.Text.Length > 0 && !(PostText?.Contains(c.Text, StringComparison.OrdinalIgnoreCase) ?? false))
                     return false;
                 // A periodic condition holds only on its day.
-                if (Period(c) > 0 && !OnItsDay(c, world.Read("", "day"), world.Read("", "date"))) return false;
+                if (Period(c) > 0 && !OnItsDay(c, world.Read("", "day", null), world.Read("", "date", null))) return false;
                 if (AboutEveryone(c))
                 {
                     // "anyone" needs one living person to pass; otherwise none may.
@@ -456,7 +456,7 @@ public static partial class ScenarioEngine
                 if (subject is null)
                 {
                     // With no one to test, only a condition on the day itself can hold.
-                    if (JustTheDay(c) && (c.Stat.Length == 0 || Compare(world.Read("", c.Stat[5..]), c.Op, c.Value))) continue;
+                    if (JustTheDay(c) && (c.Stat.Length == 0 || Compare(world.Read("", c.Stat[5..], null), c.Op, c.Value))) continue;
                     return false;
                 }
                 if (!Passes(c, subject, actor, target)) return false;

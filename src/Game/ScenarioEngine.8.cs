@@ -75,7 +75,7 @@ public static partial class ScenarioEngine
             _ => v >= value,
         };
 
-        private string Render(string text, ScenarioPerson? actor, ScenarioPerson? target, ScenarioPerson? who, ScenarioStat? stat)
+        private string Render(string text, ScenarioPerson? actor, ScenarioPerson? target, ScenarioPerson? who = null, ScenarioStat? stat = null)
         {
             // Null or empty text renders as empty, and no placeholders are filled.
             if (string.IsNullOrEmpty(text)) return "";
@@ -103,7 +103,7 @@ public static partial class ScenarioEngine
 
         // Has someone won the run by the spec's victory rule? Declares the winner and answers true once
         // the run is over.
-        public bool CheckVictory(int? endedDay)
+        public bool CheckVictory(int? endedDay = null)
         {
             // A run already declared stays over, so a winner is never posted twice.
             if (run.Over) return true;

@@ -4,6 +4,27 @@ using System.Linq;
 
 public static partial class ScenarioEngine
 {
+    /// <summary>
+    /// A way a rule can put this person out or make them leave: the conditions about them that
+    /// aren't numbers must hold now (else it isn't coming for them), and the one number it
+    /// compares becomes a threat.
+    /// </summary>
+    private static void Hazard(List<ScenarioThreat> list, Dictionary<string, int> perDay, ScenarioRun run, ScenarioPerson me,
+        string outcome, string way, IEnumerable<ScenarioCondition> conditions, IScenarioWorld world)
+    {
+        var all = conditions.ToList();
+        if (!Holds(run, all.Where(c => c.Stat.Length == 0).ToList(), me.Id, null, world.Read("", "day", null), world)) return;
+        new ScenarioPredictionState(run.Spec, list, me, perDay).AddConditionThreats(all, outcome, way);
+    }
+
+    /// <summary>Whether any of the conditions compares a number against a fixed value.</summary>
+    private static bool AnyObjectiveComparison(List<ScenarioCondition> conditions) =>
+        conditions.Any(c => c.Stat.Length > 0 && c.Op is ">=" or ">" or "<=" or "<" or "==" or "!=");
+
+    /// <summary>What one person's threats are worked out from: the spec, the threats found so
+    /// far, the person, and how much each stat moves by itself each day.</summary>
+    private sealed partial class ScenarioPredictionState(ScenarioSpec spec, List<ScenarioThreat> list, ScenarioPerson me, Dictionary<string, int> perDay);
+
     private sealed partial class ScenarioPredictionState
     {
         internal void AddConditionThreats(IEnumerable<ScenarioCondition> conditions, string outcome, string way)

@@ -312,6 +312,88 @@ public static partial class ScenarioExplainer
             return outcome + (e.Requires.Count > 0 ? " if " + string.Join(" and ", e.Requires.Select(c => Condition(c, role, stat, isPair, actor))) : "");
         })) + ".";
 
+    /// <summary>What a list of effects does, in plain words, one clause each, with its chance
+    /// and its own conditions; empty when there are none.</summary>
+    static string Effects(List<ScenarioEffect> effects, Func<string, string> role, Func<string, string> stat, Func<string, bool> isPair)
+    {
+        var said = string.Join("; ", effects.Select(e =>
+        {
+            var who = e.Who switch { "actor" => "the actor", "target" => "the target", "both" => "the actor and the target", "others" => "everyone else still in", _ => "everyone still in" };
+            string Place(string at) => at == "home" ? "home" : at == ScenarioEngine.Here ? "where they are now" : ScenarioEngine.PlaceWords(at);
+            string Text(string verb) => e.Write ? $"{verb}, in their own words: {e.Text}" : $"{verb} \"{e.Text}\"";
+            var owner = e.ScaleWho switch { "actor" => "the actor's", "target" => "the target's", _ => "their own" };
+            var spot = _personSpots?.Contains(e.Spot) == true ? $"{who}'s {e.Spot}" : "the " + e.Spot;
+            var what = e.Kind switch
+            {
+                "add" when e.ScaleStat.Length > 0 => $"{who}'s {stat(e.Stat)}{Toward(e.Who, e.Stat, isPair)} changes by {(e.Value != 0 ? e.Value + " plus " : "")}{e.ScalePercent}% of {owner} {stat(e.ScaleStat)}",
+                "add" => $"{who}'s {stat(e.Stat)}{Toward(e.Who, e.Stat, isPair)} goes {(e.Value >= 0 ? "up" : "down")} by {Math.Abs(e.Value)}",
+                "set" => $"{who}'s {stat(e.Stat)}{Toward(e.Who, e.Stat, isPair)} is set to {e.Value}",
+                "eliminate" => $"{who} is out of the game",
+                "leave" => $"{who} leaves Brinobex for good",
+                "reveal_role" => $"{(e.To is "" or "actor" ? "the actor" : e.To == "everyone" ? "everyone" : "the " + e.To)} learns {who}'s role",
+                "set_role" => $"{who} becomes the {role(e.Role)}",
+                "tell" => $"{who} is told \"{e.Text}\"",
+                "win" => (e.Role.Length > 0 ? $"the {role(e.Role)}'s side wins" : who + " wins") + " and the game is over (nothing after this in the same rule happens)",
+                "set_spot" => ScenarioEngine.PlacesIn(e.At).Length > 1
+                    ? $"{spot} moves on to the next of {string.Join(", ", ScenarioEngine.PlacesIn(e.At))}, in turn"
+                    : $"{spot} is at {Place(e.At)} from now on",
+                "post" => Text(who + " posts"),
+                "dm" => Text($"the actor privately messages {who}"),
+                "event" => $"{who} live{(e.Who is "actor" or "target" ? "s" : "")} through a scene {When(e)}: \"{e.Title}\" ({e.Text})"
+                    + (e.At.Length > 0 ? $" at {Place(e.At)}{(e.Unseen ? ", seen by nobody else" : "")}" : "")
+                    + (e.Handle.Length > 0 ? $", with {At(e.Handle)} there too" : "")
+                    + (e.Gather.Length > 0 ? $", and {GatherWords(e.Gather)} come{(e.At.Length > 0 ? " there" : "")} too" : "")
+                    + (e.Except.Count > 0 ? ", never with " + string.Join(" or ", e.Except.Select(ExceptWords)) : "")
+                    + (e.Goal.Length > 0 ? $"; it decides whether they manage this: \"{e.Goal}\"" + e.Settle switch
+                    {
+                        "any" => " (once for the scene: achieved if anyone achieved it)",
+                        "all" => " (once for the scene: achieved only if everyone did)",
+                        _ => " (for each of them)",
+                    } : "")
+                    + (e.Rounds > 1 ? $"; it goes {e.Rounds} rounds" : "")
+                    + (e.Difficulty > 0 ? $"; difficulty {e.Difficulty}" : "")
+                    + (e.Missable ? "; if nobody it's for is free that night, it doesn't happen" : "")
+                    + (e.Choices.Count > 0 ? $"; they choose {Picks(e.Choices)}" : "")
+                    + Shown(e),
+                "goal_objective" => $"{who}'s goal gets a new step: \"{e.Text}\"",
+                "goal_progress" => $"{who}'s goal {(e.Value >= 0 ? "moves on" : "goes back")} by {Math.Abs(e.Value)}",
+                "complete_goal" => $"{who}'s goal is achieved",
+                "new_goal" => $"{who}'s goal is replaced by \"{(e.Title.Length > 0 ? e.Title : e.Text)}\"",
+                "trend" => $"#{e.Text.TrimStart('#')} starts trending",
+                "story" => $"the news: \"{e.Text}\"",
+                "give_status" => $"{who} gets the status \"{(e.Status.Length > 0 ? e.Status : e.Text)}\"",
+                "remove_status" => $"{who} loses the status \"{(e.Status.Length > 0 ? e.Status : e.Text)}\"",
+                "set_bio" => $"{who}'s bio becomes \"{e.Text}\"",
+                "lock_bio" => $"{who} can't change their bio",
+                "unlock_bio" => $"{who} can change their bio again",
+                "join_circle" => $"{Named(e, who)} joins {CircleOf(e)}{(e.Locked ? ", locked in" : "")}{ModeWords(e)}",
+                "leave_circle" => $"{Named(e, who)} leaves {CircleOf(e)}",
+                "release_circle" => $"{Named(e, who)} is released in {CircleOf(e)}{ModeWords(e)}",
+                "make_full" => $"{Named(e, who)} plays as a full main character from now on",
+                "make_ally" => $"{Named(e, who)} plays as a helper from now on",
+                "arrive" => $"{At(e.Handle)} arrive{(e.Handle.Contains(',') ? "" : "s")}",
+                "pack_event" => $"the setting pack's event \"{e.Event}\" happens {When(e)}" + Shown(e),
+                "story_dates" => e.Value == 1 ? "the story may add dates of its own to the calendar again" : "only the rules and the setting add dates to the calendar",
+                "move" => $"{who} goes to {Place(e.At)}{(e.RespectLock ? " (unless it's locked to them)" : "")}",
+                "set_home" => $"{Named(e, who)} lives at {Place(e.At)} from now on",
+                "unlock" or "lock" => $"{Place(e.At)} {(e.Kind == "unlock" ? "opens to" : "is shut to")} "
+                    + string.Join(" and ", new[]
+                    {
+                        e.Who == "everyone" && e.Circle.Length == 0 && e.Handle.Length == 0 ? "everyone" : e.Handle.Length > 0 && e.Circle.Length == 0 ? "" : who,
+                        e.Circle.Length > 0 ? "everyone in " + CircleOf(e) : "",
+                        e.Handle.Length > 0 ? At(e.Handle) : "",
+                    }.Where(x => x.Length > 0)),
+                _ => $"{who}: {e.Kind}",
+            };
+            // What it says, and to whom, where the kind doesn't already say it.
+            if (e.Text.Length > 0 && e.Kind is "add" or "set" or "eliminate" or "leave" or "set_role" or "win" or "give_status" or "remove_status" or "set_spot" or "move")
+                what += $" ({(e.To is "" or "none" ? e.Kind is "eliminate" or "leave" ? "everyone is" : "nobody is" : e.To == "everyone" ? "everyone is" : e.To == "self" ? "they are" : "the " + e.To + " is")} told \"{e.Text}\")";
+            if (e.Chance > 0 && e.Chance < 100) what += $" ({e.Chance}% chance{(e.OneRoll ? ", one roll for all of them" : "")})";
+            return what + (e.Requires.Count > 0 ? " if " + string.Join(" and ", e.Requires.Select(c => Condition(c, role, stat, isPair))) : "");
+        }));
+        return said.Length == 0 ? "" : char.ToUpperInvariant(said[0]) + said[1..] + ".";
+    }
+
     /// <summary>Which way a pair stat points, read from the side of the
     /// person a condition is about.</summary>
     static string Toward(string who, string id, Func<string, bool> isPair) => !isPair(id) ? "" : " toward " +

@@ -27,6 +27,12 @@ public class ScenarioRun
     public string? WinnerId { get; set; }
     public string? WinnerName { get; set; }
     public int? WonDay { get; set; }
+    /// <summary>The day a "highest" win is decided on once a tie has put it off; null = the
+    /// victory's own day.</summary>
+    public int? DecideDay { get; set; }
+    /// <summary>Whether a win stops the rest of the rule it happens in ("effects after it in the
+    /// same rule don't happen").</summary>
+    public bool WinEndsRule { get; set; } = true;
 
     /// <summary>The people still in: not out, and not side characters.</summary>
     public IEnumerable<ScenarioPerson> Living => People.Values.Where(p => !p.Out && !p.Side);
@@ -77,11 +83,9 @@ public class ScenarioPerson
     public Dictionary<string, int> Pairs { get; set; } = [];
     /// <summary>Uses of actions and rules, by the engine's keys (per day, per target, cooldowns).</summary>
     public Dictionary<string, int> Uses { get; set; } = [];
-    public Dictionary<string, int> TotalUses { get; set; } = [];
-    public Dictionary<string, int> MonthUses { get; set; } = [];
-    public Dictionary<string, int> TurnUses { get; set; } = [];
-    /// <summary>Stat values as the day began, for "previous" conditions.</summary>
-    public List<string> Held { get; set; } = [];
+    /// <summary>Stat values as the day began, for "previous" conditions: by stat id, "game."
+    /// stat, or "stat>other id" for a pair stat.</summary>
+    public Dictionary<string, int> Held { get; set; } = [];
     /// <summary>People whose real role this person has learned.</summary>
     public HashSet<string> KnowsRoleOf { get; set; } = [];
     /// <summary>The moves a character weighed on DecidedDay.</summary>

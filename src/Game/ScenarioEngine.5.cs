@@ -102,20 +102,18 @@ namespace Brinobex.Game
 
         private static string PickRole(ScenarioRun run, ScenarioPerson p, bool late = false)
         {
+            // Once the game is underway, a late joiner takes the late role when there is one, so
+            // latecomers don't swell a side.
+            if (late && run.Spec.Roles.FirstOrDefault(r => r.Id == run.Spec.LateRole) is { } joinable)
+                return joinable.Id;
             foreach (var r in run.Spec.Roles.Where(
                 r => r.Who != "teammates" && r.Who != "opponents" && Eligible(r, p)))
                 if ((late && !r.Refill ? run.People.Values.Count(v => v.Role == r.Id) : run.People.Values.Count(v => v.Role == r.Id && !v.Out))
                     + run.Reserved.GetValueOrDefault(r.Id) < r.Count)
                     return r.Id;
-            // Once the game is underway, a late joiner takes the first role
-            // that refills.
-            if (late && run.Spec.Roles.FirstOrDefault(r => r.Refill) is { } joinable)
-                return joinable.Id;
-            // When no counted role has room, the fallback is the first "characters" role, then the
-            // first role on the "cast" side, then the empty id.
-            return run.Spec.Roles.FirstOrDefault(r => r.Who == "characters")?.Id
-                ?? run.Spec.Roles.FirstOrDefault(r => r.Side == "cast")?.Id
-                ?? "";
+            // When no counted role has room, it's everyone else's: the first count-0 role open to
+            // them; the empty id when there is none.
+            return run.Spec.Roles.FirstOrDefault(r => r.Count == 0 && Eligible(r, p))?.Id ?? "";
         }
 
         // Does this viewer know this person's real role, rather than the cover?

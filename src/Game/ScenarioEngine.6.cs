@@ -57,8 +57,10 @@ public static partial class ScenarioEngine
                 var where = places ? TestPlaces.Of(spec, map) : null;
                 if (where != null) { where.Run = run; where.World = world; world.Places = where; }
                 // Between moves the test world catches up the way the game does: newcomers get a
-                // bed, level-ups run the level rules, and the scenes the rules set up play out,
-                // each person picking at random and achieving a goal or not at random.
+                // bed, level-ups run the level rules, and the scenes the rules set up play out once
+                // their night has passed (the world is on a later day), each person picking at
+                // random and achieving a goal or not at random.
+                var scenes = new List<(int Day, ScenarioCommand Command)>();
                 void Settle()
                 {
                     foreach (var p in run.People.Values) where?.Place(p.Id, run.RoleOf(p.Id)?.Home, rng);
@@ -69,9 +71,11 @@ public static partial class ScenarioEngine
                     }
                     world.LevelUps.Clear();
                     world.LevelOf = null;
-                    var scenes = world.Commands.Where(c => c.Kind == "event").ToList();
+                    scenes.AddRange(world.Commands.Where(c => c.Kind == "event").Select(c => (world.Day + c.Delay, c)));
                     world.Commands.Clear();
-                    foreach (var c in scenes.TakeWhile(_ => !run.Over))
+                    var due = scenes.Where(x => x.Day < world.Day).ToList();
+                    scenes.RemoveAll(due.Contains);
+                    foreach (var (_, c) in due.TakeWhile(_ => !run.Over))
                     {
                         var settled = new List<(string Id, bool Achieved, string? TargetId)>();
                         foreach (var id in c.Subjects)

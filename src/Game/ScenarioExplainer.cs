@@ -323,11 +323,13 @@ public static partial class ScenarioExplainer
             string Text(string verb) => e.Write ? $"{verb}, in their own words: {e.Text}" : $"{verb} \"{e.Text}\"";
             var owner = e.ScaleWho switch { "actor" => "the actor's", "target" => "the target's", _ => "their own" };
             var spot = _personSpots?.Contains(e.Spot) == true ? $"{who}'s {e.Spot}" : "the " + e.Spot;
+            // Someone's number, or everyone's: "the actor's Gold", "the Gold of everyone still in".
+            string Whose(string id) => e.Who is "everyone" or "others" ? $"the {stat(id)} of {who}" : $"{who}'s {stat(id)}{Toward(e.Who, id, isPair)}";
             var what = e.Kind switch
             {
-                "add" when e.ScaleStat.Length > 0 => $"{who}'s {stat(e.Stat)}{Toward(e.Who, e.Stat, isPair)} changes by {(e.Value != 0 ? e.Value + " plus " : "")}{e.ScalePercent}% of {owner} {stat(e.ScaleStat)}",
-                "add" => $"{who}'s {stat(e.Stat)}{Toward(e.Who, e.Stat, isPair)} goes {(e.Value >= 0 ? "up" : "down")} by {Math.Abs(e.Value)}",
-                "set" => $"{who}'s {stat(e.Stat)}{Toward(e.Who, e.Stat, isPair)} is set to {e.Value}",
+                "add" when e.ScaleStat.Length > 0 => $"{Whose(e.Stat)} changes by {(e.Value != 0 ? e.Value + " plus " : "")}{e.ScalePercent}% of {owner} {stat(e.ScaleStat)}",
+                "add" => $"{Whose(e.Stat)} goes {(e.Value >= 0 ? "up" : "down")} by {Math.Abs(e.Value)}",
+                "set" => $"{Whose(e.Stat)} is set to {e.Value}",
                 "eliminate" => $"{who} is out of the game",
                 "leave" => $"{who} leaves Brinobex for good",
                 "reveal_role" => $"{(e.To is "" or "actor" ? "the actor" : e.To == "everyone" ? "everyone" : "the " + e.To)} learns {who}'s role",

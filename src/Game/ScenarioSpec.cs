@@ -76,8 +76,6 @@ public class ScenarioRole
     /// <summary>Another role's id, shown to whoever doesn't know this one.</summary>
     public string Cover { get; set; } = "";
     public string Home { get; set; } = "";
-    /// <summary>"cast" for a role held by the world's own cast rather than a side.</summary>
-    public string Side { get; set; } = "";
 }
 
 public class ScenarioStat

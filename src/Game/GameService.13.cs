@@ -524,7 +524,7 @@ public partial class GameService
                         o.Note = Prompts.CleanGenerated(u.Note);   // why a mark didn't move, when it didn't
                     evidence?.Credit(o, u.Evidence, o.Progress - before[u.Number - 1]);  // receipts for any mark that moved
                 }
-            ApplyPropertyChanges(g, r.PropertyChanges, new[] { ownerId }, $"day {day}");
+            ApplyPropertyChanges(g, r.PropertyChanges, new[] { ownerId }, $"day {day}", new[] { ownerId });
             // DefaultIfEmpty keeps Max from throwing on a goal with no objectives. A rumour needs
             // some mark to move by 20 or more.
             var biggestMove = m.Objectives.Select((o, i) => o.Progress - before[i]).DefaultIfEmpty(0).Max();
@@ -577,7 +577,7 @@ public partial class GameService
             ? new GenPost { Handle = poster.Handle, Name = poster.Name, Bio = poster.Bio, Text = Prompts.Clip(text, RepostCommentMax) }
             : new GenPost { Handle = "heardathing", Name = "Heard A Thing", Bio = "I notice things.",
                 Text = Prompts.Clip(text, RepostCommentMax) };
-        if (AddNpcPost(g, post) != null)
+        if (AddNpcPost(g, post, null) != null)
             _log.LogInformation("A rumour about @{Handle}'s progress: {Text}", Prompts.HandleOf(g, ownerId), text);
     }
 
@@ -596,6 +596,48 @@ public partial class GameService
         m.Status = MilestoneStatus.Bypassed;
         m.ResolvedDay = day;
         m.Reason = reason;
+    }
+
+    /// <summary>Completes someone's current goal at once, off the nightly review; its
+    /// consequences, its score and the next goal follow in the background.</summary>
+    internal void CompleteGoalNow(GameState g, string ownerId, string reason)
+    {
+        if (g.ActiveMilestoneOf(ownerId) is not { } m) return;
+        var day = g.Day;
+        m.Status = MilestoneStatus.Completed;
+        m.ResolvedDay = day;
+        m.Reason = reason;
+        m.AnnouncedTo.Clear();
+        m.CompletedBy = new List<string> { ownerId };
+        async Task Follow()
+        {
+            await MilestoneConsequencesAsync(g, m, day);
+            if (ReferenceEquals(State, g))
+                lock (Sync) ScoreMilestone(g, ownerId, m.Title, day);
+            EnsureMilestone(g, ownerId);
+        }
+        if (g.IsPlayer(ownerId))
+            EnqueueFor(ownerId, "A goal is reached…", Follow, ex => _log.LogWarning(ex, "Goal completion failed"));
+        else
+            Enqueue($"@{Prompts.HandleOf(g, ownerId)} has reached a goal…", Follow, ex => _log.LogWarning(ex, "Goal completion failed"));
+    }
+
+    /// <summary>Sets someone a new goal in place of their current one, which is overtaken by it.
+    /// The text is also its first objective, so reviews have something to judge.</summary>
+    internal void ReplaceGoal(GameState g, string ownerId, string title, string text, string source)
+    {
+        if (g.ActiveMilestoneOf(ownerId) is { } old)
+        {
+            old.Status = MilestoneStatus.Bypassed;
+            old.ResolvedDay = g.Day;
+            old.Reason = $"Overtaken by a new goal ({source}).";
+            old.AnnouncedTo.Clear();
+        }
+        PlaceMilestone(g, new Milestone
+        {
+            OwnerId = ownerId, Title = title, Description = text, CreatedDay = g.Day,
+            Objectives = { new MilestoneObjective { Text = Prompts.Clip(text, 200) } },
+        });
     }
 
     /// <summary>Whether a character's circle is open to a new goal appearing :

@@ -49,13 +49,13 @@ public partial class GameService
             if (pl != null)
             {
                 // The reward is worked out from the follower count before it is added to.
-                reward = MilestoneFollowers(g, pl, pl.Followers, withPerk: true); AddFollowers(pl, reward);
+                reward = MilestoneFollowers(g, pl, pl.Followers, player: true); AddFollowers(pl, reward);
                 pl.Reputation = Math.Clamp(pl.Reputation + 10, -100, MaxLevel);
                 StartNewChapter(pl);
             }
             else
             {
-                reward = MilestoneFollowers(g, StatsFor(cu!), cu!.FollowerCount, withPerk: false);
+                reward = MilestoneFollowers(g, StatsFor(cu!), cu!.FollowerCount, player: false);
                 // A character's followers are capped at CountLimit rather than allowed to
                 // overflow.
                 cu.FollowerCount = Math.Min(CountLimit, cu.FollowerCount + reward);
@@ -96,7 +96,7 @@ public partial class GameService
                 // milestone's own owner. At most three leave per milestone.
                 if (u == null || !u.IsMain || u.Left || ReferenceEquals(u, cu)) continue;
                 var farewell = Prompts.CleanGenerated(dep.FarewellPost);
-                if (farewell.Length > 0) AddCharacterPost(g, u, farewell);
+                if (farewell.Length > 0) AddCharacterPost(g, u, farewell, null);
                 // Left is set before the clean-up calls below, so they see the character as
                 // already departed.
                 u.Left = true;
@@ -121,7 +121,7 @@ public partial class GameService
                     if (cand == null) continue;
                     // A player's newcomer only counts when AddMainCharacter returns someone. Only
                     // then is the slot granted and a milestone ensured.
-                    var nu = AddMainCharacter(cand.Id, staysAtRest: true, pl);
+                    var nu = AddMainCharacter(cand.Id, free: true, pl);
                     if (nu != null) { GrantStorySlot(pl); hist.Add($"★ {nu.Name} (@{nu.Handle}) has joined {(g.Multiplayer ? "@" + pl.Handle + "'s" : "your")} circle."); EnsureMilestone(g, nu.Id); }
                 }
             else if (MilestoneCircleOpen(g, m.OwnerId) && cu != null)
@@ -147,7 +147,7 @@ public partial class GameService
                 var who = FindUser(g, rc.Handle); if (who == null || !who.IsMain || who.Left || ReferenceEquals(who, cu)) continue;
                 // One milestone moves a relationship by at most 20 either way.
                 var d2 = Math.Clamp(rc.Delta, -20, 20);
-                var applied = pl != null ? ChangeRelationship(pl, who, d2, rc.Reason, byGenerator: true)
+                var applied = pl != null ? ChangeRelationship(pl, who, d2, rc.Reason, notify: true)
                                          : ChangeOpinion(g, who, cu!, d2, rc.Reason);
                 // Only a player's milestone records relationship shifts in its history, and only
                 // those that actually took effect.
@@ -155,7 +155,7 @@ public partial class GameService
             }
             ApplyFactChanges(g, r.FactChanges, null, g.MainCharacters.ToArray());
             // Blank posts are dropped before the cap of four is counted.
-            foreach (var np in r.Posts.Where(x => !string.IsNullOrWhiteSpace(x.Text)).Take(4)) AddNpcPost(g, np);
+            foreach (var np in r.Posts.Where(x => !string.IsNullOrWhiteSpace(x.Text)).Take(4)) AddNpcPost(g, np, null);
             // In single-player mode the player is written as "the player" instead of by handle.
             Chronicle(g, $"MILESTONE ACHIEVED by {(pl != null && !g.Multiplayer ? "the player" : "@" + name)} - \"{m.Title}\": {m.Reason} {storyLine}", day);
             foreach (var x in g.MainCharacters.Where(x => !ReferenceEquals(x, cu)))
@@ -221,7 +221,7 @@ public partial class GameService
                 {
                     OwnerId = u.Id, Title = g.Title, Description = g.Description, CreatedDay = g.CreatedDay,
                     Objectives = { new MilestoneObjective { Text = g.Description.Length > 0 ? g.Description : g.Title, Progress = g.Progress, Note = g.Note } },
-                    Status = live ? MilestoneStatus.Active : g.Status == "achieved" ? MilestoneStatus.Completed : MilestoneStatus.Failed,
+                    Status = live ? MilestoneStatus.Active : g.Status == "achieved" ? MilestoneStatus.Completed : MilestoneStatus.Bypassed,
                     ResolvedDay = g.ResolvedDay, Reason = g.Outcome.Length > 0 ? g.Outcome : g.Note,
                     Consequences = g.Consequences,
                     CompletedBy = g.Status == "achieved" ? [u.Id] : [],
@@ -453,6 +453,6 @@ public partial class GameService
         if (!g.RecruitsComeToYou) return;
         foreach (var L in RecruitingLeaders(g))
             if (g.CircleOf(L.Id).Any() && !g.RecruitOffers.Any(o => o.ForId == L.Id && o.How == "turnup") && SchemeDice() < TurnUpChance(L.Followers, L.Reputation))
-                FindRecruit(g, L.Id, "turnup");
+                FindRecruit(g, L.Id, "turnup", null);
     }
 }

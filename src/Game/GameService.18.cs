@@ -293,7 +293,7 @@ namespace Brinobex.Game
                 }
                 // Every player cast as this handle gets the stats under a "p:" key, so more than
                 // one player can share a character.
-                foreach (var p in g.Players.Values.Where(p => p.CastHandle == handle)) Apply(p, "p:" + p.Id);
+                foreach (var p in g.Players.Values.Where(p => PlayerKey(g, p.Id) == handle)) Apply(p, "p:" + p.Id);
                 var user = FindUser(g, handle);
                 // A main character gets the same stats under a "c:" key, but only while still in
                 // the story.

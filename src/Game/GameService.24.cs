@@ -38,6 +38,83 @@ public partial class GameService
         }
     }
 
+    /// <summary>One person's side of a contest: a player or a character still on Brinobex, with their
+    /// progress, followers, name and mind; null for anyone gone or unknown.</summary>
+    private static Side? SideOf(GameState g, string id)
+    {
+        if (g.PlayerById(id) is { Left: false } p)
+            return new Side(p.Id, p.Handle, p.Name, p, p.Followers, p.Reputation, p, null, p);
+        return g.Users.TryGetValue(id, out var u) && !u.Left
+            ? new Side(u.Id, u.Handle, u.Name, StatsFor(u), u.FollowerCount, u.Reputation, null, u, u)
+            : null;
+    }
+
+    /// <summary>A draw between 0 and 1 for the rolls schemes and missions make.</summary>
+    private double SchemeDice() => _rng.NextDouble();
+
+    /// <summary>The scheme with this id, running or over; null when there is none.</summary>
+    internal static Scheme? SchemeById(GameState g, string id) => g.SchemeList.FirstOrDefault(s => s.Id == id);
+
+    /// <summary>Whether someone is carrying out a running scheme, their own or a leader's.</summary>
+    public static bool OnAScheme(GameState g, string id) => g.SchemeList.Any(s => s.Running && s.AgentId == id);
+
+    /// <summary>Whether someone may run schemes at all: they need a circle or a goal of their own.</summary>
+    internal static bool CanLeadSchemes(GameState g, string id) =>
+        g.CircleOf(id).Any() || g.ActiveMilestoneOf(id) != null;
+
+    /// <summary>Whether a member of someone's circle may help with their goal: where schemes are on
+    /// and helping needs a position, only with a position in that circle.</summary>
+    public static bool CanHelpWithGoal(GameState g, NpcUser u, string ownerId) =>
+        !(g.SchemesNow && g.HelpNeedsPosition) || u.Positions.ContainsKey(ownerId);
+
+    /// <summary>The members of a leader's circle holding a position there.</summary>
+    internal static IEnumerable<NpcUser> InPosition(GameState g, string leaderId, string position) =>
+        g.CircleOf(leaderId).Where(u => u.Positions.GetValueOrDefault(leaderId) == position);
+
+    /// <summary>Whoever holds a position in a leader's circle, or null when it is vacant.</summary>
+    internal static NpcUser? HolderOf(GameState g, string leaderId, string position) =>
+        InPosition(g, leaderId, position).FirstOrDefault();
+
+    /// <summary>
+    /// Gives a member a position in a leader's circle, or takes theirs away when
+    /// <paramref name="position"/> is empty. One person holds each position, so whoever held it
+    /// loses it; a holder busy on a scheme keeps it, and then nothing changes and false comes back.
+    /// Someone given a position is glad of it, someone who loses one upset.
+    /// </summary>
+    internal static bool SetPositionOf(GameState g, NpcUser member, string leaderId, string position)
+    {
+        var had = member.Positions.GetValueOrDefault(leaderId);
+        if (position.Length == 0)
+        {
+            if (had != null) Unseat(g, member, leaderId);
+            return true;
+        }
+        if (had == position) return true;
+        if (HolderOf(g, leaderId, position) is { } holder)
+        {
+            if (OnAScheme(g, holder.Id)) return false;
+            Unseat(g, holder, leaderId);
+        }
+        member.Positions[leaderId] = position;
+        // A mission and target from another position no longer fit.
+        member.Missions.Remove(leaderId);
+        member.MissionTargets.Remove(leaderId);
+        if (had == null) ChangeOpinion(g, member, leaderId, PositionGiven, "gave me a position in their circle");
+        return true;
+    }
+
+    /// <summary>Takes a member's position in a leader's circle away, with its mission, and their help
+    /// with the leader's goal once they may no longer give it.</summary>
+    private static void Unseat(GameState g, NpcUser member, string leaderId)
+    {
+        member.Positions.Remove(leaderId);
+        member.Missions.Remove(leaderId);
+        member.MissionTargets.Remove(leaderId);
+        ChangeOpinion(g, member, leaderId, PositionTaken, "took my position in their circle away");
+        if (!CanHelpWithGoal(g, member, leaderId) && g.ActiveMilestoneOf(leaderId) is { } goal)
+            foreach (var obj in goal.Objectives) obj.Helpers.Remove(member.Id);
+    }
+
     // Someone is guarded when a schemer of theirs is on the guard mission and not away on a scheme.
     internal static bool Guarded(GameState g, string personId) => GuardsOf(g, personId).Any();
     internal static List<NpcUser> GuardsOf(GameState g, string leaderId) =>
@@ -293,7 +370,7 @@ public partial class GameService
         return what + target + (s.Solo ? " (alone)" : $", carried out by @{Prompts.HandleOf(g, s.AgentId)}");
     }
 
-    private static void Step(GameState g, Scheme s, string text, int change)
+    private static void Step(GameState g, Scheme s, string text, int change = 0)
     {
         s.Steps.Add(new SchemeStep { Day = g.Day, Text = text, Change = change });
         // Only the last 40 steps are kept, with the oldest dropped first.

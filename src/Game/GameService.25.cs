@@ -386,6 +386,18 @@ public partial class GameService
         }
     }
 
+    // Whether someone in a scene did anything in it rather than let the moment pass.
+    private static bool TookPart(DayEvent scene, string id) => !Passed(scene, id);
+
+    // Someone's dice in a scene, round by round: null for a round they had none. The rolls for
+    // their own picks are left out, as they never carry a scheme.
+    private static IEnumerable<SceneRoll?> SceneRollsOf(DayEvent scene, string id) =>
+        scene.Past.Select(r => r.Rolls.GetValueOrDefault(id)).Append(scene.Rolls.GetValueOrDefault(id));
+
+    // Whether the scene's outcome for someone reached its goal.
+    private static bool WentTheirWay(DayEvent scene, string id) =>
+        scene.Outcomes.GetValueOrDefault(id)?.Achieved == true;
+
     // A scheme's scene has been played: a success moves it on, a miss sets it back, and a bad
     // miss ends it, bars the target for a while and may expose it.
     internal void SchemeSceneSettled(GameState g, DayEvent scene)

@@ -9,10 +9,14 @@ public partial class GameService
     /// The event's people are matched by position. Each is a handle, <c>player</c> or <c>anyone</c>.
     /// A handle fills its own slot. <c>player</c> and <c>anyone</c> are filled from the players still
     /// around at nightfall, with those at the event's place coming first. When no player is left,
-    /// <c>anyone</c> falls back to a free main character.
+    /// <c>anyone</c> falls back to a free main character. <paramref name="broughtIn"/> is set when a
+    /// held-back character is brought in, for the scene opener to resync the scenario people.
     /// </remarks>
-    private List<string>? PackEventCast(GameState g, Brinobex.Game.Packs.PackEvent ev)
+    private List<string>? PackEventCast(GameState g, Brinobex.Game.Packs.PackEvent ev,
+        List<string> playersAtNightfall, ISet<string> sittingOut, ref bool broughtIn)
     {
+        // Free: still in tonight, and not yet claimed by another scene.
+        bool Free(string id) => InTonight(g, id, sittingOut) && !ClaimedTonight(g, id, null);
         // Candidates are only free players from nightfall who are not excluded; both the
         // player/anyone slots and the lone-lead fallback draw from this list.
         List<string> candidates = [.. playersAtNightfall.Where(Free).Where(id => !Excluded(g, id, ev.Except))];
@@ -113,8 +117,9 @@ public partial class GameService
 
     /// <summary>
     /// Opens the scene for pack event <paramref name="ev"/> with its cast <paramref name="who"/> and applies the event's effects.
+    /// Scenario people are resynced first when someone was brought in, which clears <paramref name="broughtIn"/>.
     /// </summary>
-    private void MonthlyPackEvent(GameState g, Brinobex.Game.Packs.PackEvent ev, List<string> who)
+    private void MonthlyPackEvent(GameState g, Brinobex.Game.Packs.PackEvent ev, List<string> who, ref bool broughtIn)
     {
         List<string> involved = [.. ev.Also.Select(h => Named(g, h, "meet")).OfType<NpcUser>().Where(u => !u.Left && !who.Contains(u.Id)).Select(u => u.Id).Distinct()];
         string FocusName(string id) => g.PlayerById(id)?.Name ?? g.Users.GetValueOrDefault(id)?.Name ?? "someone";

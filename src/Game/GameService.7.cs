@@ -28,7 +28,7 @@ public partial class GameService
                 ?? throw new InvalidOperationException("You don't have a goal right now.");
             system = Prompts.SystemNarrator(g.World);
             prompt = Prompts.GoalDiscussion(g, CurrentPlayer ?? throw new InvalidOperationException("Only players have goals."),
-                m, chat, message.Trim(), askExtra: false);
+                m, chat, message.Trim(), inner: false);
         }
         _askingAi = true;
         GoalChatResult result;
@@ -609,7 +609,7 @@ public partial class GameService
     private void EndDay(Player me)
     {
         me.ReadyForNight = true;
-        StartNight();
+        StartNight(false);
     }
 
     /// <summary>The player ends their day on demand (multiplayer: a world that stops waiting for stragglers).</summary>
@@ -631,7 +631,7 @@ public partial class GameService
         var yesterday = g.Day;
         // The public's verdicts on yesterday's buzz come first, before the new day's stirring.
         if (UnjudgedBuzz(g).Count > 0)
-            Enqueue("The public is making up its mind…", () => BuzzReviewAsync(), ex => _log.LogWarning(ex, "Buzz review failed"));
+            Enqueue("The public is making up its mind…", () => BuzzReviewAsync(default), ex => _log.LogWarning(ex, "Buzz review failed"));
         g.Night = false;
         // The dawn steps that follow see the new day number. Those that need the old one get it as
         // the yesterday argument.

@@ -94,6 +94,16 @@ public sealed class LevelRules
         return k;
     }
 
+    /// <summary>
+    /// Sets one of a person's stats to a pack's starting value, once: the person's key and the
+    /// stat are noted in the pack's StatsGiven, so later calls leave spends and level-ups alone.
+    /// </summary>
+    public static void SetStat(GameState g, IProgress p, string key, string stat, int value)
+    {
+        if (KindOf(stat) is not { } k || g.Pack?.StatsGiven.Add(key + "|" + Key(k)) != true) return;
+        p.Stats.Add(k, value - p.Stats.Get(k));
+    }
+
     /// <param name="g">
     /// The player's world; only scenarios that are not over are read. When
     /// none declares progression, the usual rules apply.

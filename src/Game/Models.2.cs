@@ -256,6 +256,7 @@ public class GroupMessage
     public int Day { get; set; }                          // the player's day for a message, an NPC's for any other member's — a member's queued line is held back until the reader's own day gets there
     public DateTime At { get; set; } = DateTime.UtcNow;   // kept for ordering the chat's lines
     public bool System { get; set; }                      // quiet lines: who joined, who left, moved on
+    public List<string> To { get; set; } = new();         // a whisper's members, the only ones meant to hear it; empty when said to the whole chat
     [System.Text.Json.Serialization.JsonIgnore]
     public string Said => Picture.Say(Text, Picture);
 }
@@ -267,6 +268,10 @@ public class DmThread
     public List<DirectMessage> Messages { get; set; } = new();
     public bool Unread { get; set; }
     public bool Typing { get; set; }                      // per-viewer "…" still open when Day 1 ran — resettled in ReconcileSeen
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int Day => Messages.Count > 0 ? Messages[^1].Day : 0;   // the day of its latest line; 0 while it has none
+    [System.Text.Json.Serialization.JsonIgnore]
+    public List<(bool FromPlayer, string Text)> Lines => Messages.Select(m => (m.FromPlayer, m.Said)).ToList();   // every line, oldest first: whether the player said it, and what was said
 }
 
 /// <summary>A notification: someone liked the player's post, or something else happened.</summary>
@@ -400,6 +405,8 @@ public class DayEvent
     /// PlayerResponse, even an NPC's.
     /// </summary>
     public string? ResponseOf(string id) => Shared ? TrailOf(id) : PlayerResponse;   // shared: that person's own trail; otherwise the player's words
+    public bool Involves(string id)                               // anyone the scene or plan names: its organizer, an invitee, a participant or someone it involved
+        => OrganizerId == id || Invites.Any(i => i.UserId == id) || ParticipantIds.Contains(id) || InvolvedUserIds.Contains(id);
     public string Story(Func<string, string> handle, bool rolls = true)     // the scene's rounds played, in order ("Round 1: … @x (word): '…'. What happened: …"); rolls:false leaves the dice words out
         => string.Concat(Past.Select((r, i) => $" Round {i + 1}: {r.Prompt} " + string.Concat(r.Intents.Select(kv => $"{(rolls && r.Rolls.TryGetValue(kv.Key, out var rv) ? "@" + handle(kv.Key) + " (" + rv.Word + ")" : "@" + handle(kv.Key))}: \"{kv.Value}\". ")) + $"What happened: {r.Happened}"));
     public string? OutcomeFor(string id)                          // shared: that participant's own happening, falling back to the scene's; otherwise the scene's

@@ -157,7 +157,7 @@ public static partial class Prompts
         var ownPosts = g.Posts.Where(p => p.AuthorId == ownerId && p.Day == day).TakeLast(PlacesListed).ToList();
         if (ownPosts.Count > 0) sb.AppendLine($"{cap} POSTED: " + string.Join(" | ", ownPosts.Select(p => $"\"{Clip(p.Said, 200)}\"{(p.ReplyToId is not null ? " (as a reply)" : "")}")));
         // Only posts by others that mention the owner that day count, and at most the last six.
-        var aboutThem = g.Posts.Where(p => p.AuthorId != ownerId && p.Day == day && p.MentionedIds.Contains(ownerId)).TakeLast(6).ToList();
+        var aboutThem = g.Posts.Where(p => p.AuthorId != ownerId && p.Day == day && NpcUser.Mentions(p.Text, handle)).TakeLast(6).ToList();
         if (aboutThem.Count > 0) sb.AppendLine($"OTHERS POSTED ABOUT {cap}: " + string.Join(" | ", aboutThem.Select(p => $"@{HandleOf(g, p.AuthorId)} \"{Clip(p.Said, 150)}\"")));
         // What the world's other main characters posted that day.
         var mains = g.MainCharacters.Where(u => u.Id != ownerId).Select(u => u.Id).ToHashSet();
@@ -165,7 +165,7 @@ public static partial class Prompts
         if (mainPosts.Count > 0) sb.AppendLine("OTHER MAIN CHARACTERS POSTED: " + string.Join(" | ", mainPosts.Select(p => $"@{HandleOf(g, p.AuthorId)} \"{Clip(p.Said, 160)}\"")));
         // DMs that day: a player's own threads, or each player's thread with a main character; the last ten lines of each.
         var dms = me is not null
-            ? me.Dms.Values.Where(t => t.Day == day).Select(t => (Other: t.Other, Lines: t.Lines))
+            ? me.Dms.Values.Where(t => t.Day == day).Select(t => (Other: t.UserId, Lines: t.Lines))
             : g.Players.Values.Where(p => p.Id != ownerId).Select(p => (Other: p.Id, Lines: p.Dms.TryGetValue(ownerId, out var t) && t.Day == day ? t.Lines.Select(l => (!l.Item1, l.Item2)).ToList() : new List<(bool, string)>()));
         foreach (var (other, lines) in dms.Where(t => t.Lines.Count > 0))
         {
@@ -175,13 +175,13 @@ public static partial class Prompts
             sb.AppendLine($"DMs BETWEEN @{handle} AND @{HandleOf(g, other)}: {Prefaced("dm", trail)}{trail}");
         }
         // Their private chats with the world's own main characters: who reached them, and what the owner said themselves.
-        foreach (var chat in CharacterDms.CharacterConversations(g, ownerId, null).Where(c => c.Lines.Any(l => l.Day == day)).TakeLast(4))
+        foreach (var chat in CharacterDms.CharacterConversations(g, ownerId, null).Where(c => c.Day == day).TakeLast(4))
         {
-            var trail = string.Join(" / ", chat.Lines.Select(l => $"@{(l.FromId == ownerId ? handle : HandleOf(g, l.FromId))}: {Clip(l.Text, 170)}"));
+            var trail = string.Join(" / ", chat.Lines.Select(l => $"@{(l.UserId == ownerId ? handle : HandleOf(g, l.UserId))}: {Clip(l.Text, 170)}"));
             sb.AppendLine($"PRIVATE CHAT @{HandleOf(g, chat.FromId)} -> @{HandleOf(g, chat.ToId)}: {Prefaced("chat", trail)}{trail}");
         }
         // Group chats they're in that had messages today (and the contents, so a week-long thread can move them)
-        foreach (var grp in g.Groups.Where(gr => gr.MemberIds.Contains(ownerId) && gr.Messages.Any(m => m.Day == day)))
+        foreach (var grp in g.Groups.Where(gr => gr.CurrentIds.Contains(ownerId) && gr.Messages.Any(m => m.Day == day)))
         {
             var trail = string.Join(" / ", grp.Messages.Where(m => m.Day == day).TakeLast(8).Select(m => $"@{HandleOf(g, m.AuthorId)}{(m.To.Count > 0 ? " (whispering to " + string.Join(", ", m.To.Select(t => "@" + HandleOf(g, t))) + ")" : "")}: {Clip(m.Text, 150)}"));
             sb.AppendLine($"IN THE GROUP \"{grp.Name}\": {Prefaced("group", "in \"" + grp.Name + "\": " + trail)}{trail}");
@@ -212,6 +212,13 @@ public static partial class Prompts
         // The quiet-day line appears only when nothing at all was appended. That includes the
         // circle and scenario blocks, so an empty result from those alone still yields it.
         return sb.Length == 0 ? $"A quiet day: {who} did nothing notable.\n" : sb.ToString();
+
+        // An item's evidence tag ("[E3] ") when the day is reviewed with an evidence sheet, else nothing.
+        string? Prefaced(string kind, string text) => ev?.Tag(kind, text);
+
+        // A line of what happened in the world, tagged as evidence kept behind the scenes: the
+        // chronicle holds more than the owner could have seen.
+        string Off99(string line) => ev?.Tag("event", line, behindTheScenes: true) + line;
     }
 
     /// <summary>The day-review prompt for one owner's milestone: progress on each objective, and its status.</summary>

@@ -9,6 +9,14 @@ public partial class GameService
     private void ApplyPromises(GameState g, IEnumerable<GenPromise> added, IEnumerable<GenPromiseUpdate> updates,
         NpcUser? onlyUser = null, IReadOnlyCollection<NpcUser>? allowed = null, Player? with = null)
     {
+        // The character whose list a promise goes in: within onlyUser and allowed when either is
+        // given, else anyone by handle.
+        NpcUser? Resolve(string handle) =>
+            onlyUser == null && allowed == null ? FindUser(g, handle) : ResolveFactSubject(onlyUser, allowed ?? [], handle);
+        // A side of a promise as it is kept: a clean handle, with "you" meaning the player in
+        // this exchange.
+        string PromiseSide(string handle) =>
+            with != null && CleanHandle(handle) == "you" ? with.Handle : CleanHandle(handle);
         var touched = new Dictionary<NpcUser, List<Promise>>();
         foreach (var d in updates ?? Enumerable.Empty<GenPromiseUpdate>())
         {
@@ -58,7 +66,7 @@ public partial class GameService
             var text = Prompts.Clip(Prompts.CleanGenerated(pr.Text), 200);
             if (text.Length < 4) continue;
             var u = Resolve(pr.Handle); if (u == null) continue;
-            var by = Side(pr.By); var to = Side(pr.To);
+            var by = PromiseSide(pr.By); var to = PromiseSide(pr.To);
             // An exact duplicate of an open promise between the same two sides is ignored. The
             // text comparison is case-sensitive.
             if (u.Promises.Any(x => x.By == by && x.To == to && x.Text == text && x.Status == "open")) continue;
@@ -107,7 +115,7 @@ public partial class GameService
                 var text = Prompts.Clip((ch.Text ?? "").Trim(), BioLength);
                 var op = (ch.Op ?? "").Trim().ToLowerInvariant();
                 // Index is 1-based against the snapshot taken before the batch.
-                var inRange = ch.Index is >= 1 and <= olds.Count;
+                var inRange = ch.Index >= 1 && ch.Index <= olds.Count;
                 if (op == "remove" && inRange) work[ch.Index - 1] = null;
                 else if (op == "update" && inRange && text.Length > 0) work[ch.Index - 1] = text;
                 else if (op is "add" or "update") { if (text.Length > 0) adds.Add(text); }
@@ -135,6 +143,13 @@ public partial class GameService
             }
         }
     }
+
+    /// <summary>Whose facts a change names: anyone by handle.</summary>
+    private static NpcUser? ResolveFactSubject(GameState g, string? who) => FindUser(g, who);
+
+    /// <summary>Whose facts a change names, among onlyUser and the allowed people only.</summary>
+    private static NpcUser? ResolveFactSubject(NpcUser? onlyUser, IReadOnlyCollection<NpcUser> allowed, string? who) =>
+        allowed.Prepend(onlyUser).OfType<NpcUser>().FirstOrDefault(u => SameHandle(u.Handle, who ?? ""));
 
     private static void RecordExchange(NpcUser u, string text)
     {
@@ -183,7 +198,7 @@ public partial class GameService
 
     // A non-player user posts as themselves. A post under a handle that belongs to a
     // player is dropped: the model put words in that person's mouth.
-    private Post? AddNpcPost(GameState g, GenPost gp, string? replyToId, DateTime? at = default)
+    private Post? AddNpcPost(GameState g, GenPost gp, string? replyToId = null, DateTime? at = default)
     {
         // This comparison goes through SameHandle, so it follows whatever matching rules that
         // method applies.
@@ -404,8 +419,10 @@ public partial class GameService
             if (g == null) return new();
             // Departed players and users are excluded. Sorting is stable, so tied counts keep
             // players ahead of users.
-            return g.Players.Values.Where(p => !p.Left).Select(p => new RankEntry { Name = p.Name, Handle = p.Handle, UserId = p.Id, PlayerId = p.Id, Followers = p.Followers, Bio = "(you)" })
-                .Concat(g.Users.Values.Where(u => !u.Left).Select(u => new RankEntry { Name = u.Name, Handle = u.Handle, UserId = u.Id, Followers = u.FollowerCount, Bio = u.Bio }))
+            // Change is today's: the count now against the one the day began with.
+            long Change(string id, long now) => now - g.FollowersAtDayStart.GetValueOrDefault(id, now);
+            return g.Players.Values.Where(p => !p.Left).Select(p => new RankEntry(p.Id, p.Handle, p.Name, p.AvatarSeed, p.Followers, Change(p.Id, p.Followers), true, false))
+                .Concat(g.Users.Values.Where(u => !u.Left).Select(u => new RankEntry(u.Id, u.Handle, u.Name, u.AvatarSeed, u.FollowerCount, Change(u.Id, u.FollowerCount), false, u.IsMain)))
                 .OrderByDescending(r => r.Followers).ToList();
         }
     }

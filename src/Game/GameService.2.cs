@@ -353,6 +353,17 @@ public partial class GameService
     if (call.Kind is not CallKind.Spread && (target == null || (tPlayer?.Left ?? tUser!.Left))) { call.Result = "they're gone: nobody had anyone to answer for"; return; }
     var targetHandle = tPlayer?.Handle ?? tUser?.Handle ?? "";
     var targetFollowers = tPlayer?.Followers ?? tUser?.FollowerCount ?? 0;
+    // What the turnout does to the target: their followers, and their name (reputation).
+    void TargetFollowers(long delta)
+    {
+      if (tPlayer != null) AddFollowers(tPlayer, delta);
+      else tUser!.FollowerCount = Math.Clamp(tUser.FollowerCount + delta, 0, CountLimit);
+    }
+    void TargetName(int delta)
+    {
+      if (tPlayer != null) tPlayer.Reputation = Math.Clamp(tPlayer.Reputation + delta, -100, MaxLevel);
+      else tUser!.Reputation = Math.Clamp(tUser.Reputation + delta, -100, MaxLevel);
+    }
     var verb = call.Kind switch
     {
       CallKind.Follow => $"to follow @{targetHandle}",

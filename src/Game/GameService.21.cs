@@ -162,7 +162,7 @@ public partial class GameService
         // Changes naming someone outside `allowed`, or a handle that resolves to no one, are
         // dropped; the rest are handled one person at a time.
         foreach (var group in changes.Where(c => c != null)
-                                     .Select(c => (Id: Prompts.HandleToId(g, c.Handle) is { } h && allowed.Contains(h) ? h : null, C: c))
+                                     .Select(c => (Id: IdForHandle(g, c.Handle) is { } h && allowed.Contains(h) ? h : null, C: c))
                                      .Where(x => x.Id != null)
                                      .GroupBy(x => x.Id!))
         {

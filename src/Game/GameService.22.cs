@@ -52,8 +52,8 @@ public partial class GameService
             return State?.JoinAttempts.Where(a => a.ById == id).Reverse().ToList() ?? new();
     }
 
-    /// The dice behind a join, rather than a shake of the game's general one: tests swap it in.
-    internal Func<double> JoinRoll { get; set; } = () => Rng.NextDouble();
+    /// The dice behind a join when a test swaps them in; unset, RollToJoin shakes the game's general one.
+    internal Func<double>? JoinRoll { get; set; }
 
     public bool IsAsking(string id)
     {
@@ -114,12 +114,12 @@ public partial class GameService
             // No asking in this game, or the circle's first member: they join straight away.
             if (g.Candidates.FirstOrDefault(x => x.Id == id) is { } asked)
             {
-                var added = AddMainCharacter(asked.Id, silent: false, byPlayer: null, true);
+                var added = AddMainCharacter(asked.Id, false, null, true);
                 return added == null ? null : new JoinAnswer(added.Name, true, "", added);
             }
             // Someone already a user is promoted instead; the answer uses the user record as it
             // stands after promotion.
-            return await PromoteToMainAsync(id, silent: true) && g.Users.TryGetValue(id, out var again)
+            return await PromoteToMainAsync(id, true) && g.Users.TryGetValue(id, out var again)
                 ? new JoinAnswer(again.Name, true, "", again) : null;
         }
         string name, prefix, ask;
@@ -186,8 +186,8 @@ public partial class GameService
         if (yes)
         {
             if (c != null)
-                joined = AddMainCharacter(c.Id, silent: false, byPlayer: me, false);
-            else if (await PromoteToMainAsync(u!.Id, silent: false)) joined = u;
+                joined = AddMainCharacter(c.Id, false, me, false);
+            else if (await PromoteToMainAsync(u!.Id, false)) joined = u;
             // A yes that couldn't actually be added is recorded as a no, so the cooldown and the
             // notice follow who really joined.
             yes = joined != null;
@@ -439,7 +439,7 @@ public partial class GameService
         {
             var verb = delta > 0 ? "praised my post in a repost" : "mocked my post in a repost";
             if (me != null) ChangeRelationship(me, author, delta, verb, true);
-            else ChangeOpinion(g, author, who: them!, delta, verb);
+            else ChangeOpinion(g, author, them!, delta, verb);
             Remember(author, $"Day {g.Day}: @{handle} {verb}: \"{Prompts.Clip(rc.Text, 100)}\"", 200);
         }
     }
@@ -548,7 +548,7 @@ public partial class GameService
             ct);
         var spec = ScenarioEngine.Normalize(ScenarioEngine.Clone(g));
         var report = await CheckScenarioAsync(spec, description, progress, ct);
-        return await FixScenarioAsync(spec, report, description, rounds: 1, maxRounds: 4, progress, ct);
+        return await FixScenarioAsync(spec, report, description, round: 1, maxRounds: 4, progress, ct);
     }
 
     /// Takes a draft that ran out of rounds and keeps checking and fixing it for up to four more,
@@ -567,6 +567,6 @@ public partial class GameService
         // Rounds pick up from the draft's count, at least 1; the limit gives four more rounds,
         // e.g. draft at round 4 runs to 7.
         var start = Math.Max(1, draft.Rounds);
-        return await FixScenarioAsync(spec, report, description, rounds: start, maxRounds: start + 4 - 1, progress, ct);
+        return await FixScenarioAsync(spec, report, description, round: start, maxRounds: start + 4 - 1, progress, ct);
     }
 }

@@ -216,7 +216,7 @@ public partial class GameService
     /// <summary>
     /// When no goal talk is set, worlds without victory use Full and racing worlds use AbandonOnly.
     /// </summary>
-    public static GoalTalk GoalTalkFor(WorldSetup s) => s.GoalTalk ?? (s.Victory == VictoryMode.None ? GoalTalk.Full : GoalTalk.AbandonOnly);
+    public static GoalTalk GoalTalkFor(WorldSetup s) => s.GoalTalk ?? (s.Victory == VictoryMode.Sandbox ? GoalTalk.Full : GoalTalk.AbandonOnly);
     public List<Standing> Standings()
     {
         lock (Sync)
@@ -296,6 +296,17 @@ public partial class GameService
         SaveQuietly();
         Notify();
     }
+    /// <summary>A site's host: dot-separated names of letters, digits and inner hyphens, ending in a
+    /// name of letters ("salvage.ponds").</summary>
+    private static readonly Regex HostRule = new(@"^(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z]{2,}$", RegexOptions.Compiled);
+    /// <summary>A page's path: "/" and then only what page names are made of.</summary>
+    private static readonly Regex PathRule = new(@"^/[\w.~%+\-/]*$", RegexOptions.Compiled);
+    /// <summary>A web address as people write it in a post ("harbourdaily.news/pier-fire",
+    /// "https://www.bubbleforum.to/x"): not part of a word, a handle or a tag, and never ending on
+    /// the sentence's full stop. It has no capturing groups, so it can sit inside a larger pattern.</summary>
+    public static readonly Regex WebAddressPattern = new(
+        @"(?<![\w@#./-])(?:https?://)?(?:www\.)?(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z]{2,}(?![\w-])(?:/[\w.~%+\-/]*[\w~%+\-/])?",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// Reads a web address into its tidy `host` + `/path` form, accepting "https://www.bubbleforum.to/x?y" as the same place as "bubbleforum.to/x".
     public static (string Host, string Path)? ParseWebAddress(string? raw)
     {
@@ -335,6 +346,11 @@ public partial class GameService
                 found.Add(address);
         return found;
     }
+    /// <summary>The web addresses shared in these posts that the character hasn't read yet: none of
+    /// their own, and none their memories already hold. Nothing while the world has no other websites.</summary>
+    internal static List<string> UnreadLinks(GameState g, NpcUser u, IEnumerable<Post> recent) =>
+        !g.OtherWebsites ? [] : recent.Where(p => p.AuthorId != u.Id).SelectMany(p => WebAddressesIn(p.Text)).Distinct()
+            .Where(a => !u.Memories.Any(m => m.Contains(a, StringComparison.OrdinalIgnoreCase))).ToList();
     public bool OtherWebsitesOn => State is { OtherWebsites: true };
     public WebPage? WebPageAt(string address)
     {

@@ -439,7 +439,7 @@ public partial class GameService
     private readonly List<string> _activeJobs = [];
     private readonly List<Job> _pending = [];                 // not yet begun
     private readonly HashSet<string> _runningKeys = [];       // where they are going: never two at one thing
-    private readonly Dictionary<string, (string State, DateTime At)> _loginKeys = [];
+    private readonly Dictionary<string, (string Id, DateTime Expires)> _loginKeys = [];
 
     internal TimeSpan AwayAfter { get; set; } = TimeSpan.FromMinutes(10);
     private readonly Dictionary<string, DateTime> _lastActive = [];

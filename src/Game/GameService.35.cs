@@ -149,7 +149,7 @@ namespace Brinobex.Game
                 // to clear.
                 group.Typing = false;
                 if (said.Count > 0)
-                    Chronicle(g, $"Privately, in the group chat \"{group.Name}\" ({string.Join(", ", group.CurrentIds.Select(id => g.UserById(id)?.Handle ?? id))}): {Prompts.Clip(string.Join(" / ", said), 220)}", null);
+                    Chronicle(g, $"Privately, in the group chat \"{group.Name}\" ({string.Join(", ", group.CurrentIds.Select(id => g.Users.GetValueOrDefault(id)?.Handle ?? id))}): {Prompts.Clip(string.Join(" / ", said), 220)}", null);
                 // The triggering player gains XP even when nobody replied.
                 if (triggeredBy != null && g.PlayerById(triggeredBy) is { } triggeringPlayer)
                     GainXp(triggeringPlayer, 0, 3, false);

@@ -310,6 +310,8 @@ public partial class GameService
                 .Where(p => p.ReplyToId == null || State.IsPlayer(p.AuthorId) || p.BoostedAt != null)   // other replies surface through their parents unless boosted
                 .OrderByDescending(FeedRank).Take(max).ToList();
     }
+    /// <summary>The most a post's popularity can move it up the feed.</summary>
+    private static readonly TimeSpan MaxFeedLift = TimeSpan.FromMinutes(30);
     /// <summary>
     /// Popular posts rank later in time than they were posted. Example: popularity 10 lifts a post
     /// by 30 minutes, never by more than MaxFeedLift.
@@ -403,6 +405,8 @@ public partial class GameService
 
     // A tag as it is compared: lower case, without # or spaces.
     public static string NormalizeTag(string tag) => Regex.Replace(tag ?? "", @"[#\s]", "").ToLowerInvariant();
+    /// <summary>Whether two tags are the same once normalized ("#Night Market" and "nightmarket").</summary>
+    private static bool SameTag(string a, string b) => NormalizeTag(a) == NormalizeTag(b);
     /// <summary>
     /// The negative lookahead keeps #cat from matching #cats. The tag is escaped, so symbols in it
     /// match literally.

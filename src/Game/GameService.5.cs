@@ -59,7 +59,7 @@ public partial class GameService
                     // Appends the tag when the text lacks it, so the post matches the tag search
                     // that triggered it.
                     if (!rx.IsMatch(x.Text)) x.Text = x.Text.TrimEnd() + " #" + t;
-                    AddNpcPost(g0, x, createdAt: times[i]);
+                    AddNpcPost(g0, x, null, times[i]);
                 }
                 // Only a successful pass marks the day; a failure leaves it unmarked so the next
                 // open tries again.
@@ -102,7 +102,7 @@ public partial class GameService
         var player = g.PlayerById(post.AuthorId);
         if (player is not null)
             return Prompts.ThreadReplies(g, post, player.Handle, player.Name, player.Bio,
-                false, needed, history, repostSubject, postByPlayer: true);
+                false, needed, history, repostSubject, authorIsPlayer: true);
         if (!g.Users.TryGetValue(post.AuthorId, out var author)) return null;
         return Prompts.ThreadReplies(g, post, author.Handle, author.Name, author.Bio,
             author.IsMain, needed, history, repostSubject);

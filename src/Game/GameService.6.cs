@@ -161,6 +161,21 @@ public partial class GameService
         });
     }
 
+    /// <summary>The circle mode whose characters keep taking turns in idle time: a full character
+    /// has turns of their own.</summary>
+    private const string CircleChatty = "full";
+    /// <summary>The circle mode of a helper, who never posts on their own before they have spoken.</summary>
+    private const string CircleQuiet = "ally";
+    /// <summary>How recently a main character must have posted (or been boosted) to keep taking turns
+    /// in idle time.</summary>
+    private static readonly TimeSpan MainChatterMarker = TimeSpan.FromDays(1);
+
+    /// <summary>Whether the AI is free for a background task: no machine holds its key yet.</summary>
+    private bool AiFor(string key)
+    {
+        lock (_leases) return !_leases.ContainsKey(key);
+    }
+
     /// <summary>The idleness task list: character turns, replies to the day's threads, buzz,
     /// trending tags, group replies and — while new work is allowed — fresh comments and side
     /// posts. Trimmed to what <paramref name="ep"/> can carry, then picked at random by weight.</summary>
@@ -169,35 +184,32 @@ public partial class GameService
         var tasks = new List<IdleTask>();
         // No turns while an event is pending, or while paused on autopilot.
         if (!AnyEventPending(g) && !(Paused && Autopilot(g)))
-            foreach (var c in g.MainCharacters.Where(u => u.CircleMode == CircleChatty || u.Building is { }
+            foreach (var c in g.MainCharacters.Where(u => u.CircleMode == CircleChatty || g.SchemeList.Any(s => s.Running && s.AgentId == u.Id)
                                     || g.Posts.Any(p => p.AuthorId == u.Id
-                                        && _now - (p.BoostedAt ?? p.CreatedAt) < MainChatterMarker)))
+                                        && DateTime.UtcNow - (p.BoostedAt ?? p.CreatedAt) < MainChatterMarker)))
             {
-                tasks.Add(new IdleTask("turn:" + c.Id, c.Name + " is up to something", 1, _ => PopulateWorldAsync(g, c.Id, false,
-                    c.CircleMode == CircleChatty
-                        ? $"{c.Name} is proud of their quiet end of the crowd — arrival notices, praise, public kindness in public, funny little observations. No substance, nothing about choosing. Turn flavour only."
-                        : null), Promised: true, WorkLoad.Hard));
+                tasks.Add(new IdleTask("turn:" + c.Id, c.Name + " is up to something", 1, ct => CharacterTurnAsync(c.Id, ct), Promised: true, WorkLoad.Hard));
             }
 
         // Only the single most recently posted or boosted post from the last 3 days gets a
         // promised reply task.
         var unwritten = g.Posts
-            .Where(p => _now - (p.BoostedAt ?? p.CreatedAt) < TimeSpan.FromDays(3))
+            .Where(p => DateTime.UtcNow - (p.BoostedAt ?? p.CreatedAt) < TimeSpan.FromDays(3))
             .OrderByDescending(p => p.BoostedAt ?? p.CreatedAt)
             .FirstOrDefault();
         if (unwritten != null)
             tasks.Add(new IdleTask("replies:" + unwritten.Id, $"People are replying to @{Prompts.HandleOf(g, unwritten.AuthorId)}'s post", 1,
-                _ => ReplyToPostAsync(unwritten.Id, Chatter: true, skipPrimer: true, cap: 20), Promised: true, WorkLoad.Normal));
+                ct => EnsureRepliesAsync(unwritten.Id, fromIdle: true, ct), Promised: true, WorkLoad.Normal));
 
         // Readers still making up their minds — top up the backlog a little at a time.
         if (UnjudgedBuzz(g).Count >= 8 && AiFor("buzz"))
-            tasks.Add(new IdleTask("buzz", "People are making up their minds", 1, _ => JudgeBuzzAsync(6, 20), Promised: true, WorkLoad.Light));
+            tasks.Add(new IdleTask("buzz", "People are making up their minds", 1, ct => BuzzReviewAsync(ct), Promised: true, WorkLoad.Light));
 
         // The first trending tag longer than one character that no post carries yet gets a post
         // written for it.
-        var tag = g.World.Trending.Select(NormalizeTag).FirstOrDefault(t => t.Length > 1 && !g.Posts.Any(p => p.Tags.Contains(t)));
+        var tag = g.World.Trending.Select(NormalizeTag).FirstOrDefault(t => t.Length > 1 && PostsWithTag(t).Count == 0);
         if (tag != null)
-            tasks.Add(new IdleTask("tag:" + tag, $"#{tag} is buzzing", 1, _ => TagPostAsync(tag), Promised: true, WorkLoad.Light));
+            tasks.Add(new IdleTask("tag:" + tag, $"#{tag} is buzzing", 1, ct => EnsureTagPostsAsync(tag, fromIdle: true, ct: ct), Promised: true, WorkLoad.Light));
 
         tasks.AddRange(GroupReplyTasks(g, AiFor));
 
@@ -206,16 +218,16 @@ public partial class GameService
             // Fresh comments go to one of the top five unanswered posts from the last 2 days,
             // ranked with retweets counted three times as much as likes.
             var fresh = g.Posts
-                .Where(p => _now - p.CreatedAt < TimeSpan.FromDays(2) && p.Replies == 0)
+                .Where(p => DateTime.UtcNow - p.CreatedAt < TimeSpan.FromDays(2) && !Descendants(g, p.Id).Any())
                 .OrderByDescending(p => p.Likes + p.Retweets * 3).Take(5).ToList();
             if (fresh.Count > 0)
             {
                 var target = fresh[_rng.Next(fresh.Count)];
                 tasks.Add(new IdleTask("replies:" + target.Id, $"New comments on @{Prompts.HandleOf(g, target.AuthorId)}'s post", 1,
-                    _ => ReplyToPostAsync(target.Id), false, WorkLoad.Normal));
+                    ct => EnsureRepliesAsync(target.Id, fromIdle: true, ct), false, WorkLoad.Normal));
             }
 
-            var postedToday = g.Posts.Where(p => p.CreatedAt.Date == _now.Date).Select(p => p.AuthorId).ToHashSet();
+            var postedToday = g.Posts.Where(p => p.CreatedAt.Date == DateTime.UtcNow.Date).Select(p => p.AuthorId).ToHashSet();
             var authors = g.Posts.Select(p => p.AuthorId).ToHashSet();
             // Someone who has posted before may post again only if they haven't posted today.
             // Someone who has never posted qualifies unless their circle mode is quiet.
@@ -338,7 +350,7 @@ public partial class GameService
                 PackRelationships(g);
                 // Pack newcomers arrive only when the bench is empty and someone needs them; the
                 // relationships are still refreshed on every call.
-                arrived = g.Candidates.Count == 0 && needed ? PackNewcomers(g) : [];
+                arrived = g.Candidates.Count == 0 && needed ? PackNewcomers(g, NewcomerBatch) : [];
                 if (arrived.Count > 0)
                     Broadcast(g, () => new Notice { Day = CurrentDay, Kind = NoticeKind.System,
                         Text = $"✨ {arrived.Count} new people have arrived in {g.World.Name}. Meet them on the Characters page." });
@@ -367,7 +379,7 @@ public partial class GameService
                 // This is checked again here because the bench may have been filled between
                 // queueing and running.
                 if (g.Candidates.Count > 0) return;
-                systemText = Prompts.SystemNarrator(g.World); prompt = Prompts.Newcomers(g, LocalPlayer(g));
+                systemText = Prompts.SystemNarrator(g.World); prompt = Prompts.Newcomers(g, LocalPlayer(g), NewcomerBatch);
             }
             var result = await _llm.ChatJsonAsync<NewcomersResult>(systemText, prompt);
             // A result that arrives after the world has been replaced is thrown away.
@@ -430,7 +442,7 @@ public partial class GameService
 
             var people = g.Users.Values
                 .Where(u => Hit(u.Handle) || Hit(u.Name) || Hit(u.Bio)
-                    || (u.Image is not null && u.Image.ToString().Contains(term, StringComparison.OrdinalIgnoreCase)))
+                    || AvatarLook.KindFor(g.Avatars, u.AvatarSeed, u.Name, u.Bio, !u.IsMain).ToString().Contains(term, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(u => u.IsMain && !u.Left)
                 // Golden featured before the rest.
                 .ThenByDescending(u => u.FeaturedTier == 3).ThenByDescending(u => u.FollowerCount).Take(StartingCast).ToList();
@@ -468,7 +480,7 @@ public partial class GameService
         lock (Sync)
         {
             systemText = "You are the friendly, knowledgeable help assistant inside a social-media game. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.";
-            prompt = Prompts.AiSearch(g, CurrentPlayer ?? throw new InvalidOperationException("Only players can ask."), question.Trim());
+            prompt = Prompts.AiSearch(g, CurrentPlayer ?? throw new InvalidOperationException("Only players can ask."), question.Trim(), false);
         }
         _askingAi = true;
         try

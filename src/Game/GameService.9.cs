@@ -444,7 +444,7 @@ public partial class GameService
             // An empty reply with no picture is shown as "..." so that a message is never blank.
             thread.Messages.Add(new DirectMessage { Day = CurrentDay, Text = text.Length > 0 || attached != null ? text : "...", Picture = attached });
             thread.Unread = true;
-            ApplyPromises(g, result.Promises, result.PromiseUpdates, resolveAuthor: user, resolvePost: null, payer: me);
+            ApplyPromises(g, result.Promises, result.PromiseUpdates, user, null, me);
 
             if (user.IsMain)
             {
@@ -543,7 +543,7 @@ public partial class GameService
             if (!string.IsNullOrWhiteSpace(result.Memory))
                 Remember(user, AboutPlayer(me, result.Memory), MaxJournal);
             ApplyFactChanges(g, result.FactChanges, user, null);
-            ApplyPromises(g, result.Promises, result.PromiseUpdates, resolveAuthor: user, resolvePost: null, payer: me);
+            ApplyPromises(g, result.Promises, result.PromiseUpdates, user, null, me);
             me.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Dm, UserId = user.Id,
                 Text = $"{user.Name} sent you a message about your post." });
         }

@@ -489,10 +489,10 @@ public partial class GameService
         GroupChange(groupId, (g, c, me) => AddToGroup(g, c, me.Id, memberId));
 
     public bool KickFromGroup(string groupId, string memberId) =>
-        GroupChange(groupId, (g, c, me) => RemoveFromGroup(g, c, me.Id, memberId, removedByOther: true));
+        GroupChange(groupId, (g, c, me) => RemoveFromGroup(g, c, me.Id, memberId, kicked: true));
 
     public bool LeaveGroup(string groupId) =>
-        GroupChange(groupId, (g, c, me) => RemoveFromGroup(g, c, me.Id, me.Id, removedByOther: false));
+        GroupChange(groupId, (g, c, me) => RemoveFromGroup(g, c, me.Id, me.Id, kicked: false));
 
     private bool GroupChange(string groupId, Func<GameState, GroupChat, Player, bool> change)
     {
@@ -558,7 +558,7 @@ public partial class GameService
         {
             var pid = me.Id;
             EnqueueFor(pid, "Waiting for the group to reply",
-                () => RunGroupCharactersAsync(g.Id, groupId, pid),
+                () => RunGroupTurnAsync(groupId, pid, default),
                 _ => { lock (Sync) State.Groups.FirstOrDefault(c => c.Id == groupId)?.Typing = false; SaveQuietly(); Notify(); });
         }
         AfterAction(me);

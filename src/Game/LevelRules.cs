@@ -60,6 +60,17 @@ public sealed class LevelRules
     public string Describe(StatKind k) => _descriptions[(int)k];
 
     /// <summary>
+    /// What the stat stands for in a moment: the given usual sense, or this world's own description
+    /// where a scenario gave one; withAdds also says what it adds in play (PlayerStats.Describe).
+    /// </summary>
+    public string Means(StatKind k, string usual, bool withAdds = true)
+    {
+        var own = Describe(k);
+        var means = own != PlayerStats.Describe(k) ? own : usual;
+        return withAdds ? means + "; in play: " + PlayerStats.Describe(k).TrimEnd('.') : means;
+    }
+
+    /// <summary>
     /// The stat's key, with its local name added when it is renamed -
     /// "strength (called appetite here)".
     /// </summary>

@@ -100,6 +100,26 @@ public class NpcUser : IOpinions
     public static bool Mentions(string text, string handle) =>
         handle.Length > 0 && text.Contains("@" + handle, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>Whether the text names this person outright: their handle, with or without the @, or
+    /// their name.</summary>
+    public static bool IsSelf(string text, string name, string handle)
+    {
+        var t = text.Trim().TrimStart('@');
+        return t.Equals(handle, StringComparison.OrdinalIgnoreCase) || (name.Length > 0 && t.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Whether the text mentions this person: their @handle, or their name as a whole word.</summary>
+    public static bool Mentions(string text, string name, string handle) =>
+        Mentions(text, handle) || (name.Length > 0 && Regex.IsMatch(text, $@"\b{Regex.Escape(name.Trim())}\b", RegexOptions.IgnoreCase));
+
+    /// <summary>How far an account is featured, by its following: 1 from 1K followers, 2 from 10K,
+    /// 3 (golden) from 100K; 0 below.</summary>
+    public static int FeaturedTierOf(long followers) =>
+        followers >= 100_000 ? 3 : followers >= 10_000 ? 2 : followers >= 1_000 ? 1 : 0;
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int FeaturedTier => FeaturedTierOf(FollowerCount);
+
     public List<string> MemoriesAbout(string handle) =>
         Memories.Where(m => Mentions(m, handle)).ToList();
 

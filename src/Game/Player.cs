@@ -18,6 +18,10 @@ public class Player : IProgress, IOpinions
     public string AvatarSeed { get; set; } = Guid.NewGuid().ToString("N");
     public long Followers { get; set; } = 3;
 
+    /// <summary>How far the account is featured, by its following (see <see cref="NpcUser.FeaturedTierOf"/>).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int FeaturedTier => NpcUser.FeaturedTierOf(Followers);
+
     /// <summary>Prestige earned at public reputation events; it shows on your profile.</summary>
     public int Reputation { get; set; }
 

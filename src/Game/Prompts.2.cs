@@ -58,6 +58,10 @@ public static partial class Prompts
         return sb.ToString();
     }
 
+    /// <summary>How the crowd took a judged post, as a tag after its author (" [it went viral]"), or
+    /// nothing for a post not judged.</summary>
+    public static string FormatTag(Post p) => p.Appeal is { } a ? $" [{AppealWord(a)}]" : "";
+
     /// <summary>
     /// Buckets are checked top-down. For example 3 reads as "landed well", -1 and -2 read as "fell
     /// flat", and only -3 or lower reads as "backlash".
@@ -326,7 +330,7 @@ public static partial class Prompts
                 var memory = u.MemoriesAbout(author).LastOrDefault();
                 if (memory is not null)
                     parts.Add("remembers: " + Clip(memory, 120));
-                var chat = g.CharacterChats.LastOrDefault(c => c.Participants.Contains(u.Id) && c.Participants.Contains(authorId));
+                var chat = g.CharacterChats.LastOrDefault(c => c.FromId == u.Id && c.ToId == authorId || c.FromId == authorId && c.ToId == u.Id);
                 if (chat is not null)
                 {
                     parts.Add($"talked privately on day {chat.Day}");

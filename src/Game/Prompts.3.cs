@@ -95,11 +95,11 @@ public static partial class Prompts
             var thread = CharacterDms.CharacterThread(g, u.Id, other);
             // The thread is awaiting a reply when its last message came from this character; an
             // empty thread never counts as awaiting.
-            var awaiting = thread.Count > 0 && thread[^1].FromId == u.Id;
+            var awaiting = thread.Count > 0 && thread[^1].senderId == u.Id;
             // Private threads are capped in number, and each one shows only its latest messages.
             sb.AppendLine($"YOUR PRIVATE MESSAGES WITH @{HandleOf(g, other)}{(awaiting ? " (your last message is still unanswered: wait for their reply)" : "")}:");
             foreach (var m in thread.TakeLast(More(6)))
-                sb.AppendLine($"  day {m.Day} {(m.FromId == u.Id ? "you" : "@" + HandleOf(g, m.FromId))}: {Clip(m.Said, 140)}");
+                sb.AppendLine($"  day {m.day} {(m.senderId == u.Id ? "you" : "@" + HandleOf(g, m.senderId))}: {Clip(m.text, 140)}");
         }
         var gone = GoneFromBrinobex(g);
         if (gone.Count > 0) sb.AppendLine("GONE FROM BRINOBEX (they can't be messaged or invited any more): " + string.Join(", ", gone));
@@ -128,11 +128,10 @@ public static partial class Prompts
         // What they remember from their own life that the crowd saw and then mostly forgot: the timeline's
         // old news. The memory is personal; the crowd forgets fast.
         {
-            // This text gathers the character's own posts in the recent list and each player's
-            // ReadText, and it goes to RecallBlock together with the timeline filter of posts at
-            // or below Engagement.ForgottenBelow.
-            var sendingNow = string.Join(" ", recent.Where(p => p.AuthorId == u.Id).Select(p => p.Said).Concat(g.Players.Values.Select(p => p.ReadText)));
-            sb.Append(CharacterHistory.RecallBlock(g, u, sendingNow, More(4), p => p.InterestAfter <= Engagement.ForgottenBelow, null));
+            // This text gathers the character's own posts and the players' posts in the recent
+            // list, and it goes to RecallBlock with only the timeline's entries (posts) kept.
+            var sendingNow = string.Join(" ", recent.Where(p => p.AuthorId == u.Id || g.IsPlayer(p.AuthorId)).Select(p => p.Said));
+            sb.Append(CharacterHistory.RecallBlock(g, u, sendingNow, More(4), e => e.Source != "post", null));
         }
         if (oldPosts.Count > 0)
         {
@@ -141,7 +140,7 @@ public static partial class Prompts
                 sb.AppendLine($"  {i + 1}. @{HandleOf(g, oldPosts[i].AuthorId)} on day {oldPosts[i].Day}{PostAt(g, oldPosts[i], " (at {0})")} ({oldPosts[i].Likes:N0} likes): {Clip(oldPosts[i].Said, 160)}");
         }
         // Only the first plan that lists this character as a guest is mentioned.
-        var myPlans = g.CharacterPlans.FirstOrDefault(p => p.Guests.Contains(u.Id));
+        var myPlans = g.CharacterPlans.FirstOrDefault(p => p.Invites.Any(i => i.UserId == u.Id));
         if (myPlans != null) sb.AppendLine($"YOU ALREADY MADE PLANS FOR TONIGHT: \"{myPlans.Topic}\".");
         if (groups.Count > 0)
         {

@@ -163,7 +163,7 @@ public static partial class Prompts
         // Players and NPCs that have not left share one board ordered by follower count. Players
         // use Followers and NPCs use FollowerCount.
         var board = g.Players.Values.Select(p => (p.Id, p.Handle, p.Followers))
-            .Concat(g.Users.Values.Where(x => !x.Left).Select(x => (x.Id, x.Handle, x.FollowerCount)))
+            .Concat(g.Users.Values.Where(x => !x.Left).Select(x => (x.Id, x.Handle, Followers: x.FollowerCount)))
             .OrderByDescending(x => x.Followers).ToList();
         // FindIndex returns -1 when selfId is not on the board, so rank is then 0. Otherwise rank
         // is 1-based; for example, index 2 gives #3.

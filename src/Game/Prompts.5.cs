@@ -131,6 +131,10 @@ public static partial class Prompts
         var m = g.ActiveMilestoneOf(ownerId);
         foreach (var u in g.CircleOf(ownerId))
         {
+            // A private conversation of theirs: who with, and what was said.
+            string CircleConversationLine(CharacterChat c) =>
+                $"talked privately with @{HandleOf(g, c.FromId == u.Id ? c.ToId : c.FromId)}: " +
+                Clip(string.Join(" / ", c.Lines.Select(l => $"@{HandleOf(g, l.UserId)}: {l.Text}")), 200);
             var lines = new List<string>();
             lines.AddRange(g.Posts.Where(p => p.Day == day && p.AuthorId == u.Id).TakeLast(4)
                 .Select(p => "posted \"" + Clip(p.Said, 150) + "\""));

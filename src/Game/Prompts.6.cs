@@ -19,16 +19,16 @@ public static partial class Prompts
         // Only the trailing run of lines since @from's last message, oldest first; it is empty
         // when @from sent the newest line, and it seeds the recall search.
         var recent = string.Join(" ", thread.AsEnumerable().Reverse()
-            .TakeWhile(m => m.Sender != from.Id).Select(m => m.Said).Reverse());
+            .TakeWhile(m => m.senderId != from.Id).Select(m => m.text).Reverse());
         // Recall and lookup skip chat entries whose text already appears in the shown
         // conversation, so the model never sees the same line twice; the match is on exact text,
         // so an earlier identical line elsewhere is skipped too.
-        var shownLines = conversation.Select(m => m.Said).ToHashSet();
+        var shownLines = conversation.Select(m => m.text).ToHashSet();
         b.Append(CharacterHistory.RecallBlock(g, u, recent, 5,
-            e => e.Content is not CharacterChat c || !shownLines.Contains(c.Said)));
+            e => !e.Source.StartsWith("chat:") || !shownLines.Any(line => e.Text.EndsWith(": " + line))));
         if (lookupQuery is not null)
             b.Append(CharacterHistory.LookupBlock(g, u, lookupQuery, "YOU",
-                e => e.Content is not CharacterChat c || !shownLines.Contains(c.Said)));
+                e => !e.Source.StartsWith("chat:") || !shownLines.Any(line => e.Text.EndsWith(": " + line))));
         b.AppendLine($"YOUR PRIVATE MESSAGES WITH @{from.Handle} ({from.Name}):");
         foreach (var (sender, said, day) in conversation)
             b.AppendLine($"  day {day} {(sender == u.Id ? "you" : "@" + from.Handle)}: {said}");
@@ -60,11 +60,11 @@ public static partial class Prompts
                      "empty. promiseUpdates: commitments from a character's numbered list that this exchange settled: " +
                      "handle, number, status (\"kept\", \"broken\" or \"cancelled\"). Usually empty. (Use your own " +
                      "handle, " + u.Handle + ", as handle.)");
-        var lastChat = g.CharacterChats.LastOrDefault(c => c.CharacterId == u.Id && c.PlayerId == from.Id);
+        var lastChat = g.CharacterChats.LastOrDefault(c => c.ToId == u.Id && c.FromId == from.Id);
         // The help decision is stated only when @from has the last word, since the model is asked
         // to answer it; an empty conversation or a last line by this character leaves it out.
         if (lastChat?.HelpAnswer is { } helpAnswer
-            && conversation.Count > 0 && conversation[^1].Sender == from.Id)
+            && conversation.Count > 0 && conversation[^1].senderId == from.Id)
             b.AppendLine($"THEIR LAST MESSAGE ASKS FOR YOUR HELP with something they're working toward: " +
                          $"\"{Clip(lastChat.HelpObjective, 200)}\". " +
                          (helpAnswer
@@ -74,10 +74,10 @@ public static partial class Prompts
                          " Answer them (reply must not be empty), and don't change the decision.");
         // Same rule as the help decision: the join answer is only put to the model when @from
         // spoke last.
-        if (g.CharacterChats.LastOrDefault(c => c.CharacterId == u.Id && c.PlayerId == from.Id) is { JoinAnswer: { } joinAnswer }
-            && conversation.Count > 0 && conversation[^1].Sender == from.Id)
+        if (g.CharacterChats.LastOrDefault(c => c.ToId == u.Id && c.FromId == from.Id) is { JoinAnswer: { } joinAnswer }
+            && conversation.Count > 0 && conversation[^1].senderId == from.Id)
             b.AppendLine($"THEIR LAST MESSAGE ASKS YOU TO JOIN @{from.Handle}'S INNER CIRCLE. " +
-                         (g.JoinAttempts.LastOrDefault(a => a.CharacterId == u.Id && a.PlayerId == from.Id)?.Why is { Length: > 0 } why
+                         (g.JoinAttempts.LastOrDefault(a => a.ById == from.Id && a.Handle == u.Handle)?.Why is { Length: > 0 } why
                              ? $"HOW YOU SEE THEM: {why} " : "") +
                          (joinAnswer
                              ? "YOU'VE DECIDED: YES. You're in: say so in a way that fits who you are."
@@ -293,6 +293,8 @@ public static partial class Prompts
     public static string PlayerKnowledge(GameState g, Player me, bool inner)
     {
         var b = new StringBuilder();
+        // A main character as the player knows them: personality, storyline, feelings, memories.
+        void Profile(NpcUser u) => b.Append(MainCharacterLine(g, u, me.Id, me.Handle, "the player"));
         b.AppendLine($"WORLD: {g.World.Name} ({g.World.Theme}).").Append(WorldText(g.World));
         b.Append(WorldStateBlock(g)).Append(PlayerBlock(me, g)).Append(OtherPlayersBlock(g, me));
         if (g.ActiveMilestoneOf(me.Id) is { } curMilestone)
@@ -332,14 +334,17 @@ public static partial class Prompts
                 ? "PEOPLE WAITING IN THE WINGS (the host can bring them into the story from the Characters page): "
                 : "PEOPLE THE PLAYER CAN STILL MEET (Characters page): ") +
                 string.Join("; ", g.Candidates.Select(c => $"@{c.Handle} ({c.Name}): {Clip(c.Bio, 80)}")));
-        // People met outside the relationship table, capped at 15 and clipped to 60 chars each.
-        var others2 = g.Users.Values.Where(u => u.MetPlayer && !g.Relationships.ContainsKey(u.Id)).Take(15).ToList();
+        // The relationship table: the people who hold a standing with the player.
+        bool InTable(string id) => g.Users.TryGetValue(id, out var x) && x.Relationships.ContainsKey(me.Id);
+        // People met outside the relationship table (they follow the player), capped at 15 and
+        // clipped to 60 chars each.
+        var others2 = g.Users.Values.Where(u => u.Follows(me.Id) && !InTable(u.Id)).Take(15).ToList();
         if (others2.Count > 0)
             b.AppendLine("OTHER PEOPLE THE PLAYER HAS INTERACTED WITH: " +
                 string.Join("; ", others2.Select(u => $"@{u.Handle} ({u.Name}): {Clip(u.Bio, 60)}")));
         // Threads are sorted by their last message, so every listed thread must hold at least one
         // message; the 8 newest are shown with their last 4 lines.
-        var threads = me.Dms.Values.Where(t => g.Relationships.ContainsKey(t.UserId)).OrderByDescending(t => t.Messages[^1].At).Take(8).ToList();
+        var threads = me.Dms.Values.Where(t => InTable(t.UserId)).OrderByDescending(t => t.Messages[^1].At).Take(8).ToList();
         if (threads.Count > 0)
         {
             b.AppendLine("RECENT DMs WITH THE PLAYER:");
@@ -348,15 +353,15 @@ public static partial class Prompts
         }
         // The last 25 entries are taken before hidden ones are filtered, so the strict view can
         // show fewer than 25.
-        var chron = g.Chronicle.TakeLast(25).Where(c => inner || !c.Hidden).ToList();
+        var chron = g.Chronicle.TakeLast(25).Where(c => inner || !GameService.IsPrivate(c.Text)).ToList();
         if (chron.Count > 0)
             b.AppendLine("WHAT HAS HAPPENED (most recent last):\n" + string.Join("\n", chron.Select(c => $"- Day {c.Day}: {Clip(c.Text, 200)}")));
         if (me.Plan is { } plan)
             b.AppendLine($"THE PLAYER'S PLAN TONIGHT: {plan.Topic}");
         // Open invitations exclude plans the player has already attended.
-        var invitations = g.CharacterPlans.Where(e => e.Involves(me.Id) && !e.Resolved && !e.Attended.Contains(me.Id)).ToList();
+        var invitations = g.CharacterPlans.Where(e => e.Involves(me.Id) && !e.Resolved && !e.ParticipantIds.Contains(me.Id)).ToList();
         if (invitations.Count > 0)
-            b.AppendLine("INVITATIONS FOR TONIGHT: " + string.Join("; ", invitations.Select(e => $"\"{e.Title}\"" + (e.Place is { Length: > 0 } pl ? $" at {pl}" : ""))));
+            b.AppendLine("INVITATIONS FOR TONIGHT: " + string.Join("; ", invitations.Select(e => $"\"{e.Title}\"" + (g.Map?.Place(e.PlaceId)?.Name is { Length: > 0 } pl ? $" at {pl}" : ""))));
         // The player's recent posts and the main characters'.
         var mains = (g.Multiplayer && !g.NoCircles ? g.CircleOf(me.Id) : g.MainCharacters)
             .Select(u => u.Id).ToHashSet();

@@ -23,6 +23,9 @@ public static partial class Prompts
     public static string HandleOf(GameState g, string authorId) =>
         g.PlayerById(authorId) is {} p ? p.Handle : g.Users.TryGetValue(authorId, out var u) ? u.Handle : "unknown";
 
+    /// <summary>A handle as it is written in text: "@kai", whether or not it came with the @.</summary>
+    public static string Handle(string handle) => "@" + (handle ?? "").Trim().TrimStart('@');
+
     /// <summary>
     /// Turn a generated reply into its words. A reply that came back as structured JSON gives the
     /// words of the named speaker, or else the first words in it; a reply that ran on into printed

@@ -275,7 +275,7 @@ Stats: {LevelRules.Of(g).Line(p.Stats)} (higher stats mean people respond more f
         if (all.Count == 0) return g.NoCircles ? "MAIN CHARACTERS: none yet.\n" : "MAIN CHARACTERS following the player: none yet.\n";
         // In NoCircles games nobody counts as in the player's circle, so every main character is
         // listed once, under the general heading below.
-        var mine = g.NoCircles ? new List<NpcUser>() : all.Where(m => HoldsCircle(g, m, p)).ToList();
+        var mine = g.NoCircles ? new List<NpcUser>() : all.Where(m => m.CircleOf.Contains(p.Id)).ToList();
         var sb = new StringBuilder();
         if (!g.NoCircles) sb.AppendLine(mine.Count == 0 ? (g.Multiplayer ? "THE PLAYER'S CIRCLE: nobody yet." : "MAIN CHARACTERS following the player: none yet.") : (g.Multiplayer ? "THE PLAYER'S CIRCLE (main characters who know the player personally):" : "MAIN CHARACTERS who follow the player (they know the player personally):"));
         foreach (var m in mine) sb.Append(MainCharacterLine(g, m, p.Id, p.Handle, "the player"));

@@ -330,7 +330,7 @@ public partial class GameService
             if (s != null) { s.JoinCode = conf.JoinCode; s.Multiplayer = true; }
             _log.LogInformation("Dedicated server: carrying on with {World}", State?.World.Name);
         }
-        if (runLoop) _ = Task.Run(DedicatedLoop);
+        if (runLoop) _ = Task.Run(DedicatedLoopAsync);
     }
 
     public void SaveServer(ServerConfig c)
@@ -395,6 +395,11 @@ public partial class GameService
     private async Task Build(bool wait)
     {
         _forceNext = false;
+        // The rotation entry being made, to tell afterwards whether it was taken out meanwhile:
+        // NextSetup hands back a copy.
+        WorldSetup? entry;
+        lock (Sync) entry = Server!.Rotation.Count == 0 ? null
+            : Server.Rotation[Server.Mode == ServerMode.Sandbox ? 0 : Server.Next % Server.Rotation.Count];
         var setup = NextSetup();
         ServerStatus = $"Building the next world{(setup.PackId is { Length: > 0 } ? "" : ": " + Prompts.Clip(setup.Theme, 80))}…";
         Notify();
@@ -407,17 +412,17 @@ public partial class GameService
                 {
                     // The setup was removed from the rotation during the build, so the new world
                     // is thrown away and not shown.
-                    if (!Server!.Rotation.Contains(setup)) { _saves.Delete(s.Id); return; }
+                    if (entry != null && !Server!.Rotation.Contains(entry)) { _saves.Delete(s.Id); return; }
                     State = s;
                     ServerStatus = null;
                     // Finishing people's turns alone while they are away achieves nothing.
-                    Paused = s.Victory.DaysToPlay > 1;
+                    Paused = s.Victory.Racing;
                     AutopilotNote = null;
                     _autopilotFailures = 0;
                     _firstReadyAt = null;
                     s.JoinCode = Server!.JoinCode;
                     s.Lobby = true;
-                    s.LobbyChat.Add(new LobbyMessage { Text = (string.IsNullOrWhiteSpace(s.HostSetupNote) ? $"{s.World.Name} is ready. " : s.HostSetupNote!.Trim() + " ") + "Choose who you play." });
+                    s.LobbyChat.Add(new LobbyMessage { Text = $"{s.World.Name} is ready. Choose who you play." });
                     ApplyServerWaits(s);
                     Server.CurrentWorldId = s.Id;
                     _serverStore?.Save(Server);
@@ -436,6 +441,19 @@ public partial class GameService
         if (wait) await _building;
     }
 
+    /// <summary>Makes a dedicated server's next world from its setup, with nobody at the keyboard,
+    /// and saves it.</summary>
+    private async Task<GameState> BuildWorldAsync(WorldSetup setup)
+    {
+        var s = await GenerateWorldAsync(setup,
+            new Progress<string>(step => _log.LogInformation("Dedicated server: {Step}", step)), CancellationToken.None, null);
+        _saves.Save(s);
+        return s;
+    }
+
+    /// <summary>How often the dedicated server looks at its lobby and its world.</summary>
+    internal TimeSpan DedicatedTick { get; set; } = TimeSpan.FromSeconds(1);
+
     /// <summary>The next world to make, from the rotation.</summary>
     internal WorldSetup NextSetup()
     {
@@ -443,8 +461,8 @@ public partial class GameService
         WorldSetup setup;
         lock (Sync)
         {
-            // In Random mode this always takes the first entry, and Next does not move.
-            setup = server.Rotation.Count == 0 ? new WorldSetup() : CopySetup(server.Rotation[server.Mode == ServerMode.Random ? 0 : server.Next % server.Rotation.Count]);
+            // In Sandbox mode this always takes the first entry, and Next does not move.
+            setup = server.Rotation.Count == 0 ? new WorldSetup() : CopySetup(server.Rotation[server.Mode == ServerMode.Sandbox ? 0 : server.Next % server.Rotation.Count]);
             // Only Rotation mode moves forward, wrapping around at the end of the list.
             if (server.Mode == ServerMode.Rotation && server.Rotation.Count > 0) server.Next = (server.Next + 1) % server.Rotation.Count;
             _serverStore?.Save(server);
@@ -457,7 +475,7 @@ public partial class GameService
         setup.PlayerName = setup.PlayerHandle = setup.PlayerBio = setup.PlayerAppearance = "";
         setup.PlayAs = null;
         // In this mode the world never ends.
-        if (server.Mode == ServerMode.Random) setup.Victory = VictoryMode.Sandbox;
+        if (server.Mode == ServerMode.Sandbox) setup.Victory = VictoryMode.Sandbox;
         if (server.WaitForAll is { } wa) setup.WaitForAll = wa;
         if (server.WaitForCharacters is { } wc) setup.WaitForCharacters = wc;
         // A setup with no start date begins today.
@@ -575,6 +593,16 @@ public partial class GameService
             .Where(x => x.s > 0).OrderByDescending(x => x.s).ThenByDescending(x => x.u.FollowerCount)
             .Take(max).Select(x => x.u).ToList();
     }
+
+    /// <summary>Someone a character won't ask in: already in its circle, leading it, or someone who
+    /// dislikes it.</summary>
+    private static bool NotInterested(NpcUser leader, NpcUser u)
+        => u.CircleOf.Contains(leader.Id) || leader.CircleOf.Contains(u.Id) || u.RelationshipWith(leader.Id) <= -25;
+
+    /// <summary>How well a character can approach someone it has no dealings with: its Charisma's
+    /// night bonus, and one more when it already thinks well of them.</summary>
+    private static int RecruiterSkill(NpcUser leader, string id)
+        => NightBonus(StatsFor(leader), StatKind.Charisma) + (leader.RelationshipWith(id) > 0 ? 1 : 0);
 
     /// <summary>Days until a character who turned this person down may be asked again.</summary>
     internal static int CharacterJoinCooldown(GameState g, NpcUser leader, string id)

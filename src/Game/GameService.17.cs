@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
 
 namespace Brinobex.Game;
 
@@ -52,6 +53,33 @@ public partial class GameService
         void Stage(DayEvent plan, string organizerId) =>
             TryStagePlan(g, plan, organizerId, sittingOut, busy);
     }
+
+    /// <summary>
+    /// Stages one plan as tonight's scene: its organizer and whoever accepted, if they are in
+    /// tonight and not at another plan already. Accepted guests who aren't main characters are
+    /// there too, as bystanders. False when the organizer can't be there.
+    /// </summary>
+    private static bool TryStagePlan(GameState g, DayEvent plan, string organizerId, ISet<string> sittingOut, HashSet<string> busy)
+    {
+        if (busy.Contains(organizerId) || !InTonight(g, organizerId, sittingOut)) return false;
+        var going = plan.Invites.Where(i => i.Accepted == true).Select(i => i.UserId).Prepend(organizerId).Distinct().ToList();
+        var people = going.Where(id => !busy.Contains(id) && InTonight(g, id, sittingOut)).ToList();
+        busy.UnionWith(people);
+        g.Scenes.Add(new DayEvent
+        {
+            Planned = true, Shared = true, Day = g.Day, OrganizerId = organizerId,
+            Topic = plan.Topic, Title = plan.Title, PlaceId = plan.PlaceId, Rounds = plan.Rounds,
+            Invites = plan.Invites.ToList(), ParticipantIds = people,
+            InvolvedUserIds = going.Where(id => g.Users.GetValueOrDefault(id) is { IsMain: false, Left: false }).ToList(),
+        });
+        return true;
+    }
+
+    /// <summary>The people a scene's topic or text names by @handle who aren't in it.</summary>
+    private static List<string> ExternalHandlesIn(GameState g, DayEvent s) =>
+        Regex.Matches($"{s.Topic} {s.Description}", @"@(\w+)").Select(m => m.Groups[1].Value)
+            .Where(h => IdForHandle(g, h) is { } id && !s.ParticipantIds.Contains(id) && !s.InvolvedUserIds.Contains(id))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>
     /// Queues the generation of the night's events (one model call covers all of them); if it

@@ -53,7 +53,11 @@ public partial class GameService
     /// <summary>
     /// A piece of work queued for a game, with what to do when it fails.
     /// </summary>
-    private record Job(string Label, string GameId, Func<Task> Run, Action<Exception> OnFail, string Key, string PlayerId);
+    private record Job(string Label, string GameId, Func<Task> Run, Action<Exception> OnFail, string Key, string PlayerId)
+    {
+        /// <summary>Work a player asked for, and is waiting on; the world's own work is background.</summary>
+        public bool Foreground => PlayerId != null;
+    }
 
     /// <summary>
     /// Work run when the game thread is idle.

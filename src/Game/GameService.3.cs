@@ -86,6 +86,10 @@ public partial class GameService
 
     private static IProgress StatsFor(NpcUser u) => u.IsMain ? ProgressOf(u) : NoProgress;
 
+    /// <summary>A side character's standing: level 1, every stat at 1. Fresh each time, so nothing
+    /// done to it sticks to anyone.</summary>
+    private static IProgress NoProgress => new CharacterProgress();
+
     private static double CharMult(NpcUser u, StatKind k, double per)
         => StatMult(StatsFor(u), StatsFor(u).Stats.Get(k), per);
 
@@ -379,6 +383,9 @@ public partial class GameService
 
     private static string Who(GameState g, Player p) => g.Multiplayer ? "@" + p.Handle : "The player";
 
+    /// <summary>Who is acting, per async flow: set by <see cref="ActAs"/>, put back by its scope.</summary>
+    private static readonly AsyncLocal<Acting?> _acting = new();
+
     // Whoever is acting right now; the host when nobody is
     public string PlayerId => _acting.Value is not { } a
         ? State?.HostId ?? ""
@@ -511,9 +518,9 @@ public partial class GameService
         _settings = settings;
         _pool = pool;
         _log = log;
-        _ = Task.Run(IdleLoop);
+        _ = Task.Run(RunIdleLoopAsync);
         _ = Task.Run(WorkerLoop);
-        _ = Task.Run(AutopilotLoop);
+        _ = Task.Run(AutopilotLoopAsync);
         // A helper arriving might mean somebody can work for someone now; one
         // leaving may mean somebody is waiting for a machine that just went away
         _pool.Changed += () => _jobs.Writer.TryWrite(null);

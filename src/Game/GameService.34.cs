@@ -31,9 +31,9 @@ if (offer.Candidate != null) g.Candidates.Add(offer.Candidate);
 NpcUser? npc = null;
 if (offer.Candidate != null)
 {
-npc = AddMainCharacter(offer.Candidate.Id, cost: false, invitedBy: null, force: true);
+npc = AddMainCharacter(offer.Candidate.Id, false, null, true);
 }
-else if (await PromoteToMainAsync(offer.UserId, cost: true))
+else if (await PromoteToMainAsync(offer.UserId, true))
 {
 // Re-read under the lock, because the world may have changed during the await.
 lock (Sync) npc = State?.Users.GetValueOrDefault(offer.UserId);
@@ -89,7 +89,7 @@ newest = unjudged.Max(p => p.CreatedAt);
 authorIds = unjudged.Select(p => p.AuthorId).ToHashSet();
 system = Prompts.SystemNarrator(turn.World);
 user = Prompts.BuzzReview(turn, unjudged,
-BuzzSubjects(turn).Select(s => (s.name, s.detail)).ToList());
+BuzzSubjects(turn).Select(s => (s.Handle, s.Name)).ToList());
 }
 var judged = await _llm.ChatJsonAsync<BuzzReviewResult>(system, user, ct);
 // A new world, or a stopping game, makes the result stale: discard it quietly.
@@ -161,6 +161,17 @@ if (moved && sway is { } s1 && id != null) OthersSwayed(turn, s1.Id, id, impact2
 SaveQuietly();
 Notify();
 }
+    /// <summary>Whether this player won the world: the winner, or on the scenario team that won it.</summary>
+    public bool IsWinner(string? playerId)
+    {
+        lock (Sync)
+        {
+            if (playerId is null || State is not { Victory.WinnerId: { } winner } g) return false;
+            return winner == playerId || winner.StartsWith("team:")
+                && g.Scenarios.Any(r => ScenarioRun.TeamOf(r.RoleOf(playerId)) == winner["team:".Length..]);
+        }
+    }
+
     async Task DedicatedLoopAsync()
     {
         while (true)
@@ -214,7 +225,7 @@ Notify();
         }
         if (g.Lobby)
         {
-            var people = g.Players.Values.Count(p => p.HasAChoice && p.Characters.Count > 0);
+            var people = g.Players.Values.Count(p => g.LobbyReady.Contains(p.Id));
             // The countdown runs from when the first player chose who they play.
             if (people > 0) _firstReadyAt ??= DateTime.UtcNow; else _firstReadyAt = null;
             // A MinPlayers of 0 still needs one player to be ready. With no AI available, autoDeal

@@ -117,7 +117,7 @@ public partial class GameService
                             if (!post.Pending) SettleCall(g, post, post.Appeal ?? 0);
                         }
                         foreach (var mentioned in g.Players.Values.Where(p => post.Text.Contains("@" + p.Handle, StringComparison.OrdinalIgnoreCase)))
-                            mentioned.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Reply, PostId = post.Id, UserId = userId, Text = $"{who.Name} mentioned you: " + Prompts.Clip(post.Text) });
+                            mentioned.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Reply, PostId = post.Id, UserId = userId, Text = $"{who.Name} mentioned you: " + Prompts.Clip(post.Text, 90) });
                         break;
                     }
                 // PostNumber is one-based and checked against the posts this prompt showed, so an
@@ -129,7 +129,7 @@ public partial class GameService
                         InteractedWithOld(g, target, who.Id, who.FollowerCount, OldReplyChance);
                         var author = g.PlayerById(target.AuthorId);
                         if (author == null) break;
-                        author.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Reply, PostId = target.Id, UserId = userId, Text = $"@{who.Handle} replied: " + Prompts.Clip(post.Text) });
+                        author.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Reply, PostId = target.Id, UserId = userId, Text = $"@{who.Handle} replied: " + Prompts.Clip(post.Text, 90) });
                         RecordExchange(who, $"Day {g.Day}: @{author.Handle} posted \"{Prompts.Clip(target.Said, 140)}\"; you replied \"{Prompts.Clip(post.Said, 140)}\"");
                         break;
                     }
@@ -152,7 +152,7 @@ public partial class GameService
                         // The old post's author is skipped here since Resurface already sends that
                         // player a notice.
                         foreach (var mentioned in g.Players.Values.Where(p => p.Id != old.AuthorId && post.Text.Contains("@" + p.Handle, StringComparison.OrdinalIgnoreCase)))
-                            mentioned.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Reply, PostId = post.Id, UserId = userId, Text = $"{who.Name} mentioned you: " + Prompts.Clip(post.Text) });
+                            mentioned.Notices.Add(new Notice { Day = CurrentDay, Kind = NoticeKind.Reply, PostId = post.Id, UserId = userId, Text = $"{who.Name} mentioned you: " + Prompts.Clip(post.Text, 90) });
                         break;
                     }
                 case "dm_player" when text.Length > 0 && me != null:
@@ -276,10 +276,39 @@ public partial class GameService
                 var promo = DampGain(Math.Max(PromoterDailyBase, who.FollowerCount * 0.04) * CharMult(who, StatKind.Influence, 0.10) * Jitter(), who.FollowerCount);
                 // Follower counts never go above CountLimit.
                 who.FollowerCount = Math.Min(CountLimit, who.FollowerCount + promo);
-                CharacterXp(g, who, promo);
+                CharacterXp(g, who, promo, 0);
             }
 
             ApplyPromises(g, null, r.PromiseUpdates, who);
+        }
+    }
+
+    /// <summary>
+    /// Builds a character's turn prompt, under the lock, and fills in what the answer's numbers
+    /// point at: the posts shown, the old posts, the plans ahead it may call off, the free scenario
+    /// moves it weighs for the first time and its group chats. The lists are emptied first, so a
+    /// turn prompted twice (the scenario decision, then the turn) numbers from the last prompt.
+    /// </summary>
+    private void PrepareTurnPrompt(GameState g, NpcUser u, out string system, out string prompt, List<Post> recent,
+        List<Post> oldPosts, List<DayEvent> plansShown, List<string> freshMoves, List<GroupChat> groups, bool deciding)
+    {
+        lock (Sync)
+        {
+            recent.Clear(); oldPosts.Clear(); plansShown.Clear(); freshMoves.Clear(); groups.Clear();
+            // People talking to them or about them come first, then a spread of the rest of the
+            // timeline, popular posts more likely.
+            var mine = g.Posts.Where(p => p.AuthorId == u.Id).Select(p => p.Id).ToHashSet();
+            var pool = g.Posts.Where(p => !p.IsSystem && p.RetweetOfId == null && p.AuthorId != u.Id).TakeLast(60).ToList();
+            var toThem = pool.Where(p => NpcUser.Mentions(p.Text, u.Handle) || p.ReplyToId is { } r && mine.Contains(r)).TakeLast(4).ToList();
+            recent.AddRange(toThem.Concat(Prompts.Memorable(pool.Except(toThem), 8 - toThem.Count)));
+            oldPosts.AddRange(OldHits(g, 3));
+            plansShown.AddRange(CharacterPlansAheadOf(g, u.Id));
+            freshMoves.AddRange(Prompts.NewFreeMoveIds(g, u.Id));
+            groups.AddRange(Prompts.CharacterGroups(g, u));
+            system = Prompts.SystemNarrator(g.World);
+            prompt = Prompts.CharacterTurn(g, TurnPlayer(g, u), u, recent, !HasPlansTonight(g, u.Id) && !AnyEventPending(g),
+                TurnsLeft(g, u), groups, oldPosts, CharactersPostPictures, MovesLeftToday(g, u), PlanTonightOf(g, u.Id),
+                Recruitable(g, u), FreeCircleSlotsLeft(g, u), NewFacesFor(g, u), deciding);
         }
     }
 
@@ -309,7 +338,7 @@ public partial class GameService
         old.BoostedByPlayers.Clear();
         old.RetweetedByPlayers.Clear();
         // Each further wave reaches a smaller audience.
-        var gained = Boost(g, old, SafeCount(audience / (double)old.Waves), spread: 2);
+        var gained = Boost(g, old, SafeCount(audience / (double)old.Waves), null, minReplies: 2);
         var who = byUserId == null ? null : g.PlayerById(byUserId)?.Handle ?? g.Users.GetValueOrDefault(byUserId)?.Handle;
         var whoName = byUserId == null ? null : g.PlayerById(byUserId)?.Name ?? g.Users.GetValueOrDefault(byUserId)?.Name;
 
@@ -381,7 +410,7 @@ public partial class GameService
         if (u.IsMain) ScenarioPosted(g, u.Id, post.Text);
         var gained = DampGain((post.Likes * (u.IsMain ? 0.15 : 0.05) + post.Retweets * (u.IsMain ? 1.2 : 0.4)) * CharMult(u, StatKind.Charisma, 0.08) * Jitter(), u.FollowerCount);
         u.FollowerCount = Math.Min(CountLimit, u.FollowerCount + gained);
-        CharacterXp(g, u, gained);
+        CharacterXp(g, u, gained, 0);
         return post;
     }
 
@@ -448,5 +477,112 @@ public partial class GameService
                 invites.Add(new EventInvite { UserId = u.Id });
         }
         return invites;
+    }
+
+    /// <summary>The page addresses shared in the posts a character is shown that it hasn't read yet;
+    /// none where other websites are off.</summary>
+    internal static List<string> UnreadLinks(GameState g, NpcUser u, IReadOnlyList<Post> recent) =>
+        !g.OtherWebsites ? [] : recent.SelectMany(p => WebAddressesIn(p.Text)).Distinct()
+            .Where(a => !u.Memories.Any(m => m.Contains("I read " + a, StringComparison.OrdinalIgnoreCase))).ToList();
+
+    /// <summary>A character opens one of the unread pages it was offered and remembers what it
+    /// says; a page nobody has opened yet is written first, in the background.</summary>
+    private void CharacterReadsSite(GameState g, NpcUser who, string readSite, IReadOnlyList<string> unread)
+    {
+        if (WebAddress(readSite) is not { } address || !unread.Contains(address)) return;
+        var id = who.Id;
+        Enqueue($"@{who.Handle} is reading {address}", async () =>
+        {
+            var page = await EnsureWebPageAsync(address, false);
+            lock (Sync)
+                if (page is not null && g.Users.TryGetValue(id, out var reader))
+                    Remember(reader, $"Day {g.Day}: I read {address} ({page.SiteName}): {page.Summary}", 260);
+        }, _ => { });
+    }
+
+    /// <summary>The sites people here already know, once each by name, for the note on sharing links.</summary>
+    private IReadOnlyList<(string Address, string Name)> KnownSites()
+    {
+        lock (Sync)
+            return State is not { } g ? new List<(string, string)>()
+                : g.WebPages.Values.Where(p => p.SiteName.Length > 0).GroupBy(p => p.Host)
+                    .Select(s => (s.Key, s.First().SiteName)).TakeLast(12).ToList();
+    }
+
+    /// <summary>
+    /// The page at a web address, written by the model the first time anyone opens it; with
+    /// <paramref name="freshen"/>, a front page from an earlier day is written again (the news moves
+    /// on). One writing per address at a time. Null when other websites are off, the address is no
+    /// good, or the writing failed.
+    /// </summary>
+    public async Task<WebPage?> EnsureWebPageAsync(string address, bool freshen)
+    {
+        GameState g;
+        lock (Sync)
+        {
+            if (State is not { OtherWebsites: true } s || WebAddress(address) is not { } a) return null;
+            g = s;
+            address = a;
+            if (g.WebPages.TryGetValue(a, out var held) && !(freshen && Stale(g, held))) return held;
+        }
+        Task<WebPage>? writing;
+        lock (_writingPages)
+            if (!_writingPages.TryGetValue(address, out writing))
+                _writingPages[address] = writing = Task.Run(() => WriteWebPageAsync(g, address));
+        Notify();
+        try { return await writing; }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Couldn't write the page {Address}", address);
+            return null;
+        }
+        finally
+        {
+            lock (_writingPages)
+                if (_writingPages.GetValueOrDefault(address) == writing) _writingPages.Remove(address);
+            Notify();
+        }
+    }
+
+    /// <summary>Has the model write one page, from the site's other pages, who shared it and what
+    /// they said, the public news and the well-known people, and keeps it.</summary>
+    private async Task<WebPage> WriteWebPageAsync(GameState g, string address)
+    {
+        var (host, path) = ParseWebAddress(address)!.Value;
+        string system, user;
+        lock (Sync)
+        {
+            var shares = g.Posts.Where(p => !p.IsSystem && WebAddressesIn(p.Text).Contains(address)).TakeLast(6)
+                .Select(p => new Prompts.WebShare(Prompts.HandleOf(g, p.AuthorId), Prompts.NameOf(g, p.AuthorId),
+                    g.PlayerById(p.AuthorId)?.Followers ?? g.Users.GetValueOrDefault(p.AuthorId)?.FollowerCount ?? 0, p.Day, p.Said))
+                .ToList();
+            var news = g.Chronicle.Where(c => !c.Hidden).TakeLast(12).Select(c => c.Text).ToList();
+            var people = g.Players.Values.Where(p => !p.Left).Select(p => (p.Handle, p.Name, p.Bio, Followers: p.Followers))
+                .Concat(g.MainCharacters.Select(u => (u.Handle, u.Name, u.Bio, Followers: u.FollowerCount)))
+                .OrderByDescending(x => x.Followers).Take(12).Select(x => (x.Handle, x.Name, x.Bio)).ToList();
+            system = Prompts.SystemNarrator(g.World);
+            user = Prompts.WebPage(g, host, path, g.WebPages.Values.Where(p => p.Host == host).ToList(), shares, news, people);
+        }
+        var r = await _llm.ChatJsonAsync<WebPageResult>(system, user);
+        var page = new WebPage
+        {
+            Host = host, Path = path, Day = g.Day,
+            SiteName = Fallback(Prompts.CleanGenerated(r.SiteName), host),
+            Tagline = Prompts.CleanGenerated(r.Tagline),
+            Kind = Prompts.WebKinds.Contains(r.Kind) ? r.Kind : "other",
+            Title = Fallback(Prompts.CleanGenerated(r.Title), host),
+            Byline = Prompts.CleanGenerated(r.Byline),
+            Paragraphs = r.Paragraphs.Select(Prompts.CleanGenerated).Where(t => t.Length > 0).Take(6).ToList(),
+            // A link is kept as a whole address: a path on this site gets the site's name in front.
+            Links = r.Links.Select(l => new WebLink { Text = Prompts.CleanGenerated(l.Text), Url = WebAddress(l.Url.StartsWith('/') ? host + l.Url : l.Url) ?? "" })
+                .Where(l => l.Text.Length > 0 && l.Url.Length > 0).Take(6).ToList(),
+            Pictures = r.Pictures.Where(x => !string.IsNullOrWhiteSpace(x.Picture)).Take(3)
+                .Select(x => new WebPicture { Picture = new Picture { Description = x.Picture.Trim(), Day = g.Day }, Caption = Prompts.CleanGenerated(x.Caption) })
+                .ToList(),
+            Summary = Prompts.CleanGenerated(r.Summary),
+        };
+        lock (Sync) g.WebPages[address] = page;
+        SaveQuietly();
+        return page;
     }
 }

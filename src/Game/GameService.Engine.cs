@@ -51,7 +51,7 @@ public partial class GameService
                     if (other != null && s.ParticipantIds.Contains(other.Id))
                     {
                         var d = ChangeRelationship(other, subj,
-                            Math.Clamp(rc.Delta, -15, 15), rc.Reason, afterNight: true);
+                            Math.Clamp(rc.Delta, -15, 15), rc.Reason, true);
                         // Say why when it moved.
                         if (d != 0 && s.Outcomes.TryGetValue(other.Id, out var so))
                             so.RelationshipNotes.Add($"{subj.Name}: {(d > 0 ? "+" : "")}{d}: {rc.Reason}");
@@ -87,7 +87,7 @@ public partial class GameService
             // A few posts about the aftermath; private scenes seed none.
             if (!s.Unseen)
                 foreach (var gp in r.Posts.Where(x => !string.IsNullOrWhiteSpace(x.Text)).Take(3))
-                    AddNpcPost(g, gp);
+                    AddNpcPost(g, gp, null);
             FinishScene(g, s);
             AdvanceNight(g);
         }
@@ -120,7 +120,7 @@ public partial class GameService
         {
             var top = kv.Value.LastOrDefault();
             return new Settlement(top?.Outcome ?? "The moment passed.", top?.Appeal ?? 0,
-                StartsCourse(top), kv.Value.All(c => c.LetPass));
+                top?.Achieved == true, Passed(s, kv.Key));
         }));
         // The scenario's effects of each participant's chosen picks.
         var run = g.Scenarios.FirstOrDefault(r => r.Spec.Id == s.ScenarioId);
@@ -279,7 +279,7 @@ public partial class GameService
             {
                 // Everyone not done yet is let through.
                 foreach (var p in g.Players.Values.Where(p => !p.NightDone))
-                    LetNightPass(g, p);
+                    LetNightPass(g, p, null);
                 AdvanceNight(g);
             }
         }

@@ -122,7 +122,7 @@ public partial class GameService
             // no longer be picked out and would never be settled.
             if (s.CharacterPostsJudged)
                 foreach (var p in s.Posts
-                    .Where(p => p.By(PostActor.World) && p.Pending).ToList())
+                    .Where(p => s.Users.ContainsKey(p.AuthorId) && p.Pending).ToList())
                     SettleCharacterPost(s, p, 0, null);
             // A generation that was running when the process stopped is gone with it.
             foreach (var p in s.Posts) p.Pending = false;
@@ -157,11 +157,10 @@ public partial class GameService
             // used.
             foreach (var p in s.Posts.Where(p => p.Text is not null))
                 p.Text = Prompts.CleanGenerated(p.Text!);
-            // Only real DM messages on this socket are cleaned. Other thread kinds, threads held
-            // elsewhere, and system messages keep their text.
+            // Only what was written back to the players is cleaned; their own words keep their
+            // text.
             foreach (var m in s.Players.Values.SelectMany(p => p.Dms.Values)
-                .Where(t => t.Kind == ThreadKind.Dm && t.Socket == SocketService.Here)
-                .SelectMany(t => t.Messages).Where(m => !m.System))
+                .SelectMany(t => t.Messages).Where(m => !m.FromPlayer))
                 m.Text = Prompts.CleanGenerated(m.Text);
         }
         Notify();
@@ -176,13 +175,13 @@ public partial class GameService
             // not whatever the loop variable holds later.
             var pid = player.Id;
             EnqueueFor(pid, "Invitations are being answered",
-                async () => await AnswerInvitesLocalAsync(pid, plan.Date, CancellationToken.None),
+                async () => await InviteResponsesAsync(pid, plan),
                 ex => _log.LogWarning(ex, "Lost the invitation answers"));
         }
         // Characters' plans still waiting on answers are picked up again too.
         foreach (var cp in s.CharacterPlans.Where(cp => !cp.InvitesAnswered).ToList())
             Enqueue("Invitations are being answered",
-                async () => await AnswerCharactersInvitesAsync(cp, CancellationToken.None),
+                async () => await CharacterInviteResponsesAsync(cp),
                 ex => { _log.LogWarning(ex, "Lost the Tonight plan"); ResumeNight(s); });
         // The lock is taken again because the enqueuing above ran outside it.
         lock (Sync)
@@ -190,7 +189,7 @@ public partial class GameService
             // With someone in the game, every action chosen and no event pending, the
             // night starts; otherwise it carries on from wherever it was.
             if (s.Players.Count > 0
-                && s.Players.Values.All(p => p.ChosenActions.Count >= ActionsOwed(s))
+                && s.Players.Values.All(p => p.ActionsToday >= s.ActionsPerDay)
                 && !AnyEventPending(s))
                 StartNight(false);
             else
@@ -219,7 +218,7 @@ public partial class GameService
             Victory = RulesFor(setup),
             Avatars = new AvatarRules
             {
-                Style = AvatarLook.Styles.Any(s => s.Id == setup.AvatarStyle) || setup.AvatarStyle == "custom"
+                Style = AvatarLook.Styles.Any(s => s.Key == setup.AvatarStyle) || setup.AvatarStyle == "custom"
                     ? setup.AvatarStyle
                     : "photo",
                 CustomStyle = Prompts.Clip((setup.CustomAvatarStyle ?? "").Trim(), MaxJournal),
@@ -339,12 +338,12 @@ public partial class GameService
                 .Where(c => c.Reserved && c.Handle != playAs?.Handle).ToList();
             g.Pack.Circle = pack.MainCharacters
                 .Where(c => !c.Reserved && (c.StartsInCircle || c.Group.Length > 0)).ToList();
-            g.Pack.Arrivals = pack.MainCharacters.Where(c => c.ArrivesDuringWeek1).ToList();
-            g.Pack.SideArrivals = pack.SideCharacters.Where(c => c.ArrivesDuringWeek1).ToList();
-            foreach (var side in pack.SideCharacters.Where(c => !c.ArrivesDuringWeek1))
+            g.Pack.Arrivals = pack.MainCharacters.Where(c => c.ArrivesDay > 0).ToList();
+            g.Pack.SideArrivals = pack.SideCharacters.Where(c => c.ArrivesDay > 0).ToList();
+            foreach (var side in pack.SideCharacters.Where(c => c.ArrivesDay == 0))
                 PackSideCharacter(g, side);
 
-            var opening = pack.MainCharacters.Where(c => !c.ArrivesDuringWeek1).ToList();
+            var opening = pack.MainCharacters.Where(c => c.ArrivesDay == 0).ToList();
             // The first StartingCast opening characters become candidates and the rest wait in
             // MainQueue in pack order.
             foreach (var c in opening.Take(StartingCast)) PackCandidate(g, c);
@@ -368,9 +367,8 @@ public partial class GameService
                     || g.Candidates.Any(x => x.Handle == c2)) continue;
                 g.Candidates.Add(new CharacterCandidate
                 {
-                    Handle = c2, Name = n2, Role = c.Role.Trim(), Bio = c.Bio.Trim(), Mood = c.Mood.Trim(),
-                    Personality = c.Personality.Trim(), Goal = c.Goal.Trim(), Group = c.Group.Trim(),
-                    Fame = WorldGenFame(c.Fame), Region = g.World.RegionNamed(c.Region)?.Name ?? ""
+                    Handle = c2, Name = n2, Bio = c.Bio.Trim(), Personality = c.Personality.Trim(),
+                    Storyline = c.Storyline.Trim(), Appearance = c.Appearance.Trim()
                 });
                 taken.Add(n2);
             }
@@ -445,6 +443,10 @@ public partial class GameService
         });
         return g;
     }
+
+    /// <summary>Whether a pack's opening post may go on this world's timeline: one that shares a web
+    /// address only where other websites can be reached.</summary>
+    private static bool MatchesSite(string? site, WorldSetup setup) => site is null || setup.OtherWebsites;
 
     /// <summary>Starts a generated world on the host's computer: the picked characters join,
     /// the pack's circles, leaders, scenarios and relationships are laid out, and it's saved.</summary>

@@ -19,7 +19,7 @@ public sealed partial class GameService
             if (e.Kind == "set_home" && e.Handle.Length > 0)
             {
                 // A new central story: people named by handle change their home too.
-                StoryHome(g, new ScenarioCommand("set_home", actorId, new(), targetId, e.Handle, e.Text) { At = e.At });
+                StoryHome(g, new ScenarioCommand("set_home", actorId, new(), targetId, e.Handle, e.Text, 0, "", false) { At = e.At });
                 continue;
             }
             // "everyone" with no circle and no handle is the broad case: the target list stays
@@ -52,8 +52,8 @@ public sealed partial class GameService
                 .Where(x => x.Length > 0));
             // Only set_home without a handle gets here; in the broad case it is given every
             // present player and main character as an explicit list.
-            if (e.Kind == "set_home") StoryHome(g, new("set_home", actorId, all ? every : who, targetId, "", e.Text) { At = e.At });
-            else AccessEffect(g, new(e.Kind, actorId, who, targetId, e.Handle, all ? "everyone" : "", 0, e.At) { Gather = gather });
+            if (e.Kind == "set_home") StoryHome(g, new("set_home", actorId, all ? every : who, targetId, "", e.Text, 0, "", false) { At = e.At });
+            else AccessEffect(g, new(e.Kind, actorId, who, targetId, e.Handle, all ? "everyone" : "", 0, e.At, false) { Gather = gather });
         }
     }
 
@@ -86,7 +86,7 @@ public sealed partial class GameService
             var cand = PackCandidate(g, c, origin);
             var npc = AddFreeMainCharacter(g, cand);
             if (c.FirstPost.Length > 0)
-                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost });
+                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost }, null);
             EnsureMilestone(g, npc.Id);
             changed = true;
         }
@@ -96,7 +96,7 @@ public sealed partial class GameService
             if (PlayedBy(g, c.Handle) is not null) continue;
             var npc = PackSideCharacter(g, c);
             if (c.FirstPost.Length > 0)
-                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost });
+                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost }, null);
             changed = true;
         }
         // Syncing, stats and relationships run only once, after all arrivals, and only when
@@ -308,24 +308,21 @@ public sealed partial class GameService
         g.Users.Remove(npc.Id);
         g.Candidates.RemoveAll(c => c.Handle == npc.Handle);
         // Other characters drop the id from their circles, since it now belongs to a player.
-        foreach (var other in g.Users.Values.Where(u => u.Id != npc.Id && u.Circle.Contains(npc.Id)).ToList())
+        foreach (var other in g.Users.Values.Where(u => u.Id != npc.Id && u.CircleOf.Contains(npc.Id)).ToList())
             LeaveCircle(other, npc.Id);
         // In the scenarios they are a person the player is — their place follows the
         // player now, not the character's last step.
         foreach (var run in g.Scenarios)
             if (run.People.TryGetValue(npc.Id, out var person)) person.IsPlayer = true;
-        // Plans that were theirs live with the character: dated events in, story rooms left.
-        foreach (var gone in g.CharacterPlans.Where(e => e.Id != DayEvent.PooledId))
-            g.Calendar.RemoveAll(e => e.EventId == gone.Id);
-        // Every non-pooled plan is dropped, not only the NPC's, and its calendar entries were
-        // removed just before.
-        g.CharacterPlans.RemoveAll(e => e.Id != DayEvent.PooledId);
-        foreach (var ev in g.CharacterPlans.Concat(g.Players.Values.SelectMany(p => p.Rsvps)))
+        // The character's own plans go with it, and their lines come off the calendar.
+        foreach (var gone in g.CharacterPlans.Where(e => e.OrganizerId == npc.Id))
+            g.Calendar.RemoveAll(e => e.By == "plan" && e.Note == gone.Id);
+        g.CharacterPlans.RemoveAll(e => e.OrganizerId == npc.Id);
+        foreach (var ev in g.CharacterPlans.Concat(g.Players.Values.SelectMany(p => p.PlansAhead.Append(p.Plan)).OfType<DayEvent>()))
             ev.Invites.RemoveAll(i => i.UserId == npc.Id);
         foreach (var sc in g.Scenes.Where(s => s.ParticipantIds.Contains(npc.Id) || s.InvolvedUserIds.Contains(npc.Id)))
         { sc.ParticipantIds.Remove(npc.Id); sc.InvolvedUserIds.Remove(npc.Id); sc.Intents.Remove(npc.Id); }
-        g.Scenes.RemoveAll(s => s.Kind != SceneKind.Invite && s.Location == EventLocation.Dm
-            && s.ParticipantIds.Count == 0 && s.InvolvedUserIds.Count == 0);
+        g.Scenes.RemoveAll(s => s.ParticipantIds.Count == 0 && s.InvolvedUserIds.Count == 0);
         // Each player's DM thread with the NPC becomes the taker's thread with that player;
         // messages are copied with `with`, not shared.
         foreach (var p in g.Players.Values)
@@ -348,7 +345,7 @@ public sealed partial class GameService
         // Only the last 8 facts, 6 unfulfilled promises and 6 memories go into the notice, to keep
         // it short.
         if (npc.Facts.Count > 0) facts.Add("What you know: " + string.Join(" · ", npc.Facts.TakeLast(8)));
-        var owe = npc.Promises.Where(p => !p.Fulfilled).ToList();
+        var owe = Prompts.OpenPromises(npc);
         if (owe.Count > 0) facts.Add("What you've promised: " + string.Join(" · ", owe.TakeLast(6).Select(p => p.Text)));
         if (npc.Memories.Count > 0) facts.Add("Lately: " + string.Join(" · ", npc.Memories.TakeLast(6)));
         me.Notices.Add(new Notice

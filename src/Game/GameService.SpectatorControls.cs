@@ -47,7 +47,7 @@ public partial class GameService
             Paused = false;
             AutopilotNote = null;
             _autopilotFailures = 0;
-            foreach (var id in WorldsOwnPicks(draft, candidateIds))
+            foreach (var id in WorldsOwnPicks(draft, candidateIds, ""))
                 if (draft.Candidates.FirstOrDefault(c => c.Id == id) is { } c)
                     AddFreeMainCharacter(draft, c);
 
@@ -113,11 +113,11 @@ public partial class GameService
             // unfinished player's night is passed before the night moves on.
             if (!AnyEventPending(g))
             {
-                StartNight(true, toNight: g.Players.Values.Where(p => !p.ReadyForNight).Select(p => p.Id).ToHashSet());
+                StartNight(true, sittingOut: g.Players.Values.Where(p => !p.ReadyForNight).Select(p => p.Id).ToHashSet());
             }
             else
             {
-                foreach (var p in g.Players.Values.Where(p => !p.NightDone)) LetNightPass(g, p);
+                foreach (var p in g.Players.Values.Where(p => !p.NightDone)) LetNightPass(g, p, null);
                 AdvanceNight(g);
             }
         }
@@ -284,7 +284,7 @@ public partial class GameService
                     else if (!WaitingOnSomeone(g))
                     {
                         _log.LogInformation("Autopilot: everyone has had their day {Day}; night falls", g.Day);
-                        StartNight(true, toNight: g.Players.Values.Where(p => !p.ReadyForNight).Select(p => p.Id).ToHashSet());
+                        StartNight(true, sittingOut: g.Players.Values.Where(p => !p.ReadyForNight).Select(p => p.Id).ToHashSet());
                     }
                 }
             }
@@ -299,8 +299,8 @@ public partial class GameService
         u.TurnsUsed++;
         var id = u.Id;
         Enqueue($"{u.Name} is up to something…",
-            work: async () => { await CharacterTurnAsync(id); _autopilotFailures = 0; },
-            onFailure: ex =>
+            run: async () => { await CharacterTurnAsync(id); _autopilotFailures = 0; },
+            onFail: ex =>
             {
                 // Three failures in a row pause the world; any success resets the count to zero.
                 if (++_autopilotFailures >= 3)
@@ -311,7 +311,7 @@ public partial class GameService
             });
     }
 
-    private static void WriteJournal(NpcUser u, int day, string text, string thought)
+    private static void WriteJournal(NpcUser u, int day, string text, string? thought = null)
     {
         // A journal entry is somebody's words: clean the generated thought before
         // it is kept.

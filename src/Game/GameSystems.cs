@@ -28,7 +28,7 @@ public interface IOpinions
 
 public enum MilestoneStatus { Active, Completed, Bypassed }
 
-public enum NoticeKind { Like, Retweet, Reply, Follow, Unfollow, Relationship, Level, Event, Dm, System }
+public enum NoticeKind { Like, Retweet, Reply, Follow, Unfollow, Relationship, Level, Event, Dm, System, Breaking, BadNews }
 
 public enum StatKind { Charisma, Wit, Empathy, Influence, Resilience }
 

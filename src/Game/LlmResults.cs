@@ -625,6 +625,27 @@ public class PictureDescriptionResult
     public string Description { get; set; } = "";
 }
 
+/// <summary>A page of a website in the world: the site, the page and what it shows.</summary>
+public class WebPageResult
+{
+    public string SiteName { get; set; } = "";
+    public string Tagline { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Byline { get; set; } = "";
+    public List<string> Paragraphs { get; set; } = [];
+    public List<WebLink> Links { get; set; } = [];
+    public List<GenWebPicture> Pictures { get; set; } = [];
+    public string Summary { get; set; } = "";
+}
+
+/// <summary>A picture on a web page: what it shows, and the line printed under it.</summary>
+public class GenWebPicture
+{
+    public string Picture { get; set; } = "";
+    public string Caption { get; set; } = "";
+}
+
 // ---------------------------------------------------------------------------
 // Results: setting packs
 // ---------------------------------------------------------------------------

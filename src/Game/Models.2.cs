@@ -182,7 +182,7 @@ public class Picture
 }
 
 /// <summary>One line of a chat — with an account, with an LLM-run person, or in a group chat.</summary>
-public class DirectMessage
+public record DirectMessage
 {
     public bool FromPlayer { get; set; }                  // false for something said back to the player
     public string Text { get; set; } = "";
@@ -375,6 +375,9 @@ public class DayEvent
     public Dictionary<string, Dictionary<string, SceneRoll>> PickRolls { get; set; } = new();
     [System.Text.Json.Serialization.JsonIgnore]
     public bool HasScene => !string.IsNullOrEmpty(Description);   // the scene is written yet (an omen day's premise is made up first)
+    /// <summary>Whether the night waits on this scene: not once nobody is left in it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool WantsAttention => ParticipantIds.Count > 0;
 
     [System.Text.Json.Serialization.JsonIgnore]
     public bool Extended => Rounds > 1 && !Scripted;               // the scene plays round by round (a custom play's ✨, or a tapped template's extension that earned effort)

@@ -738,7 +738,7 @@ public class PlayerGame
     {
         if (!MayAct) { return Task.FromResult(Lacks); }
         using var s = Do();
-        return _game.AcceptOfferAsync(offerId);
+        return _game.RecruitAsync(offerId);
     }
 
     /// <summary>Whether the player's character follows a character, for the page's toggle.</summary>

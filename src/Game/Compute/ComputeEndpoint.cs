@@ -139,12 +139,12 @@ public abstract class ComputeEndpoint
 
 /// <summary>Background work holding a computer, cancelled when it's preempted
 /// or its time runs out.</summary>
-public sealed class Lease : IDisposable
+public sealed class Lease : IDisposable, IAsyncDisposable
 {
     public Lease(string key, string label,
         ComputeEndpoint endpoint, TimeSpan timeout)
     {
-        Key = key; Label = label; Endpoint = endpoint; Started = DateTime.UtcNow;
+        Key = key; Label = label; Endpoint = endpoint; StartedUtc = DateTime.UtcNow;
         // The timeout starts now, so the lease cancels itself once that time is up even if nothing
         // preempts it.
         Cts = new CancellationTokenSource(timeout);
@@ -153,17 +153,26 @@ public sealed class Lease : IDisposable
     public string Key { get; }
     public string Label { get; }
     public ComputeEndpoint Endpoint { get; }
-    public DateTime Started { get; }
+    public DateTime StartedUtc { get; }
     public CancellationTokenSource Cts { get; }
-    public bool Preempted { get; private set; }
+    /// <summary>The token the work runs under: cancelled on a preempt or when the time is up.</summary>
+    public CancellationToken Cancellation => Cts.Token;
+    /// <summary>Whether the computer was taken back before the work was done.</summary>
+    public bool Recalled { get; private set; }
 
     public void Preempt()
     {
-        Preempted = true;
+        Recalled = true;
         // Preempting after Dispose is tolerated, so a lease can be preempted late without
         // throwing.
         try { Cts.Cancel(); } catch (ObjectDisposedException) { }
     }
 
     public void Dispose() => Cts.Dispose();
+
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
+    }
 }

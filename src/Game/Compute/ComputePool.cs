@@ -174,4 +174,22 @@ public class ComputePool
 
     /// <summary>Cancels whatever background work is running on a computer.</summary>
     public static void Preempt(ComputeEndpoint e) => e.Background?.Preempt();
+
+    /// <summary>Frees a computer of the background work it was lent for, so it can take more.</summary>
+    public void StopLending(ComputeEndpoint e) => e.Background = null;
+
+    /// <summary>Minutes of background work the computers finished, and minutes spent on work that
+    /// was taken back or failed.</summary>
+    public double MinutesContributed { get; private set; }
+    public double MinutesRecalled { get; private set; }
+
+    /// <summary>Adds one piece of background work's time to the totals.</summary>
+    public void AccountTime(bool recognised, double minutes)
+    {
+        lock (_endpoints)
+        {
+            if (recognised) MinutesContributed += minutes;
+            else MinutesRecalled += minutes;
+        }
+    }
 }

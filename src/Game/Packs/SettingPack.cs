@@ -160,6 +160,8 @@ public sealed class PackPost
 {
     public string Handle { get; set; } = "";
     public string Text { get; set; } = "";
+    /// <summary>The web address the post shares, if it shares one.</summary>
+    [JsonIgnore] public string? Site => GameService.WebAddressesIn(Text).FirstOrDefault();
 }
 
 public sealed class PackRelationship

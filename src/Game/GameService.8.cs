@@ -556,7 +556,7 @@ public partial class GameService
                 .Select(p => new Prompts.WebShare(Prompts.HandleOf(g, p.AuthorId), Prompts.NameOf(g, p.AuthorId),
                     g.PlayerById(p.AuthorId)?.Followers ?? g.Users.GetValueOrDefault(p.AuthorId)?.FollowerCount ?? 0, p.Day, p.Said))
                 .ToList();
-            var news = g.Chronicle.Where(c => !c.Hidden).TakeLast(12).Select(c => c.Text).ToList();
+            var news = g.Chronicle.Where(c => !IsPrivate(c.Text)).TakeLast(12).Select(c => c.Text).ToList();
             var people = g.Players.Values.Where(p => !p.Left).Select(p => (p.Handle, p.Name, p.Bio, Followers: p.Followers))
                 .Concat(g.MainCharacters.Select(u => (u.Handle, u.Name, u.Bio, Followers: u.FollowerCount)))
                 .OrderByDescending(x => x.Followers).Take(12).Select(x => (x.Handle, x.Name, x.Bio)).ToList();

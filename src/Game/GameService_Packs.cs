@@ -180,12 +180,14 @@ public partial class GameService
         var playersAtNightfall = g.Players.Values.Where(pl => !sittingOut.Contains(pl.Id) && !ClaimedTonight(g, pl.Id))
             .Select(pl => pl.Id).ToList();
         var broughtIn = false;
+        List<string>? Cast(PackEvent e) => PackEventCast(g, e, playersAtNightfall, sittingOut, ref broughtIn);
+        void Happen(PackEvent e, List<string> who) => MonthlyPackEvent(g, e, who, ref broughtIn);
 
         // Fired events first, once their day has come.
         foreach (var queued in pack.Fired.Where(f => f.Day <= g.Day).ToList())
         {
             List<string>? cast;
-            if (queued.Event.People.Count > 0) cast = PackEventCast(g, queued.Event);
+            if (queued.Event.People.Count > 0) cast = Cast(queued.Event);
             else
             {
                 var plan = CastScripted(g, queued.PeopleIds, sittingOut);
@@ -194,7 +196,7 @@ public partial class GameService
                 // of kept for later.
                 if (picked.Count == 0 && queued.PeopleIds.Count > 0) { pack.Fired.Remove(queued); continue; }
 
-                cast = picked.Count == 0 ? PackEventCast(g, queued.Event)
+                cast = picked.Count == 0 ? Cast(queued.Event)
                     : plan.Ready ? picked.ToList() : null;
                 if (cast != null && picked.Count > 0 && queued.Event.Gather.Length > 0)
                 {
@@ -207,7 +209,7 @@ public partial class GameService
             }
             if (cast == null) continue;
 
-            MonthlyPackEvent(g, queued.Event, cast);
+            Happen(queued.Event, cast);
             pack.Fired.Remove(queued);
         }
 
@@ -215,8 +217,8 @@ public partial class GameService
         foreach (var beat in pack.Beats.Where(b => b.Event != null && b.Day <= g.Day && b.Requires.Count == 0)
                                        .OrderBy(b => b.Event.Missable ? 0 : 1).ToList())
         {
-            var cast = PackEventCast(g, beat.Event);
-            if (cast != null) { MonthlyPackEvent(g, beat.Event, cast); beat.Event = null; continue; }
+            var cast = Cast(beat.Event);
+            if (cast != null) { Happen(beat.Event, cast); beat.Event = null; continue; }
             // Only missable beats with a place are narrated as having passed; the others wait for
             // a cast.
             if (!beat.Event.Missable || beat.Event.At.Length == 0) continue;
@@ -238,10 +240,10 @@ public partial class GameService
         {
             if (during == 0) break;
 
-            var cast = PackEventCast(g, line);
+            var cast = Cast(line);
             if (cast == null) continue;
 
-            MonthlyPackEvent(g, line, cast);
+            Happen(line, cast);
             pack.Events.Remove(line);
             during--;
         }

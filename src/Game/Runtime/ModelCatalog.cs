@@ -135,16 +135,16 @@ public static class ModelCatalog
     {
         new("phone-large", "Large (phone)",
             "Gemma 4 E4B: good characters. For phones with 12 GB of memory or more. Not yet tested on a real phone.",
-            0, GemmaE4, 16384, 1, FlashAttention: false, EvalThreads: PhoneArgs,
-            PhoneMinGb: 10.5, VisionGpuGb: 8),
+            0, GemmaE4, 16384, 1, FlashAttention: false, EngineArgs: PhoneArgs,
+            MinRamGb: 10.5, VisionGpuGb: 8),
         new("phone-medium", "Medium (phone)",
             "Gemma 4 E2B: simpler writing, still playable. For phones with 8 GB of memory. Not yet tested on a real phone.",
-            0, GemmaE2, 16384, 1, FlashAttention: false, EvalThreads: PhoneArgs,
-            PhoneMinGb: 7, VisionGpuGb: 3),
+            0, GemmaE2, 16384, 1, FlashAttention: false, EngineArgs: PhoneArgs,
+            MinRamGb: 7, VisionGpuGb: 3),
         new("phone-small", "Small (phone)",
             "Qwen3 1.7B: short, plain writing and long waits, but it runs on 4 GB phones.",
-            0, Qwen17, 6144, 1, NoThinking: true, EvalThreads: PhoneArgs,
-            PhoneMinGb: 0.1, VisionGpuGb: 56),
+            0, Qwen17, 6144, 1, NoThinking: true, EngineArgs: PhoneArgs,
+            MinRamGb: 0.1, VisionGpuGb: 56),
     };
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
@@ -437,6 +438,100 @@ public sealed partial class RuntimeManager : IDisposable
         lock (e.Log) return [.. e.Log];
     }
 
+    // --- chat -------------------------------------------------------
+
+    /// <summary>
+    /// Starts llama-server with the active tier and returns its OpenAI-style base URL. A start that
+    /// dies on the way up is tried again with less, one thing at a time, until nothing is left to give up.
+    /// </summary>
+    private async Task<string> StartLlmAsync(CancellationToken ct)
+    {
+        while (true)
+        {
+            var tier = ActiveTier;
+            _llm.Error = null;
+            Stop(_llm);
+            // The build is the one the download size was worked out for; a fallback to the CPU only
+            // keeps the layers off the GPU.
+            var gpuBuild = tier.MinVramGb > 0 && Hardware.BestGpu is not null;
+            var exe = BundledLlamaServer ?? Path.Combine(await EnsureEngineAsync(_llm, ModelCatalog.LlamaEngine(gpuBuild), ct), ServerProgram("llama-server"));
+            var model = await EnsureModelAsync(_llm, tier.Llm, ct);
+            var vision = _settings.Llm.Pictures && tier.Vision is not null && !_llmVisionBroken
+                ? await EnsureModelAsync(_llm, tier.Vision, ct) : null;
+            var gpu = UseGpu;
+            var port = FreePort();
+            var args = LlmArgs(tier, model, vision, port, gpu, gpu && Hardware.BestGpu!.VramGb >= tier.VisionGpuGb);
+
+            Set(_llm, EngineState.Starting, "Loading the AI…");
+            var process = Launch(_llm, exe, args);
+
+            // Ready once its model list answers: while the model loads it says 503.
+            var url = $"http://127.0.0.1:{port}/v1";
+            try
+            {
+                await WaitHealthyAsync(_llm, process, async c =>
+                {
+                    using var r = await _http.GetAsync(url + "/models", c);
+                    return r.IsSuccessStatusCode && (await r.Content.ReadAsStringAsync(c)).Contains(ModelAlias);
+                }, TimeSpan.FromMinutes(5), ct);
+            }
+            catch (InvalidOperationException ex)
+            {
+                // The engine stopped while loading, most likely out of memory.
+                if (!GiveUpSomething(vision is not null, gpu)) throw;
+                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "The chat engine stopped while starting ({Error}); trying again with less", ex.Message);
+                continue;
+            }
+
+            if (_shuttingDown) { Stop(_llm); throw new OperationCanceledException("Brinobex is closing."); }
+            _llmVision = vision is not null;
+            _llm.BaseUrl = url;
+            Set(_llm, EngineState.Ready, "The AI is running");
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Built-in chat engine ready at {Url}", url);
+            return url;
+        }
+    }
+
+    /// <summary>
+    /// After a start died: gives up the next thing this machine may not hold--vision, then a context
+    /// bigger than the catalogue's, then the GPU. False when there is nothing left to give up.
+    /// </summary>
+    private bool GiveUpSomething(bool vision, bool gpu)
+    {
+        if (vision) return _llmVisionBroken = true;
+        if (Settings.ContextTokens > 0 && !_llmContextBroken && ActiveTier.Context > ContextFor(BaseTier, 0, CustomModel is not null))
+            return _llmContextBroken = true;
+        if (gpu) return _llmCpuFallback = true;
+        return false;
+    }
+
+    /// <summary>
+    /// The chat server's command line: the model under the one alias, the tier's context and
+    /// parallel slots (sharing one cache), every layer on the GPU or none, the vision projector on
+    /// the GPU only where it has the room, then the tier's own choices and extra flags.
+    /// </summary>
+    internal static List<string> LlmArgs(Tier tier, string model, string? vision, int port, bool gpu, bool visionOnGpu)
+    {
+        var args = new List<string>
+        {
+            "-m", model, "--host", "127.0.0.1", "--port", port.ToString(), "--alias", ModelAlias,
+            "-c", tier.Context.ToString(), "-np", tier.Parallel.ToString(), "-ngl", gpu ? "999" : "0",
+        };
+        // One cache for all slots, so each request can use the whole context.
+        if (tier.Parallel > 1) args.Add("--kv-unified");
+        if (vision is not null)
+        {
+            args.AddRange(["--mmproj", vision]);
+            if (!visionOnGpu) args.Add("--no-mmproj-offload");
+        }
+        // Left out, the engine decides for itself.
+        if (tier.FlashAttention) args.AddRange(["-fa", "on"]);
+        if (tier.CacheTypeV is not null) args.AddRange(["-ctv", tier.CacheTypeV]);
+        if (tier.NoThinking) args.AddRange(["--reasoning-budget", "0"]);
+        if (tier.EngineArgs is not null) args.AddRange(tier.EngineArgs);
+        return args;
+    }
+
     // --- pictures ---------------------------------------------------
 
     private async Task<string> StartSdAsync(CancellationToken ct)
@@ -563,6 +658,56 @@ public sealed partial class RuntimeManager : IDisposable
         // report the file just downloaded as missing.
         lock (_found) _found.Remove(d.FileName); // don't reuse a "not found" answer for what we just fetched
         return path;
+    }
+
+    /// <summary>
+    /// Fetches a file to <paramref name="path"/>, showing its progress on the engine. It is written
+    /// beside the path first and moved there only once its size and SHA-256 match, so a broken or
+    /// half-done download is never mistaken for the file.
+    /// </summary>
+    private async Task DownloadAsync(Engine e, Download d, string path, CancellationToken ct)
+    {
+        var part = path + ".part";
+        Set(e, EngineState.Downloading, $"Downloading {d.Label}…", 0);
+        try
+        {
+            // Headers only: the client's timeout then covers the answer, not the whole transfer.
+            using (var response = await _http.GetAsync(d.Url, HttpCompletionOption.ResponseHeadersRead, ct))
+            {
+                response.EnsureSuccessStatusCode();
+                await using var from = await response.Content.ReadAsStreamAsync(ct);
+                await using var to = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true);
+                using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                var buffer = new byte[1 << 20];
+                var clock = Stopwatch.StartNew();
+                long done = 0;
+                var shown = 0;
+                int n;
+                while ((n = await from.ReadAsync(buffer, ct)) > 0)
+                {
+                    await to.WriteAsync(buffer.AsMemory(0, n), ct);
+                    sha.AppendData(buffer, 0, n);
+                    done += n;
+                    // A new status only when the whole percentage moves.
+                    var percent = (int)(done * 100 / Math.Max(1, d.Bytes));
+                    if (percent == shown) continue;
+                    shown = percent;
+                    var left = TimeSpan.FromSeconds(clock.Elapsed.TotalSeconds * Math.Max(0, d.Bytes - done) / done);
+                    Set(e, EngineState.Downloading, $"Downloading {d.Label}: {Gb(done)} of {Gb(d.Bytes)} ({Math.Min(percent, 100)}%), about {Eta(left)} left",
+                        Math.Min(1, done / (double)Math.Max(1, d.Bytes)));
+                }
+                if (done != d.Bytes)
+                    throw new InvalidDataException($"{d.Label} came to {Gb(done)} instead of {Gb(d.Bytes)}; it was thrown away. Try again.");
+                if (!Convert.ToHexString(sha.GetHashAndReset()).Equals(d.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"{d.Label} didn't match its checksum; it was thrown away. Try again.");
+            }
+            File.Move(part, path, overwrite: true);
+        }
+        catch
+        {
+            try { File.Delete(part); } catch { /* best effort */ }
+            throw;
+        }
     }
 
     /// <summary>Where a model of this exact name and size already sits, remembered for a few seconds so repeated checks don't walk the disk again.</summary>

@@ -90,6 +90,9 @@ public partial class GameService
     /// done to it sticks to anyone.</summary>
     private static IProgress NoProgress => new CharacterProgress();
 
+    /// <summary>The stats a character's progress shows, in their usual order.</summary>
+    public static readonly StatKind[] CharacterStatKinds = Enum.GetValues<StatKind>();
+
     private static double CharMult(NpcUser u, StatKind k, double per)
         => StatMult(StatsFor(u), StatsFor(u).Stats.Get(k), per);
 

@@ -664,7 +664,7 @@ public class PlayerGame
     public void DemoteToSide(string userId) { if (MayAct && PlayerId is not null) { using var s = Do(); _game.DemoteToSide(userId); } }
 
     /// <summary>Asks someone to help at <paramref name="objective"/> (see <see cref="GameService.AskToHelp"/>).</summary>
-    public bool AskToHelp(string userId, int? objective)
+    public bool AskToHelp(string userId, int? objective = null)
     {
         if (!MayAct) { return false; }
         using var s = Do();
@@ -711,7 +711,7 @@ public class PlayerGame
     public NpcUser? PositionHolder(string position) { using var s = See(); return _game.MyPositionHolder(position); }
 
     /// <summary>The possible targets of a scheme of <paramref name="kind"/>.</summary>
-    public List<(string Handle, string Name, string Objective)> SchemeTargets(string kind) { using var s = See(); return _game.MySchemeTargets(kind); }
+    public List<(string Id, string Name, string Handle)> SchemeTargets(string kind) { using var s = See(); return _game.MySchemeTargets(kind); }
 
     /// <summary>Gives a character a mission (the engine fills in whose); null on success, the decline otherwise.</summary>
     public string? SetMission(string userId, string mission, string? targetId = null)

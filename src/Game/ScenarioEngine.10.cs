@@ -4,6 +4,11 @@ namespace Brinobex.Game;
 
 public static partial class ScenarioEngine
 {
+    /// <summary>Whether this person won the run: its winner, or on the team that won it.</summary>
+    public static bool IsWinner(ScenarioRun run, string? personId) =>
+        personId is not null && run.WinnerId is { } winner
+        && (winner == personId || winner == "team:" + ScenarioRun.TeamOf(run.RoleOf(personId)));
+
     // ---------------------------------------------------------------- numbers
 
     /// <summary>

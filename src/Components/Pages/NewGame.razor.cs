@@ -1734,7 +1734,7 @@ public class NewGame : GameComponent
         {
             var progress = new Progress<string>(p => { _scenarioProgress = p; InvokeAsync(StateHasChanged); });
             // A pasted scenario has no description to steer the fixing, so an empty one is sent.
-            var fixedVersion = await Game.KeepFixingScenarioAsync(before, _scenarioMode == "json" ? "" : _scenarioDesc, progress, _scenarioCts.Token);
+            var fixedVersion = await Game.KeepFixingScenarioAsync(before.Value, _scenarioMode == "json" ? "" : _scenarioDesc, progress, _scenarioCts.Token);
             Tested(fixedVersion);
         }
         catch (OperationCanceledException) { _scenarioDraft = before; }

@@ -86,7 +86,7 @@ public class LookSettings : ComponentBase
             // prerender.
             var saved = await JS.InvokeAsync<string?>("localStorage.getItem", Key);
             // A built-in look is already painted by the page script, so only the pick is restored.
-            if (WorldLook.All.Any(l => l.Key == saved))
+            if (WorldLook.All.Any(l => l.Id == saved))
             {
                 _pick = saved;
             }

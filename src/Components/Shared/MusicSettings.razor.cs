@@ -171,7 +171,7 @@ public class MusicSettings : ComponentBase
         {
             var p = Game.Packs.PackStore.Load(key[5..]);
             // An unloadable pack still sends an empty list, not null, alongside its key.
-            custom = (p != null ? Game.Packs.PackStore.MusicOf(p).tracks : new List<Game.Packs.PackTrack>())
+            custom = (p != null ? Game.Packs.PackStore.MusicOf(p).World : new List<Game.Packs.PackTrack>())
                 .Select(t => (object)new
                 {
                     src = "pack-music/" + key[5..] + "/" + System.IO.Path.GetFileName(t.File),

@@ -345,7 +345,7 @@ public class WorkerClient
     /// on that same host and port. A worker never sends its token to any other address, so nobody
     /// can hand out a link that steers this app's token somewhere else.</remarks>
     public static async Task<JoinResult> JoinAsync(HttpClient http, string inviteLink,
-        IEnumerable<JoinedGame> joinedBefore, CancellationToken ct)
+        IEnumerable<JoinedGame> joinedBefore, CancellationToken ct = default)
     {
         var (hostUrl, invite) = ParseInvite(inviteLink);
         // Tokens from earlier joins to this same host are sent along, which lets the host
@@ -376,7 +376,7 @@ public class WorkerClient
 
     /// <summary>Rejoin a world from the record the joining PC kept: the host authenticates by this
     /// PC's worker token and hands the settings back. Needs the host to be running.</summary>
-    public static async Task<JoinResult> RejoinAsync(HttpClient http, JoinedGame game, CancellationToken ct)
+    public static async Task<JoinResult> RejoinAsync(HttpClient http, JoinedGame game, CancellationToken ct = default)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, game.HostUrl + "/rejoin");
         req.Headers.Add("X-Chirp-Worker", game.WorkerToken);

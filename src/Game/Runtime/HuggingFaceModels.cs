@@ -67,7 +67,7 @@ public class HuggingFaceModels
     /// listing, so we walk the tree ourselves, keeping it shallow so one odd repository can't
     /// send us wandering.
     /// </summary>
-    public async Task<RepoFiles> ListAsync(string repo, CancellationToken ct)
+    public async Task<RepoFiles> ListAsync(string repo, CancellationToken ct = default)
     {
         using var info = await GetAsync($"{Hf}/api/models/{repo}", ct);
         // Any value other than false or null counts as gated, including strings such as "auto" or
@@ -125,7 +125,7 @@ public class HuggingFaceModels
     /// Options worth showing first: the named models at the standard middle-of-the-road
     /// compression, ordered by how well they fit this machine.
     /// </summary>
-    public async Task<List<ModelOption>> SuggestAsync(HardwareInfo hw, CancellationToken ct)
+    public async Task<List<ModelOption>> SuggestAsync(HardwareInfo hw, CancellationToken ct = default)
     {
         // All suggested repositories are queried at once. A repository that fails for any reason
         // other than cancellation is just left out, so one bad repository never empties the list.

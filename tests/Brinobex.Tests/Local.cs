@@ -15,7 +15,9 @@ namespace Brinobex.Tests;
 /// </summary>
 static class Local
 {
-    static Local() => Environment.SetEnvironmentVariable("CHIRP_DATA_DIR", Directory.CreateTempSubdirectory("brinobex-").FullName);
+    public static readonly string Data = Directory.CreateTempSubdirectory("brinobex-").FullName;
+
+    static Local() => Environment.SetEnvironmentVariable("CHIRP_DATA_DIR", Data);
 
     public static SettingsStore Settings(bool builtInAi)
     {

@@ -10,7 +10,7 @@ namespace Brinobex.Components.Shared;
 /// WHICH music and tells the page (a client script drives the player);
 /// MusicSettings moves the slider and switches it off or on.
 /// </summary>
-public class MusicPlayer : ComponentBase
+public partial class MusicPlayer : ComponentBase
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;
     /// <summary>The world's theme.</summary>

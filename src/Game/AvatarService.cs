@@ -315,7 +315,8 @@ public class AvatarService
         if (t.Game == _game.State)
         {
             lock (_game.Sync) t.Game.AvatarImages[t.Seed] = path;
-            _game.SaveNow();    // Without this it appeared only when something else saved.
+            _game.SaveNow();
+            _game.RaiseChanged();   // Without this it appeared only when something else changed.
         }
         else
         {

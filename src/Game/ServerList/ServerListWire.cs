@@ -11,7 +11,7 @@ public static class ServerListWire
 {
     /// <summary>The list the app asks. CHIRP_SERVER_LIST_URL points it elsewhere, e.g. at a list
     /// run on this machine with --server-list.</summary>
-    public static string DefaultAddress { get; } =
+    public static string DefaultAddress =>
         (Environment.GetEnvironmentVariable("CHIRP_SERVER_LIST_URL") is { Length: > 0 } url ? url : "http://localhost:5291").TrimEnd('/');
 
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

@@ -230,7 +230,7 @@ public static class ChirpWeb
 
             // A held seat is only matched back when the invite code is still live, so an old seat
             // cannot get in through a dead code.
-            var rejoined = game.IsJoinCode(code) ? game.ReturningPlayer(body?.Rejoin) : null;
+            var rejoined = game.IsJoinCode(code) ? game.ReturningPlayer(body?.Tokens) : null;
             if (rejoined != null) return Results.Json(JoinReply(game, rejoined, rejoined: true));
             // Join returns null when the code is not open, and that becomes the 404 below.
             var player = game.Join(code);
@@ -366,13 +366,13 @@ public static class ChirpWeb
     /// </summary>
     private static object JoinReply(GameService game, Player p, bool rejoined) => new
     {
-        PlayerName = p.Handle,
-        GameName = p.Name,
-        WorldName = game.State!.World.Name,
-        GameId = game.State.Id,
-        JoinCode = game.State.JoinCode,
+        Handle = p.Handle,
+        Name = p.Name,
+        World = game.State!.World.Name,
+        WorldId = game.State.Id,
+        Code = game.State.JoinCode,
         WorkerToken = p.WorkerToken,
         Rejoined = rejoined,
-        Url = "/join/" + Uri.EscapeDataString(game.State.JoinCode) + "/login/" + game.NewLoginKey(p)
+        Login = "/join/" + Uri.EscapeDataString(game.State.JoinCode) + "/login/" + game.NewLoginKey(p)
     };
 }

@@ -4,5 +4,5 @@ namespace Brinobex.Game.Web;
 /// a returning player gets their seat back.</summary>
 public class JoinFromApp
 {
-    public List<string>? Rejoin { get; set; }
+    public List<string>? Tokens { get; set; }
 }

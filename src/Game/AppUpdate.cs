@@ -14,7 +14,7 @@ namespace Brinobex.Game;
 public static partial class AppUpdate
 {
     /// <summary>The update site used when the build's metadata names none.</summary>
-    public const string DefaultSource = "http://203.0.113.10/updates";
+    public static string DefaultSource => UpdateSite.Address;
 
     /// <summary>The APK's file name on the update site.</summary>
     public const string ApkName = "brinobex-android.apk";
@@ -81,12 +81,13 @@ public static partial class AppUpdate
     }
 
     /// <summary>
-    /// Whether a version the site names is wanted, and why or why not. Being up to date
-    /// clears the download folder; a version Android refused before is not wanted.
+    /// Whether a version the site names is wanted, and why or why not. Being up to date (the
+    /// site's version no newer than this one) clears the download folder; a version Android
+    /// refused before is not wanted.
     /// </summary>
     public static bool Wanted(string version, string have, string folder, out string why)
     {
-        if (version == have)
+        if (version == have || Version.TryParse(version, out var v) && Version.TryParse(have, out var h) && v <= h)
         {
             Clean(folder, null);
             why = "Up to date (version " + have + ").";

@@ -413,21 +413,12 @@ public partial class GameService
                     // The setup was removed from the rotation during the build, so the new world
                     // is thrown away and not shown.
                     if (entry != null && !Server!.Rotation.Contains(entry)) { _saves.Delete(s.Id); return; }
-                    State = s;
                     ServerStatus = null;
-                    // Finishing people's turns alone while they are away achieves nothing.
-                    Paused = s.Victory.Racing;
-                    AutopilotNote = null;
-                    _autopilotFailures = 0;
-                    _firstReadyAt = null;
-                    s.JoinCode = Server!.JoinCode;
-                    s.Lobby = true;
-                    s.LobbyChat.Add(new LobbyMessage { Text = $"{s.World.Name} is ready. Choose who you play." });
-                    ApplyServerWaits(s);
-                    Server.CurrentWorldId = s.Id;
-                    _serverStore?.Save(Server);
                 }
-                SaveQuietly();
+                // The people here come along into its lobby.
+                OpenServerLobby(s);
+                // Finishing people's turns alone while they are away achieves nothing.
+                lock (Sync) Paused = s.Victory.Racing;
                 Notify();
             }
             catch (Exception ex)

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -154,7 +155,7 @@ public sealed class RemoteServers : IDisposable
             }
 
             progress.Report(packageFile is null ? "Downloading the game there and installing…" : "Installing…");
-            var args = $"--dir {QuotedRemote(s.Dir)} --port {s.GamePort} --source {"http://203.0.113.36/updates"}"
+            var args = $"--dir {QuotedRemote(s.Dir)} --port {s.GamePort} --source {UpdateSite.Address}"
                        + (packageFile is null ? "" : $" --package {rt}");
             // The exit code is saved before the cleanup, so removing the uploads never hides
             // whether the install failed. rm -f does not complain when no package was sent.
@@ -212,10 +213,10 @@ public sealed class RemoteServers : IDisposable
     {
         lock (_lock)
         {
-            // A tunnel is reused only while both its SSH session and its forward are still alive.
-            // A dead one is torn down and replaced.
-            if (_tunnels.TryGetValue(s.Id, out var t) && t.Ssh.IsConnected && t.Port.IsStarted)
-                return t.Port.BoundPort;
+            // A tunnel is reused only while both its SSH session and its local port are still
+            // alive. A dead one is torn down and replaced.
+            if (_tunnels.TryGetValue(s.Id, out var t) && t.Ssh.IsConnected && t.Port.Server.IsBound)
+                return (uint)((IPEndPoint)t.Port.LocalEndpoint).Port;
             if (_tunnels.Remove(s.Id, out var old))
                 try { old.Port.Stop(); old.Ssh.Dispose(); } catch { }
         }
@@ -226,15 +227,50 @@ public sealed class RemoteServers : IDisposable
         // Keep-alives stop an idle tunnel from being dropped by the network in between.
         ssh.KeepAliveInterval = TimeSpan.FromSeconds(30);
         // Local port 0 lets the operating system choose a free port. It binds only to loopback,
-        // and traffic goes to the game port on the server itself.
-        var port = new ForwardedPortLocal("127.0.0.1", 0, "127.0.0.1", (uint)s.GamePort);
-        ssh.AddForwardedPort(port);
-        port.Exception += (_, e) => _log.LogInformation("Tunnel to {Server}: {Message}", s.Name, e.Exception.Message);
+        // and each connection to it goes on to the game port on the server itself.
+        var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();
+        _ = Task.Run(async () =>
+        {
+            // Stopping the listener ends the loop.
+            try { while (true) Carry(s, ssh, await port.AcceptTcpClientAsync()); }
+            catch { }
+        });
+        var bound = (uint)((IPEndPoint)port.LocalEndpoint).Port;
 
         lock (_lock) _tunnels[s.Id] = (ssh, port);
-        _log.LogInformation("Managing {Server} through 127.0.0.1:{Port}", s.Name, port.BoundPort);
-        return port.BoundPort;
+        _log.LogInformation("Managing {Server} through 127.0.0.1:{Port}", s.Name, bound);
+        return bound;
+    }
+
+    /// <summary>
+    /// Carries one local connection to the game port through a forward of its own. One
+    /// ForwardedPortLocal for them all would serve connections that arrive together one after
+    /// another, each waiting until the one before it closes, and a browser opens several at once.
+    /// </summary>
+    private void Carry(RemoteServer s, SshClient ssh, TcpClient local)
+    {
+        var port = new ForwardedPortLocal("127.0.0.1", 0, "127.0.0.1", (uint)s.GamePort);
+        port.Exception += (_, e) => _log.LogInformation("Tunnel to {Server}: {Message}", s.Name, e.Exception.Message);
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                lock (ssh) ssh.AddForwardedPort(port);
+                port.Start();
+                using var remote = new TcpClient();
+                await remote.ConnectAsync(IPAddress.Loopback, (int)port.BoundPort);
+                var (a, b) = (local.GetStream(), remote.GetStream());
+                // Either side closing ends both.
+                await Task.WhenAny(a.CopyToAsync(b), b.CopyToAsync(a));
+            }
+            catch (Exception e) { _log.LogInformation("Tunnel to {Server}: {Message}", s.Name, e.Message); }
+            finally
+            {
+                local.Dispose();
+                try { port.Stop(); lock (ssh) ssh.RemoveForwardedPort(port); } catch { }
+            }
+        });
     }
 
     public bool TunnelOpen(string id)
@@ -244,7 +280,7 @@ public sealed class RemoteServers : IDisposable
 
     public void CloseTunnel(string id)
     {
-        (SshClient Ssh, ForwardedPortLocal Port) t;
+        (SshClient Ssh, TcpListener Port) t;
         lock (_lock)
         {
             // The entry is taken out under the lock, but the slower stop and dispose happen
@@ -367,5 +403,5 @@ public sealed class RemoteServers : IDisposable
     private readonly string _path = Path.Combine(DataPaths.Root, "servers.json");
     private readonly object _lock = new();
     private readonly Dictionary<string, string> _passwords = [];                 // for the session only
-    private readonly Dictionary<string, (SshClient Ssh, ForwardedPortLocal Port)> _tunnels = [];
+    private readonly Dictionary<string, (SshClient Ssh, TcpListener Port)> _tunnels = [];
 }

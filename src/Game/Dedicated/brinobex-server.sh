@@ -54,7 +54,7 @@ log_tail() {
 }
 
 report() {
-    if [ ! -d "$D/app" ]; then echo "STATE=not-installed"; return; fi
+    if [ ! -d "$D/app" ]; then echo "STATE=missing"; return; fi
     if running; then echo "STATE=running"; else echo "STATE=stopped"; fi
     echo "VERSION=$(version)"
 }
@@ -150,7 +150,7 @@ main() {
         have dotnet || die "The .NET runtime (dotnet) isn't installed on this machine, or isn't on the PATH."
         mkdir -p "$D" || die "Couldn't make the folder $D."
     elif [ ! -d "$D" ]; then
-        [ "$cmd" = status ] && { echo "STATE=not-installed"; exit 0; }
+        [ "$cmd" = status ] && { echo "STATE=missing"; exit 0; }
         die "Nothing is installed at $D."
     fi
     D=$(cd "$D" && pwd -P) || die "Couldn't enter $D."
@@ -216,7 +216,7 @@ main() {
             stop_server
             cd / || die "Couldn't leave $D."
             rm -rf "$D" || die "Couldn't remove all of $D."
-            echo "STATE=not-installed"
+            echo "STATE=missing"
             ;;
         log) log_tail 50 ;;
         key)

@@ -107,7 +107,9 @@ sealed partial class Filler
                 var count = (int)Math.Clamp(Math.Max(1 + Pick(path, 2), min), min, Int(s["maxItems"]) ?? long.MaxValue);
                 if (People.Contains(name) && (s["items"] as JsonObject)?["type"]?.ToString() is string it && it.Contains("string"))
                     return new JsonArray([.. Handles(path, count).Select(h => (JsonNode)h)]);
-                for (var i = 0; i < count; i++) arr.Add(Value(s["items"] ?? true, $"{path}[{i}]", name, depth + 1));
+                // An item cut off by the depth limit is left out rather than sent as null.
+                for (var i = 0; i < count; i++)
+                    if (Value(s["items"] ?? true, $"{path}[{i}]", name, depth + 1) is { } item) arr.Add(item);
                 return arr;
             case "integer":
                 long? lo = Int(s["minimum"]) ?? Int(s["exclusiveMinimum"]) + 1;

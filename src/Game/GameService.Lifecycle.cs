@@ -340,10 +340,12 @@ public partial class GameService
                 .Where(c => !c.Reserved && (c.StartsInCircle || c.Group.Length > 0)).ToList();
             g.Pack.Arrivals = pack.MainCharacters.Where(c => c.ArrivesDay > 0).ToList();
             g.Pack.SideArrivals = pack.SideCharacters.Where(c => c.ArrivesDay > 0).ToList();
-            foreach (var side in pack.SideCharacters.Where(c => c.ArrivesDay == 0))
+            // The character the host plays is the host, so it is neither a side character nor a
+            // candidate as well.
+            foreach (var side in pack.SideCharacters.Where(c => c.ArrivesDay == 0 && c.Handle != playAs?.Handle))
                 PackSideCharacter(g, side);
 
-            var opening = pack.MainCharacters.Where(c => c.ArrivesDay == 0).ToList();
+            var opening = pack.MainCharacters.Where(c => c.ArrivesDay == 0 && c.Handle != playAs?.Handle).ToList();
             // The first StartingCast opening characters become candidates and the rest wait in
             // MainQueue in pack order.
             foreach (var c in opening.Take(StartingCast)) PackCandidate(g, c);

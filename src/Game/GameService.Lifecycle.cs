@@ -340,10 +340,12 @@ public partial class GameService
                 .Where(c => !c.Reserved && (c.StartsInCircle || c.Group.Length > 0)).ToList();
             g.Pack.Arrivals = pack.MainCharacters.Where(c => c.ArrivesDay > 0).ToList();
             g.Pack.SideArrivals = pack.SideCharacters.Where(c => c.ArrivesDay > 0).ToList();
-            foreach (var side in pack.SideCharacters.Where(c => c.ArrivesDay == 0))
+            // The character the host plays is the host, so it is neither a side character nor a
+            // candidate as well.
+            foreach (var side in pack.SideCharacters.Where(c => c.ArrivesDay == 0 && c.Handle != playAs?.Handle))
                 PackSideCharacter(g, side);
 
-            var opening = pack.MainCharacters.Where(c => c.ArrivesDay == 0).ToList();
+            var opening = pack.MainCharacters.Where(c => c.ArrivesDay == 0 && c.Handle != playAs?.Handle).ToList();
             // The first StartingCast opening characters become candidates and the rest wait in
             // MainQueue in pack order.
             foreach (var c in opening.Take(StartingCast)) PackCandidate(g, c);
@@ -465,9 +467,10 @@ public partial class GameService
             }
         }
         // The chosen candidate is added after the first lock is released, and only if it is still
-        // among the draft's candidates.
+        // among the draft's candidates. It joins the draft's host: the caller may have been acting
+        // as the player of the world open before this one.
         if (candidateId is not null && draft.Candidates.Any(c => c.Id == candidateId))
-            AddMainCharacter(candidateId, true, null, true);
+            AddMainCharacter(candidateId, true, LocalPlayer(draft), true);
         lock (Sync)
         {
             // ToList snapshots the players because laying out circles may change the collection.

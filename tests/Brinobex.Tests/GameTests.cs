@@ -43,12 +43,13 @@ sealed class World : IAsyncDisposable
         return new World(chat, host, scope.ServiceProvider.GetRequiredService<PlayerGame>(), data);
     }
 
-    /// <summary>A world generated from a theme, started with its first candidate as main character.</summary>
-    public async Task<GameState> MakeAsync(string theme = "A sleepy harbour town where the ferry is always late")
+    /// <summary>A world generated from a theme, started with its first candidate as main character
+    /// (or with nobody in the player's circle).</summary>
+    public async Task<GameState> MakeAsync(string theme = "A sleepy harbour town where the ferry is always late", bool firstCharacter = true)
     {
         var draft = await Game.GenerateWorldAsync(new WorldSetup { Theme = theme, PlayerName = "Ada Lune", PlayerHandle = "ada", ActionsPerDay = 3 },
             new Progress<string>(), CancellationToken.None);
-        Game.StartGame(draft, draft.Candidates[0].Id);
+        Game.StartGame(draft, firstCharacter ? draft.Candidates[0].Id : null);
         return Engine.State!;
     }
 

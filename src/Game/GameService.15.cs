@@ -36,7 +36,7 @@ public partial class GameService
             g.Candidates.Remove(scripted);
             if (intro.FirstPost.Length > 0)
                 AddNpcPost(g, new GenPost { Handle = scripted.Handle, Name = scripted.Name,
-                                            Bio = scripted.Bio, Text = intro.FirstPost }, null);
+                                            Bio = scripted.Bio, Text = intro.FirstPost });
             AddOffer(g, leaderId, how, finder, extra, "", scripted);
             return;
         }

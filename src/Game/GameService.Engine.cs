@@ -87,7 +87,7 @@ public partial class GameService
             // A few posts about the aftermath; private scenes seed none.
             if (!s.Unseen)
                 foreach (var gp in r.Posts.Where(x => !string.IsNullOrWhiteSpace(x.Text)).Take(3))
-                    AddNpcPost(g, gp, null);
+                    AddNpcPost(g, gp);
             FinishScene(g, s);
             AdvanceNight(g);
         }

@@ -86,7 +86,7 @@ public sealed partial class GameService
             var cand = PackCandidate(g, c, origin);
             var npc = AddFreeMainCharacter(g, cand);
             if (c.FirstPost.Length > 0)
-                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost }, null);
+                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost });
             EnsureMilestone(g, npc.Id);
             changed = true;
         }
@@ -96,7 +96,7 @@ public sealed partial class GameService
             if (PlayedBy(g, c.Handle) is not null) continue;
             var npc = PackSideCharacter(g, c);
             if (c.FirstPost.Length > 0)
-                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost }, null);
+                AddNpcPost(g, new GenPost { Handle = npc.Handle, Name = npc.Name, Bio = npc.Bio, Text = c.FirstPost });
             changed = true;
         }
         // Syncing, stats and relationships run only once, after all arrivals, and only when

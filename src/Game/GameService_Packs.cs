@@ -123,7 +123,7 @@ public partial class GameService
             made.Add(candidate.Name);
             if (character.FirstPost.Length > 0)
                 AddNpcPost(g, new GenPost { Handle = candidate.Handle, Name = candidate.Name,
-                    Bio = candidate.Bio, Text = character.FirstPost }, null);
+                    Bio = candidate.Bio, Text = character.FirstPost });
         }
         return made;
     }
@@ -309,7 +309,7 @@ public partial class GameService
             if (beat.Post is { } wrote && PackAuthor(g, wrote.Handle) is { } author)
             {
                 AddNpcPost(g, new GenPost { Handle = author.Handle, Name = author.Name,
-                    Bio = author.Bio, Text = wrote.Text }, null);
+                    Bio = author.Bio, Text = wrote.Text });
                 beat.Post = null;
             }
         }

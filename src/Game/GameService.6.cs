@@ -152,8 +152,6 @@ public partial class GameService
             {
                 await lease.DisposeAsync();
                 _pool.StopLending(ep);
-                // When the time isn't counted, this broadcasts an empty notice text.
-                Broadcast(g, () => new Notice { Day = CurrentDay, Kind = NoticeKind.System, Text = recognised ? "Contributed compute to the network." : "" });
                 _pool.AccountTime(recognised, (DateTime.UtcNow - lease.StartedUtc).TotalMinutes);
                 Notify();
                 _pool.RaiseChanged();

@@ -465,9 +465,10 @@ public partial class GameService
             }
         }
         // The chosen candidate is added after the first lock is released, and only if it is still
-        // among the draft's candidates.
+        // among the draft's candidates. It joins the host's circle in the new world, whoever the
+        // caller was acting as in the world before.
         if (candidateId is not null && draft.Candidates.Any(c => c.Id == candidateId))
-            AddMainCharacter(candidateId, true, null, true);
+            AddMainCharacter(candidateId, true, draft.Host, true);
         lock (Sync)
         {
             // ToList snapshots the players because laying out circles may change the collection.

@@ -302,7 +302,7 @@ public partial class GameService
 
     // Dedicated server.
     public bool Dedicated { get; private set; }
-    public ServerConfig Server { get; private set; } = new();
+    public ServerConfig? Server { get; private set; }
     /// <summary>Set when the server's folder is no good.</summary>
     public string? ServerProblem => _serverStore?.Problem;
     /// <summary>What the server is doing now, eg building the next world.</summary>

@@ -486,6 +486,9 @@ public partial class GameService
                 ? $"The scenario \"{run.Spec.Name}\" is over: {winner} won it."
                 : $"The scenario \"{run.Spec.Name}\" is over: nobody won it.");
             if (run.Spec.Victory.StoryDates) SetStoryDates(g, true);
+            // The scenario's winner wins the world's game too (a team's id names the side).
+            if (run.WinnerId is { } winnerId)
+                DeclareWinner(g, winnerId, run.WinnerName ?? "", run.People.GetValueOrDefault(winnerId)?.Handle ?? "", g.Day, "by winning " + run.Spec.Name);
         }
         RunLevelUps(g);
     }

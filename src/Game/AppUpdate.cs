@@ -182,7 +182,7 @@ public static partial class AppUpdate
         var n = Path.GetFileName(apk);
         if (!n.StartsWith("brinobex-", StringComparison.Ordinal)
             || !n.EndsWith(".apk", StringComparison.Ordinal)) return null;
-        return n[11..^4];
+        return n["brinobex-".Length..^4];
     }
 
     private static string RefusedMark(string folder, string version)

@@ -338,10 +338,11 @@ public partial class GameService
         if (!ByHost || !Dedicated || _serverStore == null) return;
         lock (Sync)
         {
-            // The join code and current world stay as the server has them; a caller cannot replace
-            // them.
+            // The join code, current world and place in the rotation stay as the server has them; a
+            // caller cannot replace them.
             c.JoinCode = Server?.JoinCode ?? c.JoinCode;
             c.CurrentWorldId = Server?.CurrentWorldId;
+            c.Next = Server?.Next ?? c.Next;
             _serverStore.Save(c);
             Server = c;
             var host = _pool.Host;

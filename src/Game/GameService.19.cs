@@ -425,11 +425,10 @@ public partial class GameService
             else if (first && g.PlayerById(id) is { } p)
                 SeenNotice(g, s, p, SeenText(place, people));
         }
-        // A private place's scene isn't seen from elsewhere on the map. Anyone also on the map but
-        // at the place itself is already counted above, and ends up marked distant (false) here
-        // because this loop runs after it.
+        // A private place's scene isn't seen from elsewhere on the map. Anyone counted at the place
+        // itself is skipped here, so they stay up close (true).
         if (place.Private || map.MapOf(place.Id) is not { } area) return;
-        foreach (var id in PeopleOnMap(g, area.Id).Where(x => x != s.OrganizerId))
+        foreach (var id in PeopleOnMap(g, area.Id).Where(x => x != s.OrganizerId && !s.Witnesses.GetValueOrDefault(x)))
         {
             var first = !s.Witnesses.ContainsKey(id);
             s.Witnesses[id] = false;   // on the same map, but not up close

@@ -151,6 +151,7 @@ public partial class GameService
             finally
             {
                 await lease.DisposeAsync();
+                lock (_leases) _leases.Remove(task.Key);
                 _pool.StopLending(ep);
                 _pool.AccountTime(recognised, (DateTime.UtcNow - lease.StartedUtc).TotalMinutes);
                 Notify();

@@ -481,6 +481,7 @@ public partial class GameService
             EnsureScenarioPlaces(draft);
             PlaceEveryone(draft);
             PackStartingStats(draft);
+            SnapshotFollowers(draft);
         }
         EnsureMilestone();
         SaveQuietly();

@@ -262,7 +262,12 @@ public sealed partial class GameService
         me.Bio = Prompts.Clip(c.Bio, BioLength);
         me.Appearance = c.Appearance;
         if (PackUser(g, c.Handle) is { } npc)
+        {
+            // The player's id becomes the character's, and the machines they lend follow it.
+            var before = me.Id;
             TakeOver(g, me, npc, g.Lobby);
+            foreach (var w in _pool.Workers.Where(w => w.PlayerId == before)) w.PlayerId = me.Id;
+        }
         else
         {
             // Cast before the character joined the world: the name is held, so nothing

@@ -61,6 +61,7 @@ public partial class GameService
             EnsureScenarioPlaces(draft);
             // Placing people comes last, once circles, scenarios and scenario places all exist.
             PlaceEveryone(draft); // so everyone who counts starts on the map
+            SnapshotFollowers(draft);
         }
         // Milestone, save and notify run after the lock is released.
         EnsureMilestone();

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Brinobex.Game;
 using Brinobex.Game.Dedicated;
+using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -127,5 +128,35 @@ public class DedicatedLoopTests
         await World.Until(() => server.State is { Lobby: true, Gathering: false }, "the new world's lobby", 120);
         Assert.Contains(player.Id, server.State!.Players.Keys);
         Assert.NotEmpty(server.State.Candidates);
+    }
+
+    /// <summary>
+    /// The /server page: an edit reaches the running server only on Save, and a Save made after the
+    /// rotation moved on keeps its place.
+    /// </summary>
+    [Fact]
+    public async Task TheServerPageChangesTheServerOnlyOnSaveAndKeepsTheRotationsPlace()
+    {
+        await using var w = await World.StartAsync();
+        var server = w.Engine;
+        server.StartDedicated(new ServerStore(Directory.CreateTempSubdirectory("server-").FullName));
+        await World.Until(() => server.State is { Gathering: true }, "the gathering");
+        server.Join(server.Server.JoinCode);
+        var config = server.Server;
+        config.Rotation = [new WorldSetup { Theme = "A harbour town" }, new WorldSetup { Theme = "A windy island" }];
+        server.SaveServer(config);
+        using var pages = w.Pages();
+        var page = pages.Render<Brinobex.Components.Pages.Server>();
+
+        // The server's own AI (the stand-in) is turned on and saved: the first world is built.
+        page.FindAll("label.check").Single(l => l.TextContent.Contains("own AI")).QuerySelector("input")!.Change(true);
+        page.Find("button.primary").Click();
+        page.Find("input[maxlength='60']").Change("An unsaved name");
+        Assert.Equal("Brinobex server", server.Server.Name);
+
+        await World.Until(() => server.State is { Lobby: true, Gathering: false }, "the first world's lobby", 120);
+        Assert.Equal(1, server.Server.Next);
+        page.Find("button.primary").Click();
+        Assert.Equal(("An unsaved name", 1), (server.Server.Name, server.Server.Next));
     }
 }

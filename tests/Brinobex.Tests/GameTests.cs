@@ -1,6 +1,7 @@
 using Brinobex.Game;
 using Brinobex.Game.Compute;
 using Brinobex.Game.Runtime;
+using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -51,6 +52,33 @@ sealed class World : IAsyncDisposable
             new Progress<string>(), CancellationToken.None);
         Game.StartGame(draft, firstCharacter ? draft.Candidates[0].Id : null);
         return Engine.State!;
+    }
+
+    /// <summary>Answers each of tonight's scenes (or picks a choice in a scripted one) and reads
+    /// the outcome, until the given day has begun.</summary>
+    public async Task UntilDayAsync(int day)
+    {
+        var g = Engine.State!;
+        await Until(() =>
+        {
+            if (Game.ActiveScene is { } scene)
+            {
+                if (scene.Outcome is not null) Game.AcknowledgeScene();
+                else if (Game.MyChoices() is [{ } first, ..]) Game.ChooseInScene(first.Id);
+                else Game.RespondToEvent("I keep my head down and watch the harbour lights.");
+            }
+            return g.Day == day;
+        }, "day " + day, 120);
+    }
+
+    /// <summary>The app's pages rendered for this world's host, as the browser's circuit has them.</summary>
+    public BunitContext Pages()
+    {
+        var pages = new BunitContext();
+        pages.JSInterop.Mode = JSRuntimeMode.Loose;
+        pages.Services.AddSingleton(Game);
+        pages.Services.AddFallbackServiceProvider(Host.Services);
+        return pages;
     }
 
     /// <summary>Waits for a condition the background work brings about.</summary>
@@ -109,18 +137,22 @@ public class GameTests
 
         // The day ends when its actions are spent.
         for (var i = 0; i < g.ActionsPerDay; i++) w.Game.Post($"Note {i + 1} from the quay.");
-        // Each of tonight's scenes: answer it (or pick a choice in a scripted one), read the outcome.
-        await World.Until(() =>
-        {
-            if (w.Game.ActiveScene is { } scene)
-            {
-                if (scene.Outcome is not null) w.Game.AcknowledgeScene();
-                else if (w.Game.MyChoices() is [{ } first, ..]) w.Game.ChooseInScene(first.Id);
-                else w.Game.RespondToEvent("I keep my head down and watch the harbour lights.");
-            }
-            return g.Day == 2;
-        }, "the next day", 120);
+        await w.UntilDayAsync(2);
         Assert.False(g.Night);
+    }
+
+    /// <summary>A background task's key is free again once it has run, so the same kind of work
+    /// (a character's turn, a reply, a tag) can run again.</summary>
+    [Fact]
+    public async Task ABackgroundTaskFreesItsKeyWhenItEnds()
+    {
+        await using var w = await World.StartAsync();
+        await w.MakeAsync();
+        w.Host.Services.GetRequiredService<SettingsStore>().Llm.IdleActivity = true;
+
+        Lease? first = null;
+        await World.Until(() => (first = w.Engine.Leases.FirstOrDefault()) is not null, "a background task", 120);
+        await World.Until(() => !w.Engine.Leases.Contains(first!), "its key freed", 120);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using Brinobex.Game;
 using Brinobex.Game.Compute;
+using Brinobex.Game.Packs;
 using Brinobex.Game.ServerList;
 using Brinobex.Game.Web;
 using Microsoft.AspNetCore.Builder;
@@ -37,6 +38,34 @@ public class MultiplayerTests
             new Progress<string>(), CancellationToken.None);
         w.Game.OpenLobby(draft);
         return draft;
+    }
+
+    /// <summary>A guest's app joined by the invite: the guest's own session on the host, and its
+    /// worker token.</summary>
+    static async Task<(PlayerGame Guest, string WorkerToken)> JoinAsync(World w, string host, string code)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var joined = await WorkerClient.JoinAsync(http, $"{host}/join/{code}", []);
+        var login = await http.GetAsync(host + joined.LoginUrl[host.Length..]);
+        var cookie = login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("chirp_player="));
+        var session = w.Host.Services.CreateScope().ServiceProvider;
+        session.GetRequiredService<PlayerSession>().Token = cookie["chirp_player=".Length..cookie.IndexOf(';')];
+        return (session.GetRequiredService<PlayerGame>(), joined.Lend.WorkerToken);
+    }
+
+    /// <summary>The test plays the guest's app lending its AI: its socket to /worker and its hello,
+    /// until the host has it in the pool.</summary>
+    static async Task<(ClientWebSocket Socket, SemaphoreSlim Gate, ComputeEndpoint Helper)> LendAsync(World w, string host, string workerToken)
+    {
+        var ws = new ClientWebSocket();
+        ws.Options.SetRequestHeader(WorkerWire.TokenHeader, workerToken);
+        await ws.ConnectAsync(WorkerClient.WorkerUri(host), default);
+        var gate = new SemaphoreSlim(1, 1);
+        await WorkerWire.SendAsync(ws, gate, new JsonObject { ["type"] = "hello", ["lendAi"] = true }, default);
+        Assert.Equal("welcome", (string?)(await WorkerWire.ReceiveAsync(ws, default))?["type"]);
+        var pool = w.Host.Services.GetRequiredService<ComputePool>();
+        await World.Until(() => pool.Workers.Count == 1, "the guest in the pool");
+        return (ws, gate, pool.Workers[0]);
     }
 
     [Fact]
@@ -76,19 +105,8 @@ public class MultiplayerTests
         var g = await Lobby(w);
         await using var web = await Web(w);
         var host = web.Urls.First();
-        using var http = new HttpClient();
-        var joined = await WorkerClient.JoinAsync(http, $"{host}/join/{g.JoinCode}", []);
-
-        // The test plays the guest's app: its socket to /worker, its hello.
-        using var ws = new ClientWebSocket();
-        ws.Options.SetRequestHeader(WorkerWire.TokenHeader, joined.Lend.WorkerToken);
-        await ws.ConnectAsync(WorkerClient.WorkerUri(host), default);
-        var gate = new SemaphoreSlim(1, 1);
-        await WorkerWire.SendAsync(ws, gate, new JsonObject { ["type"] = "hello", ["lendAi"] = true }, default);
-        Assert.Equal("welcome", (string?)(await WorkerWire.ReceiveAsync(ws, default))?["type"]);
-        var pool = w.Host.Services.GetRequiredService<ComputePool>();
-        await World.Until(() => pool.Workers.Count == 1, "the guest in the pool");
-        var helper = pool.Workers[0];
+        var (_, token) = await JoinAsync(w, host, g.JoinCode);
+        var (ws, gate, helper) = await LendAsync(w, host, token);
 
         var answer = helper.ChatAsync(new ChatRequest("system", "the test's job", "answer", new JsonObject()), default);
         while (await WorkerWire.ReceiveAsync(ws, default) is { } m)
@@ -106,6 +124,70 @@ public class MultiplayerTests
         }
         Assert.Equal("mine", await answer.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.True(helper.Connected);
+    }
+
+    /// <summary>
+    /// With the host's own AI down and the guest's one slot taken, the guest answers "busy": the
+    /// work waits for the slot to free and is done then, not lost.
+    /// </summary>
+    [Fact]
+    public async Task WorkTheGuestIsTooBusyForIsDoneOnceItIsFree()
+    {
+        await using var w = await World.StartAsync();
+        var g = await Lobby(w);
+        await using var web = await Web(w);
+        var host = web.Urls.First();
+        var (_, token) = await JoinAsync(w, host, g.JoinCode);
+        var (ws, gate, _) = await LendAsync(w, host, token);
+        w.Host.Services.GetRequiredService<SettingsStore>().Llm.BaseUrl = "http://127.0.0.1:9/v1";
+        var llm = w.Host.Services.GetRequiredService<LlmClient>();
+
+        var calls = Task.WhenAll(llm.ChatJsonAsync<AiAnswerResult>("Answer.", "first"), llm.ChatJsonAsync<AiAnswerResult>("Answer.", "second"));
+        Task Answer(string id, bool busy) => WorkerWire.SendAsync(ws, gate, busy
+            ? new JsonObject { ["type"] = "result", ["id"] = id, ["ok"] = false, ["error"] = "busy" }
+            : new JsonObject { ["type"] = "result", ["id"] = id, ["ok"] = true, ["content"] = $$"""{"answer":"{{id}}"}""" }, default);
+        // The guest's one slot: the test's first job is held there while it answers busy to the
+        // next, then done; the job turned away is done when it comes again.
+        string? held = null;
+        var (turnedAway, done) = (false, 0);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        while (done < 2 && await WorkerWire.ReceiveAsync(ws, stop.Token) is { } m)
+        {
+            var id = (string)m["id"]!;
+            var ours = (string?)m["user"] is "first" or "second";
+            if (ours && held is null && !turnedAway) { held = id; continue; }
+            if (ours && held is null) { await Answer(id, busy: false); done++; continue; }
+            await Answer(id, busy: true);
+            if (!ours) continue;
+            turnedAway = true;
+            await Answer(held!, busy: false);
+            (held, done) = (null, done + 1);
+        }
+
+        Assert.Equal(2, (await calls.WaitAsync(TimeSpan.FromSeconds(10))).Length);
+    }
+
+    /// <summary>A guest in a pack world's lobby who picks a character already in it takes that
+    /// character's id; the AI their app lends is theirs under it.</summary>
+    [Fact]
+    public async Task AGuestWhoTakesOverAPackCharacterStillLendsTheirAi()
+    {
+        await using var w = await World.StartAsync();
+        var pack = WorldsAndPacksTests.Harbour();
+        pack.SideCharacters[0].Playable = true;
+        var setup = new WorldSetup { PlayerName = "Ada Lune", PlayerHandle = "ada", Multiplayer = true };
+        GameService.FillSetup(setup, PackStore.Save(pack));
+        var g = await w.Game.GenerateWorldAsync(setup, new Progress<string>(), CancellationToken.None);
+        w.Game.OpenLobby(g);
+        await using var web = await Web(w);
+        var (guest, token) = await JoinAsync(w, web.Urls.First(), g.JoinCode);
+        await LendAsync(w, web.Urls.First(), token);
+        var nell = g.Users.Values.Single(u => u.Handle == "nell").Id;
+
+        Assert.Null(guest.LobbyChoose("nell"));
+
+        Assert.Equal(nell, guest.PlayerId);
+        Assert.True(w.Engine.IsSharingAi(nell));
     }
 
     [Fact]

@@ -61,6 +61,25 @@ public class PlayingTests
             && s.ParticipantIds.Contains(w.Game.PlayerId!)), "the plan staged at night");
     }
 
+    /// <summary>Someone at the place of a scene sees it up close, though they are on its map too.</summary>
+    [Fact]
+    public async Task SomeoneAtASceneSeesItUpClose()
+    {
+        await using var w = await World.StartAsync();
+        var g = await w.MakeAsync();
+        // A main character out in the open, where the plan is made for (whether they come or not).
+        var (neighbour, place) = g.Users.Values.Where(u => u.IsMain && g.Map!.People.ContainsKey(u.Id))
+            .Select(u => (u.Id, Place: g.Map!.Place(g.Map.People[u.Id].PlaceId))).First(x => x.Place is { Private: false });
+
+        Assert.NotNull(w.Game.CreatePlan("Watch the ferry come in at the pier", [neighbour], placeId: place!.Id));
+        EndTheDay(w, g);
+        await w.UntilDayAsync(2);
+
+        var plan = g.PastScenes.Concat(g.Scenes).Single(s => s.Planned && s.Topic == "Watch the ferry come in at the pier");
+        Assert.Equal(place.Id, plan.PlaceId);
+        Assert.True(plan.Witnesses[neighbour]);
+    }
+
     [Fact]
     public async Task ChoosingInAScriptedNightSceneGivesThatChoicesOutcome()
     {

@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Brinobex.Game;
+using Brinobex.Components.Pages;
 using Brinobex.Game.Packs;
+using Bunit;
 
 namespace Brinobex.Tests;
 
@@ -9,7 +11,7 @@ namespace Brinobex.Tests;
 [Collection("Runtime")]
 public class WorldsAndPacksTests
 {
-    static SettingPack Harbour() => new()
+    internal static SettingPack Harbour() => new()
     {
         Name = "Lantern Quay",
         World = new PackWorld { Theme = "A fishing harbour", Name = "Lantern Quay", Setting = "A fishing harbour under a lighthouse.", Situation = "The keeper has vanished." },
@@ -43,6 +45,26 @@ public class WorldsAndPacksTests
         Assert.DoesNotContain(g.Candidates, c => c.Name == "Mara Quill");
         Assert.Contains(g.Users.Values, u => u.Handle == "nell");
         Assert.Contains(g.HostId, g.Users.Values.Single(u => u.Handle == "tobin").CircleOf);
+    }
+
+    /// <summary>Picking a pack on /new fills the form from it: a race it names stays although its
+    /// scenario, with a way to win of its own, is ticked.</summary>
+    [Fact]
+    public async Task APacksRaceStaysWhenItsScenarioIsTickedOnTheNewWorldPage()
+    {
+        await using var w = await World.StartAsync();
+        var pack = Harbour();
+        pack.Options.Victory = VictoryMode.MostOf;
+        pack.Scenarios = [BuiltInScenarios.Reputation()];
+        PackStore.Save(pack);
+        using var pages = w.Pages();
+        var page = pages.Render<NewGame>();
+
+        page.FindAll("button.theme").Single(b => b.TextContent.Contains("Lantern Quay")).Click();
+
+        Assert.Contains("Your scenario has its own way to win", page.Markup);
+        var race = page.FindAll("label.check").Single(l => l.TextContent.Contains("Most completed"));
+        Assert.True(race.QuerySelector("input[name=victory]")!.HasAttribute("checked"));
     }
 
     [Fact]

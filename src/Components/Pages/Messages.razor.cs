@@ -727,13 +727,13 @@ public class Messages : GameComponent
         if (GroupId is not null && Game.GetGroup(GroupId) is { } chat)
         {
             count = chat.Messages.Count + (chat.Typing ? 1 : 0);
-            if (count != _lastCount && chat.UnreadBy.Contains(Me?.Id ?? "")) Game.MarkGroupRead(GroupId);
+            if (chat.UnreadBy.Contains(Me?.Id ?? "")) Game.MarkGroupRead(GroupId);
         }
         else if (UserId is not null)
         {
             var d = Me?.Dms.TryGetValue(UserId, out var t) == true ? t : null;
             count = (d?.Messages.Count ?? 0) + (d?.Typing == true ? 1 : 0);
-            if (count != _lastCount && d?.Unread == true) Game.MarkDmRead(UserId);
+            if (d?.Unread == true) Game.MarkDmRead(UserId);
         }
         else return;
         if (count == _lastCount) return;

@@ -1601,8 +1601,10 @@ public class NewGame : GameComponent
         // scenarios.
         _setup.Scenarios.Clear();
         // The pack's scenarios go through the same import and test as saved ones, so they join the
-        // choices and are ticked only if they come out usable.
+        // choices and are ticked only if they come out usable. A race the pack names stays, even
+        // when a scenario of its own way to win is ticked.
         foreach (var s in p.Scenarios) PickSaved(s);
+        if (p.Options.Victory is { } race) _setup.Victory = race;
     }
 
     /// <summary>Remove a saved world bundle from this computer.</summary>

@@ -20,9 +20,7 @@ public partial class Server : GameComponent
     {
         base.OnInitialized();
         // A private copy: edits take effect only on Save.
-        if (Game.Server != null)
-            _c = System.Text.Json.JsonSerializer.Deserialize<ServerConfig>(
-                System.Text.Json.JsonSerializer.Serialize(Game.Server, LlmClient.JsonOpts), LlmClient.JsonOpts)!;
+        if (Game.Server != null) _c = Copy(Game.Server);
         // Counted once when the page opens; the figure shown doesn't refresh while it stays open.
         _helpers = Game.Engine.Pool.Workers.Count(w => w.LendsAi && w.Healthy);
     }
@@ -42,11 +40,15 @@ public partial class Server : GameComponent
         _c.Rotation.Insert(at + by, w);
     }
 
+    private static ServerConfig Copy(ServerConfig c) =>
+        System.Text.Json.JsonSerializer.Deserialize<ServerConfig>(
+            System.Text.Json.JsonSerializer.Serialize(c, LlmClient.JsonOpts), LlmClient.JsonOpts)!;
+
     private void Save()
     {
-        // Hands over the edited copy; until this call nothing on the page changes the running
-        // server.
-        Game.SaveServer(_c!);
+        // Hands over a copy of the edited one; until this call nothing on the page changes the
+        // running server.
+        Game.SaveServer(Copy(_c!));
         _saved = true;
     }
 

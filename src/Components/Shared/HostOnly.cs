@@ -15,7 +15,7 @@ public class HostOnly : ComponentBase
     {
         // Without any world loaded the page shows the world-gone view instead of the host-only
         // message.
-        if (Game.State == null)
+        if (Game.Engine.State == null)
         {
             __builder.OpenComponent<WorldGone>(0);
             __builder.CloseComponent();

@@ -63,6 +63,9 @@ public static class WorkDifficulty
 public record ChatRequest(string System, string User, string SchemaName, JsonNode Schema);
 
 /// <summary>
-/// This exception carries only its message.
+/// This exception carries its message, and whether the computer was only busy with other work.
 /// </summary>
-public class EndpointUnavailableException(string message) : Exception(message);
+public class EndpointUnavailableException(string message, bool busy = false) : Exception(message)
+{
+    public bool Busy => busy;
+}

@@ -18,7 +18,7 @@ public abstract class ComputeEndpoint
     public abstract Task<string> ChatAsync(ChatRequest request, CancellationToken ct);
 
     public string Id { get; } = Guid.NewGuid().ToString("N").Substring(0, 10);
-    public string PlayerId { get; init; }
+    public string PlayerId { get; set; }
     public bool IsHost { get; init; }
     public int TierRank { get; set; } = 3;
     public string TierName { get; set; } = "";

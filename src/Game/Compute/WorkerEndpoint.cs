@@ -121,7 +121,7 @@ public sealed class WorkerEndpoint : ComputeEndpoint
                 var error = result["error"]?.GetValue<string>() ?? "failed";
                 // A turned-off model is unavailability (the switcher's sense of it), not a final 
                 // answer: the game's next thought goes to whoever else is up.
-                if (error == "busy" || error == "not lending that") { throw new EndpointUnavailableException(Name + ": " + error); }
+                if (error == "busy" || error == "not lending that") { throw new EndpointUnavailableException(Name + ": " + error, error == "busy"); }
                 throw new LlmException(Name + ": " + error);
             }
             return result;

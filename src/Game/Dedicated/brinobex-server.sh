@@ -5,11 +5,12 @@
 #
 #   install --dir D --port P --source URL [--package TGZ]
 #               put the game in D/app (from TGZ, or from URL/brinobex-server.tar.gz), copy this
-#               script to D, write D/server.conf, make the admin key, and start the server
+#               script to D, write D/server.conf, make the admin key, start the server, and
+#               (where crontab exists) add an @reboot line that starts it after a reboot
 #   start | stop | restart | status --dir D
 #   update --dir D     if SOURCE/latest.json names another version, download it, replace D/app
 #                      (the data stays) and start again
-#   uninstall --dir D  stop, and remove D with everything in it
+#   uninstall --dir D  stop, remove the @reboot line, and remove D with everything in it
 #   log --dir D        the last 50 lines of D/server.log
 #   key --dir D        the admin key from D/data/admin.key
 #
@@ -122,6 +123,14 @@ stop_server() {
     rm -f "$D/server.pid"
 }
 
+# The user's crontab without this server's @reboot line; with "add", with that line, which starts
+# the server again after a reboot.
+at_reboot() {
+    have crontab || return 0
+    { crontab -l 2>/dev/null | grep -vF "$D/brinobex-server.sh"
+      [ "$1" = add ] && echo "@reboot \"$D/brinobex-server.sh\" start --dir \"$D\" >/dev/null 2>&1"; } | crontab -
+}
+
 main() {
     local cmd="${1:-}" port="" source="" package=""
     [ $# -gt 0 ] && shift
@@ -182,6 +191,7 @@ main() {
                 chmod 600 "$D/data/admin.key"
             fi
             start_server
+            at_reboot add
             report
             ;;
         start) start_server; report ;;
@@ -214,6 +224,7 @@ main() {
             [ -f "$D/brinobex-server.sh" ] || die "$D doesn't look like a Brinobex server folder, so it was left alone."
             if [ "$D" = / ] || [ "$D" -ef "${HOME:-/}" ]; then die "Refusing to remove $D."; fi
             stop_server
+            at_reboot remove
             cd / || die "Couldn't leave $D."
             rm -rf "$D" || die "Couldn't remove all of $D."
             echo "STATE=missing"

@@ -11,8 +11,8 @@ public class DedicatedTests
 {
     /// <summary>
     /// The server script as RemoteServers uploads it, run here on a temp folder with a package of
-    /// its own, and a "dotnet" that stands in for the .NET runtime: it notes how the game was
-    /// started and answers HTTP on the game port.
+    /// its own, a "dotnet" that stands in for the .NET runtime (it notes how the game was started
+    /// and answers HTTP on the game port) and a "crontab" that keeps the user's table in a file.
     /// </summary>
     [Fact]
     public void TheServerScriptInstallsStartsReportsGivesTheGamesKeyAndStops()
@@ -29,7 +29,11 @@ public class DedicatedTests
             url=${@: -1}
             exec python3 -m http.server "${url##*:}" --bind 127.0.0.1
             """);
-        File.SetUnixFileMode(Path.Combine(bin, "dotnet"), (UnixFileMode)0b111_101_101);
+        File.WriteAllText(Path.Combine(bin, "crontab"), """
+            #!/usr/bin/env bash
+            if [ "$1" = -l ]; then cat "$(dirname "$0")/table"; else cat >"$(dirname "$0")/table"; fi
+            """);
+        foreach (var tool in new[] { "dotnet", "crontab" }) File.SetUnixFileMode(Path.Combine(bin, tool), (UnixFileMode)0b111_101_101);
         var game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
         File.WriteAllText(Path.Combine(game, "Brinobex.dll"), "");
         File.WriteAllText(Path.Combine(game, "VERSION"), "1.2.3\n");
@@ -57,10 +61,14 @@ public class DedicatedTests
             Assert.Equal([$"{dir}/app", $"{dir}/data", port.ToString(), $"{dir}/app/Brinobex.dll", "--dedicated", $"{dir}/data", "--urls", $"http://localhost:{port}"],
                 File.ReadAllLines(Path.Combine(bin, "started")));
             Assert.Equal("running", Run("status").State);
+            // It starts again after a reboot, until it is uninstalled.
+            var table = Path.Combine(bin, "table");
+            Assert.Contains($"@reboot \"{dir}/brinobex-server.sh\" start --dir \"{dir}\"", File.ReadAllText(table));
             // The key the script gives is the game's own admin key, which /host/{key} accepts.
             Assert.Equal(new ServerStore(Path.Combine(dir, "data")).AdminKey(), Run("key").Values["KEY"]);
             Assert.Equal("stopped", Run("stop").State);
             Assert.Equal("missing", Run("uninstall").State);
+            Assert.DoesNotContain("@reboot", File.ReadAllText(table));
         }
         finally { Run("stop"); }
     }

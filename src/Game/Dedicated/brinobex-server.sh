@@ -5,8 +5,8 @@
 #
 #   install --dir D --port P --source URL [--package TGZ]
 #               put the game in D/app (from TGZ, or from URL/brinobex-server.tar.gz), copy this
-#               script to D, write D/server.conf, make the admin key, start the server, and
-#               (where crontab exists) add an @reboot line that starts it after a reboot
+#               script to D, write D/server.conf, make the admin key, (where crontab exists)
+#               add an @reboot line that starts it after a reboot, and start the server
 #   start | stop | restart | status --dir D
 #   update --dir D     if SOURCE/latest.json names another version, download it, replace D/app
 #                      (the data stays) and start again
@@ -190,8 +190,8 @@ main() {
                     || die "Couldn't write the admin key."
                 chmod 600 "$D/data/admin.key"
             fi
-            start_server
             at_reboot add
+            start_server
             report
             ;;
         start) start_server; report ;;

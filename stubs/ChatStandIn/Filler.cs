@@ -10,6 +10,8 @@ namespace ChatStandIn;
 /// <summary>
 /// Builds one reply from the prompt's words and @handles (user message first, then system).
 /// Choices hash the property path with the call number, so two calls give different values.
+/// Where the prompt says what may go in a field, the value is taken from that: the options it
+/// gives, its own @handles and #tags, web addresses in the form it shows, or #rrggbb colours.
 /// </summary>
 sealed partial class Filler
 {
@@ -27,22 +29,47 @@ sealed partial class Filler
         "callTarget", "agent", "except", "guests",
     };
 
+    /// <summary>Fields that pick one of a list; they also take the names of the prompt's option lines.</summary>
+    static readonly HashSet<string> Choice = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "action", "status", "state", "verdict", "kind", "type", "mode", "op", "stance",
+    };
+
+    static readonly HashSet<string> Keys = new(StringComparer.OrdinalIgnoreCase) { "key", "tag", "tags", "hashtag" };
+
+    static readonly HashSet<string> Web = new(StringComparer.OrdinalIgnoreCase) { "url", "link", "address", "href" };
+
     static readonly string[] Emoji = ["✨", "🔥", "🌙", "🎭", "🌿", "⚡", "🎲", "💬", "🌊", "🍀", "🎯", "🕯️"];
 
     const int MaxDepth = 6;
 
     readonly List<string> _words;
     readonly List<string> _handles;
+    readonly List<string> _tags;
+    readonly List<string> _listed;
+    readonly List<string> _optionLines;
+    readonly List<string> _colourLines;
+    readonly List<string> _addresses;
+    readonly string _prompt;
     readonly HashSet<string> _fresh = [];
+    readonly Dictionary<string, List<string>> _options = [];
     readonly int _call;
     JsonNode? _root;
+    Regex? _fields;
 
     public Filler(string user, string system, string fallback, int call)
     {
         _call = call;
         _words = [.. Words(user), .. Words(system)];
         if (_words.Count == 0) _words = Words(fallback);
-        _handles = [.. HandleRx().Matches($"{user}\n{system}").Select(m => m.Value).Distinct(StringComparer.OrdinalIgnoreCase)];
+        _prompt = $"{user}\n{system}";
+        _handles = [.. HandleRx().Matches(_prompt).Select(m => m.Value).Distinct(StringComparer.OrdinalIgnoreCase)];
+        _tags = [.. TagRx().Matches(_prompt).Select(m => m.Value.TrimEnd('.', ',', ';', ':', '!', '?', ')')).Distinct(StringComparer.OrdinalIgnoreCase)];
+        // "- @handle (Name) …" and "- #tag …" lines list who and what the prompt asks about: they come first.
+        _listed = [.. ListedRx().Matches(_prompt).Select(m => m.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase)];
+        _optionLines = [.. OptionLineRx().Matches(_prompt).SelectMany(m => m.Groups["o"].Captures.Select(c => c.Value)).Distinct()];
+        _colourLines = [.. ColourLineRx().Matches(_prompt).Select(m => m.Value)];
+        _addresses = [.. AddressRx().Matches(_prompt).Select(m => m.Value).Distinct()];
     }
 
     /// <summary>Plain text: one or two sentences of the prompt's words.</summary>
@@ -56,6 +83,8 @@ sealed partial class Filler
     public JsonNode? Fill(JsonNode schema)
     {
         _root = schema;
+        var names = FieldNames(schema).Distinct().Select(Regex.Escape).ToList();
+        _fields = names.Count > 0 ? new Regex($@"\b(?:{string.Join('|', names)})\b") : null;
         return Value(schema, "$", "", 0);
     }
 
@@ -158,19 +187,80 @@ sealed partial class Filler
         if (name.Equals("icon", StringComparison.OrdinalIgnoreCase) || name.Equals("emoji", StringComparison.OrdinalIgnoreCase))
             return Emoji[Pick(path, Emoji.Length)];
         var last = LastWordRx().Match(name).Value;
+        if (AskedAsColour(name))
+            return "#" + Pick($"{path}|{Run(path, 1).FirstOrDefault()}", 1 << 24).ToString("x6");
+        if (Options(name, Choice.Contains(name)) is { Count: > 0 } options)
+            return options[Pick(path, options.Count)];
+        if ((Keys.Contains(name) || Keys.Contains(last)) && (_listed.Count > 0 ? _listed : [.. _handles, .. _tags]) is { Count: > 0 } keys)
+            return keys[Pick(path, keys.Count)];
+        if ((Web.Contains(name) || Web.Contains(last)) && Address(path) is { } address)
+            return address;
         return Short.Contains(name) || Short.Contains(last)
             ? string.Join(' ', Run(path, 1 + Pick(path, 3))).TrimEnd('.', ',', '!', '?')
             : Sentence(Run(path, 3 + Pick(path, 10)));
     }
 
-    /// <summary>One or more different @handles from the prompt, or fresh ones when it names none.</summary>
+    /// <summary>One or more different @handles from the prompt (the people it lists, if any), or fresh ones when it names none.</summary>
     List<string> Handles(string path, int count)
     {
-        if (_handles.Count == 0)
+        var pool = _listed.Where(x => x[0] == '@').ToList() is { Count: > 0 } people ? people : _handles;
+        if (pool.Count == 0)
             return [.. Enumerable.Range(0, count).Select(i => "@" + FreshHandle($"{path}#{i}"))];
-        var start = Pick(path, _handles.Count);
-        return [.. Enumerable.Range(0, Math.Min(count, _handles.Count)).Select(i => _handles[(start + i) % _handles.Count])];
+        var start = Pick(path, pool.Count);
+        return [.. Enumerable.Range(0, Math.Min(count, pool.Count)).Select(i => pool[(start + i) % pool.Count])];
     }
+
+    /// <summary>
+    /// The options the prompt gives for a field: the quoted words beside its name (<c>op ("add",
+    /// "update" or "remove")</c>, <c>status:</c> then <c>- "completed" …</c> lines), read on until the
+    /// sentence ends or another field is named; with <paramref name="lines"/>, also the names of its
+    /// <c>- "name": …</c> option lines.
+    /// </summary>
+    List<string> Options(string name, bool lines)
+    {
+        if (_options.TryGetValue(name, out var found)) return found;
+        found = [];
+        foreach (Match at in new Regex($@"\b{Regex.Escape(name)}\b(?:\s+to\s+|[\s(:=\-]{{1,5}})(?="")").Matches(_prompt))
+            for (var (from, q) = (at.Index + at.Length, QuotedRx().Match(_prompt, at.Index + at.Length)); q.Success; q = q.NextMatch())
+            {
+                var glue = _prompt[from..q.Index];
+                if (SentenceEndRx().IsMatch(glue) || _fields?.Matches(glue).Any(f => f.Value != name) == true) break;
+                if (TokenRx().IsMatch(q.Groups[1].Value)) found.Add(q.Groups[1].Value);
+                from = q.Index + q.Length;
+            }
+        if (lines) found.AddRange(_optionLines);
+        return _options[name] = [.. found.Distinct()];
+    }
+
+    /// <summary>Whether a line that asks for "#rrggbb" colours names this field.</summary>
+    bool AskedAsColour(string name) =>
+        _colourLines.Any(line => Regex.IsMatch(line, $@"(?<![\w#]){Regex.Escape(name)}\b"));
+
+    /// <summary>
+    /// A web address in the form of one the prompt shows ("/sport", "example.news/story"): its
+    /// site's ending kept, every other name in it one of the prompt's words. Null when it shows none.
+    /// </summary>
+    string? Address(string path)
+    {
+        if (_addresses.Count == 0) return null;
+        var form = _addresses[Pick(path + "~form", _addresses.Count)];
+        var slash = form.IndexOf('/');
+        var (host, page) = slash < 0 ? (form, "") : (form[..slash], form[slash..]);
+        var ending = host.LastIndexOf('.');
+        var letters = Letters();
+        var n = 0;
+        string Word(Match m) => letters[Pick($"{path}~{n++}", letters.Count)].ToLowerInvariant();
+        return (ending < 0 ? host : NameRx().Replace(host[..ending], Word) + host[ending..]) + NameRx().Replace(page, Word);
+    }
+
+    /// <summary>Every property name in the schema.</summary>
+    static IEnumerable<string> FieldNames(JsonNode? node) => node switch
+    {
+        JsonObject o => (o["properties"] as JsonObject ?? new JsonObject()).Select(p => p.Key)
+            .Concat(o.SelectMany(p => FieldNames(p.Value))),
+        JsonArray a => a.SelectMany(FieldNames),
+        _ => [],
+    };
 
     /// <summary>A new handle of the prompt's words: lowercase letters, at most 14, plus two digits.</summary>
     string FreshHandle(string path)
@@ -226,4 +316,13 @@ sealed partial class Filler
     [GeneratedRegex(@"@[A-Za-z0-9_]{2,20}")] private static partial Regex HandleRx();
     [GeneratedRegex(@"@?[\p{L}\p{N}_][\p{L}\p{N}_'’\-]*[.,!?]?")] private static partial Regex WordRx();
     [GeneratedRegex(@"[A-Z]?[a-z0-9]+$")] private static partial Regex LastWordRx();
+    [GeneratedRegex(@"(?<![\w&#])#[\p{L}_][^\s""]*")] private static partial Regex TagRx();
+    [GeneratedRegex(@"^[ \t]*- (@[A-Za-z0-9_]{2,20}(?= \()|#[\p{L}\p{N}_]\S*)", RegexOptions.Multiline)] private static partial Regex ListedRx();
+    [GeneratedRegex(@"^- ""(?<o>[\w-]+)""(?:\s*/\s*""(?<o>[\w-]+)"")*", RegexOptions.Multiline)] private static partial Regex OptionLineRx();
+    [GeneratedRegex(@"""([^""\n]*)""")] private static partial Regex QuotedRx();
+    [GeneratedRegex(@"^[\w-]{1,40}$")] private static partial Regex TokenRx();
+    [GeneratedRegex(@"[.!?][""')]*(\s*$|\s+[A-Z])|\n\s*\n")] private static partial Regex SentenceEndRx();
+    [GeneratedRegex(@"^.*#rrggbb.*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)] private static partial Regex ColourLineRx();
+    [GeneratedRegex(@"(?<![\w@#./-])(?:(?:[a-z0-9-]+\.)+[a-z]{2,}(?:/[\w-]+)*|(?<="")/[a-z0-9-]+(?:/[a-z0-9-]+)*(?=""))")] private static partial Regex AddressRx();
+    [GeneratedRegex(@"[a-z0-9]+")] private static partial Regex NameRx();
 }

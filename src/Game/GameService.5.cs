@@ -601,7 +601,8 @@ public partial class GameService
         {
             var g = State;
             if (g is null || CurrentPlayer is not { } me) return 0;
-            return UsedSlots(g, me);
+            // Counted under the lock, so the night's work can't change the people while they are walked.
+            lock (Sync) return UsedSlots(g, me);
         }
     }
 

@@ -151,7 +151,8 @@ public partial class GameService
             finally
             {
                 await lease.DisposeAsync();
-                lock (_leases) _leases.Remove(task.Key);
+                // The status line names a task that is still running, or none.
+                lock (_leases) { _leases.Remove(task.Key); IdleActivity = _leases.Values.FirstOrDefault()?.Label; }
                 _pool.StopLending(ep);
                 _pool.AccountTime(recognised, (DateTime.UtcNow - lease.StartedUtc).TotalMinutes);
                 Notify();

@@ -142,17 +142,23 @@ public class GameTests
     }
 
     /// <summary>A background task's key is free again once it has run, so the same kind of work
-    /// (a character's turn, a reply, a tag) can run again.</summary>
+    /// (a character's turn, a reply, a tag) can run again; and the status line stops naming it.</summary>
     [Fact]
-    public async Task ABackgroundTaskFreesItsKeyWhenItEnds()
+    public async Task ABackgroundTaskFreesItsKeyAndTheStatusLineWhenItEnds()
     {
         await using var w = await World.StartAsync();
         await w.MakeAsync();
-        w.Host.Services.GetRequiredService<SettingsStore>().Llm.IdleActivity = true;
+        var llm = w.Host.Services.GetRequiredService<SettingsStore>().Llm;
+        llm.IdleActivity = true;
 
         Lease? first = null;
         await World.Until(() => (first = w.Engine.Leases.FirstOrDefault()) is not null, "a background task", 120);
         await World.Until(() => !w.Engine.Leases.Contains(first!), "its key freed", 120);
+
+        // With idle activity off, no task is started and those running end.
+        llm.IdleActivity = false;
+        await World.Until(() => w.Engine.Leases.Count == 0, "the running tasks ended", 120);
+        Assert.Null(w.Game.IdleActivity);
     }
 
     [Fact]

@@ -32,10 +32,15 @@ public partial class Plan : GameComponent
     IEnumerable<NpcUser> Candidates()
     {
         var state = G!;
+        // The people are copied under the engine's lock, as MyCircle is, so the night's work
+        // can't change them while they are walked.
+        List<string> known;
+        lock (Game.Engine.Sync)
+            known = Me!.Dms.Where(d => d.Value.Messages.Count > 0).Select(d => d.Key)
+                .Concat(state.Users.Values.Where(u => u.ExchangesWith(Me!.Handle).Count > 0)
+                    .OrderByDescending(u => u.ExchangesWith(Me!.Handle).Count).Take(8).Select(u => u.Id)).ToList();
         return Game.MyCircle().Select(m => m.Id)
-            .Concat(Me!.Dms.Where(d => d.Value.Messages.Count > 0).Select(d => d.Key))
-            .Concat(state.Users.Values.Where(u => u.ExchangesWith(Me!.Handle).Count > 0)
-                .OrderByDescending(u => u.ExchangesWith(Me!.Handle).Count).Take(8).Select(u => u.Id))
+            .Concat(known)
             .Concat(_extra)
             .Distinct()
             .Select(Game.GetUser)

@@ -912,8 +912,12 @@ public class MainLayout : LayoutComponentBase, IDisposable
         b.CloseRegion();
     }
 
-    static void Happening(RenderTreeBuilder b, int seq, GameState g)
+    void Happening(RenderTreeBuilder b, int seq, GameState g)
     {
+        // The tags are copied under the engine's lock, so a character's turn can't change them
+        // while they are walked.
+        List<string> tags;
+        lock (Game.Engine.Sync) tags = g.World.Trending.ToList();
         b.OpenRegion(seq);
         b.OpenElement(0, "div");
         b.AddAttribute(1, "class", "card");
@@ -922,7 +926,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         b.AddAttribute(4, "class", "situation");
         b.AddContent(5, g.World.Situation);
         b.CloseElement();
-        foreach (var tag in g.World.Trending)
+        foreach (var tag in tags)
         {
             b.OpenElement(6, "a");
             b.AddAttribute(7, "class", "trend");

@@ -27,6 +27,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
+        _setup = ShowSetup;
         builder.OpenComponent<BrowserFrame>(0);
         builder.CloseComponent();
 

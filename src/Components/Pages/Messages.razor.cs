@@ -716,7 +716,7 @@ public class Messages : GameComponent
 
     protected override void OnParametersSet()
     {
-        if (UserId is not null) Game.MarkDmRead(UserId);
+        if (UserId is not null) { Game.MarkDmRead(UserId); _creating = false; }
         if (GroupId is not null) { Game.MarkGroupRead(GroupId); _creating = false; }
         _lastCount = -1;
     }

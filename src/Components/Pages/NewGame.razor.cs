@@ -1881,7 +1881,11 @@ public class NewGame : GameComponent
         // A joined player took the circle pick, so another character the story doesn't require
         // becomes the pick. It is null if none is left.
         if (_pick is not null && !left.Contains(_pick) && !OwnOnly)
+        {
             _pick = d.Candidates.FirstOrDefault(c => !_required.Contains(c.Id))?.Id;
+            // A character can't be both the circle pick and one of the world's own.
+            if (_pick is not null) _picks.Remove(_pick);
+        }
         // Drops from both sets anyone no longer among the candidates.
         _picks.IntersectWith(left);
         _required.IntersectWith(left);

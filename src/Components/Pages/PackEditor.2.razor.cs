@@ -231,7 +231,7 @@ public partial class PackEditor : GameComponent
         try
         {
             // At most 200 files are taken from a single pick.
-            foreach (var file in e.GetMultipleFiles(200))
+            foreach (var file in e.GetMultipleFiles(e.FileCount).Take(200))
             {
                 try
                 {

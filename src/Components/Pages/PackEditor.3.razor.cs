@@ -43,9 +43,10 @@ public partial class PackEditor : GameComponent
         // cleared instead of saving an upload with no name to file it under.
         if (handle.Length == 0) { c.Picture = ""; return; }
         using var ms = new MemoryStream();
-        // The read is capped at 10 MiB (10 * 1024 * 1024 = 10,485,760 bytes); a larger file makes
-        // the copy throw instead of filling memory.
-        await e.File.OpenReadStream(10 * 1024 * 1024).CopyToAsync(ms);
+        // The read is capped at 10 MiB (10 * 1024 * 1024 = 10,485,760 bytes); a larger file is
+        // turned away, leaving the character's picture as it was, instead of filling memory.
+        try { await e.File.OpenReadStream(10 * 1024 * 1024).CopyToAsync(ms); }
+        catch (IOException) { return; }
         // The copy leaves the stream at its end, so it is rewound before SavePicture reads it;
         // without this it would read nothing.
         ms.Position = 0;

@@ -23,6 +23,7 @@ public class Servers : GameComponent
     private string _password = "";
     private string _package = "";
     private string? _busy, _error, _progress, _confirmRemove;
+    private bool _installing;
     private readonly Dictionary<string, string> _status = [];
 
     /// <summary>The SSH key most people in this app will have, shown as the file's example path.</summary>
@@ -410,7 +411,7 @@ public class Servers : GameComponent
         builder.AddAttribute(220, "class", "btn primary");
         // Disabled while any action runs, including actions on existing cards, since _busy holds
         // whichever Id is in use.
-        builder.AddAttribute(221, "disabled", _busy != null);
+        builder.AddAttribute(221, "disabled", _busy != null || _installing);
         builder.AddAttribute(222, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Install));
         builder.AddContent(223, "Install and start");
         builder.CloseElement();
@@ -462,6 +463,7 @@ public class Servers : GameComponent
         if (!_useKey) Remote.RememberPassword(_new.Id, _password);
         // Set only after every check passes, so a rejected form never locks the page.
         _busy = "new";
+        _installing = true;
         try
         {
             var result = await Remote.InstallAsync(_new, package.Length > 0 ? package : null,
@@ -494,6 +496,7 @@ public class Servers : GameComponent
             // Cleared on every path, including the early return after a failed result, so the
             // button comes back.
             _busy = null;
+            _installing = false;
             _progress = null;
         }
     }

@@ -143,7 +143,7 @@ public class MusicSettings : ComponentBase
         await Refresh();
         // A pick whose game is gone falls back to the world's own.
         if (_pick != null && !MusicThemes.Sets.Any(s => s.Key == _pick)
-            && !_packs.Any(x => "pack:" + x.Id == _pick))
+            && (OfferPacks ? !_packs.Any(x => "pack:" + x.Id == _pick) : !_pick.StartsWith("pack:")))
             await Pick(null);
         // Refresh changed fields outside any event, so a render has to be asked for.
         StateHasChanged();

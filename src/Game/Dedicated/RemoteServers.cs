@@ -27,18 +27,23 @@ public sealed class RemoteServers : IDisposable
         {
             // A file that is missing or will not parse reads as an empty list, so a damaged
             // servers.json never stops the list from showing.
-            try { return File.Exists(_path) ? JsonSerializer.Deserialize<List<RemoteServer>>(File.ReadAllText(_path)) ?? [] : []; }
+            try { return Read(); }
             catch { return []; }
         }
     }
+
+    /// <summary>
+    /// The stored list. A file that will not parse throws, so it is never overwritten with less.
+    /// </summary>
+    private List<RemoteServer> Read() =>
+        File.Exists(_path) ? JsonSerializer.Deserialize<List<RemoteServer>>(File.ReadAllText(_path)) ?? [] : [];
 
     public void Save(RemoteServer s)
     {
         lock (_lock)
         {
-            // List takes the same lock again. Monitor locks are reentrant, so this does not
-            // deadlock, and the read, replace and write happen as one step.
-            var all = List();
+            // The read, replace and write all happen under the lock, as one step.
+            var all = Read();
             // Saving an id that is already stored replaces that entry, so each id appears at most
             // once. The saved server moves to the end of the list.
             all.RemoveAll(x => x.Id == s.Id);
@@ -54,9 +59,14 @@ public sealed class RemoteServers : IDisposable
         CloseTunnel(id);
         lock (_lock)
         {
-            var all = List();
-            all.RemoveAll(x => x.Id == id);
-            File.WriteAllText(_path, JsonSerializer.Serialize(all, Opts));
+            // A file that will not parse is left as it is rather than written over with less.
+            try
+            {
+                var all = Read();
+                all.RemoveAll(x => x.Id == id);
+                File.WriteAllText(_path, JsonSerializer.Serialize(all, Opts));
+            }
+            catch (JsonException) { }
             // Dropping the password too means a server added again later has to be signed in to
             // afresh.
             _passwords.Remove(id);
@@ -356,7 +366,7 @@ public sealed class RemoteServers : IDisposable
         if (s.Fingerprint.Length == 0 && seen is not null)
         {
             s.Fingerprint = seen;
-            Save(s);
+            try { Save(s); } catch { client.Dispose(); throw; }
         }
         return client;
     }

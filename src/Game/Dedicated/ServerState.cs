@@ -140,7 +140,14 @@ public class ServerStore
             }
             // 24 random bytes give 48 hex digits, which is above the 32-character minimum.
             var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
-            File.WriteAllText(KeyPath, key + "\n");
+            if (OperatingSystem.IsWindows()) File.WriteAllText(KeyPath, key + "\n");
+            else
+            {
+                // The file is made anew with owner-only access, so it is never open to others.
+                File.Delete(KeyPath);
+                using var w = new StreamWriter(new FileStream(KeyPath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }));
+                w.Write(key + "\n");
+            }
             // Windows has no Unix file modes, so this step is skipped there. Failing to set the
             // mode does not stop the key from being returned.
             if (!OperatingSystem.IsWindows()) { try { File.SetUnixFileMode(KeyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite); } catch { } }

@@ -338,7 +338,7 @@ public partial class GameService
         // A comment re-added within the same wave that's already been judged is stored again but
         // not judged a second time.
         var already = post.RepostComments.TryGetValue(reposterId, out var prior)
-            && prior.Wave == post.Waves && prior.Judged;
+            && prior.Wave == post.Waves && prior.Judged && !prior.Pending;
         post.RepostComments[reposterId] = new RepostComment
         { Text = text, Day = g.Day, Wave = post.Waves, Judged = true, Pending = !already };
         if (already) return;

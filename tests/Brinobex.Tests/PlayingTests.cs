@@ -33,6 +33,28 @@ public class PlayingTests
     }
 
     [Fact]
+    public async Task ARepostCommentRewrittenBeforeItIsJudgedIsStillJudged()
+    {
+        await using var w = await World.StartAsync();
+        var g = await w.MakeAsync();
+        var me = w.Game.PlayerId!;
+        await World.Until(() => g.Posts.Any(p => p.AuthorId != me && p.ReplyToId == null), "someone's post");
+        var post = g.Posts.First(p => p.AuthorId != me && p.ReplyToId == null);
+
+        // The judging waits for the engine while the player reposts, takes it back and reposts with new words.
+        lock (w.Engine.Sync)
+        {
+            w.Game.ToggleRetweet(post.Id, "Told you the ferry was cursed.");
+            w.Game.ToggleRetweet(post.Id);
+            w.Game.ToggleRetweet(post.Id, "Actually, it was the tide.");
+        }
+
+        await World.Until(() => { lock (w.Engine.Sync) return !post.RepostComments[me].Pending; }, "the repost comment to settle");
+        Assert.Equal("Actually, it was the tide.", post.RepostComments[me].Text);
+        Assert.Contains(w.Game.CurrentPlayer!.Notices, n => n.Text.StartsWith("Your repost comment"));
+    }
+
+    [Fact]
     public async Task TravellingToAnotherMapMovesThePlayerThereForItsActions()
     {
         await using var w = await World.StartAsync();

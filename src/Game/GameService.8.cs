@@ -58,7 +58,7 @@ public partial class GameService
     /// </summary>
     internal static Player? TurnPlayer(GameState g, NpcUser who) =>
         who.CircleOf.Select(g.PlayerById).FirstOrDefault(p => p != null)
-            ?? (!who.Free || LeadersOf(g, who).Count > 0 ? null : LocalPlayer(g));
+            ?? (who.Free || LeadersOf(g, who).Count > 0 ? null : LocalPlayer(g));
 
     internal async Task CharacterTurnAsync(string userId, CancellationToken ct = default)
     {
@@ -174,8 +174,8 @@ public partial class GameService
                         if (toPlayer != null && !toPlayer.Left)
                         {
                             // With no text of its own, the first non-empty line the conversation
-                            // gives for that handle is used instead.
-                            dmText = text.Length > 0 ? text : r.Conversation.Where(l => l.Handle.Equals(r.Target, StringComparison.OrdinalIgnoreCase)).Select(l => Prompts.CleanGenerated(l.Text)).FirstOrDefault(x => x.Length > 0) ?? "";
+                            // gives from anyone but the recipient is used instead.
+                            dmText = text.Length > 0 ? text : r.Conversation.Where(l => !SameHandle(l.Handle, toPlayer.Handle)).Select(l => Prompts.CleanGenerated(l.Text)).FirstOrDefault(x => x.Length > 0) ?? "";
                             if (dmText.Length == 0) { done = false; break; }
                             var thread = Thread(toPlayer, userId);
                             thread.Messages.Add(new DirectMessage { Day = CurrentDay, Text = dmText });

@@ -26,7 +26,7 @@ public partial class GameService
         {
             // A new or loaded game may have replaced State while the model was answering; the
             // reply belongs to the old game and is dropped untouched.
-            if (!ReferenceEquals(State, g))
+            if (!ReferenceEquals(State, g) || s.Resolved)
                 return;
             s.Outcome = Fallback(Prompts.CleanGenerated(r.Outcome), "The night takes its course.");
             NoteRollStats(g, s, r.Participants.Select(x => (x.Handle, x.Stat)));

@@ -547,8 +547,12 @@ public partial class GameService
         }
         State = draft;
         draft.Lobby = false;
+        Paused = false;
+        AutopilotNote = null;
+        _autopilotFailures = 0;
         LeaveFriendsGame();
         DropWorkers();
+        ForgetQueuedWorldWork();
         SpareNamesForStandIns(draft);
         return true;
     }

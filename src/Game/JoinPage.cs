@@ -46,7 +46,7 @@ public static class JoinPage
                 <li>Paste this invite link:</li>
               </ol>
               <input class="link" readonly value="{E(link)}" onclick="this.select()" />
-              <button type="button" onclick="navigator.clipboard?.writeText('{E(link)}'); this.textContent='Copied'">Copy the invite link</button>
+              <button type="button" onclick="navigator.clipboard?.writeText({E(JsonSerializer.Serialize(link))}); this.textContent='Copied'">Copy the invite link</button>
             </div></body></html>
             """;
     }

@@ -187,7 +187,8 @@ public static class Names
         // The bare first name is swapped only when the old name had more than one word and the new
         // name no longer contains it, so "Liam Chen" to "Liam Park" leaves "Liam" alone. This pass
         // is case-sensitive.
-        if (was.Length >= 3 && !was.Equals(from, StringComparison.OrdinalIgnoreCase) &&
+        if (was.Length >= 3 && !Filler.Contains(was.Trim('.', ',', '\'')) &&
+            !was.Equals(from, StringComparison.OrdinalIgnoreCase) &&
             !Parts(to).Contains(was.ToLowerInvariant()))
             text = Regex.Replace(text, @"(?<![\p{L}\p{N}])" + Regex.Escape(was) + @"(?![\p{L}\p{N}])",
                 now.Replace("$", "$$"));

@@ -93,7 +93,7 @@ public class WorldsAndPacksTests
         PackStore.SaveMusic(pack.Id, "01 Harbour Waltz.ogg", new MemoryStream([79, 103, 103, 83, 4, 5]));
         pack.Music = "custom";
         PackStore.Save(pack);
-        PackStore.SaveLookCss(pack.Id, ":root { --accent: #336699; }");
+        PackStore.SaveLookCss(pack.Id, ":root { --accent: #336699; } body { background: image-set(\"https://example.com/sky.png\" 1x); }");
 
         using var zip = new MemoryStream();
         PackStore.Export(pack.Id, zip);
@@ -109,6 +109,8 @@ public class WorldsAndPacksTests
         string[] Files(SettingPack p) => [.. Directory.EnumerateFiles(PackStore.Dir(p.Id)!, "*", SearchOption.AllDirectories)
             .Where(f => Path.GetFileName(f) != "pack.json").Select(f => Path.GetRelativePath(PackStore.Dir(p.Id)!, f) + ":" + Convert.ToBase64String(File.ReadAllBytes(f))).Order()];
         Assert.Equal(Files(pack), Files(copy));
+        // On a page the look loads nothing from another site.
+        Assert.DoesNotContain("example.com", PackStore.SafeCss(PackStore.LookCss(copy.Id)));
     }
 
     [Fact]

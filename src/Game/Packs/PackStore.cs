@@ -300,13 +300,30 @@ public static class PackStore
     /// </summary>
     public static string SafeCss(string css)
     {
+        // Escaped letters are read as the letters they stand for (and escaped line breaks
+        // dropped; an escaped backslash stays), so an escaped name or scheme is filtered like a
+        // plain one.
+        css = Regex.Replace(css ?? "", @"\\([0-9a-fA-F]{1,6})(?:\r\n|[ \t\r\n\f])?|\\([g-zG-Z])|\\(\r\n|[\r\n\f])|\\\\", CssLetter);
         // Escaping "</" stops the CSS from closing the style element it sits in.
-        css = (css ?? "").Replace("</", @"<\/");
+        css = css.Replace("</", @"<\/");
         css = Regex.Replace(css, @"@import[^;]*;?", "", RegexOptions.IgnoreCase);
-        // Only http(s) and protocol-relative urls become none. Relative urls to the pack's own
-        // files stay.
-        css = Regex.Replace(css, @"url\(\s*['""]?\s*(https?:|//)[^)]*\)", "none", RegexOptions.IgnoreCase);
+        // Only http(s) and protocol-relative urls become none, and such quoted addresses (as in
+        // image-set) become "". Relative urls to the pack's own files stay.
+        var colon = @"(?::|\\0{0,4}3a(?:\r\n|[ \t\r\n\f])?|\\:)";
+        var slash = @"(?:/|\\0{0,4}2f(?:\r\n|[ \t\r\n\f])?|\\/)";
+        var remote = "(?:https?" + colon + "|" + slash + slash + ")";
+        css = Regex.Replace(css, @"url\(\s*['""]?\s*" + remote + @"[^)]*\)", "none", RegexOptions.IgnoreCase);
+        css = Regex.Replace(css, @"(['""])\s*" + remote + @"(?:\\.|(?!\1)[^\\\r\n])*\1", "\"\"", RegexOptions.IgnoreCase);
         return css;
+    }
+
+    /// <summary>A CSS escape as its letter (or nothing for an escaped line break); other escapes stay.</summary>
+    private static string CssLetter(Match m)
+    {
+        if (m.Groups[3].Success) return "";
+        if (m.Groups[2].Success) return m.Groups[2].Value;
+        var code = m.Groups[1].Success ? Convert.ToInt32(m.Groups[1].Value, 16) : 0;
+        return code is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z') ? ((char)code).ToString() : m.Value;
     }
 
     /// <summary>The size of all the pack's files, in bytes.</summary>

@@ -141,7 +141,7 @@ public class HuggingFaceModels
 
                 return f is null ? null : Option(r, f, hw, s.Tested);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch { return null; }
         });
         var found = await Task.WhenAll(probes);

@@ -280,7 +280,7 @@ public static partial class ScenarioEngine
                 bad.Add(where + ": except, settle and unseen are for event effects (the scene it sets up).");
             else if (effect.Kind == "event")
             {
-                if (effect.Settle is not ("" or "any" or "all"))
+                if (effect.Settle is not ("" or "each" or "any" or "all"))
                     bad.Add(where + ": settle must be each (the success/failure rules run for each person in the scene), any (once: achieved if anyone achieved it) or all (once: achieved only if everyone did).");
                 else if (effect.Settle.Length > 0 && effect.Goal.Length == 0)
                     bad.Add(where + ": settle is for an event with a goal (it says how the success/failure rules run).");

@@ -83,7 +83,7 @@ public sealed class TestPlaces
             }
             // Runs for both joined and new places, so the scenario id always resolves to the place
             // it matched, overriding any earlier name registration.
-            tp._names[p.Id] = id;
+            tp._names[ScenarioEngine.Slug(p.Id)] = id;
             if (p.Home) tp.HomePlaces.Add(id);
             if (p.Locked)
                 tp._locks[id] = (true, (tp._locks.GetValueOrDefault(id).OpenTo ?? []).Concat(p.OpenTo).ToList());

@@ -2,7 +2,7 @@ namespace Brinobex.Game;
 
 // Kept out of the build (see README): an older form of the group turn, written for a day loop
 // (BeginTurn, ResolveTheDayAsync, PassDays...) that this program doesn't have. Its callers use
-// RunGroupTurnAsync (GameService.35.cs), which does the same job.
+// RunGroupTurnAsync (GameService.GroupTurns.cs), which does the same job.
 public partial class GameService
 {
     /// <summary>

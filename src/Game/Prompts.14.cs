@@ -1,5 +1,0 @@
-namespace Brinobex.Game;
-
-public static partial class Prompts
-{
-}

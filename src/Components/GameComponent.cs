@@ -14,13 +14,13 @@ public abstract class GameComponent : ComponentBase, IDisposable
 
     protected GameState G => Game.State;
 
-    /// <summary>The viewpoint: the signed-in player, or — through the PC's own browser (#101) — whoever she is riding as.</summary>
+    /// <summary>The viewpoint: the signed-in player, or — through the PC's own browser — whoever she is riding as.</summary>
     protected Player? Me => Game.ViewPlayer;
 
     /// <summary>True while riding: changes go to the PC over the riding channel, covering and reveals stay.</summary>
     protected bool Riding => Game.Riding;
 
-    /// <summary>Whose feed and reveals a page shows: the rider's own (#101), hers while riding.</summary>
+    /// <summary>Whose feed and reveals a page shows: the rider's own, hers while riding.</summary>
     protected string ViewerId => Game.Riding ? Game.RideId! : Me?.Id!;
 
     protected bool IsHost => Game.IsHost;
@@ -45,7 +45,7 @@ public abstract class GameComponent : ComponentBase, IDisposable
     }
 
     /// <summary>Turn time: days ago by the game's own day count once a day or more has passed, 
-    /// otherwise how long ago by the clock (#7).</summary>
+    /// otherwise how long ago by the clock.</summary>
     protected string When(int day, DateTime utc)
     {
         // With no game state the lag is zero and the clock time is used; day 0 likewise always

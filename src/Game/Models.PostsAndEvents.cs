@@ -515,7 +515,7 @@ public class World
     public string Name { get; set; } = "";       // the town or region
     public string Theme { get; set; } = "";      // broad premise, e.g. "advertising agency", "small town mystery"
     public string Setting { get; set; } = "";    // time, place, era, defining features
-    public string Tone { get; set; } = "";       // genre feel — playbooks key off this (PLAYBOOK §1)
+    public string Tone { get; set; } = "";       // genre feel — playbooks key off this
     public string Situation { get; set; } = "";  // where things stand as the game starts — a living moment with a fault line
     public List<string> Trending { get; set; } = new();  // current hot topics
     public string Lore { get; set; } = "";       // 2–3 sentences of backdrop

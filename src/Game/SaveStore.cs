@@ -3,14 +3,13 @@ using System.Text.Json.Nodes;
 
 namespace Brinobex.Game;
 
-/// <summary>Per-world save files in the data folder (spec 07).</summary>
+/// <summary>Per-world save files in the data folder.</summary>
 public class SaveStore
 {
     static readonly JsonSerializerOptions Opts = new() { WriteIndented = false };
 
     /// <summary>Single writer per id, across every session and the autosave
-    /// task — two threads sharing one file.tmp is how a save corrupts
-    /// (spec 13 §12).</summary>
+    /// task — two threads sharing one file.tmp is how a save corrupts.</summary>
     private readonly object _io = new();
 
     /// <summary>
@@ -50,8 +49,7 @@ public class SaveStore
 
     private static string BackupPath(string id) => Path.Combine(DataPaths.Saves, id + ".single-player.bak");
 
-    /// <summary>Parses a save and runs it through the upgrade (spec 13 §13
-    /// step 2).</summary>
+    /// <summary>Parses a save and runs it through the upgrade.</summary>
     /// <remarks>Returns the result through a flag rather than writing it back
     /// here, because a caller that merely looked at the save must not quietly
     /// become one that changed it.</remarks>
@@ -77,7 +75,7 @@ public class SaveStore
         }
     }
 
-    /// <summary>Continue list (spec 07): one entry per save, ordered most
+    /// <summary>Continue list: one entry per save, ordered most
     /// recent first. Spectated saves are listed with their cast size; corrupt
     /// records are skipped, never exceptional.</summary>
     public List<SaveSummary> List()

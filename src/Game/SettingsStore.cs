@@ -1,4 +1,4 @@
-// Settings surface (spec 10). First-run distinction comes from actual file
+// Settings surface. First-run distinction comes from actual file
 // absence, not any persisted flag.
 
 using System.Text.Json;
@@ -29,7 +29,7 @@ public class SettingsStore
     public event Action? ImagesChanged;
 
     /// <summary>True only when nothing has ever been written to the data
-    /// folder — the first-run experience (spec 10 trigger 1).</summary>
+    /// folder — the first-run experience.</summary>
     public bool FreshInstall { get; }
 
     /// <summary>Raised whenever the runtime settings are saved.</summary>
@@ -141,7 +141,7 @@ public class SettingsStore
         LendChanged?.Invoke();
     }
 
-    /// Turns lending off (spec 12 §Lend): the host, token and the rest of the
+    /// Turns lending off: the host, token and the rest of the
     /// registration are dropped; only the picture choice and the parallelism
     /// stay. `hostUrl` (a worker's request) only counts when it names the
     /// current host, so a request about some other host's worker is refused
@@ -162,7 +162,7 @@ public class SettingsStore
     private static bool SameHost(string a, string b) =>
         string.Equals(a.Trim().TrimEnd('/'), b.Trim().TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
-    // ---- Public presence (spec 12 §Discovery) ------------------------------
+    // ---- Public presence ---------------------------------------------------
 
     private string PublicPath   => Path.Combine(DataPaths.Root, "public.json");
 
@@ -213,7 +213,7 @@ public class SettingsStore
         PublicChanged?.Invoke();
     }
 
-    // ---- Joined games (spec 11) --------------------------------------------
+    // ---- Joined games ------------------------------------------------------
 
     private string JoinedPath => Path.Combine(DataPaths.Root, "joined.json");
 
@@ -249,7 +249,7 @@ public class SettingsStore
         SaveJoined(Joined.Where(j => j.WorkerToken != game.WorkerToken).ToList());
         // Deregister the worker too when it is the one being lent, so the
         // host's handle and secret do not stay on disk for a game that is
-        // no longer joined (spec 12 §Lend).
+        // no longer joined.
         if (game.WorkerToken.Length > 0 && Lend.WorkerToken == game.WorkerToken)
             StopLending();
     }
@@ -263,7 +263,7 @@ public class SettingsStore
         File.WriteAllText(JoinedPath, JsonSerializer.Serialize(list, Opts));
     }
 
-    // ---- Saved scenarios (spec 13 §10) -------------------------------------
+    // ---- Saved scenarios ---------------------------------------------------
 
     private string ScenariosPath => Path.Combine(DataPaths.Root, "scenarios.json");
 
@@ -304,7 +304,7 @@ public class SettingsStore
         // A save with an existing id replaces that entry and moves it to the front.
         var list = SavedScenarios.Where(x => x.Id != copy.Id).ToList();
         list.Insert(0, copy);
-        // Spec 13 §10: saving is permanent — no item limit, no expiry, by
+        // Saving is permanent — no item limit, no expiry, by
         // design. The list stays beside the other settings and is never
         // rewritten except on an explicit save, overwrite, or removal.
         WriteScenarios(list);
@@ -320,9 +320,9 @@ public class SettingsStore
     }
 }
 
-/// <summary>A group this machine has joined (#17). Remembered so jumping
+/// <summary>A group this machine has joined. Remembered so jumping
 /// between groups does not mean remembering a link's character soup — one click
-/// from the player's groups screen (#36). Only ever the player's own: the
+/// from the player's groups screen. Only ever the player's own: the
 /// worker
 /// token IS the seat, so this file is as private as the settings beside it.</summary>
 public class JoinedGame
@@ -340,20 +340,20 @@ public class JoinedGame
 }
 
 /// <summary>Whether this install is listed on the directory, and how it presents
-/// itself once it is. Listing is the host's own choice (spec 12 §Discovery), so
+/// itself once it is. Listing is the host's own choice, so
 /// this starts false and stays false until asked.</summary>
 public class PublicSettings
 {
     public bool Listed { get; set; } = false;
     public string Name { get; set; } = "";
     public string Description { get; set; } = "";
-    /// <summary>This install's own listing handle (spec 12 §Discovery).</summary>
+    /// <summary>This install's own listing handle.</summary>
     public string Id { get; set; } = "";
     /// <summary>The listing credential the host keeps.</summary>
     public string Secret { get; set; } = "";
 }
 
-/// <summary>How this install lends its own capability (spec 12 §Lend). One
+/// <summary>How this install lends its own capability. One
 /// record, because one handle and one secret answer for it.</summary>
 public class LendSettings
 {

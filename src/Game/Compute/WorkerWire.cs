@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace Brinobex.Game.Compute;
 
 /// <summary>
-/// How a farm computer (the local app) talks with the main app (#136): one WebSocket, JSON text frames.
+/// How a farm computer (the local app) talks with the main app: one WebSocket, JSON text frames.
 /// Requests flow main → farm (numbered, so answers are out of order), everything else (hello, capabilities, pokes)
 /// flows farm → main.
 /// </summary>

@@ -304,9 +304,9 @@ public class AvatarService
             LastError = null;
             return;
         }
-        var ddir = Path.Combine(DataPaths.Avatars, t.Game.Id);
-        Directory.CreateDirectory(ddir);
-        await File.WriteAllBytesAsync(Path.Combine(ddir, t.Seed + ".png"), png);
+        var avatarDir = Path.Combine(DataPaths.Avatars, t.Game.Id);
+        Directory.CreateDirectory(avatarDir);
+        await File.WriteAllBytesAsync(Path.Combine(avatarDir, t.Seed + ".png"), png);
 
         // The cache-buster makes the client fetch a redrawn face.
         var path = $"/avatars/{t.Game.Id}/{t.Seed}.png?v={DateTime.UtcNow.Ticks}";

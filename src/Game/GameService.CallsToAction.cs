@@ -28,13 +28,13 @@ public partial class GameService
       var dm = Thread(me, userId);
       if (dm.Typing) return null;
       var target = m.Objectives[objective];
-      var event_ = OfferOf(g, me, u, target);
-      if (event_.Blocked != null) return null;
+      var offer = OfferOf(g, me, u, target);
+      if (offer.Blocked != null) return null;
       // The yes or no is settled here, before the model is asked, so the reply is written to fit
       // the outcome rather than decide it. HelpRoll, when set, replaces the random draw; the
       // answer is yes when the draw falls below the odds, so odds of 0.4 accept a draw of 0.39 and
       // refuse 0.4.
-      accept = (HelpRoll?.Invoke() ?? _rng.NextDouble()) < event_.Odds;
+      accept = (HelpRoll?.Invoke() ?? _rng.NextDouble()) < offer.Odds;
       name = u.Name;
       handle = u.Handle;
       var words_ = Prompts.Clip((words ?? "").Trim(), 500);
@@ -52,7 +52,7 @@ public partial class GameService
       {
         // Gain and the opinion shift are applied now, inside the lock, so the outcome stands even
         // if the reply is never written or the game is replaced while waiting.
-        gain = event_.Gain;
+        gain = offer.Gain;
         HelpWon(g, target, u, me.Handle, gain);
         ChangeOpinion(g, me, u, 5, "agreed to help with my goal");
       }
@@ -64,7 +64,7 @@ public partial class GameService
         Remember(u, $"Day {g.Day}: @{me.Handle} asked for my help with \"{Prompts.Clip(target.Text, MaxLevel)}\". I said no.", 200);
       }
       _log.LogInformation("@{Handle} asked @{Other} for help with an objective: {Answer} ({Odds:P0}, +{Gain}%)",
-        me.Handle, u.Handle, accept ? "yes" : "no", event_.Odds, gain);
+        me.Handle, u.Handle, accept ? "yes" : "no", offer.Odds, gain);
     }
     // The asking set is only held for the model call; IsAsking at the top checks it so the same
     // character can't be asked twice at once.

@@ -41,10 +41,10 @@ public partial class GameService
 
         var changes = new List<string>();
         var status = (result.Status ?? "").Trim().ToLowerInvariant();
-        var idleV = (result.Verdict ?? "").Trim().ToLowerInvariant();
+        var rawVerdict = (result.Verdict ?? "").Trim().ToLowerInvariant();
         // Any verdict outside the four known words is treated as "info", which counts as no ruling
         // at all further down.
-        var verdict = idleV is "agree" or "partly" or "disagree" or "info" ? idleV : "info";
+        var verdict = rawVerdict is "agree" or "partly" or "disagree" or "info" ? rawVerdict : "info";
         var reply = Fallback(Prompts.CleanGenerated(result.Reply), "Let me think about that one.");
         int day;
         lock (Sync)
@@ -516,10 +516,10 @@ public partial class GameService
             {
                 inv.Accepted = false;
                 inv.Reply = plan.Day == g.Day ? "I've already got plans tonight, sorry." : $"I've already got plans that night, sorry.";
-                var declineT = Thread(me, inv.UserId);
-                declineT.Typing = false;
-                declineT.Messages.Add(new DirectMessage { Day = CurrentDay, Text = inv.Reply });
-                declineT.Unread = true;
+                var thread = Thread(me, inv.UserId);
+                thread.Typing = false;
+                thread.Messages.Add(new DirectMessage { Day = CurrentDay, Text = inv.Reply });
+                thread.Unread = true;
             }
             var invitees = plan.Invites.Where(i => i.Accepted is null && !g.IsPlayer(i.UserId)).Select(i => g.Users[i.UserId]).ToList();
             // With no NPC left to ask, the plan is settled here with no model call.

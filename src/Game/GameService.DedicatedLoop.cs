@@ -74,30 +74,30 @@ return null;
 /// </summary>
 async Task BuzzReviewAsync(CancellationToken ct)
 {
-var turn = State;
+var g = State;
 List<Post> unjudged;
 string system, user;
 DateTime newest;
 HashSet<string> authorIds;
 lock (Sync)
 {
-unjudged = UnjudgedBuzz(turn);
+unjudged = UnjudgedBuzz(g);
 if (unjudged.Count == 0) return;
 // Capture the newest post of this batch before the long call: anything posted
 // meanwhile waits for the next batch.
 newest = unjudged.Max(p => p.CreatedAt);
 authorIds = unjudged.Select(p => p.AuthorId).ToHashSet();
-system = Prompts.SystemNarrator(turn.World);
-user = Prompts.BuzzReview(turn, unjudged,
-BuzzSubjects(turn).Select(s => (s.Handle, s.Name)).ToList());
+system = Prompts.SystemNarrator(g.World);
+user = Prompts.BuzzReview(g, unjudged,
+BuzzSubjects(g).Select(s => (s.Handle, s.Name)).ToList());
 }
 var judged = await _llm.ChatJsonAsync<BuzzReviewResult>(system, user, ct);
 // A new world, or a stopping game, makes the result stale: discard it quietly.
-if (!ReferenceEquals(State, turn) || ct.IsCancellationRequested) return;
+if (!ReferenceEquals(State, g) || ct.IsCancellationRequested) return;
 lock (Sync)
 {
 // Marks the batch as reviewed even if no impact applies, so the same posts are not judged twice.
-turn.BuzzReviewedAt = newest;
+g.BuzzReviewedAt = newest;
 foreach (var impact in judged.Impacts)
 {
 // Impacts are held to -5..5 whatever the AI returns. Zero means no effect and is skipped.
@@ -105,57 +105,57 @@ var impact2 = Math.Clamp(impact.Impact, -5, 5);
 if (impact2 == 0) continue;
 var reason = Prompts.CleanGenerated(impact.Reason);
 // The handle may be a player's character or a simulated account.
-var id = IdForHandle(turn, impact.Handle ?? "");
+var id = IdForHandle(g, impact.Handle ?? "");
 // Follower count of the subject, or 0 when the handle matches nobody. It feeds the sway strength.
-var subjectFollowers = id == null ? 0 : turn.PlayerById(id) is Player m ? m.Followers : turn.Users.GetValueOrDefault(id)?.FollowerCount ?? 0;
+var subjectFollowers = id == null ? 0 : g.PlayerById(id) is Player m ? m.Followers : g.Users.GetValueOrDefault(id)?.FollowerCount ?? 0;
 // The strongest sway behind this impact, when influence sways are on.
-(string Id, double Strength)? sway = (turn.InfluenceSways && id != null)
-? StrongestSway(turn, impact.By, authorIds, id, subjectFollowers)
+(string Id, double Strength)? sway = (g.InfluenceSways && id != null)
+? StrongestSway(g, impact.By, authorIds, id, subjectFollowers)
 : null;
 var swayMul = sway?.Strength ?? 1;
 // With a sway of strength 1.5, an impact of 3 gives a reputation change of round(4.5) = 4. With no
 // sway the multiplier is 1.
 var rep = (int)Math.Round(impact2 * swayMul);
-var spokenBy = sway is { Id: var swayWriter } ? Speaker(turn, swayWriter)?.Handle : null;
+var spokenBy = sway is { Id: var swayWriter } ? Speaker(g, swayWriter)?.Handle : null;
 var moved = false;
 // Players are matched first, so a handle shared with a simulated account goes to the player.
-if (GameService.SameHandle((turn.Players.Values.FirstOrDefault(p => GameService.SameHandle(p.Handle, impact.Handle)) is Player m2) ? m2.Handle : null, impact.Handle)
-&& turn.Players.Values.FirstOrDefault(p => GameService.SameHandle(p.Handle, impact.Handle)) is Player actor)
+if (GameService.SameHandle((g.Players.Values.FirstOrDefault(p => GameService.SameHandle(p.Handle, impact.Handle)) is Player m2) ? m2.Handle : null, impact.Handle)
+&& g.Players.Values.FirstOrDefault(p => GameService.SameHandle(p.Handle, impact.Handle)) is Player actor)
 {
 // A player who has left still takes the change, but does not count as moved, so no one else is
 // swayed by it.
 moved = !actor.Left;
 var fol = TalkFollowers(actor, actor.Followers, impact2 * swayMul);
 AddFollowers(actor, fol);
-var rep2 = NameChange(turn, actor, rep);
+var rep2 = NameChange(g, actor, rep);
 // Reputation is kept within -100..MaxLevel.
 actor.Reputation = Math.Clamp(actor.Reputation + rep2, -100, MaxLevel);
-if (sway is { } s) SwayHeard(turn, s.Id, actor.Handle, swayMul, rep2, fol);
+if (sway is { } s) SwayHeard(g, s.Id, actor.Handle, swayMul, rep2, fol);
 // Only gains give XP. A loss of followers gives none.
 GainXp(actor, Math.Max(0, fol), 0);
 if (fol != 0)
 {
 actor.Notices.Add(new Notice { Day = CurrentDay, Kind = fol > 0 ? NoticeKind.Breaking : NoticeKind.BadNews,
-Text = $"{(fol > 0 ? "📈" : "📉")} What people are saying about you: {Fallback(reason, fol > 0 ? "good press" : "bad press")} ({(fol > 0 ? "+" : "")}{fol:N0} followers){SparedNote(turn, actor, fol)}{(spokenBy is null ? "" : $", led by @{spokenBy}")}" });
+Text = $"{(fol > 0 ? "📈" : "📉")} What people are saying about you: {Fallback(reason, fol > 0 ? "good press" : "bad press")} ({(fol > 0 ? "+" : "")}{fol:N0} followers){SparedNote(g, actor, fol)}{(spokenBy is null ? "" : $", led by @{spokenBy}")}" });
 }
 // Only strong shifts (|impact| of 4 or more) go into the chronicle.
-if (Math.Abs(impact2) >= 4) Chronicle(turn, $"Public opinion turned {(impact2 > 0 ? "for" : "against")} @{actor.Handle}: {reason}");
-NoteStanding(turn, actor.Id, $"public talk ({(impact2 > 0 ? "+" : "")}{impact2}): {reason}");
+if (Math.Abs(impact2) >= 4) Chronicle(g, $"Public opinion turned {(impact2 > 0 ? "for" : "against")} @{actor.Handle}: {reason}");
+NoteStanding(g, actor.Id, $"public talk ({(impact2 > 0 ? "+" : "")}{impact2}): {reason}");
 }
-else if (FindUser(turn, impact.Handle) is { IsMain: true, Left: false } npc)
+else if (FindUser(g, impact.Handle) is { IsMain: true, Left: false } npc)
 {
 moved = true;
 var fol = TalkFollowers(StatsFor(npc), npc.FollowerCount, impact2 * swayMul);
 // The follower count stays within 0..CountLimit, so bad press never drives it below zero.
 npc.FollowerCount = Math.Clamp(npc.FollowerCount + fol, 0, CountLimit);
-var rep2 = NameChange(turn, StatsFor(npc), rep);
+var rep2 = NameChange(g, StatsFor(npc), rep);
 npc.Reputation = Math.Clamp(npc.Reputation + rep2, -100, MaxLevel);
-if (sway is { } s) SwayHeard(turn, s.Id, npc.Handle, swayMul, rep2, fol);
-CharacterXp(turn, npc, Math.Max(0, fol), 0);
-if (Math.Abs(impact2) >= 4) Chronicle(turn, $"Public opinion turned {(impact2 > 0 ? "for" : "against")} @{npc.Handle}: {reason}");
-NoteStanding(turn, npc.Id, $"public talk ({(impact2 > 0 ? "+" : "")}{impact2}): {reason}");
+if (sway is { } s) SwayHeard(g, s.Id, npc.Handle, swayMul, rep2, fol);
+CharacterXp(g, npc, Math.Max(0, fol), 0);
+if (Math.Abs(impact2) >= 4) Chronicle(g, $"Public opinion turned {(impact2 > 0 ? "for" : "against")} @{npc.Handle}: {reason}");
+NoteStanding(g, npc.Id, $"public talk ({(impact2 > 0 ? "+" : "")}{impact2}): {reason}");
 }
-if (moved && sway is { } s1 && id != null) OthersSwayed(turn, s1.Id, id, impact2);
+if (moved && sway is { } s1 && id != null) OthersSwayed(g, s1.Id, id, impact2);
 }
 }
 SaveQuietly();

@@ -363,16 +363,16 @@ public partial class GameService
                 // Handles are normalised to trimmed lowercase without a leading @. Entries that
                 // end up empty, match an existing user, or repeat a candidate are skipped
                 // silently.
-                var c2 = c.Handle.Trim().ToLowerInvariant().TrimStart('@');
-                var n2 = c.Name.Trim();
-                if (c2.Length == 0 || n2.Length == 0 || FindUser(g, c2) is not null
-                    || g.Candidates.Any(x => x.Handle == c2)) continue;
+                var handle = c.Handle.Trim().ToLowerInvariant().TrimStart('@');
+                var name = c.Name.Trim();
+                if (handle.Length == 0 || name.Length == 0 || FindUser(g, handle) is not null
+                    || g.Candidates.Any(x => x.Handle == handle)) continue;
                 g.Candidates.Add(new CharacterCandidate
                 {
-                    Handle = c2, Name = n2, Bio = c.Bio.Trim(), Personality = c.Personality.Trim(),
+                    Handle = handle, Name = name, Bio = c.Bio.Trim(), Personality = c.Personality.Trim(),
                     Storyline = c.Storyline.Trim(), Appearance = c.Appearance.Trim()
                 });
-                taken.Add(n2);
+                taken.Add(name);
             }
         }
         Accept(world?.Characters ?? []);
@@ -407,11 +407,11 @@ public partial class GameService
         else
         {
             progress.Report("Populating the timeline with locals...");
-            var taken2 = g.Candidates.Select(c => c.Handle).Concat(g.Users.Values.Select(u => u.Handle));
+            var handlesInUse = g.Candidates.Select(c => c.Handle).Concat(g.Users.Values.Select(u => u.Handle));
             var takenNames = g.Candidates.Select(c => c.Name)
                 .Concat(g.Users.Values.Select(u => u.Name)).Concat(g.Players.Values.Select(p => p.Name));
             var pop = await _llm.ChatJsonAsync<PopulationResult>(
-                Prompts.SystemNarrator(g.World), Prompts.Population(g.World, taken2, takenNames), ct);
+                Prompts.SystemNarrator(g.World), Prompts.Population(g.World, handlesInUse, takenNames), ct);
             var names = Names.Taken(g);
             foreach (var u in pop.Users) names.Add(u.Name);
             Names.AddSpare(g.SpareNames, pop.SpareNames, names);

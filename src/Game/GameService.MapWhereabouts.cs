@@ -214,8 +214,8 @@ public partial class GameService
             if (Located(g, id) && WhereOf(g, id) is { } w) { w.HomeId = place.Id; w.HomeGiven = true; }
             if (moving?.Id != place.Id)
             {
-                var map2 = map.MapOf(place.Id);
-                var where = place.Name + (map2 != null && map.Maps.Count > 1 ? " (" + map2.Name + ")" : "");
+                var area = map.MapOf(place.Id);
+                var where = place.Name + (area != null && map.Maps.Count > 1 ? " (" + area.Name + ")" : "");
                 var why = c.Text.Trim().Length > 0 ? " (" + Prompts.Clip(c.Text.Trim(), MaxJournal) + ")" : "";
                 if (g.PlayerById(id) is { } soul)
                     soul.Notices.Add(new Notice { Day = g.Day, Kind = NoticeKind.System, Text = $"🏠 You live at {where} now{why}." });

@@ -417,8 +417,7 @@ public partial class GameService
             s.Intents[userId] = Fallback(Prompts.Clip(Prompts.CleanGenerated(result.Intent), 400), "goes along with whatever happens");
             // The choice goes into the character's journal.
             var npc = g.Users[userId];
-            var day = s.Day;
-            WriteJournal(npc, day,
+            WriteJournal(npc, s.Day,
                 $"{(s.Planned ? $"At @{Prompts.HandleOf(g, s.OrganizerId ?? "")}'s plan" : "Tonight")}, \"{Prompts.Clip(s.Title, 60)}\": {s.Intents[userId]}");
             AdvanceNight(g);
         }

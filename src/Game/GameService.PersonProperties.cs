@@ -28,8 +28,8 @@ public partial class GameService
             var go = g.PlayerById(reply.UserId);
             if (go != null)
                 go.Notices.Add(new Notice { Day = g.Day, Kind = NoticeKind.Event, UserId = organizerId, Text = $"📅 {name} called off {day}: {plan.Title}" });
-            else if (g.Users.TryGetValue(reply.UserId, out var char3))
-                Remember(char3, $"Day {g.Day}: @{who} called off our plans for {day} (\"{Prompts.Clip(plan.Topic ?? "", 60)}\")", BioLength);
+            else if (g.Users.TryGetValue(reply.UserId, out var invitee))
+                Remember(invitee, $"Day {g.Day}: @{who} called off our plans for {day} (\"{Prompts.Clip(plan.Topic ?? "", 60)}\")", BioLength);
         }
         if (organizer != null) organizer.Notices.Add(new Notice { Day = g.Day, Kind = NoticeKind.Event, Text = $"You called off your plans for {day}: {plan.Title}" });
         else if (g.Users.TryGetValue(organizerId, out var c2))

@@ -392,12 +392,12 @@ public partial class GameService
                         .OrderByDescending(c => c.CreatedAt).FirstOrDefault() is { } addressed)
                     parentId = addressed.Id;
             }
-            var at0 = i < times.Count ? times[i] : DateTime.UtcNow;
+            var postedAt = i < times.Count ? times[i] : DateTime.UtcNow;
             // A reply that would be dated at or before its parent is moved 10 to 89 seconds after
             // it.
-            if (parentId != rootId && g.Posts.FirstOrDefault(p => p.Id == parentId) is { } par && par.CreatedAt >= at0)
-                at0 = par.CreatedAt.AddSeconds(_rng.Next(10, 90));
-            made.Add(AddNpcPost(g, r, parentId, at0));
+            if (parentId != rootId && g.Posts.FirstOrDefault(p => p.Id == parentId) is { } par && par.CreatedAt >= postedAt)
+                postedAt = par.CreatedAt.AddSeconds(_rng.Next(10, 90));
+            made.Add(AddNpcPost(g, r, parentId, postedAt));
         }
         // Replies that AddNpcPost did not create are dropped from the result.
         return made.Where(p => p != null).Select(p => p).ToList();

@@ -381,7 +381,7 @@ public partial class GameService
             || !map.People.TryGetValue(personId, out var at)
             || map.Place(at.PlaceId) is not { } here || map.MapOf(here.Id) is not { } hereMap)
             return found;
-        var here0 = ScenarioEngine.MovesOf(run, personId, g.Day, real).Select(a => a.Id).ToHashSet();
+        var movesHere = ScenarioEngine.MovesOf(run, personId, g.Day, real).Select(a => a.Id).ToHashSet();
         foreach (var (place, where) in PlacesNamedBy(g, run, at, hereMap))
         {
             if (place.Id == here.Id || !CanEnter(g, personId, place)) continue;
@@ -390,7 +390,7 @@ public partial class GameService
             var then = new ScenarioWorldAt(real, personId,
                                            at2 => PlaceFits(g, place.Id, at.HomeId, at2));
             foreach (var a in ScenarioEngine.MovesOf(run, personId, g.Day, then))
-                if (here0.Add(a.Id)) found.Add((a, where));
+                if (movesHere.Add(a.Id)) found.Add((a, where));
         }
         return found;
     }

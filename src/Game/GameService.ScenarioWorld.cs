@@ -94,7 +94,7 @@ public partial class GameService
     }
 
     /// <summary>What a scenario run has that nothing else does.</summary>
-    private sealed class ScenarioWorld(GameService svc, GameState run, ScenarioRun scenario) : GameScenarioReader(run)
+    private sealed class ScenarioWorld(GameService svc, GameState g, ScenarioRun scenario) : GameScenarioReader(g)
     {
         /// <summary>A level to report for one person in place of their own when a step reads
         /// "level".</summary>
@@ -107,7 +107,7 @@ public partial class GameService
         public override int Read(string personId, string key, string otherId)
         {
             if (key == "level" && LevelOf != null && LevelOf.Value.Id == personId) return LevelOf.Value.Level;
-            if (key == "actions_left" && run.Users.TryGetValue(personId, out var u)) return svc.TurnsLeft(run, u);
+            if (key == "actions_left" && g.Users.TryGetValue(personId, out var u)) return svc.TurnsLeft(g, u);
             return base.Read(personId, key, otherId);
         }
 
@@ -126,29 +126,29 @@ public partial class GameService
             // Access steps take effect at once and are never dated or delayed.
             if (ScenarioEngine.AccessKinds.Contains(c.Kind))
             {
-                GameService.AccessEffect(run, c);
+                GameService.AccessEffect(g, c);
                 return;
             }
 
-            if (ScenarioEngine.CircleKinds.Contains(c.Kind)) { svc.StoryCircleMove(run, c.Kind, c.Subjects, c.Key, c.Text, c.Mode, c.Locked); return; }
+            if (ScenarioEngine.CircleKinds.Contains(c.Kind)) { svc.StoryCircleMove(g, c.Kind, c.Subjects, c.Key, c.Text, c.Mode, c.Locked); return; }
             // A value of exactly 1 turns story dates on; any other value turns them off.
-            if (c.Kind == "story_dates") { GameService.SetStoryDates(run, c.Value == 1); return; }
-            if (c.Kind == "set_home") { GameService.StoryHome(run, c); return; }
+            if (c.Kind == "story_dates") { GameService.SetStoryDates(g, c.Value == 1); return; }
+            if (c.Kind == "set_home") { GameService.StoryHome(g, c); return; }
 
             // A dated command lands on its date, but never before today; one without a usable date
             // lands after its delay.
-            int day = c.On.Length > 0 && PackStore.ParseDate(c.On) is { } dt && run.DayOn(dt) is { } given
-                ? Math.Max(run.Day, given)
-                : run.Day + Math.Max(0, c.Delay);
+            int day = c.On.Length > 0 && PackStore.ParseDate(c.On) is { } dt && g.DayOn(dt) is { } given
+                ? Math.Max(g.Day, given)
+                : g.Day + Math.Max(0, c.Delay);
 
             if (c.Kind == "pack_event")
             {
                 // One of the pack's own, picked by its criteria against whoever this call concerns. No
                 // calendar week is asked; the day is the one already worked out above.
-                var f = GameService.FirePackEvent(run, c.Key, c.Subjects, day);
+                var f = GameService.FirePackEvent(g, c.Key, c.Subjects, day);
                 // Nothing goes on the calendar when no pack event fired.
                 if (f != null && c.Calendar.Length > 0)
-                    run.AddToCalendar(day, c.Calendar, c.CalendarEveryone ? null : PeopleOf(f), "scenario", c.Icon);
+                    g.AddToCalendar(day, c.Calendar, c.CalendarEveryone ? null : PeopleOf(f), "scenario", c.Icon);
                 return;
             }
 
@@ -184,7 +184,7 @@ public partial class GameService
                     });
                 }
                 // Put on the calendar, for everyone or for the event's subjects.
-                if (c.Calendar.Length > 0) run.AddToCalendar(day, c.Calendar, c.CalendarEveryone ? null : c.Subjects, "scenario", c.Icon);
+                if (c.Calendar.Length > 0) g.AddToCalendar(day, c.Calendar, c.CalendarEveryone ? null : c.Subjects, "scenario", c.Icon);
             }
         }
 
@@ -195,11 +195,11 @@ public partial class GameService
 
         private void Apply(ScenarioCommand c, string id)
         {
-            var player = run.PlayerById(id);
-            var npc = player == null ? run.Users.GetValueOrDefault(id) : null;
+            var player = g.PlayerById(id);
+            var npc = player == null ? g.Users.GetValueOrDefault(id) : null;
             // A subject who is neither a player nor a character is skipped.
             if (player == null && npc == null) return;
-            if (run.PlayerById(c.ActorId) == null && c.ActorId != null) run.Users.GetValueOrDefault(c.ActorId);
+            if (g.PlayerById(c.ActorId) == null && c.ActorId != null) g.Users.GetValueOrDefault(c.ActorId);
 
             switch (c.Kind)
             {
@@ -207,10 +207,10 @@ public partial class GameService
                 {
                     // Home or a named place. An unknown place, or a locked one when the lock is
                     // respected, leaves them where they are.
-                    if (run.Map == null) break;
-                    var p = c.At == "home" ? run.Map.Place(GameService.WhereOf(run, id)?.HomeId) : GameService.NamedPlace(run, c.At);
-                    if (p == null || (c.RespectLock && !GameService.CanEnter(run, id, p))) break;
-                    GameService.MoveTo(run, id, p, Prompts.Clip(c.Text, MaxJournal));
+                    if (g.Map == null) break;
+                    var p = c.At == "home" ? g.Map.Place(GameService.WhereOf(g, id)?.HomeId) : GameService.NamedPlace(g, c.At);
+                    if (p == null || (c.RespectLock && !GameService.CanEnter(g, id, p))) break;
+                    GameService.MoveTo(g, id, p, Prompts.Clip(c.Text, MaxJournal));
                     break;
                 }
                 case "game_add":
@@ -220,18 +220,18 @@ public partial class GameService
                     break;
                 case "post":
                     // Queued for writing when asked, otherwise posted as the character or the player.
-                    if (c.Write) { svc.QueueScenarioWriting(run, id, null, c.Text); break; }
+                    if (c.Write) { svc.QueueScenarioWriting(g, id, null, c.Text); break; }
                     // A character who has left never posts; the step then posts only when the
                     // subject is a player.
-                    if (npc is { Left: false }) { svc.AddCharacterPost(run, npc, c.Text, null); break; }
+                    if (npc is { Left: false }) { svc.AddCharacterPost(g, npc, c.Text, null); break; }
                     if (player == null) break;
-                    run.Posts.Add(GameService.TagPost(run, new Post { AuthorId = player.Id, Text = c.Text, Day = run.Day }));
+                    g.Posts.Add(GameService.TagPost(g, new Post { AuthorId = player.Id, Text = c.Text, Day = g.Day }));
                     break;
                 case "dm":
                     // From the credited sender: queued for writing when asked, otherwise sent as it
                     // stands. Without a sender nothing is sent.
-                    if (c.ActorId != null && c.Write) { svc.QueueScenarioWriting(run, c.ActorId, id, c.Text); break; }
-                    if (c.ActorId != null) svc.ScenarioDm(run, c.ActorId, id, c.Text);
+                    if (c.ActorId != null && c.Write) { svc.QueueScenarioWriting(g, c.ActorId, id, c.Text); break; }
+                    if (c.ActorId != null) svc.ScenarioDm(g, c.ActorId, id, c.Text);
                     break;
                 case "leave":
                     // A character already gone is not written out a second time.
@@ -240,20 +240,20 @@ public partial class GameService
                         npc.Left = true;
                         npc.LeftReason = Prompts.Clip(c.Text, 200);
                         // Their plans are called off.
-                        GameService.CallOffPlansOf(run, npc.Id);
+                        GameService.CallOffPlansOf(g, npc.Id);
                         // Their goal ends, and every main character remembers that they left.
-                        svc.EndMilestoneOf(run, npc, run.Day, "Left Brinobex: " + npc.LeftReason);
-                        foreach (var n in run.MainCharacters)
-                            GameService.Remember(n, $"Day {run.Day}: {Prompts.Clip(c.Text, BioLength)}", 200);
+                        svc.EndMilestoneOf(g, npc, g.Day, "Left Brinobex: " + npc.LeftReason);
+                        foreach (var n in g.MainCharacters)
+                            GameService.Remember(n, $"Day {g.Day}: {Prompts.Clip(c.Text, BioLength)}", 200);
                         break;
                     }
                     // A player subject is written out even when the step names a character who has
                     // left.
-                    if (player != null) svc.WritePlayerOut(run, player, c.Text);
+                    if (player != null) svc.WritePlayerOut(g, player, c.Text);
                     break;
                 case "goal_objective":
                 {
-                    var ms = run.ActiveMilestoneOf(id);
+                    var ms = g.ActiveMilestoneOf(id);
                     // A goal holds at most six steps; a seventh is dropped without a notice.
                     if (ms is { Objectives.Count: < 6 })
                     {
@@ -266,7 +266,7 @@ public partial class GameService
                 {
                     // Progress goes to the least advanced unfinished step; a setback comes off the
                     // most advanced one.
-                    var ms = run.ActiveMilestoneOf(id);
+                    var ms = g.ActiveMilestoneOf(id);
                     // A goal with no steps takes no progress or setback.
                     if (ms == null || ms.Objectives.Count == 0) break;
                     // A zero or positive value picks the least advanced unfinished step; when
@@ -282,55 +282,55 @@ public partial class GameService
                 }
                 case "complete_goal":
                     // A milestone finished off-script rather than by working through steps one at a time.
-                    svc.CompleteGoalNow(run, id, c.Text.Length > 0 ? c.Text : "Achieved through " + scenario.Spec.Name + ".");
+                    svc.CompleteGoalNow(g, id, c.Text.Length > 0 ? c.Text : "Achieved through " + scenario.Spec.Name + ".");
                     break;
                 case "give_status":
-                    svc.GiveScenarioStatus(run, scenario, id, c.Key, c.Text, c.Value == 1, c.Icon);
+                    svc.GiveScenarioStatus(g, scenario, id, c.Key, c.Text, c.Value == 1, c.Icon);
                     break;
                 case "remove_status":
-                    svc.TakeScenarioStatus(run, id, c.Key, c.Text);
+                    svc.TakeScenarioStatus(g, id, c.Key, c.Text);
                     break;
                 case "lock_bio":
                 case "set_bio":
                 case "unlock_bio":
-                    GameService.ScenarioBio(run, c.Kind, id, c.Text);
+                    GameService.ScenarioBio(g, c.Kind, id, c.Text);
                     break;
                 case "new_goal":
                     // Replaces the current goal, titled by the command or by the start of its text.
-                    svc.ReplaceGoal(run, id, c.Title.Length > 0 ? c.Title : Prompts.Clip(c.Text, 60), c.Text, scenario.Spec.Name);
+                    svc.ReplaceGoal(g, id, c.Title.Length > 0 ? c.Title : Prompts.Clip(c.Text, 60), c.Text, scenario.Spec.Name);
                     break;
                 case "trend":
                 {
                     var tag = GameService.NormalizeTag(c.Text);
                     // A tag of 2 to 40 characters that is not already trending after normalising
                     // goes to the front; the list keeps the newest eight.
-                    if (tag.Length is >= 2 and <= 40 && !run.World.Trending.Any(x => GameService.NormalizeTag(x) == tag))
+                    if (tag.Length is >= 2 and <= 40 && !g.World.Trending.Any(x => GameService.NormalizeTag(x) == tag))
                     {
-                        run.World.Trending.Insert(0, tag);
-                        while (run.World.Trending.Count > 8) run.World.Trending.RemoveAt(run.World.Trending.Count - 1);
+                        g.World.Trending.Insert(0, tag);
+                        while (g.World.Trending.Count > 8) g.World.Trending.RemoveAt(g.World.Trending.Count - 1);
                     }
                     break;
                 }
                 case "story":
                     // New text goes in front of the situation, so clipping at 900 cuts the oldest
                     // part.
-                    run.World.Situation = Prompts.Clip(c.Text + " " + run.World.Situation, 900);
+                    g.World.Situation = Prompts.Clip(c.Text + " " + g.World.Situation, 900);
                     break;
             }
         }
 
         private void Tell(string id, string text)
         {
-            var p = run.PlayerById(id);
+            var p = g.PlayerById(id);
             // A player is told by notice; a character only remembers it.
-            if (p != null) { p.Notices.Add(new Notice { Day = run.Day, Kind = NoticeKind.Level, Text = text }); return; }
-            if (run.Users.TryGetValue(id, out var u)) GameService.Remember(u, $"Day {run.Day}: {text}", 200);
+            if (p != null) { p.Notices.Add(new Notice { Day = g.Day, Kind = NoticeKind.Level, Text = text }); return; }
+            if (g.Users.TryGetValue(id, out var u)) GameService.Remember(u, $"Day {g.Day}: {text}", 200);
         }
 
         // Scripted xp is taken as written where the level rules set xp, and is otherwise scaled
         // down by the person's xp scale.
         private double RuleXp(int value, IProgress p) =>
-            LevelRules.Of(run).RulesXp ? value : value / Math.Max(1, p.XpScale);
+            LevelRules.Of(g).RulesXp ? value : value / Math.Max(1, p.XpScale);
 
         /// <summary>
         /// Only players and main characters have levelling; anyone else leaves stat and point steps
@@ -361,9 +361,9 @@ public partial class GameService
                     if (actorId == null) break;
                     // Each branch keeps the feeling between -100 and CallNews; a character never
                     // takes a feeling for itself.
-                    if (u != null && run.IsPlayer(actorId)) u.SetRelationship(actorId, (int)Math.Clamp(Next(u.RelationshipWith(actorId)), -100, CallNews));
-                    else if (pl != null && run.Users.TryGetValue(actorId, out var au)) au.SetRelationship(pl.Id, (int)Math.Clamp(Next(au.RelationshipWith(pl.Id)), -100, CallNews));
-                    else if (u != null && u.Id != actorId && run.Users.ContainsKey(actorId)) u.SetRelationship(actorId, (int)Math.Clamp(Next(u.RelationshipWith(actorId)), -100, CallNews));
+                    if (u != null && g.IsPlayer(actorId)) u.SetRelationship(actorId, (int)Math.Clamp(Next(u.RelationshipWith(actorId)), -100, CallNews));
+                    else if (pl != null && g.Users.TryGetValue(actorId, out var au)) au.SetRelationship(pl.Id, (int)Math.Clamp(Next(au.RelationshipWith(pl.Id)), -100, CallNews));
+                    else if (u != null && u.Id != actorId && g.Users.ContainsKey(actorId)) u.SetRelationship(actorId, (int)Math.Clamp(Next(u.RelationshipWith(actorId)), -100, CallNews));
                     break;
                 case "actions_left":
                 {
@@ -371,21 +371,21 @@ public partial class GameService
                     // them away, down to two days' worth in hand at most.
                     if (pl != null)
                     {
-                        long left = Math.Max(0, run.ActionsPerDay - pl.ActionsToday);
+                        long left = Math.Max(0, g.ActionsPerDay - pl.ActionsToday);
                         // ActionsToday is stored as used rather than left, so the new total left
                         // is turned back into used. With 5 a day, 3 used and 4 added, 2 left
                         // become 6 and ActionsToday becomes -1.
-                        pl.ActionsToday = (int)Math.Clamp(run.ActionsPerDay - (Next(left)), -run.ActionsPerDay * 2, run.ActionsPerDay);
+                        pl.ActionsToday = (int)Math.Clamp(g.ActionsPerDay - (Next(left)), -g.ActionsPerDay * 2, g.ActionsPerDay);
                     }
                     else if (u != null)
                     {
                         // A character whose turns were last counted on another day starts today at
                         // zero, before turns left are read, so a stale count is never carried
                         // over.
-                        if (u.TurnsDay != run.Day) { u.TurnsDay = run.Day; u.TurnsUsed = 0; }
-                        long left = svc.TurnsLeft(run, u);
+                        if (u.TurnsDay != g.Day) { u.TurnsDay = g.Day; u.TurnsUsed = 0; }
+                        long left = svc.TurnsLeft(g, u);
                         // Turns used move by the change in turns left.
-                        u.TurnsUsed = (int)Math.Max(-run.ActionsPerDay * 2, u.TurnsUsed - (Next(left) - left));
+                        u.TurnsUsed = (int)Math.Max(-g.ActionsPerDay * 2, u.TurnsUsed - (Next(left) - left));
                     }
                     break;
                 }
@@ -402,7 +402,7 @@ public partial class GameService
                         var prog = GameService.ProgressOf(u);
                         // A character's xp is kept only for main characters; others take no xp
                         // from a step.
-                        if (add && value > 0) svc.CharacterXp(run, u, 0, RuleXp(value, prog), true);
+                        if (add && value > 0) svc.CharacterXp(g, u, 0, RuleXp(value, prog), true);
                         else prog.Xp = Math.Max(0, Next(prog.Xp));
                     }
                     break;
@@ -425,6 +425,6 @@ public partial class GameService
 
         /// <summary>A reachback resolves a person by what it says about them, a pack's own ids first and
         /// then the fixed ones.</summary>
-        private string? IdOf(string h) => GameService.PackUser(run, h)?.Id ?? GameService.PlayedBy(run, h)?.Id;
+        private string? IdOf(string h) => GameService.PackUser(g, h)?.Id ?? GameService.PlayedBy(g, h)?.Id;
     }
 }

@@ -265,10 +265,10 @@ public partial class GameService
         }
 
         // Open places only, in an order fixed by the character.
-        var map_ = map.MapOf(home.Id);
+        var area = map.MapOf(home.Id);
         // A home outside any map area leaves no haunts, so the character stays home.
-        if (map_ == null) return [];
-        return map_.Places.Where(p => p.Id != home.Id && !p.Home && !p.Private && !p.Locked)
+        if (area == null) return [];
+        return area.Places.Where(p => p.Id != home.Id && !p.Home && !p.Private && !p.Locked)
             .OrderBy(p => StableIndex(id + "|" + p.Id, int.MaxValue))
             .ThenBy(p => p.Id, StringComparer.Ordinal)
             .Take(3)

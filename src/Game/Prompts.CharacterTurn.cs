@@ -204,8 +204,7 @@ public static partial class Prompts
             sb.AppendLine("- \"group_invite\" / \"group_kick\": in a group YOU run, add or remove someone (groupNumber, target = their handle). Kicking is a statement.");
             sb.AppendLine("- \"group_leave\": walk out of one of your groups (groupNumber, text: an optional parting shot).");
         }
-        var travel = TravelOption(g, u, turnsLeft);
-        sb.Append(travel);
+        sb.Append(TravelOption(g, u, turnsLeft));
         sb.AppendLine("- \"none\": lie low this turn.");
         sb.AppendLine("Also, whatever you choose (free, it doesn't use your turn): like any RECENT POSTS you genuinely like (like: their numbers, 0-3 of them). Likes are statements too: allies back each other, rivals don't.");
         var unread = GameService.UnreadLinks(g, u, recent);

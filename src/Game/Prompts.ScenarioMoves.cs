@@ -48,8 +48,8 @@ public static partial class Prompts
             if (pairs.Count > 0) sb.AppendLine($"YOU AND OTHERS IN \"{f.Name}\" (→ yours toward them, ← theirs toward you, ↔ both): " + string.Join(", ", pairs));
 
             // others' secret roles that aren't public but that this person knows
-            var known2 = run.People.Values.Where(p => p.Id != personId && !run.PublicRoles.Contains(p.Id) && run.RoleOf(p.Id) is { Secret: true } r && ScenarioEngine.KnowsRole(run, personId, p.Id)).ToList();
-            if (known2.Count > 0) sb.AppendLine($"SECRET ROLES YOU KNOW: " + string.Join(", ", known2.Select(p => "@" + p.Handle + " is the " + run.RoleOf(p.Id).Name)));
+            var knownSecretRoles = run.People.Values.Where(p => p.Id != personId && !run.PublicRoles.Contains(p.Id) && run.RoleOf(p.Id) is { Secret: true } r && ScenarioEngine.KnowsRole(run, personId, p.Id)).ToList();
+            if (knownSecretRoles.Count > 0) sb.AppendLine($"SECRET ROLES YOU KNOW: " + string.Join(", ", knownSecretRoles.Select(p => "@" + p.Handle + " is the " + run.RoleOf(p.Id).Name)));
 
             // the private record: what happened that only you (or a few others) know, the most recent six
             var priv = run.Log.Where(l => !l.Public && l.KnownTo(personId)).TakeLast(6).ToList();

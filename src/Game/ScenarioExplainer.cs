@@ -422,10 +422,10 @@ public static partial class ScenarioExplainer
             if (c.Stat.Length > 0) tests.Add(c.Op == "top" ? $"has the most {stat(c.Stat)}" : $"{(c.Previous ? "had" : "has")} {stat(c.Stat)} {c.Op} {c.Value}{(c.Previous ? " as the day began" : "")}");
             // With no tests, "nobody" reads as everyone being out, while "someone" stands bare.
             var who = (c.Who == "nobody" ? "nobody still in" : "someone still in") + (tests.Count > 0 ? " " + string.Join(" and ", tests) : c.Who == "nobody" ? " (everyone is out)" : "");
-            var dayE = DayWords(c);
+            var days = DayWords(c);
             // DayWords returns empty when no period is set, so only a non-empty result is
             // prefixed.
-            return dayE is { Length: > 0 } ? $"{dayE} and {who}" : who;
+            return days is { Length: > 0 } ? $"{days} and {who}" : who;
         }
 
         // For Who "self" with the default actor wording, the person is called "that person" to

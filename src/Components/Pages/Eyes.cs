@@ -29,7 +29,7 @@ public class Eyes : GameComponent
     /// show 10 and grow by 10 per "Earlier nights" click. They are never reset, so a larger page
     /// carries over when Handle changes.
     /// </summary>
-    private int _journal = 40, _scenes = 10;
+    private int _journalShown = 40, _scenesShown = 10;
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
@@ -743,7 +743,7 @@ public class Eyes : GameComponent
         __builder.AddMarkupContent(287, "<h4>📓 What they did, and what they were thinking</h4>\r\n                ");
         __builder.OpenElement(288, "ul");
         // Newest first, capped at the current page size.
-        foreach (var j in c.Journal.AsEnumerable().Reverse().Take(_journal))
+        foreach (var j in c.Journal.AsEnumerable().Reverse().Take(_journalShown))
         {
         __builder.OpenElement(289, "li");
         __builder.OpenElement(290, "small");
@@ -770,11 +770,11 @@ public class Eyes : GameComponent
         }
         __builder.CloseElement();
         // Shown only while stored entries exceed the page. Each click widens the page by 30.
-        if (c.Journal.Count > _journal)
+        if (c.Journal.Count > _journalShown)
         {
         __builder.OpenElement(299, "button");
         __builder.AddAttribute(300, "class", "btn ghost small ride-ok");
-        __builder.AddAttribute(301, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => _journal += 30));
+        __builder.AddAttribute(301, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => _journalShown += 30));
         __builder.AddContent(302, "Earlier");
         __builder.CloseElement();
         }
@@ -837,7 +837,7 @@ public class Eyes : GameComponent
         __builder.CloseElement();
         }
         // their shared scenes, newest first, paged
-        var scenes = g.ScenesOf(key).Where(s => s.Shared).Reverse().Take(_scenes).ToList();
+        var scenes = g.ScenesOf(key).Where(s => s.Shared).Reverse().Take(_scenesShown).ToList();
         foreach (var s in scenes)
         {
         __builder.OpenComponent<Brinobex.Components.Shared.SceneDetail>(321);
@@ -855,11 +855,11 @@ public class Eyes : GameComponent
         }
         // The full shared count is taken again, not the paged list, so the button stays until
         // every shared scene fits on the page.
-        if (g.ScenesOf(key).Count(s => s.Shared) > _scenes)
+        if (g.ScenesOf(key).Count(s => s.Shared) > _scenesShown)
         {
         __builder.OpenElement(325, "button");
         __builder.AddAttribute(326, "class", "btn ghost small ride-ok");
-        __builder.AddAttribute(327, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => _scenes += 10));
+        __builder.AddAttribute(327, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => _scenesShown += 10));
         __builder.AddContent(328, "Earlier nights");
         __builder.CloseElement();
         }

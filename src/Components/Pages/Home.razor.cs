@@ -22,8 +22,8 @@ public class Home : GameComponent
         _saves = Game.ListSaves();
         // A "left" query value names the game the host was lending their AI to; it is only acted
         // on for the host and only when non-empty, so a bare visit to "/" never stops sharing.
-        var lv = System.Web.HttpUtility.ParseQueryString(new Uri(Nav.Uri).Query)["left"];
-        if (IsHost && !string.IsNullOrEmpty(lv)) Store.StopLending(lv);
+        var leftHost = System.Web.HttpUtility.ParseQueryString(new Uri(Nav.Uri).Query)["left"];
+        if (IsHost && !string.IsNullOrEmpty(leftHost)) Store.StopLending(leftHost);
         // Both events may fire off the render thread, so Redraw marshals StateHasChanged through
         // InvokeAsync; the handlers are removed in Dispose to keep the singleton-lifetime services
         // from holding this page.

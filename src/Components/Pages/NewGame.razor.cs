@@ -1736,8 +1736,7 @@ public class NewGame : GameComponent
         {
             var progress = new Progress<string>(p => { _scenarioProgress = p; InvokeAsync(StateHasChanged); });
             // A pasted scenario has no description to steer the fixing, so an empty one is sent.
-            var fixedVersion = await Game.KeepFixingScenarioAsync(before.Value, _scenarioMode == "json" ? "" : _scenarioDesc, progress, _scenarioCts.Token);
-            Tested(fixedVersion);
+            Tested(await Game.KeepFixingScenarioAsync(before.Value, _scenarioMode == "json" ? "" : _scenarioDesc, progress, _scenarioCts.Token));
         }
         catch (OperationCanceledException) { _scenarioDraft = before; }
         catch (Exception ex) { _scenarioDraft = before.Value with { Report = before.Value.Report with { Problems = [.. before.Value.Report.Problems, "Fixing failed: " + ex.Message] } }; }

@@ -169,14 +169,14 @@ public partial class PackEditor : GameComponent
         foreach (var g in (await Writer.BeatsAsync(_pack, 4, ct)).OrderBy(b => b.Day))
         {
             // A beat's post is kept only when someone known to the pack says it
-            var carries = KnownOrPlayer(g.PostBy) && g.PostBy != "player" && g.PostText.Length > 0
+            var post = KnownOrPlayer(g.PostBy) && g.PostBy != "player" && g.PostText.Length > 0
                 ? new PackPost { Handle = GameService.CleanHandle(g.PostBy), Text = g.PostText.Trim() } : new PackPost();
             // A beat with no event description gets an empty event rather than none.
-            var carried = g.EventDescription.Length > 0 ? PackWriter.Placed(_pack, PackWriter.Event(g.EventTitle, g.EventDescription), g.EventAt, g.EventGather, g.EventMissable, g.EventUnseen) : new PackEvent();
+            var dayEvent = g.EventDescription.Length > 0 ? PackWriter.Placed(_pack, PackWriter.Event(g.EventTitle, g.EventDescription), g.EventAt, g.EventGather, g.EventMissable, g.EventUnseen) : new PackEvent();
             // Days only move forward: a beat the AI places earlier than the running day is pushed
             // to it, so new beats never land on or before an existing one. With day 6 and replies
             // for days 3 and 8, the beats go on days 6 and 8.
-            _pack.Beats!.Add(new PackBeat { Day = Math.Max(day, g.Day), Situation = g.Situation.Trim(), Post = carries, Event = carried });
+            _pack.Beats!.Add(new PackBeat { Day = Math.Max(day, g.Day), Situation = g.Situation.Trim(), Post = post, Event = dayEvent });
             day = Math.Max(day, g.Day) + 1;
         }
     }

@@ -226,12 +226,12 @@ public partial class PackEditor : GameComponent
         // The current endpoint is first resolved through LinkEnd before checking it against the
         // known ids. If it still isn't one of them, an extra "(not a map)" option is added so the
         // select doesn't drop the written value.
-        var current2 = LinkEnd(map, current);
-        if (current2.Length > 0 && !known.Contains(current2))
+        var resolved = LinkEnd(map, current);
+        if (resolved.Length > 0 && !known.Contains(resolved))
         {
             __b.OpenElement(4, "option");
-            __b.AddAttribute(5, "value", current2);
-            __b.AddContent(6, current2);
+            __b.AddAttribute(5, "value", resolved);
+            __b.AddContent(6, resolved);
             __b.AddContent(7, " (not a map)");
             __b.CloseElement();
         }

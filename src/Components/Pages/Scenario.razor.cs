@@ -77,7 +77,7 @@ public class Scenario : GameComponent
         var elsewhere = Game.MovesElsewhere();
         // The actions left today only matter when there are moves at other places; otherwise it
         // stays 0 and the reach check below is never made.
-        var actionsH  = elsewhere.Count > 0 ? Game.Whereabouts()?.ActionsLeft ?? 0 : 0;
+        var actionsLeft = elsewhere.Count > 0 ? Game.Whereabouts()?.ActionsLeft ?? 0 : 0;
 
         __builder.OpenElement(11, "div");
         __builder.AddAttribute(12, "class", "pad");
@@ -111,7 +111,7 @@ public class Scenario : GameComponent
         {
             var spec = run.Spec;
             // Only the options whose action belongs to the page being shown.
-            var mine_ = options.Where(c => c.Action.Panel == here).ToList();
+            var panelOptions = options.Where(c => c.Action.Panel == here).ToList();
             // A watcher is looked up under the empty string, so me should come out null and
             // nothing personal is shown.
             run.People.TryGetValue(viewer ?? "", out var me);
@@ -214,12 +214,12 @@ public class Scenario : GameComponent
             }
             else if (!watching) { __builder.AddMarkupContent(68, "<p class=\"muted\">You're not taking part in this one.</p>"); }
 
-            if (!watching && mine_.Count > 0)
+            if (!watching && panelOptions.Count > 0)
             {
                 __builder.AddMarkupContent(69, "<h3>What you can do</h3>");
                 __builder.OpenElement(70, "div");
                 __builder.AddAttribute(71, "class", "scenario-actions");
-                foreach (var option in mine_)
+                foreach (var option in panelOptions)
                 {
                     var a   = option.Action;
                     // The same key is used for _targets, and Do removes it after a success.
@@ -283,18 +283,18 @@ public class Scenario : GameComponent
 
             // A watcher gets no moves. On a panel page, only the moves for that panel are kept,
             // and always only those of this run.
-            var here2 = watching ? new List<GameService.ElsewhereMove>() : elsewhere.Where(m => ReferenceEquals(m.Run, run) && (panel is null || m.Action.Panel == here)).ToList();
-            if (here2.Count > 0)
+            var awayMoves = watching ? new List<GameService.ElsewhereMove>() : elsewhere.Where(m => ReferenceEquals(m.Run, run) && (panel is null || m.Action.Panel == here)).ToList();
+            if (awayMoves.Count > 0)
             {
                 __builder.AddMarkupContent(104, "<h3>At other places</h3>");
                 __builder.AddMarkupContent(105, "<p class=\"muted small\">Moves you can't make where you are, only at the place named. Go there first.</p>");
                 __builder.OpenElement(106, "div");
                 __builder.AddAttribute(107, "class", "scenario-actions elsewhere");
-                foreach (var m in here2)
+                foreach (var m in awayMoves)
                 {
                     var a   = m.Action;
                     // When Riding, reach is not checked, and no travel button is drawn below.
-                    var ok  = Riding || GameService.WithinReach(m, actionsH);
+                    var ok  = Riding || GameService.WithinReach(m, actionsLeft);
                     __builder.OpenElement(108, "div");
                     __builder.AddAttribute(109, "class", "scenario-action");
                     __builder.OpenElement(110, "div");
@@ -434,15 +434,15 @@ public class Scenario : GameComponent
 
             // The 40 newest entries the viewer knows of, newest first. A watcher sees every entry.
             // On a panel page only that panel's entries are kept.
-            var aLog = run.Log.Where(l => (watching || l.KnownTo(viewer!)) && (panel is null || l.Panel == here)).TakeLast(40).Reverse().ToList();
-            if (aLog.Count > 0)
+            var shownLog = run.Log.Where(l => (watching || l.KnownTo(viewer!)) && (panel is null || l.Panel == here)).TakeLast(40).Reverse().ToList();
+            if (shownLog.Count > 0)
             {
                 __builder.OpenElement(177, "h3");
                 __builder.AddContent(178, watching ? "What's happened" : "What you know");
                 __builder.CloseElement();
                 __builder.OpenElement(180, "ul");
                 __builder.AddAttribute(181, "class", "scenario-log");
-                foreach (var l in aLog)
+                foreach (var l in shownLog)
                 {
                     __builder.OpenElement(182, "li");
                     __builder.AddAttribute(183, "class", l.Public ? "" : "private");

@@ -11,7 +11,7 @@ namespace Brinobex.Components.Pages;
 [Route("/server")]
 public partial class Server : GameComponent
 {
-    private ServerConfig? _c;
+    private ServerConfig? _config;
     private int _helpers;
     private bool _saved;
     private bool _moved;
@@ -20,7 +20,7 @@ public partial class Server : GameComponent
     {
         base.OnInitialized();
         // A private copy: edits take effect only on Save.
-        if (Game.Server != null) _c = Copy(Game.Server);
+        if (Game.Server != null) _config = Copy(Game.Server);
         // Counted once when the page opens; the figure shown doesn't refresh while it stays open.
         _helpers = Game.Engine.Pool.Workers.Count(w => w.LendsAi && w.Healthy);
     }
@@ -35,9 +35,9 @@ public partial class Server : GameComponent
     {
         // Callers pass by = -1 or 1; the arrows are disabled at the ends of the list, so at + by
         // stays within 0..Count-1 after the removal.
-        var w = _c!.Rotation[at];
-        _c.Rotation.RemoveAt(at);
-        _c.Rotation.Insert(at + by, w);
+        var w = _config!.Rotation[at];
+        _config.Rotation.RemoveAt(at);
+        _config.Rotation.Insert(at + by, w);
     }
 
     private static ServerConfig Copy(ServerConfig c) =>
@@ -48,7 +48,7 @@ public partial class Server : GameComponent
     {
         // Hands over a copy of the edited one; until this call nothing on the page changes the
         // running server.
-        Game.SaveServer(Copy(_c!));
+        Game.SaveServer(Copy(_config!));
         _saved = true;
     }
 

@@ -70,7 +70,7 @@ public partial class Settings
     {
         try
         {
-            _models = await Llm.ListModelsAsync(_s);
+            _models = await Llm.ListModelsAsync(_llm);
             if (!quiet)
             {
                 _status = $"Found {_models.Count} models.";
@@ -91,8 +91,8 @@ public partial class Settings
     {
         // Marks Pictures as deliberately chosen only when the user changed it, as opposed to it
         // following a tier default.
-        if (_s.Pictures != Store.Llm.Pictures) _s.PicturesChosen = true;
-        Store.Save(_s);
+        if (_llm.Pictures != Store.Llm.Pictures) _llm.PicturesChosen = true;
+        Store.Save(_llm);
         _status = "Saved.";
         _ok = true;
         // The built-in engine only reads its vision file when it starts
@@ -113,8 +113,8 @@ public partial class Settings
         StateHasChanged();
         // The test runs on the saved settings, so the form is saved first, including the
         // PicturesChosen mark.
-        if (_s.Pictures != Store.Llm.Pictures) _s.PicturesChosen = true;
-        Store.Save(_s);
+        if (_llm.Pictures != Store.Llm.Pictures) _llm.PicturesChosen = true;
+        Store.Save(_llm);
         var sw = Stopwatch.StartNew();
         try
         {

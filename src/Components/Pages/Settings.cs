@@ -20,7 +20,7 @@ public partial class Settings : GameComponent
     /// Working copies of the stored settings. The form edits these, and nothing reaches the store
     /// until Save, Apply or Save picture settings copies them out.
     /// </summary>
-    LlmSettings _s = new();
+    LlmSettings _llm = new();
     List<string> _models = [];
     RuntimeSettings _rt = new();
     string _status;
@@ -609,8 +609,8 @@ public partial class Settings : GameComponent
             builder.OpenElement(293, "label");
             builder.AddContent(294, "Base URL ");
             builder.OpenElement(295, "input");
-            builder.AddAttribute(296, "value", BindConverter.FormatValue(_s.BaseUrl));
-            builder.AddAttribute(297, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.BaseUrl = v, _s.BaseUrl));
+            builder.AddAttribute(296, "value", BindConverter.FormatValue(_llm.BaseUrl));
+            builder.AddAttribute(297, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.BaseUrl = v, _llm.BaseUrl));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -620,8 +620,8 @@ public partial class Settings : GameComponent
             builder.AddMarkupContent(301, "<small>(ignored by most local servers)</small> ");
             builder.OpenElement(302, "input");
             builder.AddAttribute(303, "type", "password");
-            builder.AddAttribute(304, "value", BindConverter.FormatValue(_s.ApiKey));
-            builder.AddAttribute(305, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.ApiKey = v, _s.ApiKey));
+            builder.AddAttribute(304, "value", BindConverter.FormatValue(_llm.ApiKey));
+            builder.AddAttribute(305, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.ApiKey = v, _llm.ApiKey));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -636,14 +636,14 @@ public partial class Settings : GameComponent
             if (_models.Count > 0)
             {
                 builder.OpenElement(311, "select");
-                builder.AddAttribute(312, "value", BindConverter.FormatValue(_s.Model));
-                builder.AddAttribute(313, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.Model = v, _s.Model));
+                builder.AddAttribute(312, "value", BindConverter.FormatValue(_llm.Model));
+                builder.AddAttribute(313, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.Model = v, _llm.Model));
                 builder.SetUpdatesAttributeName("value");
-                if (!_models.Contains(_s.Model))
+                if (!_models.Contains(_llm.Model))
                 {
                     builder.OpenElement(314, "option");
-                    builder.AddAttribute(315, "value", _s.Model);
-                    builder.AddContent(316, _s.Model);
+                    builder.AddAttribute(315, "value", _llm.Model);
+                    builder.AddContent(316, _llm.Model);
                     builder.CloseElement();
                 }
                 foreach (var model in _models)
@@ -658,8 +658,8 @@ public partial class Settings : GameComponent
             else
             {
                 builder.OpenElement(320, "input");
-                builder.AddAttribute(321, "value", BindConverter.FormatValue(_s.Model));
-                builder.AddAttribute(322, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.Model = v, _s.Model));
+                builder.AddAttribute(321, "value", BindConverter.FormatValue(_llm.Model));
+                builder.AddAttribute(322, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.Model = v, _llm.Model));
                 builder.SetUpdatesAttributeName("value");
                 builder.CloseElement();
             }
@@ -679,15 +679,15 @@ public partial class Settings : GameComponent
         builder.AddAttribute(331, "min", "0");
         builder.AddAttribute(332, "max", "1.5");
         builder.AddAttribute(333, "step", "0.05");
-        builder.AddAttribute(334, "value", BindConverter.FormatValue(_s.Temperature));
+        builder.AddAttribute(334, "value", BindConverter.FormatValue(_llm.Temperature));
         // Bound on input rather than change, so the number next to the slider follows the drag
         // live.
-        builder.AddAttribute(335, "oninput", EventCallback.Factory.CreateBinder(this, v => _s.Temperature = v, _s.Temperature));
+        builder.AddAttribute(335, "oninput", EventCallback.Factory.CreateBinder(this, v => _llm.Temperature = v, _llm.Temperature));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddContent(336, " ");
         builder.OpenElement(337, "b");
-        builder.AddContent(338, _s.Temperature.ToString("0.00"));
+        builder.AddContent(338, _llm.Temperature.ToString("0.00"));
         builder.CloseElement();
         builder.CloseElement();
 
@@ -697,8 +697,8 @@ public partial class Settings : GameComponent
             builder.AddContent(340, "Reasoning effort ");
             builder.AddMarkupContent(341, "<small>(\"none\" turns off thinking on LM Studio: ~10× faster; raise it for smarter but slower replies)</small>\n");
             builder.OpenElement(342, "select");
-            builder.AddAttribute(343, "value", BindConverter.FormatValue(_s.ReasoningEffort));
-            builder.AddAttribute(344, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.ReasoningEffort = v, _s.ReasoningEffort));
+            builder.AddAttribute(343, "value", BindConverter.FormatValue(_llm.ReasoningEffort));
+            builder.AddAttribute(344, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.ReasoningEffort = v, _llm.ReasoningEffort));
             builder.SetUpdatesAttributeName("value");
             builder.OpenElement(345, "option");
             builder.AddAttribute(346, "value", "none");
@@ -734,8 +734,8 @@ public partial class Settings : GameComponent
         builder.AddAttribute(365, "class", "check");
         builder.OpenElement(366, "input");
         builder.AddAttribute(367, "type", "checkbox");
-        builder.AddAttribute(368, "checked", BindConverter.FormatValue(_s.IdleActivity));
-        builder.AddAttribute(369, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.IdleActivity = v, _s.IdleActivity));
+        builder.AddAttribute(368, "checked", BindConverter.FormatValue(_llm.IdleActivity));
+        builder.AddAttribute(369, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.IdleActivity = v, _llm.IdleActivity));
         builder.SetUpdatesAttributeName("checked");
         builder.CloseElement();
         builder.AddMarkupContent(370, " Keep the world busy while I'm idle (write threads, let characters act, fill hashtags…; stops instantly when you act)");
@@ -745,14 +745,14 @@ public partial class Settings : GameComponent
         builder.AddAttribute(373, "class", "check");
         builder.OpenElement(374, "input");
         builder.AddAttribute(375, "type", "checkbox");
-        builder.AddAttribute(376, "checked", BindConverter.FormatValue(_s.Pictures));
-        builder.AddAttribute(377, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.Pictures = v, _s.Pictures));
+        builder.AddAttribute(376, "checked", BindConverter.FormatValue(_llm.Pictures));
+        builder.AddAttribute(377, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.Pictures = v, _llm.Pictures));
         builder.SetUpdatesAttributeName("checked");
         builder.CloseElement();
         builder.AddContent(378, " Pictures in posts and chats: attach your own photos (or describe one to paint), characters sometimes post one when it fits, and the AI looks at what you share");
         builder.CloseElement();
 
-        if (_s.Pictures)
+        if (_llm.Pictures)
         {
             // Vision is looked up only for the built-in engine and comes from the active tier, not
             // the selected one. The hint therefore reflects what is running now.
@@ -789,8 +789,8 @@ public partial class Settings : GameComponent
             builder.AddAttribute(391, "class", "check");
             builder.OpenElement(392, "input");
             builder.AddAttribute(393, "type", "checkbox");
-            builder.AddAttribute(394, "checked", BindConverter.FormatValue(_s.UseJsonSchema));
-            builder.AddAttribute(395, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.UseJsonSchema = v, _s.UseJsonSchema));
+            builder.AddAttribute(394, "checked", BindConverter.FormatValue(_llm.UseJsonSchema));
+            builder.AddAttribute(395, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.UseJsonSchema = v, _llm.UseJsonSchema));
             builder.SetUpdatesAttributeName("checked");
             builder.CloseElement();
             builder.AddContent(396, " Use JSON-schema structured output (recommended for LM Studio)");
@@ -802,10 +802,10 @@ public partial class Settings : GameComponent
             builder.OpenElement(401, "input");
             builder.AddAttribute(402, "type", "number");
             builder.AddAttribute(403, "min", "0");
-            builder.AddAttribute(404, "value", BindConverter.FormatValue(_s.MaxTokens, CultureInfo.InvariantCulture));
+            builder.AddAttribute(404, "value", BindConverter.FormatValue(_llm.MaxTokens, CultureInfo.InvariantCulture));
             // Numbers are parsed and formatted with the invariant culture, so a comma locale can't
             // misread them.
-            builder.AddAttribute(405, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.MaxTokens = v, _s.MaxTokens, CultureInfo.InvariantCulture));
+            builder.AddAttribute(405, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.MaxTokens = v, _llm.MaxTokens, CultureInfo.InvariantCulture));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -815,8 +815,8 @@ public partial class Settings : GameComponent
             builder.OpenElement(409, "input");
             builder.AddAttribute(410, "type", "number");
             builder.AddAttribute(411, "min", "30");
-            builder.AddAttribute(412, "value", BindConverter.FormatValue(_s.TimeoutSeconds, CultureInfo.InvariantCulture));
-            builder.AddAttribute(413, "onchange", EventCallback.Factory.CreateBinder(this, v => _s.TimeoutSeconds = v, _s.TimeoutSeconds, CultureInfo.InvariantCulture));
+            builder.AddAttribute(412, "value", BindConverter.FormatValue(_llm.TimeoutSeconds, CultureInfo.InvariantCulture));
+            builder.AddAttribute(413, "onchange", EventCallback.Factory.CreateBinder(this, v => _llm.TimeoutSeconds = v, _llm.TimeoutSeconds, CultureInfo.InvariantCulture));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -1279,7 +1279,7 @@ public partial class Settings : GameComponent
         // alive and keep redrawing it.
         Runtime.Changed += OnRuntimeChanged;
         var llm = Store.Llm;
-        _s = new LlmSettings
+        _llm = new LlmSettings
         {
             BaseUrl = llm.BaseUrl,
             Model = llm.Model,
@@ -1353,7 +1353,7 @@ public partial class Settings : GameComponent
                 // Only the tier's own model carries a picture default. The page then re-reads the
                 // Pictures flag that this call may have changed in the store.
                 Runtime.ApplyPictureDefault(ChosenTier);
-                _s.Pictures = Store.Llm.Pictures;
+                _llm.Pictures = Store.Llm.Pictures;
             }
             _status = null;
             // Settings are saved before the restart so the engine starts with them. _applying is

@@ -81,11 +81,9 @@ public class MusicSettings : ComponentBase
         builder.CloseElement();
         foreach (var (setKey, setName, setIcon) in MusicThemes.Sets)
         {
-            // Copied so each button's lambda holds its own key rather than the loop variable.
-            var key = setKey;
             builder.OpenElement(33, "button");
-            builder.AddAttribute(34, "class", "theme " + (_pick == key ? "on" : ""));
-            builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Pick(key)));
+            builder.AddAttribute(34, "class", "theme " + (_pick == setKey ? "on" : ""));
+            builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Pick(setKey)));
             builder.OpenElement(36, "span");
             builder.AddAttribute(37, "class", "ticon");
             builder.AddContent(38, setIcon);

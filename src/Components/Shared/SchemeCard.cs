@@ -11,7 +11,7 @@ namespace Brinobex.Components.Shared;
 /// invisible verb and you can find your schemes and spot one aimed at you.</summary>
 public class SchemeCard : GameComponent
 {
-    [Parameter, EditorRequired] public Scheme S { get; set; } = null!;
+    [Parameter, EditorRequired] public Scheme Scheme { get; set; } = null!;
     /// <summary>
     /// Starts with the four newest steps; each "Earlier" click reveals ten more, e.g. 4, 14, 24.
     /// </summary>
@@ -21,11 +21,11 @@ public class SchemeCard : GameComponent
     /// Any status other than the three known ones reads as called off, and the found-out suffix is
     /// never added to it.
     /// </summary>
-    private string StatusWord => S.Status switch
+    private string StatusWord => Scheme.Status switch
     {
-        "running" => $"{S.Progress}%" + (S.Exposed ? " · found out" : ""),
-        "landed" => "came off" + (S.Exposed ? " · found out" : ""),
-        "failed" => "fell apart" + (S.Exposed ? " · found out" : ""),
+        "running" => $"{Scheme.Progress}%" + (Scheme.Exposed ? " · found out" : ""),
+        "landed" => "came off" + (Scheme.Exposed ? " · found out" : ""),
+        "failed" => "fell apart" + (Scheme.Exposed ? " · found out" : ""),
         _ => "called off"
     };
 
@@ -39,30 +39,30 @@ public class SchemeCard : GameComponent
         __builder.OpenElement(2, "div");
         __builder.OpenElement(3, "b");
         // Null-conditional, so an unknown kind renders an empty name rather than throwing.
-        __builder.AddContent(4, SchemeKinds.Of(S.Kind)?.Name);
+        __builder.AddContent(4, SchemeKinds.Of(Scheme.Kind)?.Name);
         __builder.CloseElement();
         // A custom target's name wins over a target user; with neither, nothing follows the kind
         // name.
-        __builder.AddContent(5, S.Custom is not null ? " " + S.Custom.Name : (S.TargetId.Length > 0 ? " @" + Prompts.HandleOf(G, S.TargetId) : ""));
+        __builder.AddContent(5, Scheme.Custom is not null ? " " + Scheme.Custom.Name : (Scheme.TargetId.Length > 0 ? " @" + Prompts.HandleOf(G, Scheme.TargetId) : ""));
         __builder.AddMarkupContent(6, "\n");
         __builder.OpenElement(7, "small");
         __builder.AddAttribute(8, "class", "muted");
         __builder.AddMarkupContent(9, " · ");
-        __builder.AddContent(10, S.Solo ? "alone" : "by @" + Prompts.HandleOf(G, S.AgentId));
+        __builder.AddContent(10, Scheme.Solo ? "alone" : "by @" + Prompts.HandleOf(G, Scheme.AgentId));
         __builder.AddMarkupContent(11, " · ");
         __builder.AddContent(12, StatusWord);
         __builder.CloseElement();
         __builder.CloseElement();
 
-        if (S.Running)
+        if (Scheme.Running)
         {
             __builder.OpenElement(13, "div");
             __builder.AddAttribute(14, "class", "bar");
             // The same percentage feeds the tooltip and the bar fill width, so Progress is read as
             // a 0–100 value.
-            __builder.AddAttribute(15, "title", S.Progress.ToString() + "%");
+            __builder.AddAttribute(15, "title", Scheme.Progress.ToString() + "%");
             __builder.OpenElement(16, "i");
-            __builder.AddAttribute(17, "style", "width:" + S.Progress.ToString() + "%");
+            __builder.AddAttribute(17, "style", "width:" + Scheme.Progress.ToString() + "%");
             __builder.CloseElement();
             __builder.CloseElement();
         }
@@ -71,7 +71,7 @@ public class SchemeCard : GameComponent
         __builder.AddAttribute(19, "class", "muted small-note");
         // Steps are stored oldest first; reversing shows the newest at the top, and Take trims to
         // the current limit.
-        foreach (var s in Enumerable.Reverse(S.Steps).Take(_shown))
+        foreach (var s in Enumerable.Reverse(Scheme.Steps).Take(_shown))
         {
             __builder.OpenElement(20, "li");
             __builder.AddContent(21, "Day ");
@@ -86,7 +86,7 @@ public class SchemeCard : GameComponent
         __builder.CloseElement();
 
         // The button disappears once every step is visible.
-        if (S.Steps.Count > _shown)
+        if (Scheme.Steps.Count > _shown)
         {
             __builder.OpenElement(26, "button");
             __builder.AddAttribute(27, "class", "btn ghost small");

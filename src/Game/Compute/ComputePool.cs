@@ -91,18 +91,18 @@ public class ComputePool
             live.RemoveAll(e => e.TierRank < bestRank - 1);
             // Weighting is 1.5 per step down, so a computer one rank below must be more than 2.5
             // times faster to win.
-            var paid = live.MinBy(e => e.Estimate(bestRank, perRank: 1.5))!;
+            var chosen = live.MinBy(e => e.Estimate(bestRank, perRank: 1.5))!;
             var mine = live.FirstOrDefault(e => playerId is not null
                 && e.PlayerId == playerId && e.TierRank == bestRank);
             // The requester's own computer wins only with a free slot and an estimate at most 1.5
             // times the chosen one's.
-            if (mine is not null && mine != paid && mine.HasRoom
-                && mine.Estimate(bestRank, perRank: 1.5) <= paid.Estimate(bestRank, perRank: 1.5) * 1.5)
+            if (mine is not null && mine != chosen && mine.HasRoom
+                && mine.Estimate(bestRank, perRank: 1.5) <= chosen.Estimate(bestRank, perRank: 1.5) * 1.5)
             {
                 return mine;
             }
 
-            return paid;
+            return chosen;
         }
 
 

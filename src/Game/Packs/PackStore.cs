@@ -402,17 +402,17 @@ public static class PackStore
             }
 
             // Scenarios come as files; they go into the pack itself.
-            var sctDir = Path.Combine(tmp, "scenarios");
-            if (Directory.Exists(sctDir))
+            var scenariosDir = Path.Combine(tmp, "scenarios");
+            if (Directory.Exists(scenariosDir))
             {
-                foreach (var f in Directory.EnumerateFiles(sctDir, "*.json").OrderBy(f => f))
+                foreach (var f in Directory.EnumerateFiles(scenariosDir, "*.json").OrderBy(f => f))
                 {
                     var sd = GameService.ImportScenario(File.ReadAllText(f));
                     if (sd.Spec != null) pack.Scenarios.Add(sd.Spec);
                 }
                 // Imported scenarios now live in pack.json, so their loose files are removed
                 // before the folder becomes the pack.
-                Directory.Delete(sctDir, true);
+                Directory.Delete(scenariosDir, true);
             }
 
             // Problems first, so Tidy (which keeps only what passes) reports what it dropped: the import message is the record of it.
@@ -549,7 +549,7 @@ public static class PackStore
         // to day 1.
         p.Beats = (p.Beats ?? new()).Where(b => b != null && (b.Day >= 1 || DateText(b.Date).Length > 0)).Select(b =>
         {
-            var out_ = new PackBeat
+            return new PackBeat
             {
                 Day = Math.Clamp(b.Day, 1, 10000), Date = DateText(b.Date),
                 Calendar = Clip(b.Calendar, 80), CalendarIcon = Clip(b.CalendarIcon, 8),
@@ -562,7 +562,6 @@ public static class PackStore
                 Requires = Requires(p, b.Scenario, b.Requires),
                 Missable = b.Missable,
             };
-            return out_;
         }).Where(b => b.Situation.Length > 0 || b.Trending.Count > 0 || b.Post != null || b.Event != null || b.Effects.Count > 0 || b.Calendar.Length > 0).OrderBy(b => b.Day).Take(MaxBeats).ToList();
         // Calendar entries allow Day 0 (clamped 0..10000), since a date alone places them.
         p.Calendar = (p.Calendar ?? new()).Where(c => c != null && !string.IsNullOrWhiteSpace(c.Title) && (c.Day >= 1 || DateText(c.Date).Length > 0)).Take(MaxBeats)

@@ -67,8 +67,8 @@ public static class HardwareProbe
     internal static GpuInfo AppleGpu(long ramBytes)
     {
         // Keep back at least 4 GB, or a quarter of RAM when that is more, for the system.
-        var metal = Math.Max(4L << 30, ramBytes / 4);
-        return new GpuInfo(MacChipName() ?? "Apple Silicon", "apple", Math.Max(0, ramBytes - metal));
+        var systemReserve = Math.Max(4L << 30, ramBytes / 4);
+        return new GpuInfo(MacChipName() ?? "Apple Silicon", "apple", Math.Max(0, ramBytes - systemReserve));
     }
 
     static string? MacChipName()

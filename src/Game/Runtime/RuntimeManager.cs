@@ -91,8 +91,8 @@ public sealed partial class RuntimeManager : IDisposable
     /// </summary>
     public static string? PickBundledSdServer(string libDir, string cpuinfo, Func<string, bool> exists)
     {
-        var vulkan81 = Path.Combine(libDir, "libsd-server.so");
-        var vulkan8 = Path.Combine(libDir, "libsd-server-armv8.so");
+        var dotProdBuild = Path.Combine(libDir, "libsd-server.so");
+        var armv8Build = Path.Combine(libDir, "libsd-server-armv8.so");
         // Both flags must appear on a Features line; either alone chooses the armv8 build.
         var hasFp16 = cpuinfo.Split('\n')
             .Any(l => l.StartsWith("Features", StringComparison.Ordinal) &&
@@ -100,8 +100,8 @@ public sealed partial class RuntimeManager : IDisposable
                        is { } flags && flags.Contains("asimddp") && flags.Contains("asimdhp"));
         // The faster build is only used if present; otherwise fall back to armv8 even when the CPU
         // could run it.
-        if (hasFp16 && exists(vulkan81)) return vulkan81;
-        return exists(vulkan8) ? vulkan8 : null;
+        if (hasFp16 && exists(dotProdBuild)) return dotProdBuild;
+        return exists(armv8Build) ? armv8Build : null;
     }
     /// <summary>
     /// How many cores to start the picture engine on: the fast ones when this CPU has both kinds,

@@ -77,7 +77,7 @@ public partial class GameService
     /// day 6 and 0 from day 7 on.
     /// </summary>
     static int AskCooldownOf(GameState g, Player me, string id) =>
-        me.JoinRefusals.TryGetValue(id, out var last) ? Math.Max(0, last + 2 - g.Day) : 0;
+        me.JoinRefusals.TryGetValue(id, out var last) ? Math.Max(0, last + AskAgainAfterDays - g.Day) : 0;
 
     public bool CanAsk(string id)
     {
@@ -543,12 +543,12 @@ public partial class GameService
         if (!ByHost) throw new InvalidOperationException(OnlyHostMakesWorlds);
         progress?.Report("Designing the rules…");
         var g = await _llm.ChatJsonAsync<ScenarioGenResult>(
-            "You design game-rule plugins (\"scenarios\") for Brinobex, a social-network role-playing game where human players and AI characters post, DM, make plans, live through night events and chase goals (milestones). A scenario adds roles, numbers, actions, automatic rules and a way to win, written in a fixed JSON format that a rules engine runs, and it can reach into the whole game: posts, DMs, night events, goals, followers, reputation, relationships, daily actions, people leaving, trending tags and the world's story. Use ONLY the fields and words the format allows. Keep it small, fair and fun: a few roles, 1-3 stats, 2-6 actions. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.",
+            Prompts.ScenarioDesignSystem,
             Prompts.DesignScenario(description, theme),
             ct);
         var spec = ScenarioEngine.Normalize(ScenarioEngine.Clone(g));
         var report = await CheckScenarioAsync(spec, description, progress, ct);
-        return await FixScenarioAsync(spec, report, description, round: 1, maxRounds: 4, progress, ct);
+        return await FixScenarioAsync(spec, report, description, round: 1, maxRounds: MaxDesignRounds, progress, ct);
     }
 
     /// Takes a draft that ran out of rounds and keeps checking and fixing it for up to four more,
@@ -567,6 +567,6 @@ public partial class GameService
         // Rounds pick up from the draft's count, at least 1; the limit gives four more rounds,
         // e.g. draft at round 4 runs to 7.
         var start = Math.Max(1, draft.Rounds);
-        return await FixScenarioAsync(spec, report, description, round: start, maxRounds: start + 4 - 1, progress, ct);
+        return await FixScenarioAsync(spec, report, description, round: start, maxRounds: start + MaxDesignRounds - 1, progress, ct);
     }
 }

@@ -204,7 +204,7 @@ public partial class GameService
     var added = 0;
     foreach (var d in dates.Where(d => d != null && !string.IsNullOrWhiteSpace(d.Title)))
     {
-      if (added >= 2) break;
+      if (added >= Prompts.WorldGenDates) break;
       // World-generation dates may sit up to a year out, unlike later story dates. Rejected dates
       // don't count toward the limit of two, so a refused date lets a later one through.
       if (g.AddToCalendar(g.Day + Math.Clamp(d.InDays, 1, 365), Prompts.CleanGenerated(d.Title), null, "story") != null) added++;

@@ -80,7 +80,7 @@ public partial class GameService
             g.CharacterChats.Add(chat);
             // The chat log is capped at 20000 entries by dropping the oldest one each time it
             // grows past that.
-            if (g.CharacterChats.Count > 20000)
+            if (g.CharacterChats.Count > CharacterDms.MaxMessages)
                 g.CharacterChats.RemoveAt(0);
         }
 

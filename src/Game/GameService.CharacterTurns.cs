@@ -11,7 +11,7 @@ public partial class GameService
     /// How many turns a day an ally gets: a third of the racers' turns, rounded up,
     /// at most two.
     /// </summary>
-    internal static int AllyTurns(int racersTurns) => Math.Min(2, (racersTurns + 2) / 3);
+    internal static int AllyTurns(int racersTurns) => Math.Min(AllyTurnsPerDay, (racersTurns + 2) / 3);
 
     /// <summary>A racer gets the day's full turns, anyone else an ally's share.</summary>
     private int TurnsAllowed(GameState g, NpcUser u) => g.InRace(u) ? TurnsPerDay(g) : AllyTurns(TurnsPerDay(g));
@@ -427,7 +427,7 @@ public partial class GameService
             Planned = true,
             Day = g.Day,
             OrganizerId = organizer.Id,
-            Rounds = extended ? 3 : 1,
+            Rounds = extended ? DayEvent.MaxRounds : 1,
             Topic = Prompts.CleanGenerated(topic),
             Title = Prompts.Clip(Prompts.CleanGenerated(topic), 60),
             // A known place the organizer may enter, or none.
@@ -464,7 +464,7 @@ public partial class GameService
         foreach (var raw in inviteHandles.Distinct())
         {
             // No more than four invites are kept; extra handles are ignored.
-            if (invites.Count >= 4) break;
+            if (invites.Count >= MaxInvites) break;
             // A player's handle invites the player, never a character of the same handle.
             if (g.Players.Values.FirstOrDefault(p => SameHandle(raw, p.Handle)) is { } player)
             {
@@ -576,7 +576,7 @@ public partial class GameService
             // A link is kept as a whole address: a path on this site gets the site's name in front.
             Links = r.Links.Select(l => new WebLink { Text = Prompts.CleanGenerated(l.Text), Url = WebAddress(l.Url.StartsWith('/') ? host + l.Url : l.Url) ?? "" })
                 .Where(l => l.Text.Length > 0 && l.Url.Length > 0).Take(6).ToList(),
-            Pictures = r.Pictures.Where(x => !string.IsNullOrWhiteSpace(x.Picture)).Take(3)
+            Pictures = r.Pictures.Where(x => !string.IsNullOrWhiteSpace(x.Picture)).Take(MaxPagePictures)
                 .Select(x => new WebPicture { Picture = new Picture { Description = x.Picture.Trim(), Day = g.Day }, Caption = Prompts.CleanGenerated(x.Caption) })
                 .ToList(),
             Summary = Prompts.CleanGenerated(r.Summary),

@@ -436,12 +436,11 @@ public partial class GameService
         lock (Sync)
         {
             var g = State!;
-            const int maxInvites = 4;
             plan = new DayEvent
             {
                 Planned = true,
                 Day = g.Day, Topic = topic.Trim(), Title = Prompts.Clip(topic.Trim(), 60),
-                Rounds = extended ? 3 : 1,
+                Rounds = extended ? DayEvent.MaxRounds : 1,
                 // Where it's to happen: kept only for a place the player may enter (the model
                 // pick the EXE validates against the world's own map, as everywhere else).
                 PlaceId = g.Map?.Place(placeId) is { } picked && CanEnter(g, me.Id, picked) ? picked.Id : ""
@@ -451,7 +450,7 @@ public partial class GameService
             var invitees = inviteeIds.Distinct()
                 .Where(id => g.Users.TryGetValue(id, out var u) ? !u.Left
                                                                 : id != me.Id && g.PlayerById(id) is { Left: false })
-                .Take(maxInvites)
+                .Take(MaxInvites)
                 .ToArray();
             foreach (var id in invitees)
             {

@@ -71,35 +71,35 @@ public partial class GameService
             p.XpScale = ChapterXpScale(p.Followers);
             changed = true;
         }
-        if (p.StatPoints < 0 || p.StatPoints > 30)
+        if (p.StatPoints < 0 || p.StatPoints > MaxBankedStatPoints)
         {
-            p.StatPoints = Math.Clamp(p.StatPoints, 0, 30);
+            p.StatPoints = Math.Clamp(p.StatPoints, 0, MaxBankedStatPoints);
             changed = true;
         }
         foreach (var stat in Enum.GetValues<StatKind>())
         {
             var value = p.Stats.Get(stat);
-            if (value < 1 || value > 40)
+            if (value < 1 || value > MaxStat)
             {
-                p.Stats.Add(stat, Math.Clamp(value, 1, 40) - value);
+                p.Stats.Add(stat, Math.Clamp(value, 1, MaxStat) - value);
                 changed = true;
             }
         }
-        if (p.StorySlots < 0 || p.StorySlots > 200)
+        if (p.StorySlots < 0 || p.StorySlots > MaxStorySlots)
         {
-            p.StorySlots = Math.Clamp(p.StorySlots, 0, 200);
+            p.StorySlots = Math.Clamp(p.StorySlots, 0, MaxStorySlots);
             changed = true;
         }
-        if (p.ChapterSlots < 0 || p.ChapterSlots > 3)
+        if (p.ChapterSlots < 0 || p.ChapterSlots > SlotsPerChapter)
         {
-            p.ChapterSlots = Math.Clamp(p.ChapterSlots, 0, 3);
+            p.ChapterSlots = Math.Clamp(p.ChapterSlots, 0, SlotsPerChapter);
             changed = true;
         }
         // When the levelled slots fall out of 1..8, total slots are rebuilt as the clamped
         // levelled count plus the story slots.
-        if (LevelledSlots(p) < 1 || LevelledSlots(p) > 8)
+        if (LevelledSlots(p) < 1 || LevelledSlots(p) > MaxCharacterSlots)
         {
-            p.CharacterSlots = Math.Clamp(LevelledSlots(p), 1, 8) + p.StorySlots;
+            p.CharacterSlots = Math.Clamp(LevelledSlots(p), 1, MaxCharacterSlots) + p.StorySlots;
             changed = true;
         }
         // Reputation is always clamped, but it does not count as a change on its own, so there is
@@ -125,7 +125,7 @@ public partial class GameService
         {
             Day = CurrentDay, Kind = NoticeKind.Level,
             Text = $"📖 Chapter {p.Chapter} begins: you're back to level 1 with your stats, your {p.CharacterSlots} character slots and {p.Followers:N0} followers."
-                + (LevelledSlots(p) < 8 ? " Levelling up can unlock up to 3 more slots this chapter." : "")
+                + (LevelledSlots(p) < MaxCharacterSlots ? " Levelling up can unlock up to 3 more slots this chapter." : "")
                 + $" Stat points now count for {p.StatEfficiency:P0}."
         });
     }
@@ -192,7 +192,7 @@ public partial class GameService
             p.Level++;
             // Stat points are never pushed past 30 unspent; when the cap is near, a level gives
             // fewer points or none.
-            var got = Math.Max(0, Math.Min(points, 30 - p.StatPoints));
+            var got = Math.Max(0, Math.Min(points, MaxBankedStatPoints - p.StatPoints));
             p.StatPoints += got;
             ups.Add((p.Level, got, slots && TryUnlockSlot(p)));
         }
@@ -598,7 +598,7 @@ public partial class GameService
 
     /// <summary>Days until a character who turned this person down may be asked again.</summary>
     internal static int CharacterJoinCooldown(GameState g, NpcUser leader, string id)
-        => leader.JoinRefusals.TryGetValue(id, out var at) ? Math.Max(0, at + 2 - g.Day) : 0;
+        => leader.JoinRefusals.TryGetValue(id, out var at) ? Math.Max(0, at + AskAgainAfterDays - g.Day) : 0;
 
     internal bool CharacterAsksToJoin(GameState g, NpcUser leader)
         => g.AskToJoin && (g.CircleOf(leader.Id).Any() || RecruitsPending(leader.Id) > 0);

@@ -584,7 +584,7 @@ public partial class GameService
         lock (Sync)
         {
             // Each stat stops at 40; levels whose rules set stats block spending.
-            if (CurrentPlayer is not { } me || me.Left || me.StatPoints <= 0 || me.Stats.Get(k) >= 40
+            if (CurrentPlayer is not { } me || me.Left || me.StatPoints <= 0 || me.Stats.Get(k) >= MaxStat
                 || LevelRules.Of(State).RulesStats) return false;
             me.StatPoints--;
             me.Stats.Add(k, 1);

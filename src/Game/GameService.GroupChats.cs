@@ -15,7 +15,7 @@ public partial class GameService
     {
         // The owner is dropped from the invite list because they are added separately below, and
         // the cap of 24 invitees plus the owner matches the limit of 25 that AddToGroup enforces.
-        var members = memberIds.Where(id => id != ownerId && IsReachable(g, id)).Distinct().Take(24).ToList();
+        var members = memberIds.Where(id => id != ownerId && IsReachable(g, id)).Distinct().Take(GroupChat.MaxMembers - 1).ToList();
         // An invite list that is empty or names nobody reachable starts no group, so callers must
         // handle null.
         if (members.Count == 0) return null;
@@ -49,7 +49,7 @@ public partial class GameService
     {
         // Refusing existing members keeps a person from holding two current memberships, which the
         // single First lookup in RemoveFromGroup relies on.
-        if (chat.OwnerId != byId || chat.IsMember(memberId) || !IsReachable(g, memberId) || chat.Current.Count() >= 25) return false;
+        if (chat.OwnerId != byId || chat.IsMember(memberId) || !IsReachable(g, memberId) || chat.Current.Count() >= GroupChat.MaxMembers) return false;
         chat.Members.Add(new GroupMembership { Id = memberId, JoinedAt = DateTime.UtcNow, JoinedDay = g.Day });
         SystemLine(g, chat, $"@{Prompts.HandleOf(g, byId)} added @{Prompts.HandleOf(g, memberId)}");
         var target = g.PlayerById(memberId);
@@ -477,7 +477,7 @@ public partial class GameService
             else return;
             // The chat is capped at 200 messages. Each post over the cap drops the oldest message,
             // so at most one is removed per post.
-            if (g.LobbyChat.Count > 200) g.LobbyChat.RemoveAt(0);
+            if (g.LobbyChat.Count > MaxLobbyChat) g.LobbyChat.RemoveAt(0);
         }
         Notify();
     }

@@ -112,7 +112,7 @@ public partial class GameService
                 _idleCount = 0;
             }
             if (ep.LendsAi && _settings.Llm.IdleActivity)
-                task = PickIdleTask(g, allowNew: _idleCount < 30, ep);
+                task = PickIdleTask(g, allowNew: _idleCount < MaxNewIdleContentPerDay, ep);
             if (task == null && !ep.IsHost && ep.LendsPictures && PaintOn is { } paint)
                 // Artwork — lowest priority, only when there's nothing else for this machine.
                 task = new IdleTask("paint:" + ep.Id, "Painting a profile picture", 1,

@@ -109,7 +109,7 @@ public partial class GameService
         if (u.LockedIn.Contains(ownerId)) return line;
         if (CanDriftAway(g, u, ownerId) && LeaveChance(v) > 0)
             line += $" · {Math.Round(LeaveChance(v) * 100)}% chance they leave at dawn";
-        else if (v < 40 && g.Recruiting) line += " · open to other offers";
+        else if (v < OpenBelow && g.Recruiting) line += " · open to other offers";
         return line;
     }
 
@@ -162,8 +162,7 @@ public partial class GameService
     internal void LoyaltyPromiseSettled(GameState g, string byId, string toId, bool kept)
     {
         if (!g.CircleLoyalty) return;
-        const int kept_ = 5, broken = -10;
-        var delta = kept ? kept_ : broken;
+        var delta = kept ? LoyaltyPromiseKept : LoyaltyPromiseBroken;
         // The receiver is checked first. If each is in the other's circle, only the receiver's
         // loyalty moves. If neither is, nothing changes.
         if (g.Users.TryGetValue(toId, out var receiver) && receiver.CircleOf.Contains(byId))
@@ -210,12 +209,12 @@ public partial class GameService
                 var gain = 0;
                 var talked = MessagedOn(g, ownerId, u, ended);      // a DM either way
                 var sharedScene = SharedSceneOn(g, ownerId, u, ended);
-                if (talked) gain += 5;
-                if (sharedScene) gain += 8;                    // experiences count for more than words
+                if (talked) gain += LoyaltyFromMessages;
+                if (sharedScene) gain += LoyaltyFromScene;                    // experiences count for more than words
                 var milestone = g.ActiveMilestoneOf(ownerId);
                 if (milestone != null && milestone.Objectives.Any(o => o.Helpers.Contains(u.Id))
                     && CanHelpWithGoal(g, u, ownerId))
-                    gain += 1;
+                    gain += LoyaltyFromHelping;
                 // Only a DM or a shared scene resets the contact clock. Helping with a goal adds a
                 // point but does not count as contact.
                 if (talked || sharedScene) u.LoyaltyContact[ownerId] = ended;
@@ -224,7 +223,7 @@ public partial class GameService
                 var stale = ended - u.LoyaltyContact[ownerId];
                 // Contact and drift can net out. A shared scene (+8) after contact went stale
                 // still gains 8 minus the drift, because a scene today resets stale to 0.
-                var drift = stale < 3 ? 0 : DriftPerDay(u.RelationshipWith(ownerId));
+                var drift = stale < LoyaltyGraceDays ? 0 : DriftPerDay(u.RelationshipWith(ownerId));
                 ChangeLoyalty(g, u, ownerId, gain - drift);
                 // ChangeLoyalty writes nothing when the net change is 0, so this makes sure every
                 // tracked member has a stored value from now on.
@@ -315,7 +314,7 @@ public partial class GameService
         {
             if (!CanDriftAway(g, u, other)) continue;
             var loyalty = LoyaltyOf(u, other);
-            if (loyalty >= 40) continue; // still loyal enough not to leave just because someone new asked; a recruiter should have to work for it
+            if (loyalty >= OpenBelow) continue; // still loyal enough not to leave just because someone new asked; a recruiter should have to work for it
             DriftAway(g, u, other, "won over", Prompts.HandleOf(g, newOwnerId));
         }
     }
@@ -340,7 +339,7 @@ public partial class GameService
         // value is negative; locked in counts as 100, giving −1.5.
         var pull = (40 - level) / 40.0; // 0 when very loyal to where they are, up to 1 when they're already drifting there
         var topHandle = "@" + Prompts.HandleOf(g, topOwnerId);
-        var context = level >= 40
+        var context = level >= OpenBelow
             ? $"You're already in {topHandle}'s inner circle and you feel {LoyaltyWord(level)} to them."
             : $"You're in {topHandle}'s inner circle, but you've drifted from them: a change might be welcome.";
         return (pull, context);
@@ -528,7 +527,7 @@ public partial class GameService
             // DefaultIfEmpty keeps Max from throwing on a goal with no objectives. A rumour needs
             // some mark to move by 20 or more.
             var biggestMove = m.Objectives.Select((o, i) => o.Progress - before[i]).DefaultIfEmpty(0).Max();
-            if (g.Rumours && biggestMove >= 20)
+            if (g.Rumours && biggestMove >= RumourAfterGain)
             {
                 var rumour = Prompts.CleanGenerated(r.Rumour);   // they can come back null/blank
                 if (rumour is { Length: > 0 }) PostRumour(g, ownerId, rumour);

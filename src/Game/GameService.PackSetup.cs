@@ -27,7 +27,7 @@ namespace Brinobex.Game
                 notes.Add($"day {g.Day}: {(applied > 0 ? "+" : "")}{applied} {why}");
                 // Only the three newest notes per person are kept; older ones are dropped from the
                 // front.
-                if (notes.Count > 3) notes.RemoveRange(0, notes.Count - 3);
+                if (notes.Count > OpinionNotesKept) notes.RemoveRange(0, notes.Count - OpinionNotesKept);
             }
             if (applied != 0 && of is Player p)
                 p.Notices.Add(new() { Day = g.Day, Kind = NoticeKind.Relationship,
@@ -95,7 +95,7 @@ namespace Brinobex.Game
             if (pack.Avatars.AllowAbstract is { } ab) setup.AbstractAvatars = ab;
             // At most the first three of the pack's scenarios are used, each cloned so that edits
             // in the form do not change the pack.
-            setup.Scenarios = [.. pack.Scenarios.Select(ScenarioEngine.Clone).Take(3)];
+            setup.Scenarios = [.. pack.Scenarios.Select(ScenarioEngine.Clone).Take(MaxScenarios)];
         }
 
         private static World? PackWorld(Packs.SettingPack pack, WorldSetup setup)

@@ -227,7 +227,7 @@ public partial class GameService
     /// <summary>Keep a character's properties manageable — the oldest fall off past six.</summary>
     private void TrimProperties(GameState g, string id, List<PersonProperty> list)
     {
-        while (Prompts.Editable(list) is { Count: > 6 } s) EndProperty(g, id, s[0], quietly: true);
+        while (Prompts.Editable(list) is { Count: > MaxProperties } s) EndProperty(g, id, s[0], quietly: true);
         // Only the editable view counts toward the cap of six; the entry goes once the list is
         // fully empty.
         if (list.Count == 0) g.Properties.Remove(id);
@@ -311,9 +311,9 @@ public partial class GameService
         {
             // Days are counted from the day the status was set, e.g. set on day 4, it ends on day
             // 7.
-            if (!list.Any(p => p.Fades && g.Day - p.Day >= 3)) continue;
+            if (!list.Any(p => p.Fades && g.Day - p.Day >= FadeAfterDays)) continue;
             var keys = KeyedAccess(g, id);
-            foreach (var p in list.Where(p => p.Fades && g.Day - p.Day >= 3).ToList()) EndProperty(g, id, p);
+            foreach (var p in list.Where(p => p.Fades && g.Day - p.Day >= FadeAfterDays).ToList()) EndProperty(g, id, p);
             if (list.Count == 0) g.Properties.Remove(id);
             StatusKeysChanged(g, id, keys);
         }

@@ -57,7 +57,7 @@ public sealed partial class GameService
         var today = PictureFiles.All(g).Where(p => p.Day == g.Day && !g.IsPlayer(p.AuthorId)).ToList();
         // Limits count only non-player pictures today: 3 per account and 30 in all; the 31st is
         // refused.
-        if (today.Count(p => p.AuthorId == u.Id) >= 3 || today.Count >= 30) return null;
+        if (today.Count(p => p.AuthorId == u.Id) >= MaxCharacterPicturesPerDay || today.Count >= MaxWorldPicturesPerDay) return null;
         _log.LogInformation("@{Handle} attaches a picture: {Description}", u.Handle, Prompts.Clip(d, 100));
         return new Picture { AuthorId = u.Id, Day = g.Day, Description = Prompts.Clip(d, 400) };
     }

@@ -222,7 +222,7 @@ public partial class GameService
 
    /// <summary>Whether the current player may make another plan ahead: they can act, haven't left, and have fewer than three.</summary>
    public bool CanPlanAhead =>
-      State is not null && CanAct && CurrentPlayer is { Left: false } p && p.PlansAhead.Count < 3;
+      State is not null && CanAct && CurrentPlayer is { Left: false } p && p.PlansAhead.Count < MaxPlansAhead;
 
    /// <summary>The plan someone organizes or has accepted on a given day, tonight's included.</summary>
    internal static DayEvent? PlanOn(GameState g, string id, int day)
@@ -244,22 +244,22 @@ public partial class GameService
 
    /// <summary>Only a main character who hasn't left may plan ahead, never while an event is pending, and with fewer than three plans ahead.</summary>
    internal static bool CanCharacterPlanAhead(GameState g, NpcUser u) =>
-       u.IsMain && !u.Left && !AnyEventPending(g) && CharacterPlansAheadOf(g, u.Id).Count < 3;
+       u.IsMain && !u.Left && !AnyEventPending(g) && CharacterPlansAheadOf(g, u.Id).Count < MaxPlansAhead;
 
    /// <summary>Up to <paramref name="count"/> days in the next 30, counted from today, that someone has no plan for.</summary>
    internal static List<int> FreeNightsAhead(GameState g, string id, int count) =>
-       [.. Enumerable.Range(1, 30).Where(n => PlanOn(g, id, g.Day + n) is null).Take(count)];
+       [.. Enumerable.Range(1, PlanAheadDays).Where(n => PlanOn(g, id, g.Day + n) is null).Take(count)];
 
    /// <summary>A character makes a plan for a later day and invites people. False if it can't be - they may not plan ahead, the day is out of range, the topic is empty, or they already have plans that night.</summary>
    internal bool CreateCharacterPlanAhead(GameState g, NpcUser organizer, string topic, IEnumerable<string> inviteHandles, int inDays, bool extended = false, string? place = null)
    {
       var day = g.Day + inDays;
       // inDays must run from 1 to 30, and the organizer must be free that night.
-      if (!CanCharacterPlanAhead(g, organizer) || inDays is < 1 or > 30 || string.IsNullOrWhiteSpace(topic) || PlanOn(g, organizer.Id, day) is not null)
+      if (!CanCharacterPlanAhead(g, organizer) || inDays is < 1 or > PlanAheadDays || string.IsNullOrWhiteSpace(topic) || PlanOn(g, organizer.Id, day) is not null)
          return false;
       var plan = new DayEvent
       {
-         Planned = true, Day = day, OrganizerId = organizer.Id, Rounds = extended ? 3 : 1,
+         Planned = true, Day = day, OrganizerId = organizer.Id, Rounds = extended ? DayEvent.MaxRounds : 1,
          Topic = Prompts.CleanGenerated(topic), Title = Prompts.Clip(Prompts.CleanGenerated(topic), 60),
          PlaceId = g.Map?.FindPlace(place) is { } pl && CanEnter(g, organizer.Id, pl) ? pl.Id : ""
       };
@@ -297,14 +297,14 @@ public partial class GameService
          var g = State!;
          // Plans ahead must fall from tomorrow to 30 days out, on a night the player has nothing
          // else.
-         if (day <= g.Day || day > g.Day + 30 || PlanOn(g, me.Id, day) is not null) return null;
-         plan = new DayEvent { Planned = true, Day = day, Topic = topic.Trim(), Title = Prompts.Clip(topic.Trim(), 60), Rounds = extended ? 3 : 1,
+         if (day <= g.Day || day > g.Day + PlanAheadDays || PlanOn(g, me.Id, day) is not null) return null;
+         plan = new DayEvent { Planned = true, Day = day, Topic = topic.Trim(), Title = Prompts.Clip(topic.Trim(), 60), Rounds = extended ? DayEvent.MaxRounds : 1,
             PlaceId = g.Map?.Place(placeId) is { } pl && CanEnter(g, me.Id, pl) ? pl.Id : "" };
          when = g.DayLabel(day);
          // A known character counts only if they haven't left. Any other id must be a different
          // player who hasn't left, which keeps the organizer off their own list. Duplicates are
          // removed before at most four are taken.
-         var asked = inviteeIds.Distinct().Where(id => g.Users.TryGetValue(id, out var u) ? !u.Left : id != me.Id && g.PlayerById(id) is { Left: false }).Take(4);
+         var asked = inviteeIds.Distinct().Where(id => g.Users.TryGetValue(id, out var u) ? !u.Left : id != me.Id && g.PlayerById(id) is { Left: false }).Take(MaxInvites);
          foreach (var id in asked)
          {
             plan.Invites.Add(new EventInvite { UserId = id });

@@ -43,13 +43,13 @@ public partial class GameService
                 {
                     // A kept promise is worth +5 and a broken one -10. The notice that tells a
                     // player they are being held to a promise shows the same two values.
-                    var delta = st == "kept" ? 5 : -10;
+                    var delta = st == "kept" ? PromiseKeptOpinion : PromiseBrokenOpinion;
                     var why = (st == "kept" ? "kept" : "broke") + " their promise: " + Prompts.Clip(p.Text, 60);
                     if (FindUser(g, p.By) is { } promiser) ChangeOpinion(g, owedTo, promiser, delta, why);
                     else if (!owedTo.Left && PromisingPlayer(g, p.By) is { } byPlayer) moved = SettlePlayerPromise(g, owedTo, byPlayer, p, st, delta, why);
                 }
                 else if (PromisingPlayer(g, p.To) is { } toPlayer && FindUser(g, p.By) is { } promiserU)
-                    ChangeOpinion(g, toPlayer, promiserU, st == "kept" ? 5 : -10,
+                    ChangeOpinion(g, toPlayer, promiserU, st == "kept" ? PromiseKeptOpinion : PromiseBrokenOpinion,
                         (st == "kept" ? "kept" : "broke") + " their promise: " + Prompts.Clip(p.Text, 60));
             }
             // Loyalty is settled only when both sides resolve, either to a user or to a player.
@@ -80,7 +80,7 @@ public partial class GameService
                 {
                     Day = g.Day, Kind = NoticeKind.Relationship, UserId = holder.Id,
                     Text = $"🤝 {holder.Name} is holding you to your promise: {Prompts.Clip(text, 90)}. " +
-                           $"Keeping it: {PromiseShown(owner, 5):+0} with them; breaking it: {PromiseShown(owner, -10)}."
+                           $"Keeping it: {PromiseShown(owner, PromiseKeptOpinion):+0} with them; breaking it: {PromiseShown(owner, PromiseBrokenOpinion)}."
                 });
 
             var op = Prompts.OpenPromises(u);
@@ -127,7 +127,7 @@ public partial class GameService
                 if (!final.Any(f => string.Equals(f, a, StringComparison.OrdinalIgnoreCase)))
                     final.Add(a);
             // Past the cap, shed the oldest first.
-            while (final.Count > 30) final.RemoveAt(0);
+            while (final.Count > MaxFacts) final.RemoveAt(0);
             // The comparison is ordered, so reordering alone counts as a change.
             if (!final.SequenceEqual(u.Facts))
             {
@@ -155,7 +155,7 @@ public partial class GameService
     {
         u.PublicExchanges.Add(text);
         // Only the latest 20 exchanges are kept.
-        if (u.PublicExchanges.Count > 20) u.PublicExchanges.RemoveAt(0);
+        if (u.PublicExchanges.Count > MaxExchanges) u.PublicExchanges.RemoveAt(0);
     }
 
     // Each new character introduces themselves with a DM and a post.
@@ -307,7 +307,7 @@ public partial class GameService
         // change and fewer than four spare names are left.
         if (introduced || (!string.IsNullOrWhiteSpace(wantedName) &&
             !string.Equals(name, wantedName.Trim(), StringComparison.Ordinal) &&
-            g.SpareNames.Count < 4)) QueueSpareNames(g);
+            g.SpareNames.Count < SpareNamesLow)) QueueSpareNames(g);
         return created;
     }
 
@@ -380,7 +380,7 @@ public partial class GameService
         note = Prompts.Clip(note.Trim(), maxLen);
         if (note.Length == 0) return;
         u.Memories.Add(note);
-        if (u.Memories.Count > 200) u.Memories.RemoveAt(0);
+        if (u.Memories.Count > MaxMemories) u.Memories.RemoveAt(0);
     }
 
     // The model habitually calls the player "the player". Saved memories name the player

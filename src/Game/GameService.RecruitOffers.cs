@@ -91,7 +91,7 @@ public partial class GameService
             // Each point goes to a random stat still under 40; e.g. 5 points with all stats at 39
             // raise five picks to 40, after which those stats take no more. Points stop once every
             // stat is at 40.
-            var low = Enum.GetValues<StatKind>().Where(k => sp.Stats.Get(k) < 40).ToList();
+            var low = Enum.GetValues<StatKind>().Where(k => sp.Stats.Get(k) < MaxStat).ToList();
             if (low.Count == 0) return;
             var stat = low[_rng.Next(low.Count)];
             sp.Stats.Add(stat, 1);
@@ -105,7 +105,7 @@ public partial class GameService
     {
         var o = new RecruitOffer { ForId = leaderId, UserId = userId, Candidate = cand, How = how,
                                    ById = finder?.Id ?? "", Day = g.Day,
-                                   UntilDay = g.Day + 3, ExtraStats = extra };
+                                   UntilDay = g.Day + OfferDays, ExtraStats = extra };
         g.RecruitOffers.Add(o);
         var who = OfferName(g, o);
         TellLeaderOf(g, leaderId, how == "scout"

@@ -408,7 +408,7 @@ public partial class GameService
                     break;
                 case "stat_points":
                     // Unspent points, capped at 30.
-                    if (Levelling(pl, u) is { } sp) sp.StatPoints = (int)Math.Clamp(Next(sp.StatPoints), 0, 30);
+                    if (Levelling(pl, u) is { } sp) sp.StatPoints = (int)Math.Clamp(Next(sp.StatPoints), 0, MaxBankedStatPoints);
                     break;
                 case "influence": case "resilience": case "charisma": case "wit": case "empathy":
                     if (Levelling(pl, u) is { } st)
@@ -417,7 +417,7 @@ public partial class GameService
                         var ps = LevelRules.KindOf(key)!.Value;
                         // A stat at 38 given +5 is clamped to 40, so only 2 is added; a stat never
                         // ends below 1.
-                        st.Stats.Add(ps, (int)Math.Clamp(Next(st.Stats.Get(ps)), 1, 40) - st.Stats.Get(ps));
+                        st.Stats.Add(ps, (int)Math.Clamp(Next(st.Stats.Get(ps)), 1, MaxStat) - st.Stats.Get(ps));
                     }
                     break;
             }

@@ -34,7 +34,7 @@ public partial class GameService
             ScenarioSpec fixedSpec;
             try
             {
-                var raw = await _llm.ChatJsonAsync<ScenarioGenResult>("You design game-rule plugins (\"scenarios\") for Brinobex, a social-network role-playing game where human players and AI characters post, DM, make plans, live through night events and chase goals (milestones). A scenario adds roles, numbers, actions, automatic rules and a way to win, written in a fixed JSON format that a rules engine runs, and it can reach into the whole game: posts, DMs, night events, goals, followers, reputation, relationships, daily actions, people leaving, trending tags and the world's story. Use ONLY the fields and words the format allows. Keep it small, fair and fun: a few roles, 1-3 stats, 2-6 actions. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.",
+                var raw = await _llm.ChatJsonAsync<ScenarioGenResult>(Prompts.ScenarioDesignSystem,
                     Prompts.RepairScenario(spec, description, report.Problems.Concat(report.Warnings)), ct);
                 // The reply is cloned before it is normalized, so normalizing never mutates the
                 // object the LLM client returned.
@@ -85,7 +85,7 @@ public partial class GameService
         progress?.Report("Test play passed: checking it does what you asked…");
         try
         {
-            var review = await _llm.ChatJsonAsync<ScenarioReviewResult>("You design game-rule plugins (\"scenarios\") for Brinobex, a social-network role-playing game where human players and AI characters post, DM, make plans, live through night events and chase goals (milestones). A scenario adds roles, numbers, actions, automatic rules and a way to win, written in a fixed JSON format that a rules engine runs, and it can reach into the whole game: posts, DMs, night events, goals, followers, reputation, relationships, daily actions, people leaving, trending tags and the world's story. Use ONLY the fields and words the format allows. Keep it small, fair and fun: a few roles, 1-3 stats, 2-6 actions. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.", Prompts.ReviewScenario(spec, description), ct);
+            var review = await _llm.ChatJsonAsync<ScenarioReviewResult>(Prompts.ScenarioDesignSystem, Prompts.ReviewScenario(spec, description), ct);
             // Empty findings are dropped, and a wall of findings can't
             // swamp a scenario that works — eight of them a round, at most.
             var mismatches = review.Mismatches.Select(m => Prompts.Clip((m ?? "").Trim(), 300))
@@ -134,7 +134,7 @@ public partial class GameService
         var runs = new List<ScenarioRun>();
         // At most three scenarios per world. Any beyond the third are ignored before validation,
         // so an invalid one among the first three isn't replaced by a later one.
-        foreach (var given in (setup.Scenarios ?? new()).Take(3))
+        foreach (var given in (setup.Scenarios ?? new()).Take(MaxScenarios))
         {
             var spec = ScenarioEngine.Normalize(ScenarioEngine.Clone(given));
             if (ScenarioEngine.Validate(spec).Count > 0) continue;
@@ -564,7 +564,7 @@ public partial class GameService
                     Description = text.EndsWith('?') || ev.Choices.Count > 0 ? text : text + " What do you do?",
                     Goal = Prompts.Clip(ev.Goal, 300), ScenarioId = run.Spec.Id, EventName = ev.Goal.Length > 0 ? ev.EventName : "",
                     Music = ev.Music, Notes = ev.Notes, Choices = ev.Choices,
-                    Rounds = ev.Choices.Count > 0 ? 1 : Math.Clamp(ev.Rounds, 1, 3), Difficulty = ev.Difficulty,
+                    Rounds = ev.Choices.Count > 0 ? 1 : Math.Clamp(ev.Rounds, 1, DayEvent.MaxRounds), Difficulty = ev.Difficulty,
                     PlaceId = place?.Id ?? "", Settle = ev.Goal.Length > 0 ? ev.Settle : "", Unseen = ev.Unseen && place != null,
                 });
                 if (involved.Count > 0) SyncScenarioPeople(g);

@@ -365,7 +365,7 @@ public partial class GameService
             // same marked key. Path lookups and roll lookups must both use the marked form.
             if (!roll.Success)
             {
-                pick += "!";
+                pick += SceneChoice.Missed;
             }
             if (!s.PickRolls.TryGetValue(id, out Dictionary<string, SceneRoll>? rolls))
             {

@@ -131,7 +131,7 @@ public partial class GameService
                     How = "winover",
                     ById = s.Solo ? "" : s.AgentId,
                     Day = g.Day,
-                    UntilDay = g.Day + 3,
+                    UntilDay = g.Day + OfferDays,
                     ExtraStats = FinderStats(agent.Stats),
                 };
                 g.RecruitOffers.Add(offer);
@@ -189,7 +189,7 @@ public partial class GameService
         // The target is looked up again because a drive-out may have just removed them. Nobody is
         // left to find out about it, and a winover is never exposed afterwards.
         if (kind.Targeted && kind.Key != "winover" && target is not null && SideOf(g, target.Id) is not null)
-            MaybeExpose(g, s, 0.15, "word got round once it was done");
+            MaybeExpose(g, s, ExposeOnLanding, "word got round once it was done");
     }
 
     // Extra stats a won-over recruit brings, from the finder's Charisma and Wit.
@@ -366,7 +366,7 @@ public partial class GameService
                 continue;
             // After four or more quiet days a scene always runs; otherwise it runs when the dice
             // come in under 1/3.
-            if (g.Day - scheme.LastSceneDay < 4 && SchemeDice() >= 1.0 / 3)
+            if (g.Day - scheme.LastSceneDay < SchemeSceneEvery && SchemeDice() >= 1.0 / SchemeSceneOdds)
                 continue;
             scheme.LastSceneDay = g.Day;
             var kind = SchemeKinds.Of(scheme.Kind);
@@ -423,13 +423,13 @@ public partial class GameService
             missedBy = won || rolls.Count == 0 ? 0 : rolls.Min(r => r.MissedBy);
             // A botch needs a loss with at least one roll, plus any natural 1 or any roll missed
             // by 10 or more. With no rolls at all the night only counts as a plain setback.
-            botched = !won && rolls.Count > 0 && rolls.Any(r => r.Die == 1 || r.MissedBy >= 10);
+            botched = !won && rolls.Count > 0 && rolls.Any(r => r.Die == 1 || r.MissedBy >= SchemeCritMiss);
         }
         else
         {
             won = acting.Any(id => WentTheirWay(scene, id));
             // Without dice, a loss botches 15% of the time regardless of how the scene went.
-            botched = !won && SchemeDice() < 0.15;
+            botched = !won && SchemeDice() < SchemeCritWithoutDice;
             missedBy = 5;
         }
         string night = scene.Title.Length > 0 ? "\"" + Prompts.Clip(scene.Title, 50) + "\"" : "the night";

@@ -505,7 +505,7 @@ public partial class GameService
             // No progress is made on the day a scheme starts. From the next day it moves 5 times
             // Pace, rounded.
             if (s.StartDay < g.Day)
-                Move(g, s, (int)Math.Round(5 * kind.Pace), "A day's quiet work on it.");
+                Move(g, s, (int)Math.Round(SchemeDailyGain * kind.Pace), "A day's quiet work on it.");
             if (s.Progress >= MaxLevel) SchemeLand(g, s);
         }
 

@@ -219,7 +219,7 @@ public partial class GameService
         string seed = $"{g.Id}|{id}|{g.Day}";
         // StableIndex under 100 gives 0 to 99, so values under 40 keep the character home on about
         // 40% of days.
-        if (StableIndex(seed + "|in", 100) < 40) return home;
+        if (StableIndex(seed + "|in", 100) < SideStaysInChance) return home;
         // A separate "|where" suffix keeps the choice of haunt independent of the stay-home roll
         // above.
         var place = haunts[StableIndex(seed + "|where", haunts.Count)];
@@ -271,7 +271,7 @@ public partial class GameService
         return area.Places.Where(p => p.Id != home.Id && !p.Home && !p.Private && !p.Locked)
             .OrderBy(p => StableIndex(id + "|" + p.Id, int.MaxValue))
             .ThenBy(p => p.Id, StringComparer.Ordinal)
-            .Take(3)
+            .Take(SideHauntsDrawn)
             .ToList();
     }
 

@@ -304,7 +304,7 @@ public partial class GameService
             onFail: ex =>
             {
                 // Three failures in a row pause the world; any success resets the count to zero.
-                if (++_autopilotFailures >= 3)
+                if (++_autopilotFailures >= AutopilotMaxFailures)
                 {
                     Paused = true;
                     AutopilotNote = "Paused: the AI failed several times in a row (" + Prompts.Clip(ex.Message, MaxJournal) + "). Resume when it's working again.";

@@ -181,7 +181,7 @@ public partial class GameService
         {
             // The spend is the smallest of the request, the points left, and the room under the
             // cap of 40. For example, a stat at 38 asking for 5 with 10 points left gets 2.
-            var n = Math.Min(Math.Min(want, p.StatPoints), 40 - p.Stats.Get(kind));
+            var n = Math.Min(Math.Min(want, p.StatPoints), MaxStat - p.Stats.Get(kind));
             if (n <= 0) continue;
             p.Stats.Add(kind, n);
             p.StatPoints -= n;
@@ -272,25 +272,25 @@ public partial class GameService
         if (p.Xp < 0 || p.Level < 1 || p.Level > MaxLevel || p.Xp > XpForLevel(MaxLevel + 1, p.XpScale))
         { p.Level = 1; p.Xp = 0; }
         if (p.Chapter < 1) p.Chapter = 1;
-        p.StatPoints = Math.Clamp(p.StatPoints, 0, 30);
+        p.StatPoints = Math.Clamp(p.StatPoints, 0, MaxBankedStatPoints);
         foreach (var k in Enum.GetValues<StatKind>())
         {
             var v = p.Stats.Get(k);
             // Stats only offer Add, so the out-of-range value is moved by the difference. For
             // example, 45 gets -5 and 0 gets +1.
-            if (v < 1 || v > 40) p.Stats.Add(k, Math.Clamp(v, 1, 40) - v);
+            if (v < 1 || v > MaxStat) p.Stats.Add(k, Math.Clamp(v, 1, MaxStat) - v);
         }
 
         // Circle slots: whatever a story unlocks is recorded, not left as the
         // difference between the count and the number that level earns — because
         // any chapter-slot boost would otherwise read back as a story slot, and a
         // levelled one would vanish.
-        p.StorySlots = Math.Clamp(p.StorySlots, 0, 200);
-        p.ChapterSlots = Math.Clamp(p.ChapterSlots, 0, 3);
+        p.StorySlots = Math.Clamp(p.StorySlots, 0, MaxStorySlots);
+        p.ChapterSlots = Math.Clamp(p.ChapterSlots, 0, SlotsPerChapter);
         // The levelled share is kept within 1..8 by rewriting the total. Recorded story slots are
         // left as they are.
-        if (LevelledSlots(p) is < 1 or > 8)
-            p.CharacterSlots = Math.Clamp(LevelledSlots(p), 1, 8) + p.StorySlots;
+        if (LevelledSlots(p) is < 1 or > MaxCharacterSlots)
+            p.CharacterSlots = Math.Clamp(LevelledSlots(p), 1, MaxCharacterSlots) + p.StorySlots;
     }
 
     public static int UsedSlots(GameState g, Player p)
@@ -304,7 +304,7 @@ public partial class GameService
     // is a chance, so nobody begins a chapter fully staffed.
     public static int? NextSlotLevel(IProgress p)
     {
-        if (p.ChapterSlots >= 3 || LevelledSlots(p) >= 8) return null;
+        if (p.ChapterSlots >= SlotsPerChapter || LevelledSlots(p) >= MaxCharacterSlots) return null;
         // This finds the smallest odd level of 3 or more above the current one. Level 1 gives 3,
         // level 4 gives 5, and level 5 gives 7.
         var l = Math.Max(3, p.Level + 1);
@@ -313,7 +313,7 @@ public partial class GameService
     }
 
     public static SlotInfo SlotsFor(GameState g, Player p)
-        => new(UsedSlots(g, p), p.CharacterSlots, p.ChapterSlots, p.StorySlots, NextSlotLevel(p), LevelledSlots(p) >= 8);
+        => new(UsedSlots(g, p), p.CharacterSlots, p.ChapterSlots, p.StorySlots, NextSlotLevel(p), LevelledSlots(p) >= MaxCharacterSlots);
 
     public SlotInfo Slots
     {
@@ -326,7 +326,7 @@ public partial class GameService
     {
         // These are the same limits as NextSlotLevel, so the level it promises is the one where a
         // slot actually unlocks.
-        if (p.Level % 2 == 0 || p.Level < 3 || p.ChapterSlots >= 3 || LevelledSlots(p) >= 8) return false;
+        if (p.Level % 2 == 0 || p.Level < 3 || p.ChapterSlots >= SlotsPerChapter || LevelledSlots(p) >= MaxCharacterSlots) return false;
         p.CharacterSlots++; p.ChapterSlots++;
         return true;
     }

@@ -66,7 +66,7 @@ public partial class GameService
     private List<RankEntry> Movers(GameState g) => Ranking()
         .Where(r => r.Change != 0)
         .OrderByDescending(r => Math.Abs(r.Change))
-        .Take(6)
+        .Take(TrendMovers)
         .Concat(Ranking().Where(r => r.IsPlayer && r.Change != 0))
         .DistinctBy(r => r.Id)
         .ToList();

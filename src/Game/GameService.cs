@@ -486,7 +486,7 @@ public partial class GameService
         var worth = 10 + 6 * Math.Clamp(-fame, -1, 1.5) + (u.IsMain ? 3 : 0);
         // Help can only carry an objective to 80. The higher of real progress and backed progress
         // counts, so backing that is already promised uses up the room.
-        var left = Math.Max(0, 80 - Math.Max(o.Progress, o.Backed));
+        var left = Math.Max(0, MilestoneObjective.MaxBacked - Math.Max(o.Progress, o.Backed));
         // Each earlier backer cuts the gain by a factor of 0.6, with a floor of 2 that is then
         // capped by the room left. Worth 10 with two backers gives round(3.6) = 4, and room of 1
         // gives 1.
@@ -555,7 +555,7 @@ public partial class GameService
         // that still has room below 80.
         var objective = r.Objective >= 1 && r.Objective <= milestone.Objectives.Count
             ? milestone.Objectives[r.Objective - 1]
-            : milestone.Objectives.Where(o => Math.Max(o.Progress, o.Backed) < 80).OrderBy(o => o.Progress).FirstOrDefault();
+            : milestone.Objectives.Where(o => Math.Max(o.Progress, o.Backed) < MilestoneObjective.MaxBacked).OrderBy(o => o.Progress).FirstOrDefault();
         if (objective == null) return false;
         var note = text.Length > 0 ? text : "Would you help me with this? " + objective.Text;
         // Someone played by a person gets a DM, to answer later.

@@ -87,7 +87,7 @@ public partial class GameService
         draft.Candidates.Where(c => PackRoleRank(draft, c.Handle) == 2).Select(c => c.Id).ToHashSet();
 
     /// At least ten, more if more are required at start.
-    public static int WorldsOwnLimit(GameState draft) => Math.Max(10, RequiredAtStart(draft).Count);
+    public static int WorldsOwnLimit(GameState draft) => Math.Max(MaxWorldsOwnAtStart, RequiredAtStart(draft).Count);
 
     private static List<string> WorldsOwnPicks(GameState draft, IEnumerable<string> picks, string exceptId)
     {

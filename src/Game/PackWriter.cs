@@ -12,12 +12,12 @@ public sealed class PackWriter(LlmClient llm)
     /// Shared instruction for every pack piece; the JSON-only rule is what lets each reply
     /// deserialise into its result type.
     /// </summary>
-    const string System = "You are a creative game designer helping someone write a setting pack for Brinobex, a social-media life-simulation game: a world whose people post, chat, scheme and live out storylines, with events at night. Write vivid, specific, playable material that fits the world and its people exactly. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.";
+    const string System = Prompts.PackWriterSystem;
 
     public static string Context(SettingPack p) => Prompts.PackContext(p);
 
     public Task<WorldGenResult> WorldAsync(SettingPack p, CancellationToken ct) =>
-        llm.ChatJsonAsync<WorldGenResult>("You are a creative game designer. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.", Prompts.WorldGen(Prompts.PackWorldSetup(p)), ct);
+        llm.ChatJsonAsync<WorldGenResult>(Prompts.PackWorldSystem, Prompts.WorldGen(Prompts.PackWorldSetup(p)), ct);
 
     // A date whose title is already on the calendar adds nothing, not a
     // second line for the same day.
@@ -26,7 +26,7 @@ public sealed class PackWriter(LlmClient llm)
     {
         // At most two dates are added per call, counting entries later skipped as duplicates.
         foreach (var g in (dates ?? Array.Empty<GenCalendarDate>()).Where(d => d != null &&
-                     !string.IsNullOrWhiteSpace(d.Title)).Take(2))
+                     !string.IsNullOrWhiteSpace(d.Title)).Take(Prompts.WorldGenDates))
         {
             var title = Prompts.Clip(Prompts.CleanGenerated(g.Title), 80);
             if (title.Length == 0 || p.Calendar.Any(c => string.Equals(c.Title,

@@ -203,7 +203,7 @@ public static partial class Prompts
         var m = g.ActiveMilestoneOf(u.Id);
         // The block is hidden once every objective has reached 80 by Progress or Backed, whichever
         // is higher. That matches the 80% ceiling promised in the text below.
-        if (m == null || !m.Objectives.Any(o => Math.Max(o.Progress, o.Backed) < 80)) return "";
+        if (m == null || !m.Objectives.Any(o => Math.Max(o.Progress, o.Backed) < MilestoneObjective.MaxBacked)) return "";
         // Distinct runs before TakeLast, so the list shows up to six different backers, taken from
         // the end of the objective order.
         var already = m.Objectives.SelectMany(o => o.Backers).Select(b => "@" + b.Handle).Distinct()

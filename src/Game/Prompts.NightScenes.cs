@@ -145,7 +145,7 @@ public static partial class Prompts
     /// <summary>Whether tonight's story may put a date up for later in the same reply: only where
     /// the game has agreed, not too recently, and without the calendar already full.</summary>
     public static bool StoryMayAddDate(GameState g) => g.StoryDates
-        && (g.LastStoryDate == 0 || g.Day - g.LastStoryDate >= 3)
+        && (g.LastStoryDate == 0 || g.Day - g.LastStoryDate >= StoryDateGap)
         && g.Calendar.Count(c => c.By is "story" or "scene" && c.Day >= g.Day) < 3;
 
     /// <summary>The hidden opposition and difficulty a generator writes with each moment, each only
@@ -175,7 +175,7 @@ public static partial class Prompts
             // This is the band's middle, rounded up. For example, 13-16 gives (13 + 16 + 1) / 2 =
             // 15, and 10-12 gives 11.
             var mid = (lo + hi + 1) / 2;
-            s.Append($"- {lo}-{hi} {t}: {means} (e.g. {e}). About {ChancePct(0, mid)}% / {ChancePct(3, mid)}%.\n");
+            s.Append($"- {lo}-{hi} {t}: {means} (e.g. {e}). About {ChancePct(OrdinaryBonus, mid)}% / {ChancePct(StrongBonus, mid)}%.\n");
         }
         s.Append("Use the whole scale. Hard and desperate moments should happen: whenever a rival, a danger or a secret is really at stake, 13 or more is right, and a hard moment still leaves anyone a real chance. Don't settle in the middle out of caution.\n");
         return s.ToString();

@@ -51,11 +51,11 @@ public static partial class Prompts
             .Where(x => x.cost is > 0 && x.cost <= Math.Max(1, turnsLeft))
             .ToList();
         int cut = 0;
-        if (elsewhere.Count > 6)
+        if (elsewhere.Count > MapsListed)
         {
             // The six cheapest maps stay, and the rest are only counted. Example: 9 reachable maps
             // list 6 and end with "and 3 more maps further away".
-            var keep = elsewhere.OrderBy(x => x.cost).Take(6).ToHashSet();
+            var keep = elsewhere.OrderBy(x => x.cost).Take(MapsListed).ToHashSet();
             cut = elsewhere.Count - keep.Count;
             // Filtering through the set keeps the maps in map.Maps order, not in cost order.
             elsewhere = elsewhere.Where(keep.Contains).ToList();

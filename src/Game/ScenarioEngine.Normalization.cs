@@ -301,7 +301,7 @@ public static partial class ScenarioEngine
             e.Settle = Word(e.Settle, "") switch { "once" => "any", "each" => "", var s => s };
             e.Requires ??= [];
             NormalizeConditions(e.Requires);
-            e.Rounds = Math.Clamp(e.Rounds, 0, 3);          e.Choices = SceneChoice.Tidy(e.Choices, ClipText, "", 1, RenamedKey);  // max 3
+            e.Rounds = Math.Clamp(e.Rounds, 0, DayEvent.MaxRounds);          e.Choices = SceneChoice.Tidy(e.Choices, ClipText, "", 1, RenamedKey);  // max 3
             foreach (var c in SceneChoice.All(e.Choices)) { NormalizeEffects(c.Effects); NormalizeConditions(c.Requires); }
         }
     }

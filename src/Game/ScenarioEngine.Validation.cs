@@ -56,7 +56,7 @@ public static partial class ScenarioEngine
             // Ids ending in '!' are the fail branches of checks, so their missing outcome is
             // reported as a missing fail outcome.
             if (choice.Outcome.Length == 0)
-                bad.Add(choice.Id.EndsWith('!') ? $"{at}: its check needs a fail outcome (fail.outcome: what happens when the roll misses)." : $"{at}: it needs an outcome (what happens when someone picks it).");
+                bad.Add(choice.Id.EndsWith(SceneChoice.Missed) ? $"{at}: its check needs a fail outcome (fail.outcome: what happens when the roll misses)." : $"{at}: it needs an outcome (what happens when someone picks it).");
             if (choice.Effects.Any(e => e.Kind == "event" && e.Choices.Count > 0))
                 bad.Add($"{at}: a choice can't set up another scripted scene (give it choices of its own instead).");
             if (choice.UnknownStat.Length > 0)

@@ -99,7 +99,7 @@ public class SceneChoice
                 // taking the Fail.
                 Fail    = stat.Length == 0 ? null : new SceneChoice
                 {
-                    Id      = key + "!",
+                    Id      = key + Missed,
                     Text    = text,
                     Outcome = clip((c.Fail?.Outcome ?? "").Trim(), 900),
                     Effects = (c.Fail?.Effects ?? []).Where(e => e is not null).Take(12).ToList(),
@@ -132,7 +132,7 @@ public class SceneChoice
         var list = top;
         foreach (var pick in picks)
         {
-            var fail = pick.EndsWith('!');
+            var fail = pick.EndsWith(Missed);
             var key  = fail ? pick[..^1] : pick;
             // Ids are unique within one level, so the first match is the only one.
             var c    = list.FirstOrDefault(x => x.Id == key);

@@ -443,7 +443,7 @@ public class Messages : GameComponent
                 b.CloseElement();
             }
 
-            if (owner && chat.Current.Count() < 25)
+            if (owner && chat.Current.Count() < GroupChat.MaxMembers)
             {
                 var candidates = People().Where(p => !chat.IsMember(p.Id)).ToList();
                 if (candidates.Count > 0)
@@ -756,7 +756,7 @@ public class Messages : GameComponent
 
     void Toggle(string id, bool on)
     {
-        if (on && _picked.Count < 24) _picked.Add(id); else _picked.Remove(id);
+        if (on && _picked.Count < GroupChat.MaxMembers - 1) _picked.Add(id); else _picked.Remove(id);
     }
 
     void Create()

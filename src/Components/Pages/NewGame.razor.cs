@@ -536,7 +536,7 @@ public class NewGame : GameComponent
         builder.AddContent(199, "Bio ");
         builder.OpenElement(200, "input");
         builder.AddAttribute(201, "disabled", _busy);
-        builder.AddAttribute(202, "maxlength", "160");
+        builder.AddAttribute(202, "maxlength", GameService.BioLength);
         builder.AddAttribute(203, "placeholder", "New in town. Coffee, chaos and hot takes.");
         builder.AddAttribute(204, "value", BindConverter.FormatValue(_setup.PlayerBio));
         builder.AddAttribute(205, "onchange", EventCallback.Factory.CreateBinder(this, value => _setup.PlayerBio = value, _setup.PlayerBio));
@@ -577,7 +577,7 @@ public class NewGame : GameComponent
             builder.AddAttribute(306, "checked", on);
             // A fourth scenario can't be ticked while three are, though ticked ones can always be
             // unticked.
-            builder.AddAttribute(307, "disabled", _busy || !on && _setup.Scenarios.Count >= 3);
+            builder.AddAttribute(307, "disabled", _busy || !on && _setup.Scenarios.Count >= GameService.MaxScenarios);
             // Only a true value from the browser ticks the scenario. Anything else unticks it.
             builder.AddAttribute(308, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => Toggle(s, e.Value is true)));
             builder.CloseElement();
@@ -1504,7 +1504,7 @@ public class NewGame : GameComponent
     /// <summary>Picking among the world's own (the list on a spectated game or a characterless world).</summary>
     private bool OwnOnly => _draft is { } d && (d.Spectated || !d.Recruiting);
     /// <summary>The most main characters a world can start with.</summary>
-    private int Limit => Math.Max(10, _required.Count);
+    private int Limit => Math.Max(GameService.MaxWorldsOwnAtStart, _required.Count);
 
     private void Pick(string id)
     {
@@ -1794,7 +1794,7 @@ public class NewGame : GameComponent
         _setup.Scenarios.Remove(s);
         // With three already ticked, a fourth is removed and not re-added, so it stays off. The
         // checkbox is also disabled at three, but this is the rule that holds either way.
-        if (on && _setup.Scenarios.Count < 3) _setup.Scenarios.Add(s);
+        if (on && _setup.Scenarios.Count < GameService.MaxScenarios) _setup.Scenarios.Add(s);
         var now = _setup.Scenarios.Any(x => x.Victory.Kind != "none");
         // Only the first scenario with its own win switches the race. Ticking a second one keeps
         // the race remembered from before the first.

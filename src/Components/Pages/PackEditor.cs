@@ -262,7 +262,7 @@ public partial class PackEditor : GameComponent
         foreach (var k in c.Stats.Keys.Where(k => GameService.StartingStatKey(k, names) == key).ToList()) c.Stats.Remove(k);
         // Text that isn't a number only clears the stat. A number is stored under the canonical
         // key, clamped to 1..40, for example "55" becomes 40 and "0" becomes 1.
-        if (int.TryParse(value, out var n)) c.Stats[key] = Math.Clamp(n, 1, 40);
+        if (int.TryParse(value, out var n)) c.Stats[key] = Math.Clamp(n, 1, GameService.MaxStat);
     }
 
     /// <summary>Which place the player starts at: anywhere, any home on one of the pack's maps, or a place on it.</summary>

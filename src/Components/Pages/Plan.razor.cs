@@ -9,12 +9,6 @@ using Microsoft.AspNetCore.Components.Web;
 /// </summary>
 public partial class Plan : GameComponent
 {
-    /// <summary>
-    /// MaxPlanInvites caps _invited in Toggle and AddHandle; MaxRounds is only shown as the move
-    /// limit for an extended plan.
-    /// </summary>
-    const int MaxPlanInvites = 4, MaxPlansAhead = 3, MaxRounds = 3;
-
     string _topic = "", _handle = "";
     readonly List<string> _invited = [];
     readonly List<string> _extra = [];
@@ -53,7 +47,7 @@ public partial class Plan : GameComponent
     void Toggle(string id)
     {
         // A second click removes an invitee; adding is silently ignored once four are invited.
-        if (!_invited.Remove(id) && _invited.Count < MaxPlanInvites)
+        if (!_invited.Remove(id) && _invited.Count < GameService.MaxInvites)
         {
             _invited.Add(id);
         }
@@ -84,7 +78,7 @@ public partial class Plan : GameComponent
 
             _error = null;
             _handle = "";
-            if (!_invited.Contains(player.Id) && _invited.Count < MaxPlanInvites)
+            if (!_invited.Contains(player.Id) && _invited.Count < GameService.MaxInvites)
             {
                 _invited.Add(player.Id);
             }
@@ -113,7 +107,7 @@ public partial class Plan : GameComponent
             _extra.Add(found.Id);
         }
 
-        if (!_invited.Contains(found.Id) && _invited.Count < MaxPlanInvites)
+        if (!_invited.Contains(found.Id) && _invited.Count < GameService.MaxInvites)
         {
             _invited.Add(found.Id);
         }

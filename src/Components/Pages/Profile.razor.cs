@@ -383,7 +383,7 @@ public class Profile : GameComponent
             builder.OpenElement(219, "textarea");
             // 160 matches the counter below. The browser enforces maxlength on typing, and
             // SetPlayerBio's error message covers anything else it rejects.
-            builder.AddAttribute(220, "maxlength", 160);
+            builder.AddAttribute(220, "maxlength", GameService.BioLength);
             builder.AddAttribute(221, "rows", "3");
             builder.AddAttribute(222, "aria-label", "Your bio");
             builder.AddAttribute(223, "value", BindConverter.FormatValue(_bio));
@@ -411,7 +411,7 @@ public class Profile : GameComponent
             builder.AddAttribute(237, "class", "muted");
             builder.AddContent(238, _bio.Length);
             builder.AddContent(239, "/");
-            builder.AddContent(240, 160);
+            builder.AddContent(240, GameService.BioLength);
             builder.CloseElement();
             builder.CloseElement();
             if (_bioError != null)

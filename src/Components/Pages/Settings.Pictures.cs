@@ -121,7 +121,7 @@ public partial class Settings
             // Asks for a reply that fits DmReplyResult, which tests both the connection and
             // structured JSON output at once.
             var result = await Llm.ChatJsonAsync<DmReplyResult>(
-                "You are a friendly test bot. Respond with ONLY a single JSON object matching the requested shape. No markdown, no commentary. Handles are short, lowercase, no spaces, no @ symbol.",
+                "You are a friendly test bot. " + Prompts.JsonRule,
                 "Return JSON with reply (a one-sentence greeting), relationshipDelta (0) and memory (empty).");
             _status = $"✓ {sw.Elapsed.TotalSeconds:0.0}s — \"{result.Reply}\"";
             _ok = true;

@@ -70,7 +70,7 @@ public class Tutorial : GameComponent
         builder.OpenElement(30, "input");
         builder.AddAttribute(31, "disabled", _busy);
         // The 160 limit is enforced by the browser only; Start passes _bio on unchecked.
-        builder.AddAttribute(32, "maxlength", "160");
+        builder.AddAttribute(32, "maxlength", global::Brinobex.Game.GameService.BioLength);
         builder.AddAttribute(33, "placeholder", "Just moved to Thistledown.");
         builder.AddAttribute(34, "value", BindConverter.FormatValue(_bio));
         builder.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _bio = value, _bio));

@@ -12,9 +12,6 @@ namespace Brinobex.Components.Shared;
 /// </summary>
 public class PictureAttach : ComponentBase
 {
-    const int MaxSide = 1280;
-    const long MaxBytes = 6 * 1024 * 1024;
-
     [Parameter] public PictureDraft? Draft { get; set; }
     [Parameter] public EventCallback<PictureDraft?> DraftChanged { get; set; }
     [Parameter] public bool Disabled { get; set; }
@@ -38,7 +35,7 @@ public class PictureAttach : ComponentBase
         {
             builder.OpenElement(2, "label");
             builder.AddAttribute(3, "class", "btn ghost small");
-            builder.AddAttribute(4, "title", $"Attach a photo (it's shrunk to {MaxSide}px first)");
+            builder.AddAttribute(4, "title", $"Attach a photo (it's shrunk to {PictureFiles.MaxSide}px first)");
             builder.AddMarkupContent(5, "\n📷");
             builder.OpenComponent<InputFile>(6);
             builder.AddComponentParameter(7, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnFile));
@@ -131,12 +128,12 @@ public class PictureAttach : ComponentBase
         try
         {
             // The browser rescales to JPEG within 1280 by 1280 before upload, keeping the aspect
-            // ratio, so MaxBytes applies to the shrunk file.
-            var browserFile = await e.File.RequestImageFileAsync("image/jpeg", MaxSide, MaxSide);
+            // ratio, so PictureFiles.MaxUploadBytes applies to the shrunk file.
+            var browserFile = await e.File.RequestImageFileAsync("image/jpeg", PictureFiles.MaxSide, PictureFiles.MaxSide);
             using var ms = new MemoryStream();
             // OpenReadStream throws IOException past 6 MiB (6,291,456 bytes), which the catch
             // below reports as too big.
-            await browserFile.OpenReadStream(MaxBytes).CopyToAsync(ms);
+            await browserFile.OpenReadStream(PictureFiles.MaxUploadBytes).CopyToAsync(ms);
             var bytes = ms.ToArray();
             // Rejects bytes that PictureFiles.Kind does not recognise, even though the browser
             // labelled them as an image.

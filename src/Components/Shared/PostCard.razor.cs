@@ -355,7 +355,7 @@ public class PostCard : GameComponent
             builder.AddEventStopPropagationAttribute(158, "onclick", true);
             builder.OpenElement(159, "textarea");
             builder.AddAttribute(160, "rows", "2");
-            builder.AddAttribute(161, "maxlength", "280");
+            builder.AddAttribute(161, "maxlength", GameService.RepostCommentMax);
             builder.AddAttribute(162, "placeholder", "Add a comment (optional): it shows above the post, and the crowd judges it like a post");
             builder.AddAttribute(163, "value", BindConverter.FormatValue(_repostComment));
             builder.AddAttribute(164, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => _repostComment = value, _repostComment));

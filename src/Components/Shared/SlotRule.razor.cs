@@ -36,9 +36,9 @@ public class SlotRule : ComponentBase
         {
             builder.OpenElement(12, "span");
             builder.AddContent(13, "You have all ");
-            // The 8 and the 3 below are fixed in the markup, not read from Slots, so they must be
-            // changed here if the levelling rules change.
-            builder.AddContent(14, 8);
+            // The totals here and below are GameService.MaxCharacterSlots and
+            // GameService.SlotsPerChapter, not read from Slots.
+            builder.AddContent(14, GameService.MaxCharacterSlots);
             builder.AddContent(15, " slots levelling can give.");
             builder.CloseElement();
         }
@@ -49,7 +49,7 @@ public class SlotRule : ComponentBase
             builder.OpenElement(18, "b");
             builder.AddContent(19, slots.ChapterUnlocked);
             builder.AddContent(20, " of ");
-            builder.AddContent(21, 3);
+            builder.AddContent(21, GameService.SlotsPerChapter);
             builder.CloseElement();
             builder.AddContent(22, " new slots unlocked");
             builder.CloseElement();

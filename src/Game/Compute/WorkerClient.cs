@@ -61,7 +61,7 @@ public class WorkerClient
         async (uri, token, ct) =>
         {
             var ws = new ClientWebSocket();
-            ws.Options.SetRequestHeader("X-Chirp-Worker", token);
+            ws.Options.SetRequestHeader(WorkerWire.TokenHeader, token);
             ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
             await ws.ConnectAsync(uri, ct);
             return ws;
@@ -106,7 +106,7 @@ public class WorkerClient
         // https maps to wss and any other scheme maps to ws.
         var b = new UriBuilder(hostUrl.Trim().TrimEnd('/'));
         b.Scheme = b.Scheme == "https" ? "wss" : "ws";
-        b.Path = "/worker";
+        b.Path = WorkerWire.Path;
         return b.Uri;
     }
 
@@ -379,7 +379,7 @@ public class WorkerClient
     public static async Task<JoinResult> RejoinAsync(HttpClient http, JoinedGame game, CancellationToken ct = default)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, game.HostUrl + "/rejoin");
-        req.Headers.Add("X-Chirp-Worker", game.WorkerToken);
+        req.Headers.Add(WorkerWire.TokenHeader, game.WorkerToken);
         HttpResponseMessage resp;
         try { resp = await http.SendAsync(req, ct); }
         catch (HttpRequestException) { throw new InvalidOperationException($"Can't reach {game.HostUrl}: is your friend's Brinobex running?"); }

@@ -500,7 +500,7 @@ public static class PackStore
     /// </summary>
     public static SettingPack Tidy(SettingPack p, string? dir = null)
     {
-        p.Format = 1;
+        p.Format = SettingPack.CurrentFormat;
         p.Name = Clip(p.Name, 80);
         if (p.Name.Length == 0) p.Name = "Untitled pack";
         p.Description = Clip(p.Description, 600);
@@ -512,8 +512,8 @@ public static class PackStore
 
         var w = p.World ??= new PackWorld();
         w.Theme = Clip(w.Theme, 200); w.Details = Clip(w.Details, 2000);
-        w.Name = Clip(w.Name, 80); w.Setting = Clip(w.Setting, 4000); w.Tone = Clip(w.Tone, 200);
-        w.Situation = Clip(w.Situation, 900); w.Lore = Clip(w.Lore, 4000);
+        w.Name = Clip(w.Name, 80); w.Setting = Clip(w.Setting, Prompts.WorldTextLength); w.Tone = Clip(w.Tone, 200);
+        w.Situation = Clip(w.Situation, 900); w.Lore = Clip(w.Lore, Prompts.WorldTextLength);
         w.Trending = Tags(w.Trending);
         w.StartDate = DateText(w.StartDate);
 
@@ -528,7 +528,7 @@ public static class PackStore
 
         // Scenarios are tidied before people, events and beats because Effects, Requires and
         // ScenarioOf read p.Scenarios. Only the first three that keep an id survive.
-        p.Scenarios = (p.Scenarios ?? new List<ScenarioSpec>()).Where(s => s != null).Select(ScenarioEngine.Normalize).Where(s => s.Id.Length > 0).Take(3).ToList();
+        p.Scenarios = (p.Scenarios ?? new List<ScenarioSpec>()).Where(s => s != null).Select(ScenarioEngine.Normalize).Where(s => s.Id.Length > 0).Take(GameService.MaxScenarios).ToList();
 
         // The handle set is shared by both lists, so a handle is unique across main and side
         // characters, and a main character wins a clash.
@@ -664,7 +664,7 @@ public static class PackStore
             {
                 if (GameService.StartingStatKey(name, names) == null)
                     bad.Add($"@{c.Handle}'s stats: \"{name}\" isn't one of the game's stats (charisma, wit, empathy, influence, resilience, or a name one of the pack's scenarios gives one).");
-                else if (v < 1 || v > 40)
+                else if (v < 1 || v > GameService.MaxStat)
                     bad.Add($"@{c.Handle}'s stats: {name} is {v}; a stat is 1 to 40.");
             }
         var map = p.Map == null || p.Map.Maps is not { Count: > 0 } ? null : GameService.CopyMap(p.Map).Tidy();
@@ -770,7 +770,7 @@ public static class PackStore
             var customStats = ScenarioEngine.StatNames(scenarios);
             var choices = SceneChoice.Tidy(e.Choices, Clip, "", 1, customStats);
             bad.AddRange(ScenarioEngine.SceneShapeProblems(@where, choices, e.Rounds, !string.IsNullOrWhiteSpace(e.Goal)));
-            if (e.Rounds is < 0 or > 3) bad.Add(@where + ": rounds is 2 or 3 (or 0/1: one response).");
+            if (e.Rounds is < 0 or > DayEvent.MaxRounds) bad.Add(@where + ": rounds is 2 or 3 (or 0/1: one response).");
             foreach (var c in SceneChoice.All(choices))
             {
                 var at = $"{@where}, choice {c.Id} (\"{Clip(c.Text, 40)}\")";
@@ -834,7 +834,7 @@ public static class PackStore
                 StaysHome = c.StaysHome,
                 Stats = (c.Stats ?? new()).Where(kv => Clip(kv.Key, 40).Length > 0)
                     .DistinctBy(kv => Clip(kv.Key, 40).ToLowerInvariant()).Take(10)
-                    .ToDictionary(kv => Clip(kv.Key, 40).ToLowerInvariant(), kv => Math.Clamp(kv.Value, 1, 40)),
+                    .ToDictionary(kv => Clip(kv.Key, 40).ToLowerInvariant(), kv => Math.Clamp(kv.Value, 1, GameService.MaxStat)),
             });
         }
         return outs;
@@ -868,7 +868,7 @@ public static class PackStore
             Effects = Effects(p, e.Scenario, e.Effects, true, people.Count > 1),
             Choices = TidyChoices(p, e.Scenario, e.Choices),
             // An event with choices has no rounds of its own.
-            Rounds = e.Choices is { Count: > 0 } ? 0 : Math.Clamp(e.Rounds, 0, 3),
+            Rounds = e.Choices is { Count: > 0 } ? 0 : Math.Clamp(e.Rounds, 0, DayEvent.MaxRounds),
             Difficulty = e.Difficulty is >= 1 and <= 20 ? e.Difficulty : 0,
             At = Clip(e.At, 60),
             Watch = e.Watch && (e.At ?? "").Trim().Length > 0,

@@ -59,10 +59,10 @@ public static class ChirpWeb
             // from an ended or single-player world gets the closed page.
             bool rejoining = gs.State is { Multiplayer: true } && (gs.PlayerByToken(seated) != null || gs.ArrivingByToken(seated) != null);
             // Lending machines and rejoining apps have no cookie; they prove their seat by the worker token.
-            bool lending = path.Equals("/worker", StringComparison.OrdinalIgnoreCase) && gs.PlayerByWorkerToken(ctx.Request.Headers["X-Chirp-Worker"]) != null;
+            bool lending = path.Equals(WorkerWire.Path, StringComparison.OrdinalIgnoreCase) && gs.PlayerByWorkerToken(ctx.Request.Headers[WorkerWire.TokenHeader]) != null;
             // /rejoin gets past the gate only with a worker token that already matches a player,
             // so the handler's own lookup repeats this check.
-            bool rejoiningAsWorker = path.Equals("/rejoin", StringComparison.OrdinalIgnoreCase) && gs.PlayerByWorkerToken(ctx.Request.Headers["X-Chirp-Worker"]) != null;
+            bool rejoiningAsWorker = path.Equals("/rejoin", StringComparison.OrdinalIgnoreCase) && gs.PlayerByWorkerToken(ctx.Request.Headers[WorkerWire.TokenHeader]) != null;
             bool helloProbe = path.Equals("/chirp-hello", StringComparison.OrdinalIgnoreCase); // the app checking its address is really a world
             // The hello probe is let through with no credential, which is why /chirp-hello answers
             // only with an id.
@@ -204,7 +204,7 @@ public static class ChirpWeb
             if (live && (game.PlayerByToken(ctx.Request.Cookies["chirp_player"])
                       ?? game.ArrivingByToken(ctx.Request.Cookies["chirp_player"])) != null) return Results.Redirect("/feed");
 
-            if (!game.IsJoinCode(code)) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: 404);
+            if (!game.IsJoinCode(code)) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: StatusCodes.Status404NotFound);
 
             // The address the page offers to copy: this request's own origin and invite path.
             var canonical = $"{ctx.Request.Scheme}://{ctx.Request.Host}/join/{Uri.EscapeDataString(code)}";
@@ -214,9 +214,9 @@ public static class ChirpWeb
         // dynamically, so antiforgery has to be opted out explicitly.
         app.MapPost("/join/{code}", (string code, HttpContext ctx, GameService game) =>
         {
-            if (!game.IsJoinCode(code)) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: 404);
+            if (!game.IsJoinCode(code)) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: StatusCodes.Status404NotFound);
             var canonical = $"{ctx.Request.Scheme}://{ctx.Request.Host}/join/{Uri.EscapeDataString(code)}";
-            return Results.Content(JoinPage.FromApp(game.State, canonical), "text/html; charset=utf-8", statusCode: 403);
+            return Results.Content(JoinPage.FromApp(game.State, canonical), "text/html; charset=utf-8", statusCode: StatusCodes.Status403Forbidden);
         }).DisableAntiforgery();
         // The app's join: mint a player and answer with everything the app needs (handle, game,
         // a sign-in link) as JSON.
@@ -241,17 +241,17 @@ public static class ChirpWeb
         // cookie, and the answer is the same as an invite join, with `rejoined: true`.
         app.MapPost("/rejoin", (HttpContext ctx, GameService game) =>
         {
-            var player = game.PlayerByWorkerToken(ctx.Request.Headers["X-Chirp-Worker"]);
+            var player = game.PlayerByWorkerToken(ctx.Request.Headers[WorkerWire.TokenHeader]);
             if (player == null) return Results.NotFound(new { error = "The host isn't running that world right now." });
             return Results.Json(JoinReply(game, player, rejoined: true));
         }).DisableAntiforgery();
         app.MapGet("/join/{code}/login/{key}", (string code, string key, HttpContext ctx, GameService game) =>
         {
-            if (!game.IsJoinCode(code)) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: 404);
+            if (!game.IsJoinCode(code)) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: StatusCodes.Status404NotFound);
             // If the key does not redeem, the answer is the same expired page as a bad code, so
             // the two cannot be told apart.
             var player = game.RedeemLoginKey(key);
-            if (player == null) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: 404);
+            if (player == null) return Results.Content(JoinPage.Expired(), "text/html; charset=utf-8", statusCode: StatusCodes.Status404NotFound);
             ctx.Response.Cookies.Append("chirp_player", player.Token,
                 new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Lax, IsEssential = true, Expires = DateTimeOffset.UtcNow.AddYears(1) });
             string? home = PlayerSession.CleanHome((string?)ctx.Request.Query["home"]);
@@ -262,11 +262,11 @@ public static class ChirpWeb
         });
         // A machine connects here to lend its compute (see Brinobex.Game.Compute); its player's
         // worker token rides in the X-Chirp-Worker header.
-        app.Map("/worker", async (HttpContext ctx, GameService game, ComputePool pool, ILogger<WorkerEndpoint> log) =>
+        app.Map(WorkerWire.Path, async (HttpContext ctx, GameService game, ComputePool pool, ILogger<WorkerEndpoint> log) =>
         {
-            if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
-            var player = game.PlayerByWorkerToken(ctx.Request.Headers["X-Chirp-Worker"]);
-            if (player == null) { ctx.Response.StatusCode = 403; return; }
+            if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
+            var player = game.PlayerByWorkerToken(ctx.Request.Headers[WorkerWire.TokenHeader]);
+            if (player == null) { ctx.Response.StatusCode = StatusCodes.Status403Forbidden; return; }
 
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
             // The hello must arrive within 15 seconds, or the receive is cancelled.

@@ -16,19 +16,19 @@ public static partial class Prompts
         b.Append(WorldStateBlock(g)).Append(ScenarioBlock(g, u.Id)).Append(ScenarioAbilities(g, u.Id));
         var thread = CharacterDms.CharacterThread(g, u.Id, from.Id);
         var conversation = thread.TakeLast(More(PlacesListed)).ToList();
-        // Only the trailing run of lines since @from's last message, oldest first; it is empty
-        // when @from sent the newest line, and it seeds the recall search.
+        // Only @from's trailing run of lines (everything after this character's last reply),
+        // oldest first; it seeds the recall search.
         var recent = string.Join(" ", thread.AsEnumerable().Reverse()
-            .TakeWhile(m => m.senderId != from.Id).Select(m => m.text).Reverse());
+            .TakeWhile(m => m.senderId == from.Id).Select(m => m.text).Reverse());
         // Recall and lookup skip chat entries whose text already appears in the shown
         // conversation, so the model never sees the same line twice; the match is on exact text,
         // so an earlier identical line elsewhere is skipped too.
         var shownLines = conversation.Select(m => m.text).ToHashSet();
         b.Append(CharacterHistory.RecallBlock(g, u, recent, 5,
-            e => !e.Source.StartsWith("chat:") || !shownLines.Any(line => e.Text.EndsWith(": " + line))));
+            e => e.Source.StartsWith("chat:") && shownLines.Any(line => e.Text.EndsWith(": " + line))));
         if (lookupQuery is not null)
             b.Append(CharacterHistory.LookupBlock(g, u, lookupQuery, "YOU",
-                e => !e.Source.StartsWith("chat:") || !shownLines.Any(line => e.Text.EndsWith(": " + line))));
+                e => e.Source.StartsWith("chat:") && shownLines.Any(line => e.Text.EndsWith(": " + line))));
         b.AppendLine($"YOUR PRIVATE MESSAGES WITH @{from.Handle} ({from.Name}):");
         foreach (var (sender, said, day) in conversation)
             b.AppendLine($"  day {day} {(sender == u.Id ? "you" : "@" + from.Handle)}: {said}");

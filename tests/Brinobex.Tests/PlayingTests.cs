@@ -55,6 +55,20 @@ public class PlayingTests
     }
 
     [Fact]
+    public async Task ACharacterAnsweringAnotherIsRemindedOfWhatTheirMessageIsAbout()
+    {
+        await using var w = await World.StartAsync();
+        var g = await w.MakeAsync();
+        lock (w.Engine.Sync)
+        {
+            var (u, from) = (g.Users.Values.First(x => x.IsMain), g.Users.Values.First(x => !x.IsMain));
+            u.Memories.Add("Day 1: I hid the lighthouse key under the bait tins.");
+            g.AddCharacterDm(from.Id, u.Id, "Where is the lighthouse key?");
+            Assert.Contains("under the bait tins", Prompts.CharacterDmTurn(g, u, from));
+        }
+    }
+
+    [Fact]
     public async Task TravellingToAnotherMapMovesThePlayerThereForItsActions()
     {
         await using var w = await World.StartAsync();

@@ -151,8 +151,10 @@ public class GameTests
         var llm = w.Host.Services.GetRequiredService<SettingsStore>().Llm;
         llm.IdleActivity = true;
 
+        // A task can start and end between two looks, so the first lease is taken when it is announced.
         Lease? first = null;
-        await World.Until(() => (first = w.Engine.Leases.FirstOrDefault()) is not null, "a background task", 120);
+        w.Engine.Changed += () => first ??= w.Engine.Leases.FirstOrDefault();
+        await World.Until(() => first is not null, "a background task", 120);
         await World.Until(() => !w.Engine.Leases.Contains(first!), "its key freed", 120);
 
         // With idle activity off, no task is started and those running end.
